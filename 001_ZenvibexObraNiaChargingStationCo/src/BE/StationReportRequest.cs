@@ -1,0 +1,6 @@
+namespace Zenvibex.ObraNia.ChargingStation.Common.BE
+{
+	public class StationReportRequest
+	{
+	}
+}
