@@ -206,7 +206,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     byte[] buffer = new byte[4096];     // 4K is optimum
                     s = zf.GetInputStream(zipEntry);
                     string fullZipToPath = Path.Combine(outFolder, entryFileName);
-                    string directoryName = Path.GetDirectoryName(fullZipToPath);
+                    string directoryName = Path.GetDirectoryName(fullZipToPath.Replace('\\', '/'));
                     if (directoryName.Length > 0 && !Directory.Exists(directoryName))
                         Directory.CreateDirectory(directoryName);
 

@@ -1,6 +1,6 @@
 using System;
 using System.Web.Services.Protocols;
-using Zenvibex.ObraNia.ChargingStation.Ocpp;
+using CentralSystemService1_6Client = Zenvibex.ObraNia.ChargingStation.Ocpp.CentralSystemService1_6Client;
 
 namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 {

@@ -1,6 +1,5 @@
 using System;
 using Zenvibex.WinCE.GPIO;
-using Zenvibex.ObraNia.ChargingStation.Logging;
 namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 {
 	public class RestartStationRequest

@@ -314,10 +314,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                             // line. The last EventValue line ends with one from AppendLine. Both
                             // are removed, and the inner line breaks of a multi-line value are
                             // kept.
-                            if (eventValues.Length >= 2)
-                                eventValues.Replace("\r\n", "", 0, 2);
-                            if (eventValues.Length >= 2)
-                                eventValues.Replace("\r\n", "", eventValues.Length - 2, 2);
+                            int nl = Environment.NewLine.Length;
+                            if (eventValues.Length >= nl)
+                                eventValues.Replace(Environment.NewLine, "", 0, nl);
+                            if (eventValues.Length >= nl)
+                                eventValues.Replace(Environment.NewLine, "", eventValues.Length - nl, nl);
                             ev.EventValue = eventValues.ToString();
                             // ChStatCode is not stored in the file, so it is taken from the
                             // current settings.

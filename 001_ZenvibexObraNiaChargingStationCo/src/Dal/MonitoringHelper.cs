@@ -4,7 +4,6 @@ using System.Net;
 using System.Web.Services.Protocols;
 using System.Diagnostics;
 using System.Linq;
-using Zenvibex.Library.Utils;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using System.Threading;
@@ -323,7 +322,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                             }
 
                             //update blacklist
-                            IdentificationType idType = (authenticateUserParameters.IdentificationType == "RFID") ? IdentificationType.RFID : IdentificationType.OpticalReader;
+                            IdentificationType idType = (authenticateUserParameters.IdentificationType == "RFID") ? IdentificationType.RFID : IdentificationType.CarId;
                             // Blacklist rule, the same one used online: OK removes the card,
                             // LoginFailedTryAgain_8 leaves it unchanged, and every other result
                             // adds it. Offline authentication later consults this list.
@@ -553,7 +552,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         /// <param name="eventValue">Event value.</param>
         /// <param name="socketStatus">Socket status.</param>
         /// <remarks>Event is serialized to EventQueue and will be sent to WebService when connection become available.</remarks>
-        public static void QueueEventWithoutSending(EventType eventType, string socketCode, string eventValue, ChargingStatusEnum? socketStatus)
+        public static void QueueEventWithoutSending(EventType eventType, string socketCode = "", string eventValue = "", ChargingStatusEnum? socketStatus = null)
         {
             if (_isDisposed)
                 return;
@@ -604,7 +603,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 }
             }, _log);
         }
-        public static void SendEvent(EventType eventType, string socketCode, string eventValue, ChargingStatusEnum? socketStatus)
+        public static void SendEvent(EventType eventType, string socketCode, string eventValue = "", ChargingStatusEnum? socketStatus = null)
         {
             if (_isDisposed)
                 return;
@@ -1101,7 +1100,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 IdentificationType = identificationType,
                  CommunicationTimeoutSeconds = ChStatSettings.Current.AuthenticationCommTimeoutSeconds
             };
-            IdentificationType idType = (identificationType == "RFID") ? IdentificationType.RFID : IdentificationType.OpticalReader;
+            IdentificationType idType = (identificationType == "RFID") ? IdentificationType.RFID : IdentificationType.CarId;
 
             // The return value is true only after a transport failure. In that case the call is
             // queued below for a later resend.
@@ -1789,7 +1788,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         #endregion
 
         #region OCPP Authorize
-        public static MonitoringWS.UserAuthOnResponse OCPP1_6_Authorize(string idTag, IdentificationType idType)
+        public static MonitoringWS.UserAuthOnResponse OCPP1_6_Authorize(string idTag, IdentificationType idType = IdentificationType.RFID)
         {
             if (_isDisposed) return null;
 
@@ -1844,9 +1843,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                             case AuthorizationStatus.Invalid:
                                 response.Error = (int)UserAuthOnResponseErrorEnum.LoginFailedUnknownUser_1; break;
                             case AuthorizationStatus.ConcurrentTx:
-                                response.Error = (int)UserAuthOnResponseErrorEnum.AuthResponseWasStatusNotImplemented; break;
+                                response.Error = (int)UserAuthOnResponseErrorEnum.UnknownErrorCode; break;
                             default:
-                                response.Error = (int)UserAuthOnResponseErrorEnum.AuthResponseWasStatusNotImplemented; break;
+                                response.Error = (int)UserAuthOnResponseErrorEnum.UnknownErrorCode; break;
                         }
                     }
                 }
@@ -2011,7 +2010,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     }
                     _log.Debug("=== Sent events: {0} Remaining in chStatEvents: {1}", eventsSent, chStatEvents.Count());
                 }
-                catch (System.Web.Services.Protocols.SoapException soapEx)
+                catch (Microsoft.Tools.ServiceModel.CFFaultException soapEx)
                 {
                     ConnectionSuccessful("StatusNotification", singleCallSw, false);
                     _log.ErrorException("Got SoapException while sending an event. Will remove it from the queue.", soapEx);

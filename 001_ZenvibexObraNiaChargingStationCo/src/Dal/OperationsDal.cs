@@ -1,5 +1,4 @@
 using System;
-using Zenvibex.ObraNia.ChargingStation.Logging;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 {
@@ -9,7 +8,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
 		public static OperationData Get()
 		{
-			OperationData opData = new OperationData(inOp: true, 0, 0);
+			OperationData opData = new OperationData(true, 0, 0);
 			try
 			{
 				opData = new OperationData(StationState.Current.IsInOperation, StationState.Current.NumberOfRecentRestarts, StationState.Current.NumberOfSocketErrorRestarts);

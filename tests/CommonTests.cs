@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ICSharpCode.SharpZipLib.Zip;
+using Xunit;
+using Zenvibex.ObraNia.ChargingStation.Common;
+using Zenvibex.ObraNia.ChargingStation.Common.BE;
+using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Zenvibex.ObraNia.ChargingStation.Common.Resources;
+using Zenvibex.ObraNia.ChargingStation.Common.Test;
+using Zenvibex.WinCE.Lcd;
+
+namespace ChargingStation.Tests
+{
+    public class CommonTests
+    {
+        public CommonTests()
+        {
+            Flash.Prepare();
+        }
+
+        [Fact]
+        public void BlackListSelfTestPasses()
+        {
+            Assert.True(TestUserBlackList.Test());
+        }
+
+        [Fact]
+        public void SettingsWrittenToFileAreReadBack()
+        {
+            ChStatSettings settings = (ChStatSettings)ChStatSettings.Current.Clone();
+            settings.MaxCurrentForStation = 27;
+            Assert.True(settings.WriteToFile(ZenvibexLogger.GetLogger()));
+            ChStatSettings.ReloadCurrent();
+            Assert.Equal(27, ChStatSettings.Current.MaxCurrentForStation);
+            Assert.Equal("TEST1", ChStatSettings.Current.StationCode);
+        }
+
+        [Fact]
+        public void LanguageFileIsWrittenAndReadBack()
+        {
+            LanguageRes.Create_en_GB();
+            LanguageRes language = LanguageRes.GetLanguage("en-GB");
+            Assert.Equal("en-GB", language.CultureName);
+            Assert.Equal("Please wait...", language.FullLcd_PleaseWait);
+        }
+
+        [Fact]
+        public void FullScreenTextReachesTheLcdInDisplayOrder()
+        {
+            LanguageRes.Create_en_GB();
+            string written = null;
+            LcdHelper.LcdWrittenHandler handler = (s, e) => written = e.FullScreenText;
+            LcdHelper.LcdWrittenTo += handler;
+            try
+            {
+                string[] rows = { "First-row-of-the-LCD", "Second-row-on-screen", "Third-row-on-screen.", "Fourth-row-on-screen" };
+                LcdHelper.WriteFullScreen("en-GB", string.Join(" ", rows));
+                Assert.Equal(string.Join(" ", rows), written);
+                Assert.Equal(rows, LcdDisplay.Current.Lines);
+            }
+            finally
+            {
+                LcdHelper.LcdWrittenTo -= handler;
+            }
+        }
+
+        [Fact]
+        public void QueuedEventsSurviveAReloadFromTheFile()
+        {
+            string value = "survives " + Guid.NewGuid();
+            EventQueue.Instance.QueueEvent(new ChargingStationEvent { ChSocCode = "A1", EventType = EventType.SystemDebugMessage, EventValue = value, TStamp = DateTime.Now });
+            ChargingStationEvent loaded = null;
+            for (int i = 0; i < 50 && loaded == null; i++)
+            {
+                Thread.Sleep(100);
+                loaded = EventQueue.Instance.LoadEventsFromFile().FirstOrDefault(e => e.EventValue == value);
+            }
+            Assert.NotNull(loaded);
+            Assert.Equal(EventType.SystemDebugMessage, loaded.EventType);
+            Assert.Equal("A1", loaded.ChSocCode);
+        }
+
+        [Fact]
+        public void ZipFileIsUnpackedWithItsFolders()
+        {
+            string zip = Path.GetFullPath("test-install.zip");
+            using (ZipOutputStream zs = new ZipOutputStream(File.Create(zip)))
+            {
+                zs.PutNextEntry(new ZipEntry("operations/readme.txt"));
+                byte[] data = System.Text.Encoding.ASCII.GetBytes("new version");
+                zs.Write(data, 0, data.Length);
+            }
+            Assert.True(Downloader.ExtractZipFile(zip, "", "NANDFlash\\Zenvibex\\NovaInstalacija\\"));
+            Assert.Equal("new version", File.ReadAllText(Flash.Root + "NovaInstalacija/operations/readme.txt"));
+        }
+    }
+}
