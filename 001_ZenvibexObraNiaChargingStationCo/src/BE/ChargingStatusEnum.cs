@@ -15,5 +15,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         ChargingPaused = 10,
         SelfTest = 20,
         RCDAutoreclosure = 30,
+        StartingUp = 40,
+        CurrentOutOfLimits = 41,
+        EndedByStationWaitForCableUnplug = 42,
+        Abort = 43,
     };
 }

@@ -9,6 +9,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
     [Flags]
     public enum ContactorOutputFlags
     {
+        None = 0,
         ContactorOn = 1,
         SignalCarToGetReady = 2,
         LockCableInSocket = 4,

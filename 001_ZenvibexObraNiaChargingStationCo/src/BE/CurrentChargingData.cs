@@ -12,5 +12,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         public long? ReservationId;
         public string CultureId;
         public string CardSerial;
+        // Written when a charging starts and removed when it stops, so an entry still stored at start-up was left by an unexpected stop.
+        public bool UnexpectedStop = true;
     }
 }

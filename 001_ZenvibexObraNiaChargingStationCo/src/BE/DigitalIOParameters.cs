@@ -94,5 +94,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             get { return _RCDAutoreclosure; }
             set { _RCDAutoreclosure = value; }
         }
+
+        // Minutes to wait before the RCD autoreclosure restarts the charging (after a system restart / otherwise)
+        public int RCDAutoreclosureBeforeRebootTimer { get; set; }
+        public int RCDAutoreclosureTimer { get; set; }
     }
 }

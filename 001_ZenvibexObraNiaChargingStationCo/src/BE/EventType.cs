@@ -5,6 +5,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
     /// </summary>
     public enum EventType
     {
+        None = 0, // no event
         #region Authentication events (IDs from 1 to 19)
 
         /// <summary>
@@ -153,6 +154,22 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         RCDAutoreclosureStart = 265,
         RCDAutoreclosureFinishedOK = 266,
         RCDAutoreclosureError = 267,
+        ErrFeedback = 268,
+        Hardware_Error_Undefined_1 = 269,
+        Hardware_Error_Undefined_5 = 270,
+        RemoteStopChargingFailed = 271,
+        StationScheduleWindow = 272,
+        NotifyingReadyForNewSoftwareInstallation = 273,
+        CouldNotCheckFeedbackAfterContactorOff = 274,
+        StopChargingErrorWhenContactorIsOnAfterSpecifiedTime = 275,
+        IEC_ExternProb = 276,
+        ServiceSupported = 277,
+        OverLoading = 278,
+        ModbusProblem = 279,
+        ContactorFail = 280,
+        AuthenticationFailedDuringSystemBoot = 281,
+        SocketErrorTryAgain = 282,
+        UnlockConnectorUsingWebMethod = 283,
         #endregion
 
         #region OCPP events (IDs from 1000 to 1099)

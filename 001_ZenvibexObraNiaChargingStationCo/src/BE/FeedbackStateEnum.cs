@@ -11,5 +11,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         AllOn = 0,
         AllOff = 1,
         SomeOn = 2,
+        Off = 3,
     };
 }

@@ -21,5 +21,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             get;
             set;
         }
+
+        public ushort MeterType { get; set; }
     }
 }

@@ -108,6 +108,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             set;
         }
 
+        public ushort? RebootReasonCode { get; set; }
+
         public StationState()
         {
             this.IsInOperation = true;

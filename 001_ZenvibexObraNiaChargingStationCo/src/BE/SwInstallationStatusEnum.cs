@@ -13,6 +13,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         PreparationComplete = 5,
         InstallationSuccessful = 6,
         InstallationPartiallySuccessful = 7,
-        InstallationFailed = 8
+        InstallationFailed = 8,
+        NoSoftwareToInstall = 9,
+        SoftwareInstallationStarted = 10,
+        NotifiedParentAndReadyForInstallation = 11
     };
 }

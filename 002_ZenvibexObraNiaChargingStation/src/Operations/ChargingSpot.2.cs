@@ -2,13 +2,10 @@ using System;
 using System.Linq;
 using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common;
-using Zenvibex.ObraNia.ChargingStation.Diagnostics;
 using Zenvibex.ObraNia.ChargingStation.Peripherals;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom;
-using Zenvibex.ObraNia.ChargingStation.Common.Ocpp;
-using Zenvibex.ObraNia.ChargingStation.Common.Dsm;
 using MeterCommon;
 
 namespace Zenvibex.ObraNia.ChargingStation.Operations
@@ -225,16 +222,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 	            // Restored before the event is sent so the pass event carries the pre-test status.
 	            _chargingStatus = prevChargingStatus;
 	            msg = "SelfTest OK";
-	            MonitoringHelper.SendEvent(EventType.SelfTestPass, Socket.SocketCode, msg, _chargingStatus);
+	            MonitoringHelper.SendEvent(EventType.SelfTestOK, Socket.SocketCode, msg, _chargingStatus);
 	            _log.Info("#{0} {1}", Socket.SocketCode, msg);
 	          }
 	          else
 	          {
 	            msg = string.Format("Missing some phases in feedback! ({0})",
 	              Convert.ToString((retVal & 0x7), 2).PadLeft(3, '0'));
-	            MonitoringHelper.SendEvent(EventType.SelfTestFail, Socket.SocketCode, msg, _chargingStatus);
+	            MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, msg, _chargingStatus);
 	            _log.Error("#{0} {1}", Socket.SocketCode, msg);
-	            _chargingStatus = ChargingStatusEnum.ChargerError;
+	            _chargingStatus = ChargingStatusEnum.HasErrors;
 	          }
         }
           else
@@ -244,7 +241,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             {
               _chargingStatus = prevChargingStatus;
               msg = "SelfTest OK";
-              MonitoringHelper.SendEvent(EventType.SelfTestPass, Socket.SocketCode, "SelfTest OK", _chargingStatus);
+              MonitoringHelper.SendEvent(EventType.SelfTestOK, Socket.SocketCode, "SelfTest OK", _chargingStatus);
               _log.Info("#{0} {1}", Socket.SocketCode, msg);
             }
             else
@@ -253,26 +250,26 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		          // "001" or "000".
 		          msg = string.Format("Missing phase in feedback! ({0})",
               Convert.ToString((retVal & 0x1), 2).PadLeft(3, '0'));
-		          MonitoringHelper.SendEvent(EventType.SelfTestFail, Socket.SocketCode, msg, _chargingStatus);
+		          MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, msg, _chargingStatus);
 		          _log.Error("#{0} {1}", Socket.SocketCode, msg);
-		          _chargingStatus = ChargingStatusEnum.ChargerError;
+		          _chargingStatus = ChargingStatusEnum.HasErrors;
             }
         }
       }
       else
       {
-        _chargingStatus = ChargingStatusEnum.ChargerError;
+        _chargingStatus = ChargingStatusEnum.HasErrors;
         msg = "SelfTest was not performed!";
-        MonitoringHelper.SendEvent(EventType.SelfTestFail, Socket.SocketCode, msg, _chargingStatus);
+        MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, msg, _chargingStatus);
         _log.Error("#{0} {1}", Socket.SocketCode, msg);
       }
 
       // End of SelfTest procedure
       if (!retVall)
       {
-        _chargingStatus = ChargingStatusEnum.ChargerError;
+        _chargingStatus = ChargingStatusEnum.HasErrors;
         msg = "End of SelfTest command failed";
-        MonitoringHelper.SendEvent(EventType.SelfTestFail, Socket.SocketCode, msg, _chargingStatus);
+        MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, msg, _chargingStatus);
         _log.Error("#{0} {1}", Socket.SocketCode, msg);
       }
 
@@ -284,7 +281,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       // _chargingStatus can be ChargerError            - if SelfTest has errors
       //                        prevChargingStatus      - if SelfTest was successfull on all phases and 
       //                                                  SelfTest command was on and off
-      if (_chargingStatus != ChargingStatusEnum.ChargerError)
+      if (_chargingStatus != ChargingStatusEnum.HasErrors)
         _chargingStatus = prevChargingStatus;
 
       //SelfTest process ended clear flag
@@ -295,8 +292,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       else
       {
         // The On command was not accepted, so no Off is sent on this path.
-        _chargingStatus = ChargingStatusEnum.ChargerError;
-        MonitoringHelper.SendEvent(EventType.SelfTestFail, Socket.SocketCode, "SelfTest start command failed", _chargingStatus);
+        _chargingStatus = ChargingStatusEnum.HasErrors;
+        MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, "SelfTest start command failed", _chargingStatus);
         _log.Error("#{0} SelfTest start command failed", Socket.SocketCode);
 
         return retVall;
@@ -357,7 +354,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
           bool onCharging = false;
           if (ChargingStatus == ChargingStatusEnum.Charging ||
               ChargingStatus == ChargingStatusEnum.EndedByStationWaitForCableUnplug ||
-              ChargingStatus == ChargingStatusEnum.PausedByCable)
+              ChargingStatus == ChargingStatusEnum.ChargingPaused)
             onCharging = true;
 
           if(onCharging)
@@ -393,12 +390,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // paused with current at least the minimum. A paused socket still below the
                 // minimum falls to the plain SetMaxCurrent branch.
                 if (target.MaxCurrent < MinChSpotCurrent &&
-                  ChargingStatus != ChargingStatusEnum.PausedByCable)
+                  ChargingStatus != ChargingStatusEnum.ChargingPaused)
                 {
                   // Pause charging
                   PauseCharging(target);
                 }
-                else if (ChargingStatus == ChargingStatusEnum.PausedByCable &&
+                else if (ChargingStatus == ChargingStatusEnum.ChargingPaused &&
                   target.MaxCurrent >= MinChSpotCurrent)
                 {
                   ResumeCharging(target);
@@ -415,7 +412,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                   Utils.Error(_log, "ChargingScheduleTimer_Tick: SetMaxCurrent couldn't write to IEC");
                   //IEC may have fail behind, but there is a protection and it won't work so we can keep charging I think?
-                  HandleErrorsInCharging(EventType.ModbusWriteError,
+                  HandleErrorsInCharging(EventType.CouldNotSetMaximumCurrent,
                     "ChargingScheduleTimer_Tick: SetMaxCurrent couldn't write to IEC. Modbus PresetSingleRegister failed.");
                   _isIgnoringSocketEvents = false;
                   // The finally block still runs on this return, so the timer is re-armed.
@@ -471,7 +468,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 _log.Info("Stopping ResumeCharging because cable isn't plugged in.");
 
                 Contactor.TurnOff(CableLocking.Unlock, "Stopping ResumeCharging because cable isn't plugged in." );
-                ChargingStatus = ChargingStatusEnum.Available;
+                ChargingStatus = ChargingStatusEnum.NotCharging;
                 _modbusListener.SetMaximumAllowedCurrent( Socket.SocketCode, (ushort)0);
 
                 SendEndOfChargingMessage( "ResumeCharging" );
@@ -482,7 +479,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             success = true;
 
-            clo = _requiresAuthentication ? CableLocking.LockOnAuthentication : CableLocking.Unlock;
+            clo = _requiresAuthentication ? CableLocking.Lock : CableLocking.Unlock;
 
             if (!_modbusListener.GetCarReady(_chargingSpotIndex))
             //Working with IEC BIT 6
@@ -503,7 +500,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     // 2015.05.28. - ENGR00002268 - UI shows wrong information for second socket in 3P+1P
                     // Set the status to PausedByCable (that is what it is) instead of calling PauseCharging again.
-                    ChargingStatus = ChargingStatusEnum.PausedByCable;
+                    ChargingStatus = ChargingStatusEnum.ChargingPaused;
                     return;
                 }
             }
@@ -527,7 +524,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             {
                 _log.Error("ResumeCharging: SetMaxCurrent couldn't write to IEC");
                 //IEC may have fail behind, but there is a protection and it won't work so we can keep charging I think?
-                HandleErrorsInCharging(EventType.ModbusWriteError, "ResumeCharging: SetMaxCurrent couldn't write to IEC");
+                HandleErrorsInCharging(EventType.CouldNotSetMaximumCurrent, "ResumeCharging: SetMaxCurrent couldn't write to IEC");
                 return;
             }
 
@@ -574,7 +571,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     // 2015.05.28. - ENGR00002268 - UI shows wrong information for second socket in 3P+1P
                     // Set the status to PausedByCable (that is what it is) instead of calling PauseCharging again.
-                    ChargingStatus = ChargingStatusEnum.PausedByCable;
+                    ChargingStatus = ChargingStatusEnum.ChargingPaused;
                     return;
                 }
             }
@@ -595,8 +592,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       {
         // Either feedback state counts; if one is already present no TurnOn is sent. The log text
         // says all phases for both.
-        if (((_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnAllPhases)) ||
-          ((_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnSinglePhase)))
+        if (((_socketControllerStates.FeedbackState == FeedbackStateEnum.AllOn)) ||
+          ((_socketControllerStates.FeedbackState == FeedbackStateEnum.SomeOn)))
         {
           _log.Warn("#{0} Skipping TryTurningContactorOn ({1}) because we already have feedback on all phases",
                     Socket.SocketCode, reason);
@@ -606,8 +603,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         Contactor.TurnOn(lockTheSocket, reason + ". Try " + (iter + 1));
 
         // Feedback is read right after TurnOn returns, with no wait.
-        if ((_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnAllPhases) ||
-            (_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnSinglePhase))
+        if ((_socketControllerStates.FeedbackState == FeedbackStateEnum.AllOn) ||
+            (_socketControllerStates.FeedbackState == FeedbackStateEnum.SomeOn))
         {
           {
             var sw = StopwatchHistoryProvider.GetStopwatch();
@@ -636,8 +633,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       }
 
       // Return feedback state
-      return (((_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnAllPhases) ||
-        (_socketControllerStates.FeedbackState == FeedbackStateEnum.FeedbackOnSinglePhase)));
+      return (((_socketControllerStates.FeedbackState == FeedbackStateEnum.AllOn) ||
+        (_socketControllerStates.FeedbackState == FeedbackStateEnum.SomeOn)));
     }
 
     /// <summary>
@@ -663,7 +660,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             bool success = false;
 
             CableLocking clo;
-            clo = _requiresAuthentication ? CableLocking.LockOnAuthentication : CableLocking.Unlock;
+            clo = _requiresAuthentication ? CableLocking.Lock : CableLocking.Unlock;
 
             if (Contactor.TurnOff(clo, CBN))
               success = true;
@@ -690,16 +687,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             {
               // Stopping the charging timer pairs with its restart in ResumeCharging.
               _chargingTimer.Change(-1, -1);
-              ChargingStatus = ChargingStatusEnum.PausedByCable;
+              ChargingStatus = ChargingStatusEnum.ChargingPaused;
 
               string messageMSG = string.Format("Max charging current ({0} A) < Min current ({1} A). DSM plan ",
                 maxCurrentSettings.MaxCurrent, MinChSpotCurrent);
-              if (maxCurrentSettings.PowerManagementType == PowerManagementTypeEnum.TimeBased)
+              if (maxCurrentSettings.PowerManagementType == PowerManagementTypeEnum.ServiceProviderPlan)
                 messageMSG += "is in effect";
               else
                 messageMSG += "is not used";
 
-              MonitoringHelper.SendEvent(EventType.DynamicLoadManagement, Socket.SocketCode,
+              MonitoringHelper.SendEvent(EventType.PausedChargingDueToPowerLimit, Socket.SocketCode,
                 messageMSG, _chargingStatus);
             }
 
@@ -712,13 +709,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
           catch (Exception exc)
           {
             // Any exception while pausing leaves the socket in ChargerError.
-            ChargingStatus = ChargingStatusEnum.ChargerError;
+            ChargingStatus = ChargingStatusEnum.HasErrors;
             _log.ErrorException("", exc);
           }
         }
       }
     }
 
+    private bool av;
     public bool HasChargingSessionToResume
     {
       get { return av; }
@@ -736,14 +734,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       // Stop charging here instead of on next camble plug out detection
       // because when the station enters eco mode it stops detecting camble plug out until pressed F1.
       _cablePlugOutTimer.Change(-1, -1);
-      // EndedByCable becomes Available and ends the session; Charging or PausedByCable becomes
-      // EndedByCable with StopCharging(true); EndedByStationWaitForCableUnplug becomes
-      // EndedByCable with StopCharging(false). Other statuses are left as they are.
+      // StoppedCharging becomes NotCharging and ends the session; Charging or ChargingPaused becomes
+      // StoppedCharging with StopCharging(true); EndedByStationWaitForCableUnplug becomes
+      // StoppedCharging with StopCharging(false). Other statuses are left as they are.
       lock (_startStopChargingLock)
       {
-        if (ChargingStatus == ChargingStatusEnum.EndedByCable)
+        if (ChargingStatus == ChargingStatusEnum.StoppedCharging)
         {
-          ChargingStatus = ChargingStatusEnum.Available;
+          ChargingStatus = ChargingStatusEnum.NotCharging;
 
           // 2014.07.28. CAN_SMI_R1-248: On remote command and timeout session should be ended immediately (event Session Ended)
           EndChargingSession(true);
@@ -751,17 +749,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
           LcdHelper.TurnOnHalfScreenDisplay();
         }
         else if (ChargingStatus == ChargingStatusEnum.Charging ||
-                 ChargingStatus == ChargingStatusEnum.PausedByCable)
+                 ChargingStatus == ChargingStatusEnum.ChargingPaused)
         {
           // 2015.05.28. - ENGR00002268 - UI shows wrong information for second socket in 3P+1P
           // The status has previously been set to PausedByCable somewhere above in ResumeCharging.
 
-          ChargingStatus = ChargingStatusEnum.EndedByCable;
+          ChargingStatus = ChargingStatusEnum.StoppedCharging;
           StopCharging(true);
         }
         else if (ChargingStatus == ChargingStatusEnum.EndedByStationWaitForCableUnplug)
         {
-          ChargingStatus = ChargingStatusEnum.EndedByCable;
+          ChargingStatus = ChargingStatusEnum.StoppedCharging;
           StopCharging(false);
         }
       }
@@ -777,7 +775,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       // stopped either way.
       if (_modbusListener.GetIsCableInCar(_chargingSpotIndex))
       {
-        MonitoringHelper.SendEvent(EventType.ErrAfterPlugInTimeout, Socket.SocketCode, "", _chargingStatus);
+        MonitoringHelper.SendEvent(EventType.UserDidntUnplugVehicleAfterCharging, Socket.SocketCode, "", _chargingStatus);
       }
       _cablePlugOutTimer.Change(-1, -1);
     }
@@ -790,7 +788,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
       // A socket in error only gets the contactor off and unlocked, without the lock, and keeps
       // ChargerError.
-      if (ChargingStatus == ChargingStatusEnum.ChargerError)
+      if (ChargingStatus == ChargingStatusEnum.HasErrors)
       {
         Contactor.TurnOff(CableLocking.Unlock, "TakeOutOfOperation when socket has errors");
 
@@ -809,7 +807,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         }
 
         // Turn off the contactor.
-        ChargingStatus = ChargingStatusEnum.OutOfOperationBySystem;
+        ChargingStatus = ChargingStatusEnum.OutOfOrder;
         Contactor.TurnOff(CableLocking.Unlock, "TakeOutOfOperation");
       }
 

@@ -129,7 +129,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         if (contactorLastOn && _modbusListener.GetCarReady(_chargingSpotIndex))
                         {
                             // if recheck succeed break out of the loop
-                            if (_socketControllerStates.FeedbackState != FeedbackStateEnum.NoFeedbackOnAnyPhase)
+                            if (_socketControllerStates.FeedbackState != FeedbackStateEnum.AllOff)
                             {
                                 _log.Info(
                                     "#{0} Contactor_ContactorOff: Exited contactor re-checking. Feedback on phases {1}",
@@ -144,7 +144,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                             // CouldNotCheckFeedbackAfterContactorOff instead of the no-feedback
                             // event.
                             recheckWasSuccessful = this.Contactor.CheckFeedbackState("Contactor_ContactorOff", out feedbackState);
-                            if (recheckWasSuccessful && feedbackState != FeedbackStateEnum.NoFeedbackOnAnyPhase)
+                            if (recheckWasSuccessful && feedbackState != FeedbackStateEnum.AllOff)
                             {
                                 _log.Info(
                                     "#{0} Contactor_ContactorOff: Exited contactor re-checking. Feedback on phases {1}",
@@ -175,16 +175,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     }
                     else if (propagateThatThereIsNoFeeedback)
                     {
-                        MonitoringHelper.SendEvent(EventType.NoFeedbackOnAnyPhase, this.Socket.SocketCode, "No feedback on any phase during " + _chargingStatus.ToString(), _chargingStatus);
+                        MonitoringHelper.SendEvent(EventType.NoElectricalFeedbackDuringCharging, this.Socket.SocketCode, "No feedback on any phase during " + _chargingStatus.ToString(), _chargingStatus);
 
                         if (this.ChargingStatus == ChargingStatusEnum.Charging || this.ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
                         {
                             StopCharging(true,
-                            EventType.AllPhasesLost,
+                            EventType.PowerSupplyPhaseLost,
                             "All Phases lost", true);
                             // Set again after StopCharging, because StopCharging returns early
                             // without changing the status when another stop is already running.
-                            this.ChargingStatus = ChargingStatusEnum.Unavailable;
+                            this.ChargingStatus = ChargingStatusEnum.OutOfOrder;
                             LcdHelper.TurnOnHalfScreenDisplay();
                             this.UserSession = null;
                         }
@@ -210,7 +210,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
             Utils.Debug(_log, "Contactor_ContactorOn");
 
             bool isCarReady = false;
-            EventType errorType = EventType.Error_ContactorWelding;
+            EventType errorType = EventType.ContactorDidntTurnOff;
             // Self-test switches the contactor itself, so its feedback is not judged here.
             if (ChargingStatus == ChargingStatusEnum.SelfTest)
             {
@@ -319,7 +319,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                 }
 
                 HandleContactorWelding(
-                    EventType.Error_ContactorWelding,
+                    EventType.ContactorDidntTurnOff,
                     "ContactorGainedAPhase event was caught when it shouldn't be (some phases on contactor have voltage).");
             }
             catch (Exception exc)
@@ -341,7 +341,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
             this.Contactor.SendContactorWeldingSignal();
             _emergencyAbort = true;
 
-            this.ChargingStatus = ChargingStatusEnum.Unavailable;
+            this.ChargingStatus = ChargingStatusEnum.OutOfOrder;
             MonitoringHelper.SendEvent(eventType, this.Socket.SocketCode, eventMessage, _chargingStatus);
         }
         #endregion
@@ -383,7 +383,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
                 StationState.Current.RemoveCurrentChargingData(this.Socket.SocketCode, _log);
 
-                var errorType = EventType.Nothing;
+                var errorType = EventType.None;
                 var introducedEvent = false;
                 // Without an event type the caller's error flag is ignored.
                 if (!errorEventType.HasValue) shouldTreatEventAsError = false;
@@ -419,14 +419,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
                     // The status becomes Ending and the allowed current drops to 0 before the
                     // contactor is turned off.
-                    this.ChargingStatus = ChargingStatusEnum.Ending;
+                    this.ChargingStatus = ChargingStatusEnum.StoppedCharging;
                     LcdHelper.WriteFullScreen(
                     CurrentLanguage.CultureName,
                     CurrentLanguage.FullLcd_ChargingStopping,
                     this.Socket.SocketCode);
                     _modbusListener.SetMaximumAllowedCurrent(this.Socket.SocketCode, 0);
 
-                    if (this.ChargingStatus != ChargingStatusEnum.Charging && this.ChargingStatus != ChargingStatusEnum.Ending)
+                    if (this.ChargingStatus != ChargingStatusEnum.Charging && this.ChargingStatus != ChargingStatusEnum.StoppedCharging)
                     {
                         _log.Warn("StopCharging() was called, but ChargingStatus was " + this.ChargingStatus);
                     }
@@ -455,7 +455,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                             // The failed turn-off replaces the caller's event. introducedEvent is
                             // cleared so that the new type is queued below.
                             shouldTreatEventAsError = true;
-                            errorType = EventType.StopChargingErrorWhenContactorTriesToTurnOff;
+                            errorType = EventType.ContactorDidntTurnOff;
                             errorEventMessage = "";
                             introducedEvent = false;
                         }
@@ -467,7 +467,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     // 3 attempts to obtain meter value because it is really important
                     for (int i = 0; i < 3; i++)
                     {
-                        currentMeterValue = MeterReadingManager.ReadMeterValue(TaskPriority.High);
+                        currentMeterValue = MeterReadingManager.ReadMeterValue(TaskPriority.HighPriority);
                         if ((currentMeterValue == null) || float.IsNaN(currentMeterValue.Value))
                         {
                             if (currentMeterValue == null)
@@ -507,7 +507,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     if (shouldTreatEventAsError)
                     {
                         retVal = false;
-                        this.ChargingStatus = ChargingStatusEnum.Unavailable;
+                        this.ChargingStatus = ChargingStatusEnum.OutOfOrder;
                         LcdHelper.WriteFullScreen(
                             CurrentLanguage.CultureName,
                             CurrentLanguage.FullLcd_SocketNotWorking,
@@ -531,7 +531,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         // timer limits the wait. Without it the spot becomes Available at once.
                         if (_modbusListener.GetIsCableInCar(_chargingSpotIndex))
                         {
-                            this.ChargingStatus = ChargingStatusEnum.Ending;
+                            this.ChargingStatus = ChargingStatusEnum.StoppedCharging;
                             if (errorEventType != null)
                                 LcdHelper.WriteFullScreen(
                                 CurrentLanguage.CultureName,
@@ -547,7 +547,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         }
                         else
                         {
-                            this.ChargingStatus = ChargingStatusEnum.Available;
+                            this.ChargingStatus = ChargingStatusEnum.NotCharging;
                             EndChargingSession(trueCharging);
                         }
                     }
@@ -559,7 +559,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     retVal = false;
 
                     _log.ErrorException("Error while stopping charging", exc);
-                    this.ChargingStatus = ChargingStatusEnum.Unavailable;
+                    this.ChargingStatus = ChargingStatusEnum.OutOfOrder;
                     LcdHelper.WriteFullScreen(
                          CurrentLanguage.CultureName,
                          CurrentLanguage.FullLcd_SocketNotWorking,
@@ -577,13 +577,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         // The second turn-off runs only while some phase still has feedback. If it
                         // fails, that is handled as welding. The empty catch lets the rest of the
                         // cleanup run.
-                        if (_socketControllerStates.FeedbackState != FeedbackStateEnum.NoFeedbackOnAnyPhase)
+                        if (_socketControllerStates.FeedbackState != FeedbackStateEnum.AllOff)
                         {
                             // Make extra effort to turn off contactor after charging has ended. Because if it isn't off we have a problem.
                             var contactOffSuccessfully = this.Contactor.TurnOff(CableLocking.Unlock, "StopCharging...finally clause");
                             if (!contactOffSuccessfully)
                             {
-                                HandleContactorWelding(EventType.Error_ContactorWelding,
+                                HandleContactorWelding(EventType.ContactorDidntTurnOff,
                                    "Charging has ended, but contactor is still on");
                             }
                         }
@@ -602,7 +602,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
                     // If the cable was pulled out while stopping and the status is still Ending,
                     // the unplug handling runs here because no later plug-out event is waited for.
-                    if (ChargingStatus == ChargingStatusEnum.Ending
+                    if (ChargingStatus == ChargingStatusEnum.StoppedCharging
                         && !_modbusListener.GetIsCableInCar(_chargingSpotIndex))
                     {
                         CableUnplugged();
@@ -682,7 +682,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
                     switch (ChStatSettings.Current.MonitoringCommunicationProtocol)
                     {
-                        case CentralSystemCommProtocolEnum.ZenvibexSoap:
+                        case CentralSystemCommProtocolEnum.Zenvibex1_0:
                             // Both protocols report LastNonNullMeterValue rather than a fresh
                             // reading.
                             MonitoringHelper.SendAfterFinishedCharging(

@@ -6,26 +6,15 @@ using System.Diagnostics;
 using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
-using Zenvibex.ObraNia.ChargingStation.Common.Connectivity;
-using Zenvibex.ObraNia.ChargingStation.Common.DAL;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 
-using Zenvibex.ObraNia.ChargingStation.Io;
-using Zenvibex.ObraNia.ChargingStation.Modbus;
-using Zenvibex.ObraNia.ChargingStation.Lcd;
 
-using Zenvibex.ObraNia.ChargingStation.Logging;
 using Zenvibex.ObraNia.ChargingStation.Peripherals;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.RFID;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.EMaxSensor;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.TCP;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.GSM;
 using Zenvibex.ObraNia.ChargingStation.IEC15118;
 
-using Zenvibex.ObraNia.ChargingStation.Communication.Ocpp;
 
 #endregion
 
@@ -137,7 +126,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     _failedMeterReads = 0;
                     _failedCurrentReads = 0;
 
-                    ChargingStatus = ChargingStatusEnum.PreparingForCharging;
+                    ChargingStatus = ChargingStatusEnum.WaitingForCarReady;
 
                     // The same spot maximum is fed into GetMaximumAllowedCurrent as the cable
                     // limit, so here it never lowers the result below the spot maximum.
@@ -155,12 +144,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         string message = string.Format("Max charging current ({0} A) < Min current ({1} A). DSM plan ", targetSettings.MaxCurrent,
                             MinChSpotCurrent);
-                        if (targetSettings.PowerManagementType == PowerManagementTypeEnum.DynamicSharedMeasurement)
+                        if (targetSettings.PowerManagementType == PowerManagementTypeEnum.ServiceProviderPlan)
                             message += "is in effect";
                         else
                             message += "is not used";
 
-                        MonitoringHelper.SendEvent(EventType.MobilEl_Dsm_Required_Power_Before_Charging_Can_Start, Socket.SocketCode,
+                        MonitoringHelper.SendEvent(EventType.CouldNotStartChargingDueToPowerLimit, Socket.SocketCode,
                            message, _chargingStatus);
 
                         this.UserSession = null;
@@ -181,7 +170,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         ChargingStatus = ChargingStatusEnum.NotCharging;
                         LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketErrorTryAgain, Socket.SocketCode);
 
-                        MonitoringHelper.SendEvent(EventType.Modbus_Preset_Single_Retister_Failed, Socket.SocketCode,
+                        MonitoringHelper.SendEvent(EventType.CouldNotSetMaximumCurrent, Socket.SocketCode,
                            "Modbus PresetSingleRegister failed.", _chargingStatus);
 
                         this.UserSession = null;
@@ -337,7 +326,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             try
             {
-                if (result.PowerManagementType == PowerManagementTypeEnum.DynamicSharedMeasurement)
+                if (result.PowerManagementType == PowerManagementTypeEnum.ServiceProviderPlan)
                 {
                     DsmSchedule schedule = _dsmScheduleManager.GetActiveSchedule(DateTime.Now);
                     result.DsmSchedule = schedule;
@@ -346,7 +335,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     {
                         // With DSM configured but no active schedule, the Static branch below
                         // supplies the socket's custom maximum.
-                        result.PowerManagementType = PowerManagementTypeEnum.Static;
+                        result.PowerManagementType = PowerManagementTypeEnum.LimitedWithMaxPower;
                     }
                     else
                     {
@@ -364,7 +353,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     }
                 }
 
-                if (result.PowerManagementType == PowerManagementTypeEnum.Static)
+                if (result.PowerManagementType == PowerManagementTypeEnum.LimitedWithMaxPower)
                 {
                     chSpotMaxPlannedCurrent = (short)ChStatSettings.Current.ChargingSpots[_chargingSpotIndex].CustomMaxCurrentForSocket;
                 }
@@ -375,7 +364,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // On any failure the type falls back to Static but the current stays 0, not the
                 // custom socket maximum. Charging therefore cannot start until the next successful
                 // calculation.
-                result.PowerManagementType = PowerManagementTypeEnum.Static;
+                result.PowerManagementType = PowerManagementTypeEnum.LimitedWithMaxPower;
                 chSpotMaxPlannedCurrent = 0;
             }
             finally
@@ -551,22 +540,22 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             if (ChStatSettings.Current.LimitedMaxCurrent < 6)
             {
                 if (ChargingStatus == ChargingStatusEnum.Charging ||
-                    ChargingStatus == ChargingStatusEnum.CarHasTemporaryStopped)
+                    ChargingStatus == ChargingStatusEnum.ChargingPaused)
                 {
                     StopCharging(
-                            restart: true,
-                            eventType: null,
-                            details: null,
-                            sendEot: false
+                            true,
+                            null,
+                            null,
+                            false
                             );
                 }
-                else if (ChargingStatus == ChargingStatusEnum.PreparingForCharging)
+                else if (ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
                 {
                     StopCharging(
-                            restart: false,
-                            eventType: null,
-                            details: null,
-                            sendEot: false
+                            false,
+                            null,
+                            null,
+                            false
                             );
                 }
             }
@@ -610,14 +599,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     switch (currentChargingStatus)
                     {
                         case ChargingStatusEnum.NotCharging:
-                        case ChargingStatusEnum.EndingCharging:
+                        case ChargingStatusEnum.StoppedCharging:
                             _log.Info("IEC reconnected. Socket {0}: CarReady was on before we lost connection, Charging Status = {1} trying to get CarReady again by invoking PrepareForCharging_Mennekes...", Socket.SocketCode, currentChargingStatus);
                             PrepareForCharging_Mennekes();
                             break;
 
                         case ChargingStatusEnum.Charging:
-                        case ChargingStatusEnum.PreparingForCharging:
-                        case ChargingStatusEnum.CarHasTemporaryStopped:
+                        case ChargingStatusEnum.WaitingForCarReady:
+                        case ChargingStatusEnum.ChargingPaused:
                             _log.Info("IEC reconnected. Socket {0}: CarReady was on before we lost connection, Charging Status = {1} trying to get CarReady again by invoking ResumeCharging...", Socket.SocketCode, currentChargingStatus);
                             // An active session is resumed with a freshly calculated current
                             // rather than prepared again.
@@ -673,7 +662,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         if (!_isCarReady &&
                             (ChargingStatus == ChargingStatusEnum.Charging ||
-                             ChargingStatus == ChargingStatusEnum.CarHasTemporaryStopped))
+                             ChargingStatus == ChargingStatusEnum.ChargingPaused))
                         {
                             // When CarReady drops during charging, the contactor feedback is
                             // checked once, 3 s later.
@@ -689,7 +678,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (startCharging)
                 {
                     // A temporarily stopped session is resumed; any other status starts charging.
-                    if (ChargingStatus == ChargingStatusEnum.CarHasTemporaryStopped)
+                    if (ChargingStatus == ChargingStatusEnum.ChargingPaused)
                         ResumeCharging(GetMaximumAllowedCurrent());
                     else
                         StartCharging_Mennekes();
@@ -731,19 +720,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     if (feedbackReadSuccessful)
                     {
-                        contactorSharesCurrent = (feedbackState != FeedbackStateEnum.ContactorTurnedOff);
+                        contactorSharesCurrent = (feedbackState != FeedbackStateEnum.AllOff);
                     }
                     else
                     {
                         _log.Warn("Feedback read was not successful. Using last read feedback state.");
                         // When the feedback read fails, the last known feedback state decides.
-                        contactorSharesCurrent = (_socketControllerStates.FeedbackState != FeedbackStateEnum.ContactorTurnedOff);
+                        contactorSharesCurrent = (_socketControllerStates.FeedbackState != FeedbackStateEnum.AllOff);
                     }
 
                     // CarReady is re-read live, so if the car became ready again within the delay,
                     // no error is raised.
                     if (_isCheckContactorEnabled && !_modbusListener.GetCarReady(_chargingSpotIndex) &&
-                        (ChargingStatus == ChargingStatusEnum.Charging || ChargingStatus == ChargingStatusEnum.CarHasTemporaryStopped)
+                        (ChargingStatus == ChargingStatusEnum.Charging || ChargingStatus == ChargingStatusEnum.ChargingPaused)
                         && contactorSharesCurrent)
                     {
                         string message = "";

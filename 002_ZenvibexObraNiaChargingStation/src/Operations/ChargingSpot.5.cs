@@ -48,7 +48,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         _log.Error("UserSession is null");
                         LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_PleaseWait);
                         MonitoringHelper.SendEvent(EventType.ServiceSupported, Socket.SocketCode, "StartCharging_Mennekes: UserSession was null.", ChargingStatus);
-                        Station.Instance.RestartDevice(restart:true, reason:"StartCharging_Mennekes: UserSession was null.", migrateToNewAppVersion:false);
+                        Station.Instance.RestartDevice(true, "StartCharging_Mennekes: UserSession was null.", false);
                         return;
                     }
 
@@ -60,7 +60,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     switch (ChargingStatus)
                     {
-                        case ChargingStatusEnum.FailureReadingMeter:
+                        case ChargingStatusEnum.HasErrors:
                         case ChargingStatusEnum.CurrentOutOfLimits:
                             LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketNotWorking, Socket.SocketCode);
                             LcdHelper.TurnOnHalfScreenDisplay();
@@ -79,7 +79,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 return;
                             }
                             _log.Error("_status should be WaitingForCarReady, but was: " + ChargingStatus);
-                            ChargingStatus = ChargingStatusEnum.FailureReadingMeter;
+                            ChargingStatus = ChargingStatusEnum.HasErrors;
                             LcdHelper.TurnOnHalfScreenDisplay();
                             MonitoringHelper.SendEvent(EventType.ServiceSupported, Socket.SocketCode, "StartCharging_Mennekes: charging spot is in invalid state (" + ChargingStatus + ").", ChargingStatus);
                             return;
@@ -91,7 +91,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         return;
                     }
 
-                    FeedbackStateEnum feedbackStateWithId = FeedbackStateEnum.State_A_0;
+                    FeedbackStateEnum feedbackStateWithId = FeedbackStateEnum.AllOff;
                     int id = 0;
                     _socketControllerStates.GetFeedbackStateWithId(ref feedbackStateWithId, ref id);
 
@@ -117,7 +117,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     // The feedback state is read again after the contactor attempt. State_A_0 here
                     // counts as no feedback. Cable and CarReady are then checked to choose the
                     // failure: no cable, no CarReady, or a contactor error.
-                    if (feedbackStateWithId == FeedbackStateEnum.State_A_0)
+                    if (feedbackStateWithId == FeedbackStateEnum.AllOff)
                     {
                         bool cableInCar = _modbusListener.GetIsCableInCar(_chargingSpotIndex);
                         bool carReady = _modbusListener.GetCarReady(_chargingSpotIndex);
@@ -145,9 +145,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         Contactor.TurnOff(CableLocking.Unlock, "StartCharging_Mennekes: No feedback after turning contactor on. Sending a turn off message just in case.");
 
                         Utils.Debug(_log, "Error in StartCharging_Mennekes: no feedback");
-                        ChargingStatus = ChargingStatusEnum.FailureReadingMeter;
+                        ChargingStatus = ChargingStatusEnum.HasErrors;
                         LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketNotWorking, Socket.SocketCode);
-                        MonitoringHelper.QueueEventWithoutSending(EventType.ContactorError, Socket.SocketCode, "", ChargingStatus);
+                        MonitoringHelper.QueueEventWithoutSending(EventType.ContactorDidntTurnOn, Socket.SocketCode, "", ChargingStatus);
                         UserSession = null;
                         LcdHelper.TurnOnHalfScreenDisplay();
                         return;
@@ -181,7 +181,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         // A failed cable-limit read resets the spot to its initial state instead
                         // of marking it not working, so the user can try again.
-                        ChargingStatus = ChargingStatusEnum.WaitingForCableCheck;
+                        ChargingStatus = ChargingStatusEnum.NotCharging;
                         LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketErrorTryAgain, Socket.SocketCode);
                         MonitoringHelper.SendEvent(EventType.IEC_ExternProb, Socket.SocketCode, "Modbus ReadRegistersSlower failed.", ChargingStatus);
                         UserSession = null;
@@ -207,8 +207,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     MaximumCurrentSettings maximumCurrentSettings = GetMaximumAllowedCurrent();
 
-                    if (maximumCurrentSettings.PowerManagementType == PowerManagementTypeEnum.DeviceLoadManagement)
-                        MonitoringHelper.QueueEventWithoutSending(EventType.DSM_LimitReached, Socket.SocketCode, "", ChargingStatus);
+                    if (maximumCurrentSettings.PowerManagementType == PowerManagementTypeEnum.ServiceProviderPlan)
+                        MonitoringHelper.QueueEventWithoutSending(EventType.DsmPlanInEffectDuringCharging, Socket.SocketCode, "", ChargingStatus);
 
                     // The current is written only when it changes. An unchanged value skips both
                     // the minimum check and the Modbus write.
@@ -221,15 +221,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         {
                             string reason = string.Format("Max charging current ({0} A) < Min current ({1} A). DSM plan ",
                                 maximumCurrentSettings.MaxCurrent, MinChSpotCurrent);
-                            if (maximumCurrentSettings.PowerManagementType == PowerManagementTypeEnum.DeviceLoadManagement)
+                            if (maximumCurrentSettings.PowerManagementType == PowerManagementTypeEnum.ServiceProviderPlan)
                                 reason += "is in effect";
                             else
                                 reason += "is not used";
 
                             Contactor.TurnOff(CableLocking.Unlock, reason);
-                            ChargingStatus = ChargingStatusEnum.WaitingForCableCheck; //KIF90: situation is like initially
+                            ChargingStatus = ChargingStatusEnum.NotCharging; //KIF90: situation is like initially
                             LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_ChargingNotPossiblePowerLimit);
-                            MonitoringHelper.SendEvent(EventType.ChargEndElectLimit, Socket.SocketCode, reason, ChargingStatus);
+                            MonitoringHelper.SendEvent(EventType.CouldNotStartChargingDueToPowerLimit, Socket.SocketCode, reason, ChargingStatus);
                             UserSession = null;
                             LcdHelper.TurnOnHalfScreenDisplay();
                             return;
@@ -268,7 +268,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             return;
                         }
 
-                        meterValue = MeterReadingManager.ReadMeterValue(TaskPriority.Priority);
+                        meterValue = MeterReadingManager.ReadMeterValue(TaskPriority.HighPriority);
                         if (!meterValue.HasValue)
                         {
                             _log.Warn("Socket {0}: meterValue = null", Socket.SocketCode);
@@ -292,15 +292,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             s = "NaN";
                         Utils.Error(_log, "Socket {0} Error in PrepareForCharging_Mennekes: meterValue was {1}", Socket.SocketCode, s);
 
-                        ChargingStatus = ChargingStatusEnum.FailureReadingMeter;
+                        ChargingStatus = ChargingStatusEnum.HasErrors;
                         // Two turn-off attempts; the result of the second is not checked.
                         bool stopped = Contactor.TurnOff(CableLocking.Unlock, "StartCharging_Mennekes: meterValue was " + s);
                         if (!stopped)
                             stopped = Contactor.TurnOff(CableLocking.Unlock, "StartCharging_Mennekes: meterValue was " + s);
-                        ChargingStatus = ChargingStatusEnum.FailureReadingMeter;
+                        ChargingStatus = ChargingStatusEnum.HasErrors;
 
                         LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketNotWorking, Socket.SocketCode);
-                        MonitoringHelper.SendEvent(EventType.MeterError, Socket.SocketCode, "", ChargingStatus);
+                        MonitoringHelper.SendEvent(EventType.ErrorInCommunicationWithEnergyMeter, Socket.SocketCode, "", ChargingStatus);
                         UserSession = null;
                         LcdHelper.TurnOnHalfScreenDisplay();
                         return;
@@ -359,14 +359,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         // contactor off.
                         switch (ChStatSettings.Current.MonitoringCommunicationProtocol)
                         {
-                            case CentralSystemCommProtocolEnum.Zenvibex:
+                            case CentralSystemCommProtocolEnum.Zenvibex1_0:
                                 data = MonitoringHelper.GetStartChargingData(Socket.SocketCode, UserSession.UserIdentificationId, (int)UserSession.UserId, isTemporaryUserId,
-                                    meterValue.Value, timestamp, reservId, ref isTemporaryChargingId);
+                                    meterValue.Value, timestamp, reservId, out isTemporaryChargingId);
                             break;
 
-                            case CentralSystemCommProtocolEnum.OCPP1_6_JSON:
+                            case CentralSystemCommProtocolEnum.OCPP1_6:
                                 data = MonitoringHelper.OCPP1_6_StartTransaction(Socket.SocketCode, UserSession.CardSerial, meterValue.Value, 0, DateTime.Now,
-                                                                isTemporaryUserId, ref isTemporaryChargingId);
+                                                                isTemporaryUserId, out isTemporaryChargingId);
                             break;
                         default:
                             throw new ApplicationException("Cannot perform AcquireChargingId. Unsupported communication protocol: " + ChStatSettings.Current.MonitoringCommunicationProtocol);
@@ -390,27 +390,27 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     bool isCableInCar = _modbusListener.GetIsCableInCar(_chargingSpotIndex);
 
                     // A zero ChargId counts as failure, like a null response. The event is
-                    // ChargingEnd if the cable is gone, UserChargingNoNetwork if there is no
-                    // response, and UserChargingFail if a response came back with id 0.
+                    // ChargingEnded if the cable is gone, BeforeStartedCharging_ReturnedNull if there is no
+                    // response, and BeforeStartedCharging_ChargingIdWasZero if a response came back with id 0.
                     if ((data == null) || (data.ChargId == 0) || !isCableInCar)
                     {
-                        EventType eventType = EventType.UserChargingNoNetwork;
+                        EventType eventType = EventType.BeforeStartedCharging_ReturnedNull;
                         if (!isCableInCar)
                         {
                             _log.Warn("StartCharging_Mennekes: cable is not plugged in");
-                            eventType = EventType.ChargingEnd;
+                            eventType = EventType.ChargingEnded;
                         }
                         else if (data != null)
                         {
-                            eventType = EventType.UserChargingFail;
+                            eventType = EventType.BeforeStartedCharging_ChargingIdWasZero;
                         }
 
                         string userIdentificationIdStr = (!UserSession.UserIdentificationId.HasValue) ? "null" : UserSession.UserIdentificationId.Value.ToString();
                         string reservIdStr = (!reservId.HasValue) ? "null" : reservId.Value.ToString();
                         string str = string.Format("chargingSpotCode: {0}, socketNumber: {1}, userIdentificationId: {2}, meterValue: {3}, chargingStarted: {4}, reservationId: {5}",
                                 ChStatSettings.Current.StationCode, Socket.SocketCode, userIdentificationIdStr, meterValue.Value, timestamp, reservIdStr);
-                        // isNewStop is false because no ChargingBegin was queued yet.
-                        StopCharging(false, eventType, str);
+                        // trueCharging is false because no ChargingStarted was queued yet.
+                        StopCharging(false, eventType, str, false);
 
                         return;
                     }
@@ -430,7 +430,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         _log.ErrorException("While saving current charging in StationState", ex);
                     }
 
-                    MonitoringHelper.QueueEventWithoutSending(EventType.ChargingBegin, Socket.SocketCode, "", ChargingStatus);
+                    MonitoringHelper.QueueEventWithoutSending(EventType.ChargingStarted, Socket.SocketCode, "", ChargingStatus);
 
                     if (_emergencyAbort)
                     {
@@ -454,7 +454,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     _log.ErrorException("Charging spot " + Socket.SocketCode + " has errors.", ex);
 
                     Contactor.TurnOff(CableLocking.Unlock, "Error during StartCharging_Mennekes");
-                    ChargingStatus = ChargingStatusEnum.FailureReadingMeter;
+                    ChargingStatus = ChargingStatusEnum.HasErrors;
                     LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketNotWorking, Socket.SocketCode);
                     LcdHelper.TurnOnHalfScreenDisplay();
                     SendEndOfChargingMessage("Charging spot " + Socket.SocketCode + " has errors.");
@@ -481,7 +481,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private void HandleCableLossDuringStartCharging()
         {
             Contactor.TurnOff(CableLocking.Unlock, "HandleCableLossDuringStartCharging");
-            ChargingStatus = ChargingStatusEnum.WaitingForCableCheck;
+            ChargingStatus = ChargingStatusEnum.NotCharging;
             LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_PlugCableInSocketX, Socket.SocketCode);
             UserSession = null;
         }
@@ -504,9 +504,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             if (!success)
             {
                 Contactor.TurnOff(CableLocking.Unlock, "HandleCarReadyLossDuringStartCharging: could not send SignalCarToGetReady to modbus slave"); 
-                ChargingStatus = ChargingStatusEnum.WaitingForCableCheck;
+                ChargingStatus = ChargingStatusEnum.NotCharging;
                 LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_SocketErrorTryAgain, Socket.SocketCode);
-                MonitoringHelper.SendEvent(EventType.IEC_PwrMngProb, Socket.SocketCode, "Modbus PresetSingleRegister failed.", ChargingStatus);
+                MonitoringHelper.SendEvent(EventType.CouldNotSendSignalForCarToGetReady, Socket.SocketCode, "Modbus PresetSingleRegister failed.", ChargingStatus);
                 UserSession = null;
                 LcdHelper.TurnOnHalfScreenDisplay();
             }
@@ -529,7 +529,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         public void ErrorReadingCurrent(object status)
         {
             if ((ChargingStatus == ChargingStatusEnum.Charging)
-                || (ChargingStatus == ChargingStatusEnum.Finishing)
+                || (ChargingStatus == ChargingStatusEnum.StoppedCharging)
                 || (ChargingStatus == ChargingStatusEnum.WaitingForCarReady))
             {
                 HandleErrorsInCharging(EventType.OverLoading, "");
@@ -551,11 +551,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 // A stop counts as new only when charging had really begun.
                 if (this.ChargingStatus == ChargingStatusEnum.Charging)
-                    this.StopCharging(isNewStop: true, eventType: EventType.ProtChargEndOvercur, message: message);
+                    this.StopCharging(true, EventType.CurrentTooHigh, message, false);
                 else if (ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
-                    this.StopCharging(isNewStop: false, eventType: EventType.ProtChargEndOvercur, message: message); //send a chargEnd here, but don't send costEndReq, because there was no chargBegin
+                    this.StopCharging(false, EventType.CurrentTooHigh, message, false); //send a chargEnd here, but don't send costEndReq, because there was no chargBegin
                 else
-                    this.HandleErrorsInCharging(EventType.ProtChargPinFail, message);
+                    this.HandleErrorsInCharging(EventType.CurrentTooHighButNooneIsCharging, message);
             }
             catch (Exception ex)
             {

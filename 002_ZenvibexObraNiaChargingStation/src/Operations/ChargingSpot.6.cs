@@ -5,7 +5,6 @@ using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
-using Zenvibex.ObraNia.ChargingStation.Common.BL;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading;
 
 namespace Zenvibex.ObraNia.ChargingStation.Operations
@@ -71,7 +70,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     if (this.UserSession != null && this.UserSession.CarPhases == 0)
                     {
-                        if (_meterCommunicationType == MeterCommunicationType.Dlms)
+                        if (_meterCommunicationType == MeterCommunicationType.DLMS)
                         {
                             dlmsMeterReadingManager = MeterReadingManager as DlmsMeterReadingManager;
                             if (dlmsMeterReadingManager.CarActualPhasesUsed == 0)
@@ -204,7 +203,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         // consecutive tick.
                         if (_wasContactorOnTheLastTime == true)
                         {
-                            if (_symetryFaultCount < 4 && lastFeedbackState != FeedbackStateEnum.NoFeedback)
+                            if (_symetryFaultCount < 4 && lastFeedbackState != FeedbackStateEnum.AllOff)
                             {
                                 _wasContactorOnTheLastTime = true;
                             }                            
@@ -216,7 +215,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         }
                         else
                         {
-                            if (_symetryFaultCount < 4 && lastFeedbackState != FeedbackStateEnum.NoFeedback)
+                            if (_symetryFaultCount < 4 && lastFeedbackState != FeedbackStateEnum.AllOff)
                             {
                                 _wasContactorOnTheLastTime = true;
                             }
@@ -224,7 +223,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             {
                                 hasErrors = true;
 
-                                if (lastFeedbackState == FeedbackStateEnum.NoFeedback)
+                                if (lastFeedbackState == FeedbackStateEnum.AllOff)
                                     hasErrorsText = "No feedback on all phases";
                                 else
                                     hasErrorsText = "Symetry fault on phases: " + symatryFaultStr;
@@ -279,7 +278,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         // to three more attempts.
                         if (!Contactor.TurnOff(CableLocking.Unlock, "ChargingTimer_Tick: hasErrors=true, event type=" + eventType.ToString()))
                         {
-                            eventType = EventType.ContactorWeldingFault;
+                            eventType = EventType.ContactorDidntTurnOff;
                         }
                         HandleErrorsInCharging(eventType, hasErrorsText);
                     }
@@ -375,7 +374,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (!contactorTurnedOff)
                 {
                     _log.Error("First there were errors in charging, then could not turn contactor off.", false);
-                    HandleContactorWelding(EventType.ContactorWeldingFault, "");
+                    HandleContactorWelding(EventType.ContactorDidntTurnOff, "");
                     return;
                 }
                 where += "B";
@@ -385,7 +384,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // the contactor is confirmed open.
                 _modbusListener.SetMaximumAllowedCurrent(Socket.SocketCode, 0);    // to je obvezno zaradi FemaleSocker.Charging.cs
 
-                ChargingStatus = ChargingStatusEnum.Error;
+                ChargingStatus = ChargingStatusEnum.HasErrors;
 
                 if (this.UserSession != null && this.UserSession.UserId != null)
                     userIdStr = this.UserSession.UserId.Value.ToString();
@@ -645,10 +644,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private void PowerSupplyPhaseHandle(bool errorOnSocket, string phasesLost, string phasesRegained)
         {
             if(phasesLost != "")
-                MonitoringHelper.SendEvent(EventType.PowerPhaseLost, Socket.SocketCode, "Phases lost: " + phasesLost, this._chargingStatus);
+                MonitoringHelper.SendEvent(EventType.PowerSupplyPhaseLost, Socket.SocketCode, "Phases lost: " + phasesLost, this._chargingStatus);
 
             if (phasesRegained != "")
-                MonitoringHelper.SendEvent(EventType.PowerPhaseRegained, Socket.SocketCode, "Phases regained: " + phasesRegained, this._chargingStatus);
+                MonitoringHelper.SendEvent(EventType.PowerSupplyPhaseRegained, Socket.SocketCode, "Phases regained: " + phasesRegained, this._chargingStatus);
 
             // The lost and regained events are sent whether or not the socket goes into error.
             if (errorOnSocket == false)
@@ -659,13 +658,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // StopCharging runs only for an active or starting charge, but the Error status and
             // cleared session below apply in every state.
             if (ChargingStatus == ChargingStatusEnum.Charging
-                || ChargingStatus == ChargingStatusEnum.StartingCharging)
+                || ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
             {
-                StopCharging(true, EventType.PowerPhaseLost,
+                StopCharging(true, EventType.PowerSupplyPhaseLost,
                         "Phases lost: " + phasesLost, true);
             }
 
-            ChargingStatus = ChargingStatusEnum.Error;
+            ChargingStatus = ChargingStatusEnum.HasErrors;
             LcdHelper.TurnOnHalfScreenDisplay();
             UserSession = null;
         }

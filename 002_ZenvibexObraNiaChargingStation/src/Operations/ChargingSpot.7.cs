@@ -7,9 +7,7 @@ using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.ChargingStation.Common.MonitoringWS;
 using Zenvibex.ObraNia.ChargingStation.Peripherals;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.Meter;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.VoltageReading;
 
 namespace Zenvibex.ObraNia.ChargingStation.Operations
 {
@@ -58,7 +56,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     // In Stopping the tick returns without halting the timer. Any other state that
                     // is not Charging halts the timer below.
-                    if (ChargingStatus == ChargingStatusEnum.Stopping)
+                    if (ChargingStatus == ChargingStatusEnum.ChargingPaused)
                         return;
 
                     Utils.Debug(_log, "MeterReadingTimer_Tick");
@@ -79,7 +77,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     #region Gets meter value and writes to the log
 
-                    var meterValue = MeterReadingManager.ReadMeterValue(MeterReading.TaskPriority.ForStatus);
+                    var meterValue = MeterReadingManager.ReadMeterValue(TaskPriority.ForStatus);
                     if (meterValue == null)
                         _log.Warn("Socket {0}: meterValue = null", this.Socket.SocketCode);
                     else if (float.IsNaN(meterValue.Value))
@@ -93,7 +91,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     if (_meterCommunicationType == MeterCommunicationType.IntegratedSoftwareProtocol && _enableMaxCurrentChecking)
                     {
                         //Checks the charging current
-                        var readCurrent = MeterReadingManager.ReadCurrent(MeterReading.TaskPriority.ForStatus, stopContactorTimer: true,
+                        var readCurrent = MeterReadingManager.ReadCurrent(TaskPriority.ForStatus, stopContactorTimer: true,
                                                                           desiredPhaseSeparation: 0, noOfReadings: 1);
 
                         if (readCurrent == null)
@@ -102,7 +100,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             // The first two consecutive failed reads only warn. A 105% window that
                             // is already running can still expire on them, because a missing
                             // reading neither stops nor restarts the stopwatch. The third
-                            // consecutive failure raises SW_FailConsumedPowerMeas.
+                            // consecutive failure raises BadCurrentReadings.
                             if (_failedCurrentReads < 3)
                             {
                                 _log.Warn("Could not read current on charging spot " + this.Socket.SocketCode);
@@ -114,7 +112,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             else
                             {
                                 _log.Error("Could not read current on charging spot {0} for {1} consecutive times", this.Socket.SocketCode, _failedCurrentReads);
-                                HandleErrorsInCharging(EventType.SW_FailConsumedPowerMeas, "");
+                                HandleErrorsInCharging(EventType.BadCurrentReadings, "");
                             }
                         }
                         else
@@ -166,7 +164,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 catch (Exception e)
                 {
                     _log.ErrorException("", e);
-                    HandleErrorsInCharging(EventType.SW_GeneralException, e.Message);
+                    HandleErrorsInCharging(EventType.UnexpectedException, e.Message);
                 }
                 finally
                 {
@@ -220,7 +218,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             lock (_lockReservations)
             {
                 // removes reservation with same transaction id, in case it already exists (update the existing one)
-                var reservationToRemove = _reservations.Find(r => r.ReservationId == newReservation.ReservationId);
+                var reservationToRemove = _reservations.Find(r => r.ReservId == newReservation.ReservId);
 
                 if (reservationToRemove != null)
                 {
@@ -337,7 +335,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         var dt = new DateTime(2000, 01, 01).Add(timeRemaining);
 
                         result.AdditionalData = dt.ToString(CurrentLanguage.ShortTimeFormat);
-                        result.Status = ChSpotAvailabilityEnum.AvailableWithReservation;
+                        result.Status = ChSpotAvailabilityEnum.ReservedAvailable;
                         return result;
                     }
 
@@ -349,41 +347,41 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         return result;
                     }
 
-                    result.Status = ChSpotAvailabilityEnum.OccupiedByReservation;
+                    result.Status = ChSpotAvailabilityEnum.ReservedBlocked;
                     return result;
 
                 }
 
-                case ChargingStatusEnum.CarReady:
+                case ChargingStatusEnum.WaitingForCarReady:
                     result.Status = ChSpotAvailabilityEnum.WaitingForCarReady;
                     return result;
 
                 case ChargingStatusEnum.OutOfOrder:
-                    result.Status = ChSpotAvailabilityEnum.OccupiedNotWorking;
+                    result.Status = ChSpotAvailabilityEnum.NotWorking;
                     return result;
 
                 case ChargingStatusEnum.Charging:
-                    result.Status = ChSpotAvailabilityEnum.OccupiedCharging;
+                    result.Status = ChSpotAvailabilityEnum.Charging;
                     return result;
 
-                case ChargingStatusEnum.BlockedChargingComplete:
-                    result.Status = ChSpotAvailabilityEnum.OccupiedChargingComplete;
+                case ChargingStatusEnum.StoppedCharging:
+                    result.Status = ChSpotAvailabilityEnum.StoppedCharging;
                     return result;
 
-                case ChargingStatusEnum.Stopping:
-                    result.Status = ChSpotAvailabilityEnum.OccupiedWaitingForUnplugging;
+                case ChargingStatusEnum.ChargingPaused:
+                    result.Status = ChSpotAvailabilityEnum.ChargingPaused;
                     return result;
 
-                case ChargingStatusEnum.DaqInit:
-                    result.Status = ChSpotAvailabilityEnum.OccupiedNotWorking;
+                case ChargingStatusEnum.HasErrors:
+                    result.Status = ChSpotAvailabilityEnum.NotWorking;
                     return result;
 
-                case ChargingStatusEnum.DailySelfTesting:
-                    result.Status = ChSpotAvailabilityEnum.Selftesting;
+                case ChargingStatusEnum.SelfTest:
+                    result.Status = ChSpotAvailabilityEnum.SelfTest;
                     return result;
 
-                case ChargingStatusEnum.DailyRCDAutoRecloserTesting:
-                    result.Status = ChSpotAvailabilityEnum.RCDSelftesting;
+                case ChargingStatusEnum.RCDAutoreclosure:
+                    result.Status = ChSpotAvailabilityEnum.RCDAutoreclosure;
                     return result;
                 // An unrecognised status is treated as a fault: the spot goes OutOfOrder and the
                 // session is dropped.
@@ -391,7 +389,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     Utils.Debug(_log, "Error: Invalid ChargingStatus (" + ChargingStatus + ")");
                     ChargingStatus = ChargingStatusEnum.OutOfOrder;
                     this.UserSession = null;
-                    result.Status = ChSpotAvailabilityEnum.OccupiedNotWorking;
+                    result.Status = ChSpotAvailabilityEnum.NotWorking;
                     return result;
             }
         }
@@ -407,10 +405,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     lcdText = string.Format(CurrentLanguage.HalfLcd_SocketAvailable,
                                             this.Socket.SocketCode);
                     break;
-                case ChSpotAvailabilityEnum.AvailableWithReservation:
+                case ChSpotAvailabilityEnum.ReservedAvailable:
                     // The format string takes only the countdown when the station has one spot.
                     // With several spots the socket code comes first.
-                    if (this.Station.NrOfChSpots == 1)
+                    if (Station.NrOfChSpots == 1)
                         lcdText = string.Format(CurrentLanguage.HalfLcd_SocketReservedAvailable,
                                                 chSpotStatus.AdditionalData);
                     else
@@ -421,17 +419,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 case ChSpotAvailabilityEnum.WaitingForCarReady:
                     lcdText = CurrentLanguage.HalfLcd_WaitingForCarReady;
                     break;
-                case ChSpotAvailabilityEnum.OccupiedByReservation:
+                case ChSpotAvailabilityEnum.ReservedBlocked:
                     lcdText = string.Format(CurrentLanguage.HalfLcd_SocketReservedBlocked,
                                             this.Socket.SocketCode);
                     // The ReservedSocket event is sent only on a change into
                     // OccupiedByReservation, which is tracked through _lastStatusForLcd set below.
                     // Repeated LCD refreshes in that state send nothing more.
-                    if (_lastStatusForLcd != ChSpotAvailabilityEnum.OccupiedByReservation)
-                        MonitoringHelper.SendEvent(EventType.Info_ReservedSocket, this.Socket.SocketCode, "", _chargingStatus);
+                    if (_lastStatusForLcd != ChSpotAvailabilityEnum.ReservedBlocked)
+                        MonitoringHelper.SendEvent(EventType.ReservationBecameActive, this.Socket.SocketCode, "", _chargingStatus);
                     break;
-                case ChSpotAvailabilityEnum.OccupiedCharging:
-                    if (this.Station.NrOfChSpots == 1)
+                case ChSpotAvailabilityEnum.Charging:
+                    if (Station.NrOfChSpots == 1)
                         lcdText = string.Format(CurrentLanguage.HalfLcd_ChargingStatus,
                                                 GetChargedAmountString());
                     else
@@ -439,14 +437,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                                 this.Socket.SocketCode,
                                                 GetChargedAmountString());
                     break;
-                case ChSpotAvailabilityEnum.OccupiedWaitingForUnplugging:
-                    if (this.Station.NrOfChSpots == 1)
+                case ChSpotAvailabilityEnum.ChargingPaused:
+                    if (Station.NrOfChSpots == 1)
                         lcdText = CurrentLanguage.HalfLcd_ChargingPaused;
                     else
                         lcdText = string.Format(CurrentLanguage.HalfLcd_ChargingPaused,
                                                 this.Socket.SocketCode);
                     break;
-                case ChSpotAvailabilityEnum.OccupiedChargingComplete:
+                case ChSpotAvailabilityEnum.StoppedCharging:
                     if (_modbusListener.GetIsCableInCar(_chargingSpotIndex))
                     {
                         lcdText = CurrentLanguage.HalfLcd_ChargingEndedUnplugTheCable;
@@ -454,14 +452,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     else
                         lcdText = CurrentLanguage.HalfLcd_ChargingEnded;
                     break;
-                case ChSpotAvailabilityEnum.OccupiedNotWorking:
+                case ChSpotAvailabilityEnum.NotWorking:
                     lcdText = string.Format(CurrentLanguage.HalfLcd_SocketNotWorking,
                                             this.Socket.SocketCode);
                     break;
-                case ChSpotAvailabilityEnum.Selftesting:
+                case ChSpotAvailabilityEnum.SelfTest:
                     lcdText = string.Format("Socket {0} SelfTest", this.Socket.SocketCode);
                     break;
-                case ChSpotAvailabilityEnum.RCDSelftesting:
+                case ChSpotAvailabilityEnum.RCDAutoreclosure:
                     lcdText = string.Format("Socket {0} RCD Auto-reclosure", this.Socket.SocketCode);
                     break;
             }
@@ -486,7 +484,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             var chSpotStatus = GetChSpotStatus();
 
-            if (chSpotStatus.Status == ChSpotAvailabilityEnum.OccupiedByReservation)
+            if (chSpotStatus.Status == ChSpotAvailabilityEnum.ReservedBlocked)
                 return (short)ReservationStatusEnum.ReservedAndNotUsedByUser;
 
             return (short)ReservationStatusEnum.NotReserved;
@@ -503,30 +501,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         // The orphan session is compared with ==. Only a match counts as Occupied,
                         // and any other leftover session is reported as free.
                         if (Station.Instance.PrepareForCharging.OrphanUserSession == UserSession)
-                            return ChSpotOperationStatusEnum.Occupied;
+                            return ChSpotOperationStatusEnum.InPreparationForCharging;
                         _log.Warn("Unless the charging session is just finishing (in which case ChargingStatus could have changed, but UserSession hasn't been reset yet) this could be an error on socket " + this.Socket.SocketCode + " : ChargingStatusEnum.NotCharging + UserSession != null + user session is not the same as the OrphanUserSession");
-                        return ChSpotOperationStatusEnum.Operative;//free
+                        return ChSpotOperationStatusEnum.Available;//free
                     }
 
                     var chSpotStatus = GetChSpotStatus();
 
-                    if (chSpotStatus.Status == ChSpotAvailabilityEnum.OccupiedByReservation)
-                        return ChSpotOperationStatusEnum.Reserved;
+                    if (chSpotStatus.Status == ChSpotAvailabilityEnum.ReservedBlocked)
+                        return ChSpotOperationStatusEnum.ReservedBlocked;
 
-                    return ChSpotOperationStatusEnum.Operative;//free
-                case ChargingStatusEnum.CarReady:
+                    return ChSpotOperationStatusEnum.Available;//free
+                case ChargingStatusEnum.WaitingForCarReady:
                     return ChSpotOperationStatusEnum.WaitingForCarReady;
                 case ChargingStatusEnum.Charging:
                     return ChSpotOperationStatusEnum.Charging;
-                case ChargingStatusEnum.Stopping:
-                    return ChSpotOperationStatusEnum.Stopping;
-                case ChargingStatusEnum.BlockedChargingComplete:
-                    return ChSpotOperationStatusEnum.ChargingComplete;
+                case ChargingStatusEnum.ChargingPaused:
+                    return ChSpotOperationStatusEnum.ChargingPaused;
+                case ChargingStatusEnum.StoppedCharging:
+                    return ChSpotOperationStatusEnum.StoppedCharging;
                 case ChargingStatusEnum.OutOfOrder:
                     return ChSpotOperationStatusEnum.OutOfOrder;
-                case ChargingStatusEnum.DaqInit:
-                    return ChSpotOperationStatusEnum.ChargingError;
-                // DailySelfTesting and DailyRCDAutoRecloserTesting have no case here, so they land
+                case ChargingStatusEnum.HasErrors:
+                    return ChSpotOperationStatusEnum.HasErrors;
+                // SelfTest and RCDAutoreclosure have no case here, so they land
                 // in this branch and report OutOfOrder.
                 default:
                     _log.Error("ChargingStatus has value that was not properly implemented: " + ChargingStatus);
@@ -636,7 +634,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         private void StartOccpMeterValuesTimer()
         {
-            if (Zenvibex.ObraNia.ChargingStation.Common.BE.ChStatSettings.Current.MonitoringCommunicationProtocol == Zenvibex.ObraNia.ChargingStation.Common.BE.CentralSystemCommProtocolEnum.OCPP1point6)
+            if (Zenvibex.ObraNia.ChargingStation.Common.BE.ChStatSettings.Current.MonitoringCommunicationProtocol == Zenvibex.ObraNia.ChargingStation.Common.BE.CentralSystemCommProtocolEnum.OCPP1_6)
             {
                 // The interval is raised to at least 60 s and written back into the settings. For
                 // example, 30 becomes 60, giving a one-shot due time of 60000 ms.
@@ -657,7 +655,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             try
             {
                 var chargingAmount = this.GetChargedAmount();
-                var chargingPower = MeterReadingManager.ReadCurrentPower(MeterReading.TaskPriority.OCPP);
+                var chargingPower = MeterReadingManager.ReadCurrentPower(TaskPriority.OCPP);
                 var temperature = (float?)_modbusListener.Temperature;
                 var chargingSession = this.UserSession;
                 int? chargingId = null;
@@ -682,8 +680,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     // Sampling continues only in Charging, Stopping and CarReady. In any other
                     // state the timer stays stopped until it is started again elsewhere.
                     if (chargingState == ChargingStatusEnum.Charging
-                        || chargingState == ChargingStatusEnum.Stopping
-                        || chargingState == ChargingStatusEnum.CarReady)
+                        || chargingState == ChargingStatusEnum.ChargingPaused
+                        || chargingState == ChargingStatusEnum.WaitingForCarReady)
                     {
                         StartOccpMeterValuesTimer();
                     }

@@ -5,11 +5,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
     using System;
 
     using Zenvibex.ObraNia.ChargingStation.Common;
-    using Zenvibex.ObraNia.ChargingStation.Common.Beans;
     using Zenvibex.ObraNia.ChargingStation.Common.BE;
     using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-    using Zenvibex.ObraNia.ChargingStation.Common.Tasks;
-    using Zenvibex.ObraNia.ChargingStation.Operations.Properties;
     using Zenvibex.ObraNia.ChargingStation.Peripherals;
 
     #endregion

@@ -5,13 +5,11 @@ using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Peripherals;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
 using Zenvibex.ObraNia.ChargingStation.Common;
-using Zenvibex.ObraNia.ChargingStation.Common.Audit;
 using Zenvibex.ObraNia.ChargingStation.Common.MonitoringWS;
 using System.Threading;
 using System.Diagnostics;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom;
-using Zenvibex.ObraNia.ChargingStation.Common.Utilities;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.MeterReading;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.Lights;
 
@@ -55,7 +53,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         #endregion
 
         #region Private members
-        public delegate void CablePluggedInHandler(object sender, EventArgs arguments);
         public event CablePluggedInHandler ProtectionActivated;
 
         void OnProtectionActivated()
@@ -122,7 +119,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// The value is 5 minutes.
         /// </summary>
         private TimeSpan _maximumTimeBetweenMeterValueChanges = new TimeSpan(0, 5, 0);
-        private SocketType _socketType = SocketType.Mennekes;
+        private SocketType _socketType = SocketType.IEC62196_Type2_Mode3;
         /// <summary>
         /// Flag that signals when the end-of-charging communcation message has been sent already
         /// </summary>
@@ -136,7 +133,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// </summary>
         private int _maximumTimeOfCurrentOver105Percent = 880000;
         public DateTime? chargingSpotHasErrorsTime = null;
-        private ChargingStatusEnum _chargingStatus = ChargingStatusEnum.Available;
+        private ChargingStatusEnum _chargingStatus = ChargingStatusEnum.NotCharging;
         private ChSpotAvailabilityEnum _lastStatusForLcd;
         private bool _isIgnoringSocketEvents = false;
         private LanguageRes _defaultLanguage = LanguageRes.GetDefaultLanguage();
@@ -218,7 +215,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // clears the session.
                 if (_userSession != null 
                     && !ChStatSettings.Current.ChargingSpots[this._chargingSpotIndex].IsChargingPowerThreePhase)
-                    _userSession.CarPhases = Peripherals.ModbusCom.CarPhasesEnum.Single;
+                    _userSession.CarPhases = Peripherals.ModbusCom.CarPhasesEnum.SinglePhase;
             }
         }
 
@@ -258,12 +255,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     Utils.Debug(_log, "ChargingStatus(socket {0}) = {1}",
                         this.Socket.SocketCode, value);
                     if (ChStatSettings.Current.MonitoringCommunicationProtocol 
-                        == CentralSystemCommProtocolEnum.OCPP_16)
-                        MonitoringHelper.SendEventAsync(EventType.ChargingSpotStatusUpdated,
+                        == CentralSystemCommProtocolEnum.OCPP1_6)
+                        MonitoringHelper.SendEventAsync(EventType.OcppStatusNotification,
                             this.Socket.SocketCode, "", value);
                 }
                 this._chargingStatus = value;
-                if (this._chargingStatus == ChargingStatusEnum.Error)
+                if (this._chargingStatus == ChargingStatusEnum.HasErrors)
                 {
                     // This is overwritten on every assignment of Error, so it holds the latest
                     // time, not the first.
@@ -282,7 +279,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     _log.ErrorException("", ex); 
                 }
 
-                if (this._chargingStatus == ChargingStatusEnum.Error)
+                if (this._chargingStatus == ChargingStatusEnum.HasErrors)
                 {
                     // The error has been shown on the local and remote displays, hence it should now be cleared
                     StationState.Current.RemoveCurrentChargingData(this.Socket.SocketCode, _log);
@@ -375,7 +372,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // with the listener.
             switch (settings.MeterCommunicationTypeEnum)
             {
-                case MeterCommunicationType.Dlms:
+                case MeterCommunicationType.DLMS:
                     {
                         this.MeterReadingManager = new DlmsMeterReadingManager(settings, Station.Instance);
                         // The DLMS meter is registered without the current-too-high and read-error
@@ -385,7 +382,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             null, false, 0f, 0, true, settings.IsChargingPowerThreePhase, this._socketControllerStates);
                     }
                     break;
-                case MeterCommunicationType.PowerOptical:
+                case MeterCommunicationType.ModbusOptical:
                     {
 
                         this.MeterReadingManager = new OpticalMeterReadingManager(settings, modbus);
@@ -396,14 +393,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         
                     }
                     break;
-                case MeterCommunicationType.Drs202m:
+                case MeterCommunicationType.ModbusDrs202m:
                     {
                         // Create DRS202m readings manager and the load profile worker
                         this.MeterReadingManager = new MeterReadingManagerDrs202m(settings, modbus);
 
                         // Find returns null when there is no stored load profile for this meter
                         // type. That null is passed on to the worker.
-                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.Drs202m);
+                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.ModbusDrs202m);
                         ((MeterReadingManagerDrs202m)this.MeterReadingManager).LoadProfileWorker = new LoadProfileWorker(this.MeterReadingManager, loadProfileData,
                             this.Socket.SocketCode);
 
@@ -414,11 +411,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         
                     }
                     break;
-                case MeterCommunicationType.Drt301cII:
+                case MeterCommunicationType.ModbusDrt301cII:
                     {
                         this.MeterReadingManager = new MeterReadingManagerDrt301cII(settings, modbus);
 
-                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.Drt301cII);
+                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.ModbusDrt301cII);
                         ((MeterReadingManagerDrt301cII)MeterReadingManager).LoadProfileWorker = new LoadProfileWorker(MeterReadingManager, loadProfileData,
                             this.Socket.SocketCode);
 
@@ -429,12 +426,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         
                     }
                     break;
-                case MeterCommunicationType.Algodue:
+                case MeterCommunicationType.ModbusAlgodue:
                     {
 
                         this.MeterReadingManager = new MeterReadingManagerAlgodue(settings, modbus);
 
-                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.Algodue);
+                        loadProfileData = StationState.Current.LoadProfileData.Find(lpData => lpData.MeterType == (ushort)MeterCommunicationType.ModbusAlgodue);
                         ((MeterReadingManagerAlgodue)this.MeterReadingManager).LoadProfileWorker = new LoadProfileWorker(this.MeterReadingManager, loadProfileData,
                             this.Socket.SocketCode);
 
@@ -517,8 +514,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             // Report the initial status if it did not change during initialization
             if(this._chargingStatus == chargingStatusBeforeRestart
-                && ChStatSettings.Current.MonitoringCommunicationProtocol == CentralSystemCommProtocolEnum.OCPP_16)
-                MonitoringHelper.SendEventAsync(EventType.ChargingSpotStatusUpdated,
+                && ChStatSettings.Current.MonitoringCommunicationProtocol == CentralSystemCommProtocolEnum.OCPP1_6)
+                MonitoringHelper.SendEventAsync(EventType.OcppStatusNotification,
                     this.Socket.SocketCode, "", this._chargingStatus);
 
             // The self-test is launched last, after timers, meters and the resumed session are in
@@ -543,13 +540,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             if (!isTripping)
             {
                 _log.Info(logText);
-                MonitoringHelper.SendEvent(EventType.ProtectionOK, this.Socket.SocketCode, "Protection OK", this._chargingStatus);
+                MonitoringHelper.SendEvent(EventType.ProtectionStateOK, this.Socket.SocketCode, "Protection OK", this._chargingStatus);
             }
             else
             {
                 _log.Warn(logText);
 
-                MonitoringHelper.SendEvent(EventType.ProtectionTripping, this.Socket.SocketCode, "Protection tripping", this._chargingStatus);
+                MonitoringHelper.SendEvent(EventType.ProtectionStateFailed, this.Socket.SocketCode, "Protection tripping", this._chargingStatus);
             }
 
             // An automatic restart is attempted only while neither flag is set. Once
@@ -567,16 +564,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     try
                     {
                         // Check if RCD tripped when the contactor was switched on only
-                        if (!ContactorStateChanged)
+                        if (ChargingStatus == ChargingStatusEnum.Charging)
                         {
-                            FailureReasonEnum failureReason;
-
-                            // The wait and restart happen only when the fault stop succeeds. If it
+                            // The wait and restart happen only when the stop succeeds. If it
                             // fails, the attempt is marked finished so it is not repeated.
-                            if (StopCharging(ChargingStopReasonEnum.Fault, null, true, false, out failureReason)
+                            if (StopCharging(true)
                                 && !this._RCDAutoreclosureFinished)
                             {
-                                bool doStart;
                                 // Cast<ushort> unboxes each enum value, so SystemRestartReason
                                 // must have ushort as its underlying type or this throws. A reboot
                                 // reason code that matches any SystemRestartReason value selects
@@ -592,39 +586,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 else
                                    Thread.Sleep(ChStatSettings.Current.DigitalIO.RCDAutoreclosureTimer * 60000);
 
-                                // The start data is read after the wait, not before it. A null
-                                // session means there is nothing to restart.
-                                getStartChargingInfo(out UserSession ourUserSession, out AdhocAuthenticationData adhocAuthData,
-                                    out int? maxCurrent, out int? minCurrent, out int? chargeInHours, out int? chargeInMinutes,
-                                    out bool? waitWhenTooManyResources, out bool forceConsMeter, out string flexibilityRestriction,
-                                    out bool? adHocCharging);
+                                // The session is read after the wait, not before it. A null
+                                // session (the cable was unplugged meanwhile) means there is nothing to restart.
+                                UserSession ourUserSession = this.UserSession;
                                 
                                 if (ourUserSession != null)
                                 {
-                                    MonitoringHelper.SendEvent(EventType.RCDAutoreclosureRestart, this.Socket.SocketCode,
+                                    MonitoringHelper.SendEvent(EventType.RCDAutoreclosureStart, this.Socket.SocketCode,
                                         "RCD Autoreclosure Restart", this._chargingStatus);
 
-                                    _log.Info("RCD Autoreclosure Socket {0} TID {1} ChargingID {2} After Reboot {3}",
-                                        Socket.SocketCode, this.UserSession.TransactionId, this.UserSession.ChargingId, afterReboot);
-                                    doStart = StartCharging(ref ourUserSession, adhocAuthData,
-                                            maxCurrent, minCurrent, chargeInHours, chargeInMinutes,
-                                            waitWhenTooManyResources, forceConsMeter,
-                                            flexibilityRestriction, adHocCharging, out failureReason);
+                                    _log.Info("RCD Autoreclosure Socket {0} ChargingID {1} After Reboot {2}",
+                                        Socket.SocketCode, ourUserSession.ChargingId, afterReboot);
+                                    // The stopped session starts a new charging as a new session
+                                    // would; a failed start cleans up after itself.
+                                    _cablePlugOutTimer.Change(-1, -1);
+                                    ourUserSession.ChargingEnded = null;
+                                    ChargingStatus = ChargingStatusEnum.NotCharging;
+                                    StartCharging();
                                 }
                                 else
                                 {
                                     _log.Error("Socket {0} Couldn't get start charging info", this.Socket.SocketCode);
-                                    doStart = false;
                                 }
-                                // The flags are set before the final fault stop and before the
-                                // session is cleared. This way an exception in those steps cannot
-                                // lead to a second attempt.
                                 this._RCDAutoreclosureIsRunning = false;
                                 this._RCDAutoreclosureFinished = true;
-                                // A failed restart ends in a fault stop, as the initial trip did.
-                                if (!doStart)
-                                    StopCharging(ChargingStopReasonEnum.Fault, null, true, false, out failureReason);
-                                this.UserSession = null;
                             }
                             else if (!this._RCDAutoreclosureFinished)
                             {

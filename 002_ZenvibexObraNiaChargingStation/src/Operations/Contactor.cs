@@ -162,7 +162,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             else
             {
                 // In single-flag mode any state other than Connected is reported as off.
-                if (State.FeedbackState == FeedbackStateEnum.Connected)
+                if (State.FeedbackState == FeedbackStateEnum.AllOn)
                     OnContactorOn();
                 else
                     OnContactorOff(_lastContactorOutput);
@@ -195,22 +195,22 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // raises GainedAPhase.
             switch (previousFeedbackState)
             {
-                case FeedbackStateEnum.Connected:
-                    if (newFeedbackState == FeedbackStateEnum.Disconnected)
+                case FeedbackStateEnum.AllOn:
+                    if (newFeedbackState == FeedbackStateEnum.AllOff)
                         OnContactorOff(_lastContactorOutput);
-                    else if (newFeedbackState == FeedbackStateEnum.HasThirdPhase)
+                    else if (newFeedbackState == FeedbackStateEnum.SomeOn)
                         OnContactorLostAPhase();
                     break;
-                case FeedbackStateEnum.Disconnected:
-                    if (newFeedbackState == FeedbackStateEnum.Connected)
+                case FeedbackStateEnum.AllOff:
+                    if (newFeedbackState == FeedbackStateEnum.AllOn)
                         OnContactorOn();
-                    else if (newFeedbackState == FeedbackStateEnum.HasThirdPhase)
+                    else if (newFeedbackState == FeedbackStateEnum.SomeOn)
                         OnContactorGainedAPhase();
                     break;
-                case FeedbackStateEnum.HasThirdPhase:
-                    if (newFeedbackState == FeedbackStateEnum.Disconnected)
+                case FeedbackStateEnum.SomeOn:
+                    if (newFeedbackState == FeedbackStateEnum.AllOff)
                         OnContactorOff(_lastContactorOutput);
-                    else if (newFeedbackState == FeedbackStateEnum.Connected)
+                    else if (newFeedbackState == FeedbackStateEnum.AllOn)
                         OnContactorOn();
                     break;
                 default:
@@ -231,7 +231,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 LcdHelper.ReinitializeLcdDisplay();
                 lock (_lockFeedbackValue)
                 {
-                    if (State.FeedbackState == FeedbackStateEnum.Connected || State.FeedbackState == FeedbackStateEnum.HasThirdPhase)
+                    if (State.FeedbackState == FeedbackStateEnum.AllOn || State.FeedbackState == FeedbackStateEnum.SomeOn)
                         return true;
                     else
                         return false;
@@ -252,7 +252,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 lock (_lockFeedbackValue)
                 {
                     _log.Info("#{0} Turning contactor off ended, feedback state now: {1}", _socketCode, State.FeedbackState.ToString());
-                    if (State.FeedbackState == FeedbackStateEnum.Disconnected)
+                    if (State.FeedbackState == FeedbackStateEnum.AllOff)
                         return true;
                     else
                         return false;
@@ -269,11 +269,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     bool socketLock = lockTheSocket == CableLocking.Lock;
                     // Replaces the whole output with Pwm plus one locking bit, so an On bit set
                     // earlier is cleared.
-                    _lastContactorOutput = ContactorOutputFlags.Pwm;
+                    _lastContactorOutput = ContactorOutputFlags.SignalCarToGetReady;
                     if (socketLock)
-                        _lastContactorOutput |= ContactorOutputFlags.Lock;
+                        _lastContactorOutput |= ContactorOutputFlags.LockCableInSocket;
                     else
-                        _lastContactorOutput |= ContactorOutputFlags.Unlock;
+                        _lastContactorOutput |= ContactorOutputFlags.UnlockCableInSocket;
                     _log.Info("#{0} ContactorFlags: {1} (SignalCarToGetReady) socketLock: {2}", _socketCode,
                         System.Convert.ToString((int)_lastContactorOutput, 2), socketLock);
                     ushort command = (ushort)_lastContactorOutput;
@@ -316,11 +316,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     // The new output is built from scratch: On or nothing, plus exactly one of
                     // Lock or Unlock. Flags such as Pwm are dropped.
                     if (shouldContactorTurnOn)
-                        _lastContactorOutput = ContactorOutputFlags.On;
+                        _lastContactorOutput = ContactorOutputFlags.ContactorOn;
                     if (socketLock)
-                        _lastContactorOutput |= ContactorOutputFlags.Lock;
+                        _lastContactorOutput |= ContactorOutputFlags.LockCableInSocket;
                     else
-                        _lastContactorOutput |= ContactorOutputFlags.Unlock;
+                        _lastContactorOutput |= ContactorOutputFlags.UnlockCableInSocket;
 
                     _log.Info("#{0} ChangeContactorState flags to {1}, wait time: {2}ms, reason: {3} socketLock: {4}",
                         _socketCode, System.Convert.ToString((int)_lastContactorOutput, 2).PadLeft(8, '0'), waitingMs, reason, socketLock);
@@ -334,9 +334,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         feedbackStateCheckSuccess = CheckFeedbackState("ChangeContactorState",  out currentFeedbackState);
                         if (feedbackStateCheckSuccess == true)
                         {
-                            if (shouldContactorTurnOn == true && State.FeedbackState == FeedbackStateEnum.Connected)
+                            if (shouldContactorTurnOn == true && State.FeedbackState == FeedbackStateEnum.AllOn)
                                 waitForFeedbackStateToChange = false;
-                            else if (shouldContactorTurnOn == false && State.FeedbackState == FeedbackStateEnum.Disconnected)
+                            else if (shouldContactorTurnOn == false && State.FeedbackState == FeedbackStateEnum.AllOff)
                                 waitForFeedbackStateToChange = false;
                         }
 
@@ -386,13 +386,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     var flagsPrevious = _lastContactorOutput;
                     if (lockTheCable)
                     {
-                        _lastContactorOutput |= ContactorOutputFlags.Lock;
-                        _lastContactorOutput = _lastContactorOutput & ~ContactorOutputFlags.Unlock;
+                        _lastContactorOutput |= ContactorOutputFlags.LockCableInSocket;
+                        _lastContactorOutput = _lastContactorOutput & ~ContactorOutputFlags.UnlockCableInSocket;
                     }
                     else
                     {
-                        _lastContactorOutput = _lastContactorOutput & ~ContactorOutputFlags.Lock;
-                        _lastContactorOutput |= ContactorOutputFlags.Unlock;
+                        _lastContactorOutput = _lastContactorOutput & ~ContactorOutputFlags.LockCableInSocket;
+                        _lastContactorOutput |= ContactorOutputFlags.UnlockCableInSocket;
                     }
                     _log.Info("#{0} ChangeCableLocking (contactor flags) from {1} to {2}", 
                         _socketCode, 
@@ -469,7 +469,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             System.Diagnostics.Stopwatch currentTime = new System.Diagnostics.Stopwatch();
             if (_isFeedbackRepresentedAsOneFlag)
             {
-                _modbus.ReadRegistersSlower(_slaveAddress, _IECFlagsRegister, 1, out readValues);
+                _modbus.ReadRegistersSlower(_slaveAddress, _IECFlagsRegister, 1, ref readValues);
                 // The stopwatch measures time since the value arrived, not since the request was
                 // sent, so bus latency does not count.
                 currentTime.Start(); //IMPORTANT: start timer after reading modbus request has finished
@@ -489,7 +489,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             }
             else
             {
-                readSuccess = _modbus.ReadRegistersSlower(_slaveAddress, _IECFeedbackRegister, 1, out readValues);
+                readSuccess = _modbus.ReadRegistersSlower(_slaveAddress, _IECFeedbackRegister, 1, ref readValues);
                 currentTime.Start(); //IMPORTANT: start timer after reading modbus request has finished
 
                 if (readSuccess && readValues != null && readValues.Length == 2)

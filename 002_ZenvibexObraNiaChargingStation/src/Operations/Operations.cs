@@ -39,7 +39,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // slave.
             _ioController              = new IOController(_modbus, ChStatSettings.Current.IOControllerSlaveNumber);
             // Configuration does not throw. On failure it logs the problem and sends an
-            // OperationsStarted event, and startup continues with the controller unconfigured.
+            // OperationsIsStarting event, and startup continues with the controller unconfigured.
             ConfigureIOController(_ioController, _modbus);
             _log.Info("RequiresAuthentication = " + ChStatSettings.Current.RequiresAuthentication);
 
@@ -671,20 +671,20 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if(!res)
                 {
                     _log.Error("Error: Could not configure IO Controller.");
-                    MonitoringHelper.SendEvent(EventType.OperationsStarted, "", "Could not configure IO Controller.", null);
+                    MonitoringHelper.SendEvent(EventType.OperationsIsStarting, "", "Could not configure IO Controller.", null);
                 }
             }
             catch (Exception err)
             {
                 _log.Error("ERROR: Could not configure IO Controller" + err.ToString());
-                MonitoringHelper.SendEvent(EventType.OperationsStarted, "", "Exception while configuring IO Controller.", null);
+                MonitoringHelper.SendEvent(EventType.OperationsIsStarting, "", "Exception while configuring IO Controller.", null);
             }
         }
 
         private void mnuSendTestEvent_Click(object sender, EventArgs e)
         {
 
-            MonitoringHelper.SendEvent(EventType.StopButtonPressed, "", "This is a test event", null);
+            MonitoringHelper.SendEvent(EventType.SystemDebugMessage, "", "This is a test event", null);
             // Flushing sends the test event straight away.
             MonitoringHelper.FlushEvents();
         }

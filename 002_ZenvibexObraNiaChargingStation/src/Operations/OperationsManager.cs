@@ -4,16 +4,11 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
-using Zenvibex.ObraNia.ChargingStation.Common.BE.Operations;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Common.Dal.Operations;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.Peripherals;
-using Zenvibex.ObraNia.ChargingStation.Peripherals.Hardware;
 using Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom;
 using Zenvibex.ObraNia.ChargingStation.WS;
-using Zenvibex.ObraNia.ChargingStation.Common.Dal.Operations.DatabaseOperations;
-using Zenvibex.ObraNia.ChargingStation.Common.Resources.LcdScreen;
 using Zenvibex.ObraNia.ChargingStation.Operations.Web;
 using MeterCommon.Licencing;
 using Zenvibex.ObraNia.ChargingStation.IEC15118;
@@ -40,7 +35,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         private Modbus _modbus = null;
         private List<TcpIpServer> _tcpServers = new List<TcpIpServer>();
-        private Operations.Web.TcpIpServer_IEC15118 _tcpServer15118 = null;
+        private TcpIpServer_IEC15118 _tcpServer15118 = null;
 
         private static WebSessionManager _sessionManager = null;
         private bool _disposed = false;
@@ -95,10 +90,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 _log.ErrorException("", ex);
                 retValue = false;
             }
-            // Every failure, thrown or returned, raises MilevexCannotDownloadFile with the file
+            // Every failure, thrown or returned, raises LicenceFileWasNotTransferedSuccessfuly with the file
             // name.
             if (!retValue)
-                MonitoringHelper.SendEvent(EventType.MilevexCannotDownloadFile, "", fileName, null);
+                MonitoringHelper.SendEvent(EventType.LicenceFileWasNotTransferedSuccessfuly, "", fileName, null);
 
             return retValue;
         }

@@ -1,7 +1,6 @@
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Common.MeterWS;
 using Zenvibex.ObraNia.ChargingStation.Common.MonitoringWS;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.IEC15118;
@@ -379,10 +378,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 string msg = "";
                 switch (status.Status)
                 {
-                    case ChSpotAvailabilityEnum.AvailableForAll:
+                    case ChSpotAvailabilityEnum.Available:
                         msg = string.Format(_station.CurrentLanguage.FullLcd_LoginToEnableSocketX, socket.SocketCode);
                         break;
-                    case ChSpotAvailabilityEnum.AvailableForSpecial:
+                    case ChSpotAvailabilityEnum.ReservedAvailable:
                         // On a single-spot station the reservation message has no socket code
                         // argument.
                         if(Station.NrOfChSpots == 1)
@@ -390,7 +389,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         else
                             msg = string.Format(_station.CurrentLanguage.FullLcd_SocketReservedAvailable, socket.SocketCode, status.AdditionalData);
                         break;
-                    case ChSpotAvailabilityEnum.NotAvailableReserved:
+                    case ChSpotAvailabilityEnum.ReservedBlocked:
                         msg = string.Format(_station.CurrentLanguage.FullLcd_SocketReservedBlocked, socket.SocketCode);
                         break;
                     default:
@@ -419,7 +418,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 // Cable plugged after login. A reservation on another socket directs the user
                 // there, and without a reservation any free spot lets charging start.
-                MonitoringWS.Reservation reservation = _station.GetActiveReservationForUser(OrphanUserSession.UserId.Value);
+                Reservation reservation = _station.GetActiveReservationForUser(OrphanUserSession.UserId.Value);
                 if (reservation != null)
                 {
                     OrphanUserSession.Reservation = reservation;
@@ -444,7 +443,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_AllSocketsTaken);
                         LcdHelper.TurnOnHalfScreenDisplay();
                         Reset("user doesn't have a reservation and no charging spots are available", true);
-                        MonitoringHelper.QueueEventWithoutSending(EventType.TryCharging, socket.SocketCode);
+                        MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationWithoutFreeSocket, socket.SocketCode);
                         return;
                     }
                     else
@@ -606,7 +605,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (authenticationType == AuthenticationTypeEnum.RfidCard)
                         {
                             OrphanUserSession.CardSerial = cardIdentifier;
-                            MonitoringHelper.QueueEventWithoutSending(EventType.CardPresented);
+                            MonitoringHelper.QueueEventWithoutSending(EventType.UserLogInWithRFID);
                         }
                         LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_WaitForAuthentication);
 
@@ -615,15 +614,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (OrphanUserSession.PluggedInSocket != null)
                             socketCode = OrphanUserSession.PluggedInSocket.SocketCode;
                         Exception e = null;
-                        UserAuthOnResponseErrorEnum responseError = UserAuthOnResponseErrorEnum.CommunicationError;
+                        UserAuthOnResponseErrorEnum responseError = UserAuthOnResponseErrorEnum.AuthResponseIsNull;
                         try
                         {
                             switch (ChStatSettings.Current.MonitoringCommunicationProtocol)
                             {
-                                case CentralSystemCommProtocolEnum.ZenvibexWS:
+                                case CentralSystemCommProtocolEnum.Zenvibex1_0:
                                     authResult = MonitoringHelper.AuthenticateUser(cardIdentifier, socketCode, "RFID");
                                     break;
-                                case CentralSystemCommProtocolEnum.OCPP_1_6_JSON:
+                                case CentralSystemCommProtocolEnum.OCPP1_6:
                                     authResult = MonitoringHelper.OCPP1_6_Authorize(cardIdentifier); 
                                     break;
                             }
@@ -656,9 +655,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         // A temporary user ID counts as a successful login. It is only flagged on
                         // the session and the authentication entry.
-                        if (responseError != UserAuthOnResponseErrorEnum.NoError && responseError != UserAuthOnResponseErrorEnum.UserIdTemporary)
+                        if (responseError != UserAuthOnResponseErrorEnum.OK_0 && responseError != UserAuthOnResponseErrorEnum.OK_StationIsOffline)
                         {
-                            if (responseError == UserAuthOnResponseErrorEnum.CommunicationError)
+                            if (responseError == UserAuthOnResponseErrorEnum.AuthResponseIsNull)
                                 AuthenticationWsCommError(authenticationType);
                             else
                                 AuthenticationFailed(authenticationType);
@@ -675,7 +674,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         int userId = authResult.UserId ?? 0;
 
                         bool isTemporary = false;
-                        if (responseError == UserAuthOnResponseErrorEnum.UserIdTemporary)
+                        if (responseError == UserAuthOnResponseErrorEnum.OK_StationIsOffline)
                             isTemporary = true;
 
                         AuthenticationSuccess(authenticationType, userId, authResult.UserIdentificationId, isTemporary);
@@ -744,9 +743,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         private void HandleAuthenticationError(UserAuthOnResponseErrorEnum responseError)
         {
-            MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationFailed);
+            MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationUnsuccessfull);
             string msg = "";
-            if (responseError == UserAuthOnResponseErrorEnum.CommunicationError)
+            if (responseError == UserAuthOnResponseErrorEnum.AuthResponseIsNull)
             {
                 Utils.Error(_log, "authResponse is null");
                 msg = _station.CurrentLanguage.FullLcd_CantAuthenticate;
@@ -756,24 +755,24 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 _log.Info("responseError = " + responseError.ToString());
                 switch (responseError)
                 {
-                    case UserAuthOnResponseErrorEnum.AuthUnknownUser:
+                    case UserAuthOnResponseErrorEnum.LoginFailedUnknownUser_1:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedUnknownUser;
                         break;
-                    case UserAuthOnResponseErrorEnum.AuthUserDisabled:
+                    case UserAuthOnResponseErrorEnum.LoginFailedDisabledUser_2:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedDisabledUser;
                         break;
-                    case UserAuthOnResponseErrorEnum.AuthUserNoContract:
-                    case UserAuthOnResponseErrorEnum.AuthUserRoamingNoContract:
-                    case UserAuthOnResponseErrorEnum.AuthUserNoActiveContract:
+                    case UserAuthOnResponseErrorEnum.LoginFailedContractEnded_3:
+                    case UserAuthOnResponseErrorEnum.LoginFailedContractEnded_4:
+                    case UserAuthOnResponseErrorEnum.LoginFailedContractEnded_7:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedContractEnded;
                         break;
-                    case UserAuthOnResponseErrorEnum.AuthIdDisabled:
+                    case UserAuthOnResponseErrorEnum.LoginFailedDisabledId_5:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedDisabledId;
                         break;
-                    case UserAuthOnResponseErrorEnum.AuthIdNotAssigned:
+                    case UserAuthOnResponseErrorEnum.LoginFailedIdHasNoContract_6:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedIdHasNoContract;
                         break;
-                    case UserAuthOnResponseErrorEnum.AuthTransientError:
+                    case UserAuthOnResponseErrorEnum.LoginFailedTryAgain_8:
                         msg = _station.CurrentLanguage.FullLcd_LoginFailedTryAgain;
                         break;
                     default:
@@ -812,11 +811,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     // A reservation ties the user to its socket. A different socket is refused
                     // with a hint to the reserved one.
-                    MonitoringWS.Reservation reservation = _station.GetActiveReservationForUser(userId);
+                    Reservation reservation = _station.GetActiveReservationForUser(userId);
                     if (reservation != null)
                     {
                         OrphanUserSession.Reservation = reservation;
-                        MonitoringHelper.QueueEventWithoutSending(EventType.ChargingWithReservation);
+                        MonitoringHelper.QueueEventWithoutSending(EventType.ReservationUserAuthenticated);
                         ChargingSpot chargingSpotReserved = _station.GetChargingSpotBySocketCode(reservation.SocketCode);
                         if(pluggedInSocket == null)
                         {
@@ -829,7 +828,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 if (chargingSpotsFree.Count == 0)
                                 {
                                     LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_ReservedSocketTaken);
-                                    MonitoringHelper.QueueEventWithoutSending(EventType.TryCharging);
+                                    MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationWithoutFreeSocket);
                                 }
                                 else
                                 {
@@ -861,7 +860,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         string pluggedInSocketCode = "";
                         if (pluggedInSocket != null)
                             pluggedInSocketCode = pluggedInSocket.SocketCode;
-                        MonitoringHelper.QueueEventWithoutSending(EventType.ChargingWithoutReservation, pluggedInSocketCode);
+                        MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticatedUserDoesntHaveReservation, pluggedInSocketCode);
 
                         // While new software is being installed, only charging with a reservation
                         // is allowed.
@@ -881,7 +880,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                     LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_AllSocketsTaken);
                                     Reset("no available charging spots", true);
                                     LcdHelper.TurnOnHalfScreenDisplay();
-                                    MonitoringHelper.QueueEventWithoutSending(EventType.TryCharging);
+                                    MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationWithoutFreeSocket);
                                     return false;
                                 }
                                 else if (freeChargingSpots.Count == 1)
@@ -908,15 +907,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 string msg = "";
                                 switch (status.Status)
                                 {
-                                    case ChSpotAvailabilityEnum.AvailableForAll:
+                                    case ChSpotAvailabilityEnum.Available:
                                         startCharging = true;
                                         break;
                                     // The user's own reservation was handled above, so a spot free
                                     // for special users also lets charging start.
-                                    case ChSpotAvailabilityEnum.AvailableForSpecial:
+                                    case ChSpotAvailabilityEnum.ReservedAvailable:
                                         startCharging = true;
                                         break;
-                                    case ChSpotAvailabilityEnum.NotAvailableReserved:
+                                    case ChSpotAvailabilityEnum.ReservedBlocked:
                                         //This should never get called since reservations have already been checked above
                                         //Independently, this could happen anyway in these two cases: a) a reservation has occured during the siutation described bellow or b) ... ?
                                         List<ChargingSpot> freeChargingSpots = _station.GetAvailableChargingSpots();
@@ -929,17 +928,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                         else
                                         {
                                             LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_AllSocketsTaken);
-                                            MonitoringHelper.QueueEventWithoutSending(EventType.TryCharging, pluggedInSocket.SocketCode);
+                                            MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationWithoutFreeSocket, pluggedInSocket.SocketCode);
                                         }
                                         break;
-                                    case ChSpotAvailabilityEnum.NotAvailableCar:
+                                    case ChSpotAvailabilityEnum.WaitingForCarReady:
                                         //this may happen if [unnoticed by us] the person in the car manually disables the socket (this is test?)
                                         startCharging = false;
                                         break;
                                     // These states mean the spot is already charging, so the
                                     // preparation is reset and the user asked to try again.
                                     case ChSpotAvailabilityEnum.Charging:
-                                    case ChSpotAvailabilityEnum.CarCharged:
+                                    case ChSpotAvailabilityEnum.StoppedCharging:
                                         string m = "This state shouldn't be possible: calling ShouldStartChargingAfterAuthentication while GetChSpotStatus returned " + status.Status.ToString();
                                         Utils.Error(_log, m);
                                         MonitoringHelper.SendEvent(EventType.SocketErrorTryAgain, pluggedInSocket.SocketCode, m, null);
@@ -948,7 +947,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                         LcdHelper.TurnOnHalfScreenDisplay();
                                         startCharging = false;
                                         break;
-                                    case ChSpotAvailabilityEnum.TestMode:
+                                    case ChSpotAvailabilityEnum.SelfTest:
                                         ///this isn't likely to happen at all
                                         startCharging = true;
                                         break;
@@ -1237,7 +1236,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             {
                                 // On expiry, an authenticated user's reservation whose start time
                                 // has already passed is removed and the list saved.
-                                MonitoringWS.Reservation reservation = _station.GetActiveReservationForUser(OrphanUserSession.UserId.Value);
+                                Reservation reservation = _station.GetActiveReservationForUser(OrphanUserSession.UserId.Value);
                                 if (reservation != null)
                                 {
                                     if(DateTime.Now > reservation.From.Value)
@@ -1251,14 +1250,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             // The queued event records why the preparation expired. FlushEvents
                             // sends the queue after the reset.
                             if (IsAuthenticated() && OrphanUserSession.PluggedInSocket == null)
-                                MonitoringHelper.QueueEventWithoutSending(EventType.AuthOKNotPluggedIn);
+                                MonitoringHelper.QueueEventWithoutSending(EventType.AuthenticationPeriodElapsed);
                             else if (!IsAuthenticated())
                             {
                                 if (OrphanUserSession.PluggedInSocket == null)
                                 {
                                 }
                                 else
-                                    MonitoringHelper.QueueEventWithoutSending(EventType.CardNotIdentifiedPluggedIn, OrphanUserSession.PluggedInSocket.SocketCode);
+                                    MonitoringHelper.QueueEventWithoutSending(EventType.PlugInsertedButNoAuthentication, OrphanUserSession.PluggedInSocket.SocketCode);
                             }
                             else
                             {

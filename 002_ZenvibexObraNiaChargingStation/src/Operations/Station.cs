@@ -27,8 +27,6 @@ using ICSharpCode.SharpZipLib.Core;
 using Zenvibex.ObraNia.ChargingStation.Ocpp;
 using Zenvibex.ObraNia.ChargingStation.Common.Network;
 using Zenvibex.ObraNia.ChargingStation.Operations.FTP;
-using OCPP_1_6 = Zenvibex.ObraNia.ChargingStation.Operations.Ocpp.OCPP1_6;
-using Zenvibex.ObraNia.ChargingStation.Common.OCPP;
 using Timer = System.Threading.Timer;
 using ErrorEventArgs = Zenvibex.ObraNia.ChargingStation.Peripherals.Rfid.ErrorEventArgs;
 
@@ -315,7 +313,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				catch (Exception e)
 				{
 					_log.ErrorException("Sending ErrorWhileStartingStation due to exception:", e);
-					MSG.SendEvent(EventType.ErrorWhileStartingStation, chSpotSettings[i].SocketCode, "Could not initialize socket due to exception.", ChargingStatusEnum.ChargingPartFailure);
+					MSG.SendEvent(EventType.ErrorWhileStartingStation, chSpotSettings[i].SocketCode, "Could not initialize socket due to exception.", ChargingStatusEnum.HasErrors);
 					RestartDevice(true, "Could not initialize socket", false);
 				}
 			}
@@ -469,7 +467,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				}
 
 				var chStatus = socket.ChargingSpot.ChargingStatus;
-				if (chStatus == ChargingStatusEnum.ReadyForCharging)
+				if (chStatus == ChargingStatusEnum.NotCharging)
 				{
 					if (_prepareForCharging == null)
 						throw new ApplicationException("_prepareForCharging was null");
@@ -508,17 +506,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			{
 				// if station is out of operation
 				if (!OperationData.IsInOperation)
-					return ChargingStatusEnum.StationOutOfOperation;
+					return ChargingStatusEnum.OutOfOrder;
 
 				// if any of the sockets is ready for charging, return 'ReadyForCharging'
-				if (_chargingSpots[0].ChargingStatus == ChargingStatusEnum.ReadyForCharging ||
-					_chargingSpots[1].ChargingStatus == ChargingStatusEnum.ReadyForCharging)
+				if (_chargingSpots[0].ChargingStatus == ChargingStatusEnum.NotCharging ||
+					_chargingSpots[1].ChargingStatus == ChargingStatusEnum.NotCharging)
 				{
-					return ChargingStatusEnum.ReadyForCharging;
+					return ChargingStatusEnum.NotCharging;
 				}
 
 				// else
-				return ChargingStatusEnum.CoreCharging;
+				return ChargingStatusEnum.Charging;
 			}//get{}
 		}//ChargingStatus()
 
@@ -540,7 +538,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				}
 
 				// this is sent so servers can appear online
-				MSG.SendEvent(EventType.ApplicationStarted, "", "", ChargingStatus);
+				MSG.SendEvent(EventType.OperationsIsStarting, "", "", ChargingStatus);
 				MSG.FlushEvents();
 
 
@@ -563,11 +561,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				switch (ChStatSettings.Current.MonitoringCommunicationProtocol)
 				{
-					case CentralSystemCommProtocolEnum.ZenvibexPktUdpProtocolv1_0:
-					case CentralSystemCommProtocolEnum.ZenvibexSocketXMLProtocol_Current:
-						MSG.SendEvent(EventType.ApplicationStarted, "", "", ChargingStatus);
+					case CentralSystemCommProtocolEnum.Zenvibex1_0:
+						MSG.SendEvent(EventType.OperationsIsStarting, "", "", ChargingStatus);
 						break;
-					case CentralSystemCommProtocolEnum.OCPP1_6_SOAP:
+					case CentralSystemCommProtocolEnum.OCPP1_6:
 						wasBootNotificationResponseOk = MSG.OCPP1_6_SendBootNotification();
 						break;
 					default:
@@ -691,7 +688,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 			for (int i = 0; i < 2; i++)
 			{
-				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.ReadyForCharging)
+				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 					_lastResetConditionsCheck[i] = DateTime.Now;
 				else
 					_lastResetConditionsCheck[i] = null;
@@ -711,7 +708,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 			for (int i = 0; i < 2; i++)
 			{
-				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.ReadyForCharging)
+				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 				{
 					if (_lastResetConditionsCheck[i] == null)
 						_lastResetConditionsCheck[i] = now;
@@ -719,10 +716,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				else
 					_lastResetConditionsCheck[i] = null;
 
-				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.ChargingPartFailure)
+				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.HasErrors)
 					canReset[i] = true;
 
-				if (_lastResetConditionsCheck[i] != null && _chargingSpots[i].ChargingStatus == ChargingStatusEnum.ReadyForCharging && now > _lastResetConditionsCheck[i].Value.AddMinutes(1))
+				if (_lastResetConditionsCheck[i] != null && _chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging && now > _lastResetConditionsCheck[i].Value.AddMinutes(1))
 					canReset[i] = true;
 			}
 
@@ -749,8 +746,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 			try
 			{
-				int nrOfChSpotsCharging = _chargingSpots.Where(cs => cs.ChargingStatus == ChargingStatusEnum.CoreCharging
-										|| cs.ChargingStatus == ChargingStatusEnum.PostCoreCharging)
+				int nrOfChSpotsCharging = _chargingSpots.Where(cs => cs.ChargingStatus == ChargingStatusEnum.Charging
+										|| cs.ChargingStatus == ChargingStatusEnum.ChargingPaused)
 										.Count();
 
 				lock (_reportingTimer)
@@ -871,9 +868,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						nRouterFailedPings++;
 
 						ChargingStatusEnum[] ignoreStatus = new ChargingStatusEnum[] { 
-																ChargingStatusEnum.CoreCharging, 
-																ChargingStatusEnum.PostCoreCharging, 
-																ChargingStatusEnum.StartingCharging
+																ChargingStatusEnum.Charging, 
+																ChargingStatusEnum.ChargingPaused, 
+																ChargingStatusEnum.WaitingForCarReady
 															};
 
 						if (nRouterFailedPings >= watchdog.RestartAfterFailedSubsequentPings)
@@ -972,12 +969,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						{
 							// if one is broken, we can work around it
 							// but this is permanent error of both -> station breakdown
-							bool bothChSpotsInError = _chargingSpots[0].ChargingStatus == ChargingStatusEnum.ChargingPartFailure ||
-													  _chargingSpots[0].ChargingStatus == ChargingStatusEnum.StationOutOfOperation;
+							bool bothChSpotsInError = _chargingSpots[0].ChargingStatus == ChargingStatusEnum.HasErrors ||
+													  _chargingSpots[0].ChargingStatus == ChargingStatusEnum.OutOfOrder;
 							if (bothChSpotsInError)
 							{
-								bool bothChSpotsInError2 = _chargingSpots[1].ChargingStatus == ChargingStatusEnum.ChargingPartFailure ||
-														   _chargingSpots[1].ChargingStatus == ChargingStatusEnum.StationOutOfOperation;
+								bool bothChSpotsInError2 = _chargingSpots[1].ChargingStatus == ChargingStatusEnum.HasErrors ||
+														   _chargingSpots[1].ChargingStatus == ChargingStatusEnum.OutOfOrder;
 								if (bothChSpotsInError2)
 								{
 									TakeOutOfOrder("ReportingTimer determined that both sockets have errors or are out of order");
@@ -994,7 +991,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					// 1. Send Status
 					DateTime? ts = null;
 
-					if (ChStatSettings.Current.MonitoringCommunicationProtocol == CentralSystemCommProtocolEnum.ZenvibexPktUdpProtocolv1_0)
+					if (ChStatSettings.Current.MonitoringCommunicationProtocol == CentralSystemCommProtocolEnum.Zenvibex1_0)
 					{
 						ChStatStatusResponse response = SendGeneralReport_Zenvibex1_0();
 						if (response != null)
@@ -1022,8 +1019,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						// 3. schedule new reportstatus
 						if (!_isStationStopping)
 						{
-							int nrOfChSpotsCharging = _chargingSpots.Where(cs => cs.ChargingStatus == ChargingStatusEnum.CoreCharging
-																		|| cs.ChargingStatus == ChargingStatusEnum.PostCoreCharging)
+							int nrOfChSpotsCharging = _chargingSpots.Where(cs => cs.ChargingStatus == ChargingStatusEnum.Charging
+																		|| cs.ChargingStatus == ChargingStatusEnum.ChargingPaused)
 																.Count();
 
 							int newInterval = 0;
@@ -1088,7 +1085,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						return null;
 
 					// We need to send charged energy inside CurUserEnergy field while charging or waiting for cable to be unplugged
-					if ((_chargingSpots[i].ChargingStatus == ChargingStatusEnum.CoreCharging || _chargingSpots[i].ChargingStatus == ChargingStatusEnum.PostCoreCharging) && _chargingSpots[i].UserSession != null)
+					if ((_chargingSpots[i].ChargingStatus == ChargingStatusEnum.Charging || _chargingSpots[i].ChargingStatus == ChargingStatusEnum.ChargingPaused) && _chargingSpots[i].UserSession != null)
 						sockets[i].CurUserEnergy = _chargingSpots[i].GetChargedAmount();
 					else
 						sockets[i].CurUserEnergy = 0f;
@@ -1097,7 +1094,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					if (_isStationStopping)
 						return null;
 
-					if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.CoreCharging)
+					if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.Charging)
 						sockets[i].CurPower = _chargingSpots[i].MeterReadingManager.LastCurrentPowerValue;
 					else
 						sockets[i].CurPower = 0f;
@@ -1287,7 +1284,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						else
 						{
 							if (cs.UpdateReservation(newReservations[i]))
-								MonitoringHelper.SendEvent(EventType.ChargingOperationReservation, newReservations[i].SocketCode, "", ChargingStatus);
+								MonitoringHelper.SendEvent(EventType.NewReservationAccepted, newReservations[i].SocketCode, "", ChargingStatus);
 						}
 					}
 
@@ -1427,12 +1424,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				{
 					// So RFID card is registered to authentication even though we are in the middle of charging.
 
-					if (cs.ChargingStatus == ChargingStatusEnum.CoreCharging
-						|| cs.ChargingStatus == ChargingStatusEnum.PostCoreCharging
-						|| cs.ChargingStatus == ChargingStatusEnum.StartingCharging)
+					if (cs.ChargingStatus == ChargingStatusEnum.Charging
+						|| cs.ChargingStatus == ChargingStatusEnum.ChargingPaused
+						|| cs.ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
 					{
 						// we must queue this event before we call StopCharging, otherwise following process will cause restart
-						MonitoringHelper.QueueEventWithoutSending(EventType.RfidAuthenticationRequest, cs.Socket.SocketCode, "", ChargingStatus);
+						MonitoringHelper.QueueEventWithoutSending(EventType.UserLogOutWithRFID, cs.Socket.SocketCode, "", ChargingStatus);
 						cs.StopCharging(true, null, null, false);
 					}
 					else
@@ -1554,7 +1551,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				chSpotReport.SocketCode = cs.Socket.SocketCode;
 				chSpotReport.ChargingStatus = cs.ChargingStatus;
 				chSpotReport.ChSpotAvailability = cs.GetChSpotStatus().Status;
-				chSpotReport.IsContactorOn = cs.SocketControllerStates.FeedbackState != FeedbackStateEnum.ContactorOff;
+				chSpotReport.IsContactorOn = cs.SocketControllerStates.FeedbackState != FeedbackStateEnum.AllOff;
 				chSpotReport.IsSocketInWorkingOrder = cs.Socket.IsInWorkingOrder;
 				chSpotReport.IsCablePluggedIn = cs.Socket.IsCablePluggedInCar;
 				chSpotReport.ProtectionStatus = cs.ProtectionStatus;
@@ -1618,8 +1615,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			foreach (ChargingSpot cs in _chargingSpots)
 			{
 				ChSpotStatus status = cs.GetChSpotStatus();
-				if (status.Status == ChSpotAvailabilityEnum.SocketFreeAndWorking ||
-					status.Status == ChSpotAvailabilityEnum.SocketFreeAndReserved)
+				if (status.Status == ChSpotAvailabilityEnum.Available ||
+					status.Status == ChSpotAvailabilityEnum.ReservedAvailable)
 					freeChSpots.Add(cs);
 			}
 
@@ -1747,7 +1744,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					_modbusListener.Stop();
 					_log.Debug("### TakeOutOfOrder: After _modbusListener.Stop()");
 
-					MonitoringHelper.QueueEventWithoutSending(EventType.ChargingPointTakenOutOfOperation, "", "", ChargingStatus);
+					MonitoringHelper.QueueEventWithoutSending(EventType.StationOutOfOperation, "", "", ChargingStatus);
 					MonitoringHelper.FlushEvents();
 
 					Utils.Info(_log, "TakeOutOfOrder Finished");
@@ -1916,7 +1913,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				_modbusListener.Start();
 				path += "F";
 
-				MonitoringHelper.QueueEventWithoutSending(EventType.ChargingPointPutInOperation, "", "", ChargingStatus);
+				MonitoringHelper.QueueEventWithoutSending(EventType.PutInOperationSuccessful, "", "", ChargingStatus);
 
 				OperationData.IsInOperation = true;
 				_isOutOfOrder = false;
@@ -1930,7 +1927,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			catch (Exception e)
 			{
 				_log.ErrorException("PutInOperation failed. Path:" + path, e);
-				MonitoringHelper.QueueEventWithoutSending(EventType.ChargingPointPutInOperationFailed, "", "", ChargingStatus);
+				MonitoringHelper.QueueEventWithoutSending(EventType.PutInOperationFailed, "", "", ChargingStatus);
 				TakeOutOfOrder("PutInOperation failed");
 				return 3;
 			}
@@ -2017,7 +2014,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			RestartDevice(false, "PutInOperationFromWebUI", false);
 		}
 
-		public void RestartDevice(bool dueToError, string explanation, bool forceNrOfRestartsIncrement)
+		public void RestartDevice(bool dueToError, string explanation, bool forceNrOfRestartsIncrement = false)
 		{
 			lock (_lockRestartDevice)
 			{
@@ -2052,7 +2049,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					else
 						message = "Normal restart: " + explanation;
 
-					MonitoringHelper.SendEvent(EventType.ApplicationRestart, "", message, ChargingStatus);
+					MonitoringHelper.SendEvent(EventType.StationInRestartSequence, "", message, ChargingStatus);
 
 					Stop(false);
 				}
@@ -2262,7 +2259,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			catch (Exception e)
 			{
 				_log.ErrorException("RestartStation failed", e);
-				MonitoringHelper.QueueEventWithoutSending(EventType.IoControllerFail, "", "Could not start timer", ChargingStatus);
+				MonitoringHelper.QueueEventWithoutSending(EventType.RestartStationFailed, "", "Could not start timer", ChargingStatus);
 				TakeOutOfOrder("Restart station failed");
 			}
 		}
@@ -2291,7 +2288,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				catch (Exception e)
 				{
 					_log.ErrorException("RestartStation failed", e);
-					MonitoringHelper.QueueEventWithoutSending(EventType.IoControllerFail, "", "Could not start timer", ChargingStatus);
+					MonitoringHelper.QueueEventWithoutSending(EventType.RestartStationFailed, "", "Could not start timer", ChargingStatus);
 					TakeOutOfOrder("Restart station failed");
 					returnValue = 3;
 				}
@@ -2493,13 +2490,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				else
 				{
 					_log.Info("BM: Could not save stream to file.");
-					MonitoringHelper.SendEvent(EventType.DiagnosticsStatusNotUploaded, "", "", null);
+					MonitoringHelper.SendEvent(EventType.DiagnosticStatusUploadFailed, "", "", null);
 				}
 
 			}
 			catch (Exception e)
 			{
-				MonitoringHelper.SendEvent(EventType.DiagnosticsStatusNotUploaded, "", "", null);
+				MonitoringHelper.SendEvent(EventType.DiagnosticStatusUploadFailed, "", "", null);
 				_log.ErrorException("Diagnostic Status Upload Failed:", e);
 			}
 			finally
@@ -2722,9 +2719,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			UserSession otherUserSession = otherSp.UserSession;
 
 			// if the other socket is not in core charging, wait status etc...
-			bool areSocketsCooperating = (chStatus == ChargingStatusEnum.CoreCharging
-										 || chStatus == ChargingStatusEnum.PostCoreCharging
-										 || chStatus == ChargingStatusEnum.StartingCharging);
+			bool areSocketsCooperating = (chStatus == ChargingStatusEnum.Charging
+										 || chStatus == ChargingStatusEnum.ChargingPaused
+										 || chStatus == ChargingStatusEnum.WaitingForCarReady);
 
 			// If there is no other userSession
 			if (otherUserSession == null)
@@ -2828,7 +2825,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			// then charging resume with say 28
 			// 1 phase charging (11.25A) (still with sel.self=25A)
 			// then the other socket is started - as a result 25A must go to both sockets, but the station has so much kapacity left
-			if (otherSp.ChargingStatus == ChargingStatusEnum.CoreCharging)
+			if (otherSp.ChargingStatus == ChargingStatusEnum.Charging)
 			{
 				if (otherSp.UserSession != null)
 					if (otherSp.UserSession.LastSetCurrent > maxCurrentForSockets[otherIdx])
@@ -2859,7 +2856,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				ChargingSpot cs = _chargingSpots[i];
 
 				ChargingStatusEnum st = cs.ChargingStatus;
-				if (st == ChargingStatusEnum.ReadyForCharging || st == ChargingStatusEnum.WaitingForCableToBePlugged)
+				if (st == ChargingStatusEnum.NotCharging)
 					cs.Socket.ChangeSocketLidLocking(Socket.LidLocking.Unlock);
 			}
 		}
@@ -2988,22 +2985,22 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					return returnValue;
 				}
 
-				MonitoringHelper.SendEvent(EventType.RemoteStopChargingAsResponse, cs.Socket.SocketCode, "", cs.ChargingStatus);
+				MonitoringHelper.SendEvent(EventType.RemoteStopOfCharging, cs.Socket.SocketCode, "", cs.ChargingStatus);
 
 				// This will stop the charging process
 				switch (cs.GetChSpotStatus().Status)
 				{
-					case ChSpotAvailabilityEnum.SocketFreeAndWorking:
-					case ChSpotAvailabilityEnum.SocketFreeAndReserved:
-					case ChSpotAvailabilityEnum.SocketInUseBlockedReservation:
+					case ChSpotAvailabilityEnum.Available:
+					case ChSpotAvailabilityEnum.ReservedAvailable:
+					case ChSpotAvailabilityEnum.ReservedBlocked:
 						returnValue = 1;
 						message = "Charging is not running.";
 						break;
-					case ChSpotAvailabilityEnum.SocketInUseChargingFinished:
+					case ChSpotAvailabilityEnum.StoppedCharging:
 						returnValue = 2;
 						message = "Charging has already stopped.";
 						break;
-					case ChSpotAvailabilityEnum.SocketOutOfOperation:
+					case ChSpotAvailabilityEnum.NotWorking:
 						returnValue = 3;
 						message = "Connector is not working.";
 						break;
@@ -3080,7 +3077,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				}
 
 
-				MonitoringHelper.SendEvent(EventType.RemoteStartChargingAsResponse, chSocCode, "Received remote start charging request", ChargingStatus);
+				MonitoringHelper.SendEvent(EventType.ChargingStartedRemotely, chSocCode, "Received remote start charging request", ChargingStatus);
 
 				if (chStatCode != ChStatSettings.Current.StationCode)
 				{
@@ -3102,32 +3099,32 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				switch (status)
 				{
 					// now authentication can proceed
-					case ChSpotAvailabilityEnum.SocketFreeAndWorking:
+					case ChSpotAvailabilityEnum.Available:
 						{
 							break; // this is the only OK state
 						}
-					case ChSpotAvailabilityEnum.SocketInUseBlockedReservation:
+					case ChSpotAvailabilityEnum.ReservedBlocked:
 						{
 							returnValue = 3;
 							message = "This socket is reserved and blocked";
 							return returnValue;
 						}
-					case ChSpotAvailabilityEnum.SocketInUseChargingNotYetStarted:
-					case ChSpotAvailabilityEnum.SocketInUseNoCarPlugged:
-					case ChSpotAvailabilityEnum.SocketInUseChargingInProgress:
-					case ChSpotAvailabilityEnum.SocketInUseChargingFinished:
+					case ChSpotAvailabilityEnum.WaitingForCarReady:
+					case ChSpotAvailabilityEnum.ChargingPaused:
+					case ChSpotAvailabilityEnum.Charging:
+					case ChSpotAvailabilityEnum.StoppedCharging:
 						{
 							returnValue = 2;
 							message = "Socket is already in use";
 							return returnValue;
 						}
-					case ChSpotAvailabilityEnum.SocketOutOfOperation:
+					case ChSpotAvailabilityEnum.NotWorking:
 						{
 							returnValue = 4;
 							message = "Socket is not working";
 							return returnValue;
 						}
-					case ChSpotAvailabilityEnum.SocketInSelfTestProcedure:
+					case ChSpotAvailabilityEnum.SelfTest:
 						{
 							returnValue = 2;
 							message = "Socket is in Self test procedure";
@@ -3308,7 +3305,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					ll = Socket.LidLocking.Unlock;
 				}
 
-				MonitoringHelper.SendEvent(EventType.ChangeSocketLidLockingAsResponse, socketLockingRequest.ChSocCode, message, ChargingStatus);
+				MonitoringHelper.SendEvent(EventType.SocketLidLockingChangeRequested, socketLockingRequest.ChSocCode, message, ChargingStatus);
 
 				bool hasLidLockingChangeSuccessfully = cs.Socket.ChangeSocketLidLocking(ll);
 				if (hasLidLockingChangeSuccessfully)
@@ -3350,7 +3347,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					message += "UNLOCK ";
 				}
 
-				MonitoringHelper.SendEvent(EventType.ChangeCableLockingAsResponse, socketLockingRequest.ChSocCode, message, ChargingStatus);
+				MonitoringHelper.SendEvent(EventType.CableLockingChangeRequested, socketLockingRequest.ChSocCode, message, ChargingStatus);
 
 				bool hasLidLockingChangeSuccessfully = cs.Contactor.ChangeCableLocking(socketLockingRequest.ShouldLock);
 				if (hasLidLockingChangeSuccessfully)
@@ -3429,7 +3426,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		private void Downloader_DownloadStopped(object sender, Downloader.DownloadStoppedEventArgs e)
 		{
 			string newVersion = "N/A";
-			SwInstallationStatusEnum status = SwInstallationStatusEnum.DownloadFailed;
+			SwInstallationStatusEnum status = SwInstallationStatusEnum.DownloadError;
 
 			try
 			{
@@ -3465,27 +3462,27 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 							sb.Append(details.NewVersion);
 						}
 
-						MonitoringHelper.SendEvent(EventType.ApplicationUpdateDownloaded, "", sb.ToString(), ChargingStatus);
-						status = SwInstallationStatusEnum.SoftwareDownloaded;
+						MonitoringHelper.SendEvent(EventType.ApplicationUpdateDowloaded, "", sb.ToString(), ChargingStatus);
+						status = SwInstallationStatusEnum.PreparationComplete;
 					}
 				}
 				else
 				{
-					status = SwInstallationStatusEnum.DownloadFailed;
+					status = SwInstallationStatusEnum.DownloadError;
 					_log.Error("Sending event ApplicationUpdateCouldNotBeDownloaded due to error {0} - {1}", e.ErrorCode, e.ErrorMessage);
 					MonitoringHelper.SendEvent(EventType.ApplicationUpdateCouldNotBeDownloaded, "", "Error code: " + e.ErrorCode, ChargingStatus);
 				}
 			}
 			catch (Exception ex)
 			{
-				status = SwInstallationStatusEnum.DownloadFailed;
+				status = SwInstallationStatusEnum.DownloadError;
 				_log.ErrorException("", ex);
 			}
 			finally
 			{
-				if (status == SwInstallationStatusEnum.SoftwareDownloaded)
+				if (status == SwInstallationStatusEnum.PreparationComplete)
 				{
-					StationState.Current.SwInstallation.Status = SwInstallationStatusEnum.SoftwareDownloaded;
+					StationState.Current.SwInstallation.Status = SwInstallationStatusEnum.PreparationComplete;
 					StationState.Current.SwInstallation.InstallerRestarts = 0;
 					StationState.Current.IsNewVersionDownloaded = true;
 					StationState.Current.NewVersion = newVersion;
@@ -3514,7 +3511,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 		public void NewSoftwareInstallationCheck()
 		{
-			if (StationState.Current.SwInstallation.Status != SwInstallationStatusEnum.SoftwareDownloaded)
+			if (StationState.Current.SwInstallation.Status != SwInstallationStatusEnum.PreparationComplete)
 				return;
 
 			if (_isNewSoftwareInstallationCheckRunning)
@@ -3529,9 +3526,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				{
 					foreach (ChargingSpot cs in _chargingSpots)
 					{
-						if (cs.ChargingStatus == ChargingStatusEnum.CoreCharging
-							|| cs.ChargingStatus == ChargingStatusEnum.PostCoreCharging
-							|| cs.ChargingStatus == ChargingStatusEnum.StartingCharging)
+						if (cs.ChargingStatus == ChargingStatusEnum.Charging
+							|| cs.ChargingStatus == ChargingStatusEnum.ChargingPaused
+							|| cs.ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
 						{
 							isNoChargingRunning = false;
 							break;
@@ -3556,7 +3553,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 		public bool IsNewSoftwareInstallUnderway()
 		{
-			return (StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.SoftwareDownloaded ||
+			return (StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.PreparationComplete ||
 					StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.SoftwareInstallationStarted ||
 					StationState.Current.SwInstallation.Status == SwInstallationStatusEnum.NotifiedParentAndReadyForInstallation);
 		}

@@ -129,7 +129,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 message = string.Format("Listening on {0}:{1} starting... \n", this._serverIP.ToString(), this._serverPort.ToString());
                 Utils.Info(_log, message);
 
-                _listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                _listenerSocket = new Socket(AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, ProtocolType.Tcp);
                 IPEndPoint localEndPoint = new IPEndPoint(_serverIP, _serverPort);
 
                 // bind to localhost or other endpoint 

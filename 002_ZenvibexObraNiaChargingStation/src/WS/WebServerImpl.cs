@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using System.Net.Sockets;
 using System.Xml.Serialization;
 using System.IO;
 using System.Security.Cryptography;
@@ -24,7 +23,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
         #region methods
 
-        static Dal.ZenvibexLogger _log = Dal.ZenvibexLogger.GetLogger();
+        static ZenvibexLogger _log = ZenvibexLogger.GetLogger();
         /// <summary>
         /// Virtual-to-physical directory map, loaded from VDirs.Dat on the first lookup. It is null
         /// again after a failed load, so the next call retries.
@@ -715,10 +714,10 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             // replace communication protocol
             switch (ChStatSettings.Current.MonitoringCommunicationProtocol)
             {
-                case CentralSystemCommProtocolEnum.OCPP:
+                case CentralSystemCommProtocolEnum.Zenvibex1_0:
                     newContentSB.Replace("<option id ='generalCentralSystemProtocol_1' value='1'>", "<option id ='generalCentralSystemProtocol_1' value='1' SELECTED >");
                     break;
-                case CentralSystemCommProtocolEnum.None:
+                case CentralSystemCommProtocolEnum.OCPP1_6:
                     newContentSB.Replace("<option id ='generalCentralSystemProtocol_5' value='5'>", "<option id ='generalCentralSystemProtocol_5' value='5' SELECTED >");
                     break;
             }
@@ -726,10 +725,10 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             // replace PowerManagementType
             switch (ChStatSettings.Current.PowerManagementType)
             {
-                case PowerManagementTypeEnum.Local:
+                case PowerManagementTypeEnum.LimitedWithMaxPower:
                     newContentSB.Replace("<option id ='generalPowerManagementType_1' value='1'>", "<option id ='generalPowerManagementType_1' value='1' SELECTED >");
                     break;
-                case PowerManagementTypeEnum.NonOperational:
+                case PowerManagementTypeEnum.ServiceProviderPlan:
                     newContentSB.Replace("<option id ='generalPowerManagementType_3' value='3'>", "<option id ='generalPowerManagementType_3' value='3' SELECTED >");
                     break;
             }
@@ -808,23 +807,23 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             // 2 - meter communication type
             switch (ChStatSettings.Current.ChargingSpots[0].MeterCommunicationTypeEnum)
             {
-                case MeterCommunicationType.Landis:
+                case MeterCommunicationType.DLMS:
                     newContentSB.Replace("<option id ='socket1commtype_1' value='1'>",
                         "<option id ='socket1commtype_1' value='1' SELECTED >");
                     break;
-                case MeterCommunicationType.Zenvibex_Celkon:
+                case MeterCommunicationType.ModbusOptical:
                     newContentSB.Replace("<option id ='socket1commtype_2' value='2'>",
                         "<option id ='socket1commtype_2' value='2' SELECTED >");
                     break;
-                case MeterCommunicationType.Simulated:
+                case MeterCommunicationType.ModbusDrs202m:
                     newContentSB.Replace("<option id ='socket1commtype_3' value='3'>",
                         "<option id ='socket1commtype_3' value='3' SELECTED >");
                     break;
-                case MeterCommunicationType.MOEH:
+                case MeterCommunicationType.ModbusDrt301cII:
                     newContentSB.Replace("<option id ='socket1commtype_4' value='4'>",
                         "<option id ='socket1commtype_4' value='4' SELECTED >");
                     break;
-                case MeterCommunicationType.Zenvibex_Iskra:
+                case MeterCommunicationType.ModbusAlgodue:
                     // Communication type 6 maps to option 6; there is no case for option 5.
                     newContentSB.Replace("<option id ='socket1commtype_6' value='6'>",
                         "<option id ='socket1commtype_6' value='6' SELECTED >");
@@ -872,15 +871,15 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 // 0 - Socket type
                 switch (ChStatSettings.Current.ChargingSpots[1].SocketTypeEnum)
                 {
-                    case SocketType.Shuko:
+                    case SocketType.Schuko:
                         newContentSB.Replace("<option id ='socket2type_1' value='1' >IECEE 7/4 (Schuko)</option>",
                             "<option id ='socket2type_1' value='1' SELECTED >IECEE 7/4 (Schuko)</option>");
                         break;
-                    case SocketType.Mennekes:
+                    case SocketType.IEC62196_Type2_Mode3:
                         newContentSB.Replace("<option id ='socket2type_2' value='2'>IEC 62196-2 (Mennekes)</option>",
                             "<option id ='socket2type_2' value='2' SELECTED >IEC 62196-2 (Mennekes)</option>");
                         break;
-                    case SocketType.J1772:
+                    case SocketType.SAE_J1772:
                         newContentSB.Replace("<option id ='socket2type_3' value='3'>SAE J1772</option>",
                             "<option id ='socket2type_3' value='3' SELECTED >SAE J1772</option>");
                         break;
@@ -888,23 +887,23 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 // 1 - meter communication type
                 switch (ChStatSettings.Current.ChargingSpots[1].MeterCommunicationTypeEnum)
                 {
-                    case MeterCommunicationType.Landis:
+                    case MeterCommunicationType.DLMS:
                         newContentSB.Replace("<option id ='socket2commtype_1' value='1'>",
                             "<option id ='socket2commtype_1' value='1' SELECTED >");
                         break;
-                    case MeterCommunicationType.Zenvibex_Celkon:
+                    case MeterCommunicationType.ModbusOptical:
                         newContentSB.Replace("<option id ='socket2commtype_2' value='2'>",
                             "<option id ='socket2commtype_2' value='2' SELECTED >");
                         break;
-                    case MeterCommunicationType.Simulated:
+                    case MeterCommunicationType.ModbusDrs202m:
                         newContentSB.Replace("<option id ='socket2commtype_3' value='3'>",
                             "<option id ='socket2commtype_3' value='3' SELECTED >");
                         break;
-                    case MeterCommunicationType.MOEH:
+                    case MeterCommunicationType.ModbusDrt301cII:
                         newContentSB.Replace("<option id ='socket2commtype_4' value='4'>",
                             "<option id ='socket2commtype_4' value='4' SELECTED >");
                         break;
-                    case MeterCommunicationType.Zenvibex_Iskra:
+                    case MeterCommunicationType.ModbusAlgodue:
                         newContentSB.Replace("<option id ='socket2commtype_6' value='6'>",
                             "<option id ='socket2commtype_6' value='6' SELECTED >");
                         break;

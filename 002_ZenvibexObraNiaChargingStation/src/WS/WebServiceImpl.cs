@@ -12,9 +12,7 @@ using System.Threading;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Helpers;
-using Zenvibex.ObraNia.ChargingStation.Common.Properties;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Common.Dal.ZenvibexDB;
 using Zenvibex.ObraNia.ChargingStation.Operations;
 using Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService;
 using EventType = Zenvibex.ObraNia.ChargingStation.Common.BE.EventType;
@@ -411,7 +409,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     Id = setChargingProfileRequest.csChargingProfiles.chargingProfileId,
                     ChSocCode = setChargingProfileRequest.connectorId.ToString(),
                     ScheduleType = (setChargingProfileRequest.csChargingProfiles.chargingProfileKind == ChargingProfileKindType.Absolute) ?
-                                                Common.BE.DsmScheduleTypeEnum.TimeScheduling : Common.BE.DsmScheduleTypeEnum.PowerScheduling
+                                                Common.BE.DsmScheduleTypeEnum.OneTime : Common.BE.DsmScheduleTypeEnum.Cyclic
                 };
 
                 // parse the dates in UTC offset, set the time to current, if not given in the request

@@ -7,7 +7,6 @@ using System.Linq;
 
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
-using Zenvibex.ObraNia.ChargingStation.Operations.LCD;
 
 
 using System.Diagnostics;
