@@ -34,7 +34,7 @@ namespace ChargingStation.Tests
             Assert.True(settings.WriteToFile(ZenvibexLogger.GetLogger()));
             ChStatSettings.ReloadCurrent();
             Assert.Equal(27, ChStatSettings.Current.MaxCurrentForStation);
-            Assert.Equal("TEST1", ChStatSettings.Current.StationCode);
+            Assert.Equal(settings.StationCode, ChStatSettings.Current.StationCode);
         }
 
         [Fact]

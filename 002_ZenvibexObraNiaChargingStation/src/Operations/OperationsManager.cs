@@ -45,6 +45,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// matter how many callers ask.
         /// </summary>
         private static bool _isStopped = false;
+        private static bool _isExitCalled = false;
 
         #endregion Fields
 
@@ -299,7 +300,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 else
                     Console.WriteLine("Will call Application.Exit. Log is null");
 
-                Application.Exit();
+                // Application.Exit closes the window, whose Closing handler quits again; Mono, unlike .NET, does not
+                // stop that second Exit, so it is called once.
+                if (!_isExitCalled)
+                {
+                    _isExitCalled = true;
+                    Application.Exit();
+                }
             }
         }
 

@@ -1032,7 +1032,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// </summary>
         internal static List<string> GetCultures()
         {
-            string[] filePaths = Directory.GetFiles(@"\NANDFlash\zenvibex\LanguageRes");
+            string[] filePaths = Directory.GetFiles(@"NANDFlash\Zenvibex\LanguageRes");
 
             List<string> allCultures = new List<string>();
 

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
+using Zenvibex.ObraNia.ChargingStation.Common.BE;
+using Zenvibex.ObraNia.ChargingStation.Operations;
+using Zenvibex.ObraNia.ChargingStation.Peripherals.ModbusCom;
+
+[assembly: TestCollectionOrderer("ChargingStation.Tests.ByName", "ChargingStation.Tests")]
+
+namespace ChargingStation.Tests
+{
+    /// <summary>Runs test classes, and the steps of a class, in the order of their names.</summary>
+    public class ByName : ITestCollectionOrderer, ITestCaseOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
+        {
+            return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+        }
+
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(c => c.TestMethod.Method.Name, StringComparer.Ordinal);
+        }
+    }
+
+    /// <summary>
+    /// The whole program started as its window starts it, with the shipped settings, against the device stand-in; it
+    /// runs after every other class, since a stopped station leaves the Modbus line closed.
+    /// </summary>
+    [TestCaseOrderer("ChargingStation.Tests.ByName", "ChargingStation.Tests")]
+    public class StationTests
+    {
+        private static Operations _window;
+        private static Modbus _modbus;
+
+        [Fact]
+        public void Step1_TheWindowStartsTheStationAndItsListeners()
+        {
+            Flash.Prepare();
+
+            _window = new Operations();
+            _window.Show();
+
+            Assert.Equal("Operations 2.3.4.0", _window.Text);
+            Assert.NotNull(Station.Instance);
+            foreach (int port in new[] { 8001, 8002, 8008 })
+                using (TcpClient client = new TcpClient("127.0.0.1", port))
+                    Assert.True(client.Connected);
+            byte[] configuration = null;
+            _modbus = Modbus.Get();
+            Assert.True(_modbus.ReadRegistersSlower(ChStatSettings.Current.IOControllerSlaveNumber, 10, 4, ref configuration));
+            Assert.Equal((short)IOController.StationTypeEnum.ETH_2, Modbus.BytesToShorts(configuration)[0]);
+        }
+
+        [Fact]
+        public void Step2_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
+        {
+            int blocked = WatchdogBlockedCount();
+            _window.Close();
+
+            Assert.True(WatchdogBlockedCount() > blocked);
+            foreach (int port in new[] { 8001, 8002, 8008 })
+                Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
+            byte[] values = null;
+            Assert.False(_modbus.ReadRegistersSlower(ChStatSettings.Current.IOControllerSlaveNumber, 10, 1, ref values));
+        }
+
+        private static int WatchdogBlockedCount()
+        {
+            Thread.Sleep(300);
+            using (StreamReader reader = new StreamReader(new FileStream(DeviceLine.Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n').Count(l => l.Contains("watchdog BLOCKED"));
+        }
+    }
+}
