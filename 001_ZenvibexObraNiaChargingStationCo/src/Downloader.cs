@@ -333,6 +333,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
             WebResponse response = null;
             try
             {
+                _downloadTimer = new Timer(new TimerCallback(DownloadTimer_Tick), null, Timeout.Infinite, Timeout.Infinite);
                 Utils.Info(_log, "Downloading File " + _url);              
 
                 WebRequest req = WebRequest.Create(_url);

@@ -502,6 +502,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         }
 
         /// <summary>
+        /// Returns once the background thread has moved the events queued so far into the main queue and the
+        /// file (or after about EnqueuingWait + MainQueueWait), so a send that follows takes them too.
+        /// </summary>
+        internal void WaitUntilQueued()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (_holdingQueue.Count > 0 && !_disposed && watch.ElapsedMilliseconds < EnqueuingWait)
+                Thread.Sleep(10);
+            try
+            {
+                // A move in progress holds the main queue's writer lock until its events are in the file too.
+                _lockMainQueue.AcquireReaderLock(MainQueueWait, "WaitUntilQueued");
+            }
+            catch (LockingException e)
+            {
+                _log.ErrorException("", e);
+            }
+            finally
+            {
+                _lockMainQueue.ReleaseReaderLock();
+            }
+        }
+
+        /// <summary>
         /// For concurrency, a copy of the queue will be created and returned. 
         /// </summary>
         internal List<ChargingStationEvent> GetEvents()

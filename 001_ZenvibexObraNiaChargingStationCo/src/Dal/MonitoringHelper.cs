@@ -865,6 +865,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             if (_isDisposed || ChStatSettings.Current.SmartV2G)
                 return;
 
+            _eventQueue.WaitUntilQueued();
             if (_commProtocol == CentralSystemCommProtocolEnum.Zenvibex1_0)
                 SendEvents_Zenvibex1_0();
             else if (_commProtocol == CentralSystemCommProtocolEnum.OCPP1_6)
@@ -1155,6 +1156,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                         // The station state, not just the unsent list, is written to persist the
                         // queued call.
                         StationState.Current.WriteToFile(_log);
+                        UnsentWebServiceParameters.WriteToFile(_log);
                     }
                 }
             }
@@ -1218,6 +1220,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 
                 lock (_lockMonitoringHelper) { UnsentWebServiceParameters.Current.AddToList(parameters); }
                 StationState.Current.WriteToFile(_log);
+                UnsentWebServiceParameters.WriteToFile(_log);
                 _log.Debug("{0} was queued instead of sending, because it has a temporary user id. Assigned temporary chargingId: {1}", parameters.ActionDetailsForDebug, parameters.Result.ChargId);
             }
             else
@@ -1234,6 +1237,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
                     lock (_lockMonitoringHelper) { UnsentWebServiceParameters.Current.AddToList(parameters); }
                     StationState.Current.WriteToFile(_log);
+                    UnsentWebServiceParameters.WriteToFile(_log);
                 }
 
                 if (parameters.IsResultChargingIdTemporary)
@@ -1518,6 +1522,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
                 lock (_lockMonitoringHelper) { UnsentWebServiceParameters.Current.AddToList(parameters); }
                 StationState.Current.WriteToFile(_log);
+                UnsentWebServiceParameters.WriteToFile(_log);
                 _log.Debug("{0} was queued instead of sending, because it has a temporary charging id)", parameters.ActionDetailsForDebug);
             }
             else
@@ -1528,6 +1533,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     parameters.IsFirstSend = false;
                     lock (_lockMonitoringHelper) { UnsentWebServiceParameters.Current.AddToList(parameters); }
                     StationState.Current.WriteToFile(_log);
+                    UnsentWebServiceParameters.WriteToFile(_log);
                 }
             }
             return parameters.Result;
@@ -2262,6 +2268,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             {
                 isTemporaryChargingId = true;//we didn't even try, this will definetely be temporary
                 returnValue.ChargId = _random.Next(int.MinValue, 0);
+                parameters.Result_TransactionId = returnValue.ChargId;
                 parameters.IsFirstSend = false;
                 // An empty IdTagInfo stands in for the reply until the resend supplies the real
                 // one.
@@ -2281,6 +2288,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     // On a transport failure the caller also gets a negative temporary ID, which
                     // the resend later maps to the real transaction ID.
                     returnValue.ChargId = _random.Next(int.MinValue, 0);
+                    parameters.Result_TransactionId = returnValue.ChargId;
                     lock (_lockMonitoringHelper) { UnsentWebServiceParameters.Current.AddToList(parameters); }
                     UnsentWebServiceParameters.WriteToFile(_log);
                 }
