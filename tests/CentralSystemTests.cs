@@ -117,12 +117,13 @@ namespace ChargingStation.Tests
     {
         private static readonly FieldInfo _commProtocol = typeof(MonitoringHelper).GetField("_commProtocol", BindingFlags.NonPublic | BindingFlags.Static);
         private readonly CentralSystemFixture _cs;
-        private readonly object _protocolBefore = _commProtocol.GetValue(null);
+        private readonly object _protocolBefore;
 
         public CentralSystemTests(CentralSystemFixture centralSystem)
         {
             _cs = centralSystem;
             Flash.Prepare();
+            _protocolBefore = _commProtocol.GetValue(null);
             Directory.CreateDirectory(Flash.Root + "Milevex");
             ChStatSettings.Current.StationCode = "TEST1";
             ChStatSettings.Current.MonitoringWSAddress = _cs.Url;
