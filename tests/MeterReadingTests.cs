@@ -28,7 +28,8 @@ namespace ChargingStation.Tests
             MeterReadingManagerDrt301cII manager = new MeterReadingManagerDrt301cII(settings, modbus);
             try
             {
-                // socket 1 of the socket controller: 16 A allowed, contactor on
+                // socket 1 of the socket controller: car ready, 16 A allowed, contactor on
+                DeviceLine.Send("ready 1");
                 Assert.True(modbus.PresetSingleRegister(1, 31, 16));
                 Assert.True(modbus.PresetSingleRegister(1, 30, 1));
                 float? current = null;
@@ -48,6 +49,7 @@ namespace ChargingStation.Tests
             finally
             {
                 modbus.PresetSingleRegister(1, 30, 0);
+                DeviceLine.Send("unplug 1");
                 manager.ReadingQueue.Dispose();
             }
         }

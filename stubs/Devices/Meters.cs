@@ -1,6 +1,6 @@
 // Stand-in for the Modbus energy meters on the station's RS-485 line (DRS-202M, DRT-301C-II, Algodue, optical reading
 // head), one per socket, each a Modbus slave whose input registers (function 04) hold its values as IEEE 754 floats,
-// high word first, at the addresses of Peripherals.MeterReading. While a socket's contactor output is on, its meter
+// high word first, at the addresses of Peripherals.MeterReading. While a socket's contactor is closed, its meter
 // measures 230 V and the current the station allowed (the socket's max current register) on the phases the car draws
 // on, and its energy register grows with that power.
 //
@@ -161,7 +161,7 @@ namespace Zenvibex.Devices
         {
             Slave iec = _slaves[Program.IecSlave];
             int shift = 8 * meter.Socket;
-            bool contactorOn = (iec[(ushort)(30 + 10 * meter.Socket)] & 0x01) != 0;
+            bool contactorOn = ((iec[Program.FlagsRegister] >> shift) & 0x08) != 0;
             double current = contactorOn ? iec[(ushort)(31 + 10 * meter.Socket)] : 0;
             bool carOnOnePhase = ((iec[Program.FlagsRegister] >> shift) & 0x10) != 0;
             int phasesDrawn = carOnOnePhase ? 1 : meter.Phases;

@@ -169,6 +169,8 @@ namespace Zenvibex.Devices
             flags = (ushort)((flags & ~(clear << shift)) | (set << shift));
             iec[FlagsRegister] = flags;
             Console.WriteLine("socket {0} flags = {1}", socket + 1, Convert.ToString((flags >> shift) & 0xFF, 2).PadLeft(8, '0'));
+            if (((set | clear) & 0x04) != 0)
+                SetContactorOutput(socket, iec[(ushort)(30 + 10 * socket)]);
         }
 
         private static void SetInput(byte input, bool on)
@@ -194,17 +196,20 @@ namespace Zenvibex.Devices
                 Console.WriteLine("socket {0}: lid locking = {1}", socket + 1, value);
         }
 
-        /// <summary>The contactor follows its output at once; its feedback and the one-flag bit show it.</summary>
+        /// <summary>
+        /// As an IEC 61851 controller, the contactor closes while its output is on and the car is ready (state C), and
+        /// opens when either ends; its feedback and the one-flag bit show it.
+        /// </summary>
         private static void SetContactorOutput(int socket, ushort output)
         {
-            bool on = (output & 0x01) != 0;
+            Slave iec = _slaves[IecSlave];
+            int shift = 8 * socket;
+            bool on = (output & 0x01) != 0 && ((iec[FlagsRegister] >> shift) & 0x04) != 0;
             if ((output & 0x10) != 0)
                 _selfTest[socket] = true;
             if ((output & 0x20) != 0)
                 _selfTest[socket] = false;
             byte feedback = (byte)((on || _selfTest[socket] ? 0x07 : 0) | (_selfTest[socket] ? 0x08 : 0));
-            Slave iec = _slaves[IecSlave];
-            int shift = 8 * socket;
             iec[FeedbackRegister] = (ushort)((iec[FeedbackRegister] & ~(0xFF << shift)) | (feedback << shift));
             iec[FlagsRegister] = (ushort)(on ? iec[FlagsRegister] | (0x08 << shift) : iec[FlagsRegister] & ~(0x08 << shift));
             Console.WriteLine("socket {0}: contactor {1}{2}{3}{4}{5}{6}", socket + 1, on ? "ON" : "OFF",
