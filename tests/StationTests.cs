@@ -34,15 +34,22 @@ namespace ChargingStation.Tests
     /// runs after every other class, since a stopped station leaves the Modbus line closed.
     /// </summary>
     [TestCaseOrderer("ChargingStation.Tests.ByName", "ChargingStation.Tests")]
-    public class StationTests
+    public class StationTests : IClassFixture<CentralSystemFixture>
     {
         private static Operations _window;
         private static Modbus _modbus;
+        private readonly CentralSystemFixture _cs;
+
+        public StationTests(CentralSystemFixture centralSystem)
+        {
+            _cs = centralSystem;
+        }
 
         [Fact]
         public void Step1_TheWindowStartsTheStationAndItsListeners()
         {
             Flash.Prepare();
+            ChStatSettings.Current.MonitoringWSAddress = _cs.Url;
 
             _window = new Operations();
             _window.Show();
@@ -59,23 +66,37 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step2_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
+        public void Step2_ACardAndAReadyCarChargeUntilTheCableIsUnplugged()
         {
-            int blocked = WatchdogBlockedCount();
+            int from = _cs.Count, closed = DeviceLogCount("socket 2: contactor ON");
+            DeviceLine.Send("car 2");
+            DeviceLine.Send("card 04D4E5F6");
+            DeviceLine.Send("ready 2");
+            Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1102", from));
+            Assert.True(DeviceLogCount("socket 2: contactor ON") > closed);
+
+            DeviceLine.Send("unplug 2");
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+        }
+
+        [Fact]
+        public void Step3_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
+        {
+            int blocked = DeviceLogCount("watchdog BLOCKED");
             _window.Close();
 
-            Assert.True(WatchdogBlockedCount() > blocked);
+            Assert.True(DeviceLogCount("watchdog BLOCKED") > blocked);
             foreach (int port in new[] { 8001, 8002, 8008 })
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
             byte[] values = null;
             Assert.False(_modbus.ReadRegistersSlower(ChStatSettings.Current.IOControllerSlaveNumber, 10, 1, ref values));
         }
 
-        private static int WatchdogBlockedCount()
+        private static int DeviceLogCount(string text)
         {
             Thread.Sleep(300);
             using (StreamReader reader = new StreamReader(new FileStream(DeviceLine.Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd().Split('\n').Count(l => l.Contains("watchdog BLOCKED"));
+                return reader.ReadToEnd().Split('\n').Count(l => l.Contains(text));
         }
     }
 }
