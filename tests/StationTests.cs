@@ -75,8 +75,11 @@ namespace ChargingStation.Tests
             Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1102", from));
             Assert.True(DeviceLogCount("socket 2: contactor ON") > closed);
 
+            // the car pauses the charging (IEC 61851 state B) before the cable comes out
+            DeviceLine.Send("notready 2");
+            Thread.Sleep(2000);
             DeviceLine.Send("unplug 2");
-            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2 charging id", from));
         }
 
         [Fact]
