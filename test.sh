@@ -4,6 +4,7 @@ set -u
 cd "$(dirname "$0")"
 dotnet build ChargingStation.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
 gcc -shared -fPIC -O2 -o stubs/WinCEPaths/libwinpaths.so stubs/WinCEPaths/winpaths.c -ldl || exit 1
+mkdir -p tests/bin/Debug/net48 && cp -r flash/. tests/bin/Debug/net48/
 [ -f stubs/Devices/start-lines.sh ] && source stubs/Devices/start-lines.sh
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)

@@ -523,14 +523,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         // Set before queuing the sender, which fills ChargingEnded only when it is
                         // still null, so the stop time is the one reported.
                         this.UserSession.ChargingEnded = DateTime.Now;
-                        // we send asynchronous, because if server has notified about the end of charging we do release entire object space
-                        WaitCallback caller = SendEndOfChargingMessage;
-                        ThreadPool.QueueUserWorkItem(caller, "StopCharging");
 
                         // With the cable still in the car the status stays Ending and the plug-out
-                        // timer limits the wait. Without it the spot becomes Available at once.
+                        // timer limits the wait. Without it the spot becomes Available once the
+                        // end message has been sent, since ending the session drops it.
                         if (_modbusListener.GetIsCableInCar(_chargingSpotIndex))
                         {
+                            // we send asynchronous, because if server has notified about the end of charging we do release entire object space
+                            WaitCallback caller = SendEndOfChargingMessage;
+                            ThreadPool.QueueUserWorkItem(caller, "StopCharging");
                             this.ChargingStatus = ChargingStatusEnum.StoppedCharging;
                             if (errorEventType != null)
                                 LcdHelper.WriteFullScreen(
@@ -547,6 +548,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         }
                         else
                         {
+                            SendEndOfChargingWhileRespondingToSocket(10000, 300);
                             this.ChargingStatus = ChargingStatusEnum.NotCharging;
                             EndChargingSession(trueCharging);
                         }
@@ -621,6 +623,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
             int loops = waitingMs / oneIterationWaitingMs;
 
             WaitCallback currentEndMessageSender = SendEndOfChargingMessage;
+            _endOfChargingMessageSentEvent.Reset();
             ThreadPool.QueueUserWorkItem(currentEndMessageSender, "SendEndOfChargingWhileRespondingToSocket");
 
             bool amountOfEnergyHasBeenShown = false;
