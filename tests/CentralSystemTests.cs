@@ -22,7 +22,6 @@ namespace ChargingStation.Tests
         public const int ClockOffsetSeconds = 120;
         public readonly string Folder = Path.GetFullPath("centralsystem");
         public readonly int Port;
-        private readonly List<string> _lines = new List<string>();
         private Process _process;
 
         public CentralSystemFixture()
@@ -71,7 +70,7 @@ namespace ChargingStation.Tests
             };
             int before = Count;
             _process = Process.Start(info);
-            _process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+            _process.OutputDataReceived += (sender, e) => { };
             _process.BeginOutputReadLine();
             Assert.True(WaitFor("listening", before), "the central-system stand-in did not start");
         }
@@ -84,14 +83,23 @@ namespace ChargingStation.Tests
 
         public int Count
         {
-            get { lock (_lines) return _lines.Count; }
+            get { return Lines().Length; }
         }
 
         /// <summary>Lines the stand-in printed from line number 'from' on that hold all the given texts.</summary>
         public string[] Received(int from, params string[] texts)
         {
-            lock (_lines)
-                return _lines.Skip(from).Where(line => texts.All(line.Contains)).ToArray();
+            return Lines().Skip(from).Where(line => texts.All(line.Contains)).ToArray();
+        }
+
+        /// <summary>What the stand-in printed, from its log, which it writes before it answers.</summary>
+        private string[] Lines()
+        {
+            string path = Path.Combine(Folder, "received.log");
+            if (!File.Exists(path))
+                return new string[0];
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         public bool WaitFor(string text, int from, int timeoutMs = 20000)
