@@ -5,12 +5,12 @@ cd "$(dirname "$0")"
 dotnet build ChargingStation.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
 gcc -shared -fPIC -O2 -o stubs/WinCEPaths/libwinpaths.so stubs/WinCEPaths/winpaths.c -ldl || exit 1
 mkdir -p tests/bin/Debug/net48 && cp -r flash/. tests/bin/Debug/net48/
-[ -f stubs/Devices/start-lines.sh ] && source stubs/Devices/start-lines.sh
+source stubs/Devices/start-lines.sh
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
 winpaths="$PWD/stubs/WinCEPaths/libwinpaths.so"
 (cd tests/bin/Debug/net48 && timeout 1500 xvfb-run -a env LD_PRELOAD="$winpaths ${LD_PRELOAD:-}" mono "$runner" ChargingStation.Tests.dll -noappdomain -parallel none) 2>&1 | tee "$out"
-[ "$(type -t stop_lines)" = function ] && stop_lines
+stop_lines
 line=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$out" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line")
 failed=$(sed -E 's/.*Failed: ([0-9]+).*/\1/' <<<"$line"); skipped=$(sed -E 's/.*Skipped: ([0-9]+).*/\1/' <<<"$line")
