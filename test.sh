@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Builds the whole solution and runs every test under Mono; prints "N passed, N failed".
+# Builds the whole solution and runs every test under Mono (arguments go on to xunit, e.g. -method filters); prints
+# "N passed, N failed".
 set -u
 cd "$(dirname "$0")"
 dotnet build ChargingStation.sln -nologo -v q -clp:ErrorsOnly || { echo "0 passed, 1 failed"; exit 1; }
@@ -9,7 +10,7 @@ source stubs/Devices/start-lines.sh
 runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe)
 out=$(mktemp)
 winpaths="$PWD/stubs/WinCEPaths/libwinpaths.so"
-(cd tests/bin/Debug/net48 && timeout 1500 xvfb-run -a env LD_PRELOAD="$winpaths ${LD_PRELOAD:-}" mono "$runner" ChargingStation.Tests.dll -noappdomain -parallel none) 2>&1 | tee "$out"
+(cd tests/bin/Debug/net48 && timeout 1500 xvfb-run -a env LD_PRELOAD="$winpaths ${LD_PRELOAD:-}" mono "$runner" ChargingStation.Tests.dll -noappdomain -parallel none "$@") 2>&1 | tee "$out"
 stop_lines
 line=$(grep -E 'Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+' "$out" | tail -1)
 total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$line"); errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$line")

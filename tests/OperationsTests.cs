@@ -160,7 +160,7 @@ namespace ChargingStation.Tests
         }
 
         /// <summary>Sends one request (head lines without the blank line, and body) and returns the whole answer.</summary>
-        private static string Send(int port, string head, string body)
+        internal static string Send(int port, string head, string body)
         {
             byte[] bodyBytes = Encoding.UTF8.GetBytes(body);
             byte[] request = Encoding.ASCII.GetBytes(head + "Host: 127.0.0.1\r\nConnection: close\r\nContent-Length: " + bodyBytes.Length + "\r\n\r\n");
@@ -186,7 +186,7 @@ namespace ChargingStation.Tests
         }
 
         /// <summary>The web console's files as the flash folder ships them.</summary>
-        private static void CopyWebRoot()
+        internal static void CopyWebRoot()
         {
             string checkout = Path.GetDirectoryName(typeof(OperationsTests).Assembly.Location);
             while (!Directory.Exists(Path.Combine(checkout, "flash")))

@@ -34,7 +34,7 @@ namespace ChargingStation.Tests
     /// runs after every other class, since a stopped station leaves the Modbus line closed.
     /// </summary>
     [TestCaseOrderer("ChargingStation.Tests.ByName", "ChargingStation.Tests")]
-    public class StationTests : IClassFixture<CentralSystemFixture>
+    public partial class StationTests : IClassFixture<CentralSystemFixture>
     {
         private static Operations _window;
         private static Modbus _modbus;
@@ -83,7 +83,7 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step3_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
+        public void Step8_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
         {
             int blocked = DeviceLogCount("watchdog BLOCKED");
             _window.Close();
