@@ -5,8 +5,9 @@ using System.Threading;
 namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 {
     /// <summary>
-    /// The program's log: one file a day per program in the operations log folder (Const.OperationsLogs), written
-    /// by every class through the one shared logger that GetLogger returns. Messages below the level are dropped.
+    /// The program's log: one file a day per program in the operations log folder (Const.OperationsLogs), named
+    /// yyyy-MM-dd-program.log (Station.GetLogs reads the date from the start of the name), written by every class
+    /// through the one shared logger that GetLogger returns. Messages below the level are dropped.
     /// </summary>
     public class ZenvibexLogger
     {
@@ -104,7 +105,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 try
                 {
                     Directory.CreateDirectory(folder);
-                    File.AppendAllText(Path.Combine(folder, string.Format("{0}-{1:yyyy-MM-dd}.log", _appName, DateTime.Now)),
+                    File.AppendAllText(Path.Combine(folder, string.Format("{1:yyyy-MM-dd}-{0}.log", _appName, DateTime.Now)),
                         string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-5} [{2}] {3}{4}", DateTime.Now, level,
                             Thread.CurrentThread.ManagedThreadId, message, Environment.NewLine));
                 }
