@@ -71,13 +71,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService
         public ResetStatusEnum Status { get; set; }
     }
 
-    /// <summary>
-    /// Numbered as Station.RestartStation's result: 0 is Accepted.
-    /// </summary>
     public enum ResetStatusEnum
     {
-        Accepted = 0,
-        Rejected = 1,
+        Accepted,
+        Rejected,
     }
 
     #endregion
