@@ -1,6 +1,8 @@
 /* Stand-in for the Windows CE file system's path rules: the program names its files with backslashes
  * ("NANDFlash\Zenvibex\..."). Loaded with LD_PRELOAD under Mono, it turns each '\' of a path given to the C
- * library's file calls into '/', so the program finds its flash folder laid out as real subfolders. */
+ * library's file calls into '/', so the program finds its flash folder laid out as real subfolders; and, as that
+ * file system ignores case, a part of such a path that does not exist as written is matched in its folder without
+ * regard to case. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <fcntl.h>
@@ -9,12 +11,45 @@
 #include <stdlib.h>
 #include <string.h>
 #include <dirent.h>
+#include <unistd.h>
 #include <utime.h>
 #include <sys/stat.h>
 #include <sys/time.h>
 
 #define MAPPED(p) char mapped_##p[4096]; p = map_path(p, mapped_##p)
 #define REAL(ret, name, ...) static ret (*real)(__VA_ARGS__); if (!real) real = dlsym(RTLD_NEXT, #name)
+
+/* Matches each part of a path that does not exist as written against the entries of its folder, ignoring case. */
+static void ignore_case(char *path)
+{
+    char *end = path + strlen(path), *part, *next;
+    for (part = path; part < end && faccessat(AT_FDCWD, path, F_OK, AT_SYMLINK_NOFOLLOW) != 0; part = next + 1)
+    {
+        next = part + strcspn(part, "/");
+        char separator = *next;
+        *next = '\0';
+        int found = next == part || faccessat(AT_FDCWD, path, F_OK, AT_SYMLINK_NOFOLLOW) == 0;
+        if (!found)
+        {
+            if (part > path + 1)
+                part[-1] = '\0';
+            DIR *dir = fdopendir(openat(AT_FDCWD, part == path ? "." : part == path + 1 ? "/" : path, O_RDONLY | O_DIRECTORY));
+            if (part > path + 1)
+                part[-1] = '/';
+            for (struct dirent *entry; dir != NULL && !found && (entry = readdir(dir)) != NULL; )
+                if (strcasecmp(entry->d_name, part) == 0)
+                {
+                    memcpy(part, entry->d_name, next - part);
+                    found = 1;
+                }
+            if (dir != NULL)
+                closedir(dir);
+        }
+        *next = separator;
+        if (!found)
+            return;
+    }
+}
 
 static const char *map_path(const char *path, char *buffer)
 {
@@ -24,6 +59,7 @@ static const char *map_path(const char *path, char *buffer)
     for (char *c = buffer; *c; c++)
         if (*c == '\\')
             *c = '/';
+    ignore_case(buffer);
     return buffer;
 }
 

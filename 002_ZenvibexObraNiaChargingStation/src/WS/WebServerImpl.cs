@@ -607,10 +607,11 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 {
                     LogFilesSB.Append("<tr style=\"margin:0;padding:0;\"><td class=\"contentSetting\" width=\"50%\">");
 
-                    // Turns a physical log path into a link below the "/logs/" virtual directory.
+                    // Turns a physical log path, less the working folder (the device runs the program from
+                    // the root), into a link below the "/logs/" virtual directory.
                     // "\nandflash\zenvibex\logs\a.txt" becomes "\logs\a.txt", then "logs/a.txt",
                     // and finally the href "/logs/logs/a.txt".
-                    string path = ReplaceString(file.FullName, @"NANDFlash\Zenvibex\", "", StringComparison.InvariantCultureIgnoreCase);
+                    string path = ReplaceString(file.FullName.Substring(Directory.GetCurrentDirectory().Length), @"NANDFlash\Zenvibex\", "", StringComparison.InvariantCultureIgnoreCase);
 
                     string htmlpath = path.Replace(@"\", @"/");
 
