@@ -105,9 +105,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 try
                 {
                     Directory.CreateDirectory(folder);
+                    // every line, also within a message, starts with the time (Station.GetLogs reads it from there)
+                    string head = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-5} [{2}] ", DateTime.Now, level, Thread.CurrentThread.ManagedThreadId);
                     File.AppendAllText(Path.Combine(folder, string.Format("{1:yyyy-MM-dd}-{0}.log", _appName, DateTime.Now)),
-                        string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,-5} [{2}] {3}{4}", DateTime.Now, level,
-                            Thread.CurrentThread.ManagedThreadId, message, Environment.NewLine));
+                        head + message.Replace("\n", "\n" + head) + Environment.NewLine);
                 }
                 catch (IOException)
                 {
