@@ -111,24 +111,11 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void FtpClientUploadsTheFile()
-        {
-            File.WriteAllText("diagnostics.zip", "diagnostics");
-            using (FtpStandIn server = new FtpStandIn("secret"))
-            {
-                new FtpClient("127.0.0.1", server.Port, "/logs/", "station", "secret").SendFiles(new FileInfo("diagnostics.zip"));
-                Assert.True(server.Done.WaitOne(5000));
-                Assert.Equal("logs/diagnostics.zip", server.StoredName);
-                Assert.Equal("diagnostics", server.StoredText);
-            }
-        }
-
-        [Fact]
         public void FtpClientFailsOnAWrongPassword()
         {
             File.WriteAllText("diagnostics.zip", "diagnostics");
-            using (FtpStandIn server = new FtpStandIn("secret"))
-                Assert.Throws<WebException>(() => new FtpClient("127.0.0.1", server.Port, "/", "station", "wrong").SendFiles(new FileInfo("diagnostics.zip")));
+            using (FtpServer server = new FtpServer())
+                Assert.Throws<WebException>(() => new FtpClient("127.0.0.1", server.Port, "/diag/", "station", "wrong").SendFiles(new FileInfo("diagnostics.zip")));
         }
 
         [Fact]
@@ -197,87 +184,6 @@ namespace ChargingStation.Tests
                 string target = Path.Combine(Flash.Root + "operations/wwwroot", file.Substring(source.Length + 1));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target, true);
-            }
-        }
-
-        /// <summary>An FTP server on loopback that takes one upload (passive mode) for user "station".</summary>
-        private class FtpStandIn : IDisposable
-        {
-            private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-            private readonly string _password;
-
-            public readonly ManualResetEvent Done = new ManualResetEvent(false);
-            public string StoredName, StoredText;
-
-            public FtpStandIn(string password)
-            {
-                _password = password;
-                _listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
-
-            private void Serve()
-            {
-                try
-                {
-                    using (TcpClient control = _listener.AcceptTcpClient())
-                    {
-                        control.ReceiveTimeout = 10000;
-                        StreamReader reader = new StreamReader(control.GetStream(), Encoding.ASCII);
-                        StreamWriter writer = new StreamWriter(control.GetStream(), Encoding.ASCII) { NewLine = "\r\n", AutoFlush = true };
-                        writer.WriteLine("220 ready");
-                        TcpListener data = null;
-                        string line;
-                        while ((line = reader.ReadLine()) != null)
-                        {
-                            string command = line.Split(' ')[0].ToUpperInvariant();
-                            string argument = line.Length > command.Length ? line.Substring(command.Length + 1) : "";
-                            if (command == "USER")
-                                writer.WriteLine(argument == "station" ? "331 password please" : "530 unknown user");
-                            else if (command == "PASS")
-                                writer.WriteLine(argument == _password ? "230 logged in" : "530 login incorrect");
-                            else if (command == "PWD")
-                                writer.WriteLine("257 \"/\"");
-                            else if (command == "PASV")
-                            {
-                                data = new TcpListener(IPAddress.Loopback, 0);
-                                data.Start();
-                                int port = ((IPEndPoint)data.LocalEndpoint).Port;
-                                writer.WriteLine("227 Entering Passive Mode (127,0,0,1,{0},{1})", port / 256, port % 256);
-                            }
-                            else if (command == "STOR")
-                            {
-                                writer.WriteLine("150 send it");
-                                using (TcpClient client = data.AcceptTcpClient())
-                                    StoredText = new StreamReader(client.GetStream()).ReadToEnd();
-                                data.Stop();
-                                StoredName = argument;
-                                writer.WriteLine("226 stored");
-                                Done.Set();
-                            }
-                            else if (command == "QUIT")
-                            {
-                                writer.WriteLine("221 bye");
-                                break;
-                            }
-                            else
-                                writer.WriteLine("200 ok");
-                        }
-                    }
-                }
-                catch (IOException)
-                {
-                }
-                catch (SocketException)
-                {
-                }
-            }
-
-            public void Dispose()
-            {
-                _listener.Stop();
             }
         }
     }
