@@ -145,7 +145,7 @@ namespace ChargingStation.Tests
         }
 
         /// <summary>The station reads MonitoringCommunicationProtocol once, when it starts; the tests switch it in between.</summary>
-        private static void UseProtocol(CentralSystemCommProtocolEnum protocol)
+        internal static void UseProtocol(CentralSystemCommProtocolEnum protocol)
         {
             ChStatSettings.Current.MonitoringCommunicationProtocol = protocol;
             _commProtocol.SetValue(null, protocol);
