@@ -289,7 +289,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     // The buffer is sized to the file length at open time.
                     MyByteArray = new byte[MyFile.Length];
                     int bytesRead;
-                    while ((bytesRead = r.Read(MyByteArray, 0, MyByteArray.Length)) != 0)
+                    while ((bytesRead = r.Read(MyByteArray, i, MyByteArray.Length - i)) != 0)
                     {
                         i = i + bytesRead;
                     }
