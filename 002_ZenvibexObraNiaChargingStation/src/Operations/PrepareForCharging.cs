@@ -679,6 +679,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         AuthenticationSuccess(authenticationType, userId, authResult.UserIdentificationId, isTemporary);
                         result.WasSuccessful = true;
+                        result.UserId = userId;
                         
                         //we set _orphanUserSession.PluggedInSocket in CablePluggedInCar
                         OrphanUserSession.FirstName = authResult.Name;
