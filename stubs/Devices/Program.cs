@@ -14,7 +14,7 @@
 //                         0x01 cable in station, 0x02 cable in car, 0x04 car ready, 0x08 contactor feedback (one-flag
 //                         controllers, v3 < 2), 0x10 car draws on a single phase, 0x20 socket fault
 //                    21   contactor feedback: socket 1 low byte, socket 2 high byte; each byte 0x07 the three poles
-//                         closed, 0x08 self-test feedback present
+//                         closed, 0x08 self-test feedback present (with the poles of the phases powered: 0x01 or 0x07)
 //                    30-33 / 40-43  socket 1 / 2: contactor output (ContactorOutputFlags: 1 on, 2 PWM, 4 lock,
 //                         8 unlock, 0x10/0x20 self-test on/off, 0x80 welding check), max current (A),
 //                         max cable current (A), lid locking
@@ -209,7 +209,9 @@ namespace Zenvibex.Devices
                 _selfTest[socket] = true;
             if ((output & 0x20) != 0)
                 _selfTest[socket] = false;
-            byte feedback = (byte)((on || _selfTest[socket] ? 0x07 : 0) | (_selfTest[socket] ? 0x08 : 0));
+            // the self-test closes the poles of the phases the socket powers: L1 only for a single-phase car
+            byte poles = (byte)(((iec[FlagsRegister] >> shift) & 0x10) != 0 ? 0x01 : 0x07);
+            byte feedback = (byte)((on ? 0x07 : 0) | (_selfTest[socket] ? poles | 0x08 : 0));
             iec[FeedbackRegister] = (ushort)((iec[FeedbackRegister] & ~(0xFF << shift)) | (feedback << shift));
             iec[FlagsRegister] = (ushort)(on ? iec[FlagsRegister] | (0x08 << shift) : iec[FlagsRegister] & ~(0x08 << shift));
             Console.WriteLine("socket {0}: contactor {1}{2}{3}{4}{5}{6}", socket + 1, on ? "ON" : "OFF",
