@@ -50,6 +50,7 @@ namespace ChargingStation.Tests
             {
                 modbus.PresetSingleRegister(1, 30, 0);
                 DeviceLine.Send("unplug 1");
+                DeviceLine.Send("meter 1 drs202m 11");
                 manager.ReadingQueue.Dispose();
             }
         }
