@@ -35,6 +35,7 @@ namespace ChargingStation.Tests
                 "04-A1-B2-C3; known; 101; 1101; en-GB; Ana",
                 "04-D4-E5-F6; known; 102; 1102; sl-SI; Bor",
                 "04-DE-AD-00; blocked; 103; 1103; en-GB; Cene",
+                "00-00-00-00; known; 100; 1100; en-GB; Free charging",
             });
             string format = "yyyy-MM-dd HH:mm";
             File.WriteAllLines(Path.Combine(Folder, "reservations.txt"), new[]

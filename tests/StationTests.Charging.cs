@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using Zenvibex.ObraNia.ChargingStation.Common;
+using Zenvibex.ObraNia.ChargingStation.Common.BE;
+using Zenvibex.ObraNia.ChargingStation.Operations;
+
+namespace ChargingStation.Tests
+{
+    /// <summary>Charging jobs of the running station: reservations, the self-check, free charging, refusals, faults, ISO 15118.</summary>
+    public partial class StationTests
+    {
+        [Fact]
+        public void Step6_Charging_AReservingUserPlugsInFirstThenHoldsTheCard()
+        {
+            string file = Path.Combine(_cs.Folder, "reservations.txt");
+            string[] reservations = File.ReadAllLines(file);
+            int from = _cs.Count;
+            try
+            {
+                // begun 13 minutes ago: should no charge take it, the station drops it within 2 minutes (15 after its start)
+                File.AppendAllText(file, "501; 1; 102; " + DateTime.Now.AddMinutes(-13).ToString("yyyy-MM-dd HH:mm") + "; " + DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm") + "\n");
+                // the station reads reservations from the answer to its status report, which Cmd > General Report triggers
+                Station.Instance.TriggerReportingTimer();
+                Assert.True(_cs.WaitFor("[501 socket 1 user 102", from));
+            }
+            finally
+            {
+                File.WriteAllLines(file, reservations);
+            }
+
+            DeviceLine.Send("car 1");
+            // the card comes once the station has taken the cable in
+            Assert.True(SpinWait.SpinUntil(() => Station.Instance.PrepareForCharging.State == PfcStateEnum.CableFirst, 5000));
+            DeviceLine.Send("card 04D4E5F6");
+            DeviceLine.Send("ready 1");
+            Assert.True(_cs.WaitFor("reservation 501 -> charging id", from));
+            DeviceLine.Send("notready 1");
+            Thread.Sleep(2000);
+            DeviceLine.Send("unplug 1");
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 1", from));
+        }
+
+        [Fact]
+        public void Step6_Charging_TheSelfCheckPassesOnAHealthySinglePhaseSocket()
+        {
+            ChargingSpot spot = Station.Instance.GetChargingSpotBySocketCode("1");
+            ChargingStatusEnum before = spot.ChargingStatus;
+            int from = _cs.Count;
+            DeviceLine.Send("phases 1 1");
+            try
+            {
+                // as Cmd > SelfCheck(Socket1) calls it: the self-test bit and the one phase the meter measures
+                Assert.Equal(0x09, Station.Instance.StartSelfTest("1"));
+            }
+            finally
+            {
+                DeviceLine.Send("phases 1 3");
+            }
+            Assert.True(_cs.WaitFor("SelfTestOK", from));
+            Assert.Equal(before, spot.ChargingStatus);
+        }
+
+        [Fact]
+        public void Step6_Charging_WithoutAuthenticationTheCableStartsACharge()
+        {
+            int from = _cs.Count;
+            RequireAuthentication(false);
+            try
+            {
+                DeviceLine.Send("car 1");
+                DeviceLine.Send("ready 1");
+                Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1 user identification 1100", from));
+                DeviceLine.Send("notready 1");
+                Thread.Sleep(2000);
+                DeviceLine.Send("unplug 1");
+                Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 1", from));
+            }
+            finally
+            {
+                RequireAuthentication(true);
+            }
+        }
+
+        [Fact]
+        public void Step6_Charging_AnUnknownCardIsRefused()
+        {
+            int from = _cs.Count;
+            ConcurrentQueue<string> shown = new ConcurrentQueue<string>();
+            LcdHelper.LcdWrittenHandler handler = (s, e) => shown.Enqueue(e.FullScreenText);
+            LcdHelper.LcdWrittenTo += handler;
+            try
+            {
+                DeviceLine.Send("card 04998877");
+                Assert.True(_cs.WaitFor("04-99-88-77 station ZV0001 socket  -> 1 (LoginFailedUnknownUser_1)", from));
+                Assert.True(SpinWait.SpinUntil(() => shown.Contains(Station.Instance.CurrentLanguage.FullLcd_LoginFailedUnknownUser), 5000));
+            }
+            finally
+            {
+                LcdHelper.LcdWrittenTo -= handler;
+            }
+        }
+
+        [Fact]
+        public void Step6_Charging_TheIecControllersFaultTakesTheStationOutOfOperation()
+        {
+            int from = _cs.Count;
+            DeviceLine.Send("fault 1 on");
+            Assert.True(_cs.WaitFor("StationOutOfOperation", from));
+            Assert.True(Station.Instance.IsOutOfOrder);
+
+            DeviceLine.Send("fault 1 off");
+            Assert.Equal(0, Station.Instance.PutInOperationFromWebUI());
+        }
+
+        [Fact]
+        public void Step6_Charging_AVehicleChargesOverIso15118()
+        {
+            int from = _cs.Count;
+            EnableIec15118(true);
+            try
+            {
+                DeviceLine.Send("car 2");
+                DeviceLine.Send("ready 2");
+                ProcessStartInfo info = new ProcessStartInfo("mono", "../../../../stubs/Vehicle/bin/Debug/net48/Vehicle.exe localhost 8008 04A1B2C3 2")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true
+                };
+                using (Process vehicle = Process.Start(info))
+                {
+                    string dialogue = vehicle.StandardOutput.ReadToEnd();
+                    vehicle.WaitForExit();
+                    Assert.True(vehicle.ExitCode == 0, dialogue);
+                }
+                Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1101", from));
+                Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+            }
+            finally
+            {
+                DeviceLine.Send("notready 2");
+                DeviceLine.Send("unplug 2");
+                EnableIec15118(false);
+            }
+        }
+
+        /// <summary>As the web console's save applies a setting: written to the settings file, then reloaded by the running station.</summary>
+        private static void RequireAuthentication(bool required)
+        {
+            ChStatSettings.Current.RequiresAuthentication = required;
+            Assert.True(ChStatSettings.Current.WriteToFile(null));
+            Station.Instance.HandleConfigUpdate(new ConfigUpdateRequest { WasConfigUpdated = true });
+        }
+
+        /// <summary>The station reads EnableIEC15118 when it goes into operation: taken out of order and put back in.</summary>
+        private static void EnableIec15118(bool enabled)
+        {
+            ChStatSettings.Current.EnableIEC15118 = enabled;
+            Station.Instance.TakeOutOfOrder("test: EnableIEC15118 " + enabled);
+            Assert.Equal(0, Station.Instance.PutInOperationFromWebUI());
+        }
+    }
+}
