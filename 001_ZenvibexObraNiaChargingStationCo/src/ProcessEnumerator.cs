@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 
 namespace Zenvibex.ObraNia.ChargingStation.Common
 {
     /// <summary>
-    /// The processes of this machine, listed and ended through System.Diagnostics.Process.
+    /// The processes of this machine, listed and ended through System.Diagnostics.Process. Each is named by its exe file,
+    /// as Windows CE names it; Mono names a managed program after itself, so that exe is taken from its command line.
     /// </summary>
     public static class ProcessEnumerator
     {
@@ -17,11 +20,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 {
                     try
                     {
-                        processes.Add(new ProcEntry { ExeName = process.ProcessName + ".exe", ID = (uint)process.Id, Threads = (uint)process.Threads.Count });
+                        processes.Add(new ProcEntry { ExeName = ExeName(process), ID = (uint)process.Id, Threads = (uint)process.Threads.Count });
                     }
                     catch (InvalidOperationException)
                     {
                         // the process ended while it was listed
+                    }
+                    catch (IOException)
+                    {
+                        // the process ended while its command line was read
                     }
                 }
                 return true;
@@ -30,6 +37,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
             {
                 return false;
             }
+        }
+
+        private static string ExeName(Process process)
+        {
+            string exe = null;
+            if (process.ProcessName.StartsWith("mono"))
+                exe = File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0').FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase));
+            return exe == null ? process.ProcessName + ".exe" : exe.Substring(exe.LastIndexOfAny(new[] { '\\', '/' }) + 1);
         }
 
         public static bool KillProcess(uint processId)
