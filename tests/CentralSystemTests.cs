@@ -20,6 +20,7 @@ namespace ChargingStation.Tests
     public class CentralSystemFixture : IDisposable
     {
         public const int ClockOffsetSeconds = 120;
+        public const string Package = "Zenvibex-2.3.5.0.zip";
         public readonly string Folder = Path.GetFullPath("centralsystem");
         public readonly int Port;
         private Process _process;
@@ -43,6 +44,8 @@ namespace ChargingStation.Tests
                 "6; 2; 102; " + DateTime.Now.AddHours(-3).ToString(format) + "; " + DateTime.Now.AddHours(-2).ToString(format),
             });
             File.WriteAllText(Path.Combine(Folder, "Licence", "12345678.lic"), "licence of meter 12345678");
+            Directory.CreateDirectory(Path.Combine(Folder, "ZIP"));
+            File.Copy("../../../../stubs/CentralSystem/ZIP/" + Package, Path.Combine(Folder, "ZIP", Package));
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;

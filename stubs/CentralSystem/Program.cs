@@ -5,8 +5,8 @@
 //   - the OCPP 1.6 central system (SOAP 1.2, urn://Ocpp/Cs/2015/10/) that Ocpp.CentralSystemService1_6Client calls:
 //     BootNotification, Heartbeat, Authorize, StartTransaction, StopTransaction, MeterValues, StatusNotification,
 //     DiagnosticsStatusNotification, FirmwareStatusNotification;
-//   - GET of plain files under <data folder>/Licence/ and <data folder>/Software/ (the station's licence and software
-//     downloads), at any address path that holds a "Licence" or "Software" segment.
+//   - GET of plain files under <data folder>/Licence/, <data folder>/Software/ and <data folder>/ZIP/ (the station's
+//     licence, software and software-package downloads), at any address path that holds such a segment.
 // Both protocols are told apart by the SOAP envelope, so one address serves either. Every request is printed (and
 // appended to received.log in the data folder). Answers come from the data folder's files, read on every request:
 //   cards.txt         card or car id; known|blocked|expired; user id; user identification id; culture; name
@@ -110,7 +110,7 @@ namespace Zenvibex.CentralSystem
         private static void ServeFile(HttpListenerContext context)
         {
             string[] segments = Uri.UnescapeDataString(context.Request.Url.AbsolutePath).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-            int start = Array.FindIndex(segments, s => s == "Licence" || s == "Software");
+            int start = Array.FindIndex(segments, s => s == "Licence" || s == "Software" || s == "ZIP");
             string path = start < 0 || segments.Contains("..") ? null : Path.Combine(_folder, string.Join("/", segments, start, segments.Length - start));
             if (path == null || !File.Exists(path))
             {
