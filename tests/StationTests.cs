@@ -83,12 +83,13 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step8_ClosingTheWindowStopsTheStationAndBlocksTheWatchdog()
+        public void Step8_KillRestartStopsTheStationRestartsTheDeviceAndClosesTheWindow()
         {
-            int blocked = DeviceLogCount("watchdog BLOCKED");
-            _window.Close();
+            int restarts = DeviceLogCount("I/O controller: RESTART ARM"), records = ShutdownRecords.Count;
+            Station.Instance.RestartDevice(false, "Through Operations Form", false);
 
-            Assert.True(DeviceLogCount("watchdog BLOCKED") > blocked);
+            Assert.True(DeviceLogCount("I/O controller: RESTART ARM") > restarts);
+            Assert.True(ShutdownRecords.WaitFor(records));
             foreach (int port in new[] { 8001, 8002, 8008 })
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
             byte[] values = null;

@@ -1,0 +1,128 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Xunit;
+using Zenvibex.ObraNia.ChargingStation.Common;
+using Zenvibex.ObraNia.ChargingStation.Common.BE;
+using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Zenvibex.ObraNia.ChargingStation.Operations;
+
+namespace ChargingStation.Tests
+{
+    /// <summary>Restarting and shutting down: the device's VNC server, software installation, power loss.</summary>
+    public partial class StationTests
+    {
+        private const string Settings = Flash.Root + "ChargingStationSettings.xml", State = Flash.Root + "CurrentState.xml";
+
+        [Fact]
+        public void Step5_WebService_RestartVncReplacesTheRunningVncServer()
+        {
+            Assert.Contains("<RestartVncResult>0<", Soap.Zenvibex("RestartVnc", ""));
+            uint[] first = VncServers();
+            Assert.Contains("<RestartVncResult>0<", Soap.Zenvibex("RestartVnc", ""));
+            uint[] second = VncServers();
+
+            Assert.Single(first);
+            Assert.Single(second);
+            Assert.NotEqual(first[0], second[0]);
+            Utils.KillProcess("winvnc.exe", ZenvibexLogger.GetLogger());
+        }
+
+        [Fact]
+        public void Step5_WebService_QueueSwInstallOfAMissingPackageIsReportedAndTheStationGoesOn()
+        {
+            int from = _cs.Count;
+            Assert.Contains("<QueueSwInstallResult>0<", Soap.Zenvibex("QueueSwInstall", "<url>missing.zip</url>"));
+
+            Assert.True(_cs.WaitFor("GET /ZIP/missing.zip -> 404", from));
+            Assert.True(_cs.WaitFor("ApplicationUpdateCouldNotBeDownloaded", from));
+            Assert.Equal(SwInstallationStatusEnum.DownloadError, StationState.Current.SwInstallation.Status);
+            Assert.False(Station.Instance.IsNewSoftwareInstallUnderway());
+        }
+
+        [Fact]
+        public void Step9_ASoftwareInstallationEndsInTheRestart()
+        {
+            string state = File.ReadAllText(State);
+            WriteSettings(null);
+            int from = _cs.Count, records = ShutdownRecords.Count;
+            try
+            {
+                using (ProgramRun program = new ProgramRun())
+                {
+                    Assert.Contains("<QueueSwInstallResult>0<", Soap.Zenvibex("QueueSwInstall", "<url>" + CentralSystemFixture.Package + "</url>"));
+                    Assert.True(program.WaitForExit());
+                }
+                Assert.True(_cs.WaitFor("ApplicationUpdateDowloaded", from));
+                Assert.True(_cs.WaitFor("NotifyingReadyForNewSoftwareInstallation", from));
+                Assert.Equal("2.3.5.0", File.ReadAllLines(Flash.Root + "NovaInstalacija/version.txt")[0]);
+                Assert.Contains("<Status>PreparationComplete</Status>", File.ReadAllText(State));
+                Assert.Contains("<NewVersion>2.3.5.0</NewVersion>", File.ReadAllText(State));
+                Assert.True(ShutdownRecords.WaitFor(records));
+            }
+            finally
+            {
+                File.WriteAllText(State, state);
+                Flash.Prepare();
+            }
+        }
+
+        [Fact]
+        public void Step9_APowerLossDuringAChargeOnASchukoSocketIsResumedAtTheNextStart()
+        {
+            string state = File.ReadAllText(State);
+            WriteSettings("<SocketType>1</SocketType>");
+            int from = _cs.Count, records = ShutdownRecords.Count;
+            try
+            {
+                using (ProgramRun program = new ProgramRun())
+                {
+                    // the card reader's line is still held by the stopped in-process station, so the charge starts remotely
+                    Soap.Zenvibex("StartCharging", "<request><ChStatCode>ZV0001</ChStatCode><ChSocCode>1</ChSocCode><UserId>101</UserId>"
+                        + "<UserIdentificationId>1101</UserIdentificationId><Name>Ana</Name><UiCulture>en-GB</UiCulture></request>");
+                    DeviceLine.Send("car 1");
+                    DeviceLine.Send("ready 1");
+                    Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1", from));
+                    File.WriteAllText("GPIO/G10", "1");
+                    Assert.True(program.WaitForExit());
+                }
+                Assert.True(ShutdownRecords.WaitFor(records));
+                File.WriteAllText("GPIO/G10", "0");
+                int closed = DeviceLogCount("socket 1: contactor ON");
+                using (ProgramRun program = new ProgramRun())
+                {
+                    for (int i = 0; i < 20 && DeviceLogCount("socket 1: contactor ON") == closed; i++)
+                        Thread.Sleep(1000);
+                    Assert.True(DeviceLogCount("socket 1: contactor ON") > closed);
+                    File.WriteAllText("GPIO/G10", "1");
+                    Assert.True(program.WaitForExit());
+                }
+            }
+            finally
+            {
+                File.WriteAllText("GPIO/G10", "0");
+                DeviceLine.Send("notready 1");
+                DeviceLine.Send("unplug 1");
+                File.WriteAllText(State, state);
+                Flash.Prepare();
+            }
+        }
+
+        /// <summary>The shipped settings with the central system of the fixture and, if given, socket 1's type.</summary>
+        private void WriteSettings(string socketType)
+        {
+            string text = File.ReadAllText(Settings).Replace("http://127.0.0.1:8090/Monitoring.asmx", _cs.Url);
+            if (socketType != null)
+                text = new Regex("<SocketType>.</SocketType>").Replace(text, socketType, 1);
+            File.WriteAllText(Settings, text);
+        }
+
+        private static uint[] VncServers()
+        {
+            Thread.Sleep(1000);
+            return Utils.GetProcessIds("winvnc.exe");
+        }
+    }
+}
