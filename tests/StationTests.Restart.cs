@@ -79,23 +79,25 @@ namespace ChargingStation.Tests
             {
                 using (ProgramRun program = new ProgramRun())
                 {
-                    // the card reader's line is still held by the stopped in-process station, so the charge starts remotely
-                    Soap.Zenvibex("StartCharging", "<request><ChStatCode>ZV0001</ChStatCode><ChSocCode>1</ChSocCode><UserId>101</UserId>"
-                        + "<UserIdentificationId>1101</UserIdentificationId><Name>Ana</Name><UiCulture>en-GB</UiCulture></request>");
-                    DeviceLine.Send("car 1");
-                    DeviceLine.Send("ready 1");
-                    Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1", from));
+                    // the card reader's line is still held by the stopped in-process station, so the charge starts remotely; the
+                    // cable goes in once the station has read the socket controller (a cable in at the start is no plug-in)
+                    Soap.Zenvibex("StartCharging", "<request><ChStatCode>ZV0001</ChStatCode><ChSocCode>2</ChSocCode><UserId>102</UserId>"
+                        + "<UserIdentificationId>1102</UserIdentificationId><Name>Bor</Name><UiCulture>sl-SI</UiCulture></request>");
+                    Thread.Sleep(2000);
+                    DeviceLine.Send("car 2");
+                    DeviceLine.Send("ready 2");
+                    Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2", from));
                     File.WriteAllText("GPIO/G10", "1");
                     Assert.True(program.WaitForExit());
                 }
                 Assert.True(ShutdownRecords.WaitFor(records));
                 File.WriteAllText("GPIO/G10", "0");
-                int closed = DeviceLogCount("socket 1: contactor ON");
+                int closed = DeviceLogCount("socket 2: contactor ON");
                 using (ProgramRun program = new ProgramRun())
                 {
-                    for (int i = 0; i < 20 && DeviceLogCount("socket 1: contactor ON") == closed; i++)
+                    for (int i = 0; i < 20 && DeviceLogCount("socket 2: contactor ON") == closed; i++)
                         Thread.Sleep(1000);
-                    Assert.True(DeviceLogCount("socket 1: contactor ON") > closed);
+                    Assert.True(DeviceLogCount("socket 2: contactor ON") > closed);
                     File.WriteAllText("GPIO/G10", "1");
                     Assert.True(program.WaitForExit());
                 }
@@ -103,19 +105,19 @@ namespace ChargingStation.Tests
             finally
             {
                 File.WriteAllText("GPIO/G10", "0");
-                DeviceLine.Send("notready 1");
-                DeviceLine.Send("unplug 1");
+                DeviceLine.Send("notready 2");
+                DeviceLine.Send("unplug 2");
                 File.WriteAllText(State, state);
                 Flash.Prepare();
             }
         }
 
-        /// <summary>The shipped settings with the central system of the fixture and, if given, socket 1's type.</summary>
+        /// <summary>The shipped settings with the central system of the fixture and, if given, socket 2's type.</summary>
         private void WriteSettings(string socketType)
         {
             string text = File.ReadAllText(Settings).Replace("http://127.0.0.1:8090/Monitoring.asmx", _cs.Url);
             if (socketType != null)
-                text = new Regex("<SocketType>.</SocketType>").Replace(text, socketType, 1);
+                text = Regex.Replace(text, @"(<SocketCode>2</SocketCode>\s*)<SocketType>.</SocketType>", "${1}" + socketType);
             File.WriteAllText(Settings, text);
         }
 
