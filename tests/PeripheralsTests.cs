@@ -63,6 +63,15 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
+        public void BlockingTheWatchdogReachesTheIOController()
+        {
+            // what Kill > Kill Oper + WS and closing the window do before the program quits
+            int blocked = StationTests.DeviceLogCount("watchdog BLOCKED");
+            new IOController(_modbus, ChStatSettings.Current.IOControllerSlaveNumber).BlockWatchdog();
+            Assert.True(StationTests.DeviceLogCount("watchdog BLOCKED") > blocked);
+        }
+
+        [Fact]
         public void CarReadyAtTheSocketControllerReachesTheFlagCallback()
         {
             ManualResetEvent carReady = new ManualResetEvent(false);

@@ -79,7 +79,7 @@ namespace ChargingStation.Tests
         public void Step5_WebService_SocketLidLockingLocksAndUnlocksTheLid()
         {
             // the settings object socket 1 of the running station reads: a socket with a lid lock
-            ChStatSettings.Current.ChargingSpots[0].EnableSocketLidLocking = true;
+            _started.ChargingSpots[0].EnableSocketLidLocking = true;
             try
             {
                 int locked = DeviceLogCount("socket 1: lid locking = 1"), unlocked = DeviceLogCount("socket 1: lid locking = 0");
@@ -90,7 +90,7 @@ namespace ChargingStation.Tests
             }
             finally
             {
-                ChStatSettings.Current.ChargingSpots[0].EnableSocketLidLocking = false;
+                _started.ChargingSpots[0].EnableSocketLidLocking = false;
             }
         }
 

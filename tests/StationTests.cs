@@ -38,6 +38,8 @@ namespace ChargingStation.Tests
     {
         private static Operations _window;
         private static Modbus _modbus;
+        /// <summary>The settings the station started with: its sockets keep reading these after a save reloads the settings.</summary>
+        private static ChStatSettings _started;
         private readonly CentralSystemFixture _cs;
 
         public StationTests(CentralSystemFixture centralSystem)
@@ -53,6 +55,7 @@ namespace ChargingStation.Tests
 
             _window = new Operations();
             _window.Show();
+            _started = ChStatSettings.Current;
 
             Assert.Equal("Operations 2.3.4.0", _window.Text);
             Assert.NotNull(Station.Instance);
@@ -96,7 +99,7 @@ namespace ChargingStation.Tests
             Assert.False(_modbus.ReadRegistersSlower(ChStatSettings.Current.IOControllerSlaveNumber, 10, 1, ref values));
         }
 
-        private static int DeviceLogCount(string text)
+        internal static int DeviceLogCount(string text)
         {
             Thread.Sleep(300);
             using (StreamReader reader = new StreamReader(new FileStream(DeviceLine.Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
