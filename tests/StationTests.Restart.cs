@@ -52,7 +52,14 @@ namespace ChargingStation.Tests
             {
                 using (ProgramRun program = new ProgramRun())
                 {
-                    Assert.Contains("<QueueSwInstallResult>0<", Soap.Zenvibex("QueueSwInstall", "<url>" + CentralSystemFixture.Package + "</url>"));
+                    // no answer to wait for: under Mono the download may finish, and the program restart, before it is written
+                    try
+                    {
+                        Soap.Zenvibex("QueueSwInstall", "<url>" + CentralSystemFixture.Package + "</url>");
+                    }
+                    catch (IOException)
+                    {
+                    }
                     Assert.True(program.WaitForExit());
                 }
                 Assert.True(_cs.WaitFor("ApplicationUpdateDowloaded", from));
