@@ -25,8 +25,14 @@ namespace ChargingStation.Tests
                 // begun 13 minutes ago: should no charge take it, the station drops it within 2 minutes (15 after its start)
                 File.AppendAllText(file, "501; 1; 102; " + DateTime.Now.AddMinutes(-13).ToString("yyyy-MM-dd HH:mm") + "; " + DateTime.Now.AddHours(1).ToString("yyyy-MM-dd HH:mm") + "\n");
                 // the station reads reservations from the answer to its status report, which Cmd > General Report triggers
-                Station.Instance.TriggerReportingTimer();
-                Assert.True(_cs.WaitFor("[501 socket 1 user 102", from));
+                // (again if the trigger fell into a report then being sent, whose end sets the timer anew)
+                bool received = false;
+                for (int i = 0; i < 3 && !received; i++)
+                {
+                    Station.Instance.TriggerReportingTimer();
+                    received = _cs.WaitFor("[501 socket 1 user 102", from, 8000);
+                }
+                Assert.True(received);
             }
             finally
             {
