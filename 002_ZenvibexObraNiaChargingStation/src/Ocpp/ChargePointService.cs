@@ -71,10 +71,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Ocpp.ChargePointService
         public ResetStatusEnum Status { get; set; }
     }
 
+    /// <summary>
+    /// Numbered as Station.RestartStation's result: 0 is Accepted; its refusals, 2 (another station's code) and 3 (the
+    /// restart could not be set up), are what OCPP calls Rejected.
+    /// </summary>
     public enum ResetStatusEnum
     {
-        Accepted,
-        Rejected,
+        Accepted = 0,
+        Rejected = 1,
+        [XmlEnum("Rejected")]
+        RejectedForAnotherStation = 2,
+        [XmlEnum("Rejected")]
+        RejectedAsTheRestartFailed = 3,
     }
 
     #endregion

@@ -662,10 +662,14 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             int iResult = Station.Instance.RestartStation(restartStationRequest);
 
 
-            if (iResult == 0)
-                resetResponse.Status = ResetStatusEnum.Accepted;
-            else
-                resetResponse.Status = ResetStatusEnum.Rejected;
+            try
+            {
+                resetResponse.Status = (ResetStatusEnum)Enum.Parse(typeof(ResetStatusEnum), iResult.ToString(), true);
+            }
+            catch (Exception ex)
+            {
+                _log.Error("BM: could not parse result from reset response: {0}", ex);
+            }
 
             string strResult = BuildSoapResponse(ResponseObjectToXml<RemoteResetResponse>(resetResponse));
 
