@@ -31,7 +31,7 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step5_WebService_GetDiagnosticsUploadsTheDaysLogAndAResetForAnotherStationIsRejected()
+        public void Step5_WebService_GetDiagnosticsUploadsTheDaysLog()
         {
             int from = _cs.Count;
             using (FtpServer ftp = new FtpServer())
@@ -43,7 +43,11 @@ namespace ChargingStation.Tests
                 using (ZipFile zip = new ZipFile(Path.Combine(ftp.Root, "diag", Regex.Match(answer, "<fileName>(.*)</fileName>").Groups[1].Value)))
                     Assert.NotNull(zip.GetEntry(TodaysLog));
             }
+        }
 
+        [Fact]
+        public void Step5_WebService_OcppResetForAnotherStationIsRejected()
+        {
             Assert.Contains("<status>Rejected</status>", Soap.Ocpp("Reset", "ZV9999", "<resetRequest xmlns=\"urn://Ocpp/Cp/2015/10/\"><type>Hard</type></resetRequest>"));
         }
     }
