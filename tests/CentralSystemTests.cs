@@ -47,10 +47,7 @@ namespace ChargingStation.Tests
             File.WriteAllText(Path.Combine(Folder, "Licence", "12345678.lic"), "licence of meter 12345678");
             Directory.CreateDirectory(Path.Combine(Folder, "ZIP"));
             File.Copy("../../../../stubs/CentralSystem/ZIP/" + Package, Path.Combine(Folder, "ZIP", Package));
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = OperationsTests.FreePort();
             Start();
         }
 

@@ -32,6 +32,14 @@ namespace ChargingStation.Tests
             }
         }
 
+        /// <summary>How many lines of the stand-in's log hold the text, once what was just sent has had time to show.</summary>
+        public static int Count(string text)
+        {
+            Thread.Sleep(300);
+            using (StreamReader reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd().Split('\n').Count(l => l.Contains(text));
+        }
+
         private static int Echoes(string command)
         {
             using (StreamReader reader = new StreamReader(new FileStream(Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))

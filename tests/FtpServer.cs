@@ -17,10 +17,7 @@ namespace ChargingStation.Tests
         public FtpServer()
         {
             Directory.CreateDirectory(Path.Combine(Root, "diag"));
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = OperationsTests.FreePort();
             _process = Process.Start(new ProcessStartInfo("/usr/bin/python3", "-m pyftpdlib -i 127.0.0.1 -p " + Port + " -w -u station -P secret -d " + Root)
             {
                 UseShellExecute = false,

@@ -130,10 +130,7 @@ namespace ChargingStation.Tests
         /// <summary>Runs a listener of the program (web service or web console) on a free loopback port.</summary>
         private static void WithListener(bool isWebServiceListener, Action<int> test)
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             TcpIpServer server = new TcpIpServer(new WebSessionManager(), isWebServiceListener);
             server.Start(port);
             try
@@ -144,6 +141,16 @@ namespace ChargingStation.Tests
             {
                 server.Stop();
             }
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        internal static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         /// <summary>Sends one request (head lines without the blank line, and body) and returns the whole answer.</summary>

@@ -66,9 +66,9 @@ namespace ChargingStation.Tests
         public void BlockingTheWatchdogReachesTheIOController()
         {
             // what Kill > Kill Oper + WS and closing the window do before the program quits
-            int blocked = StationTests.DeviceLogCount("watchdog BLOCKED");
+            int blocked = DeviceLine.Count("watchdog BLOCKED");
             new IOController(_modbus, ChStatSettings.Current.IOControllerSlaveNumber).BlockWatchdog();
-            Assert.True(StationTests.DeviceLogCount("watchdog BLOCKED") > blocked);
+            Assert.True(DeviceLine.Count("watchdog BLOCKED") > blocked);
         }
 
         [Fact]

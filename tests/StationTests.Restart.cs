@@ -99,12 +99,12 @@ namespace ChargingStation.Tests
                 }
                 Assert.True(ShutdownRecords.WaitFor(records));
                 File.WriteAllText("GPIO/G10", "0");
-                int closed = DeviceLogCount("socket 2: contactor ON");
+                int closed = DeviceLine.Count("socket 2: contactor ON");
                 using (ProgramRun program = new ProgramRun())
                 {
-                    for (int i = 0; i < 20 && DeviceLogCount("socket 2: contactor ON") == closed; i++)
+                    for (int i = 0; i < 20 && DeviceLine.Count("socket 2: contactor ON") == closed; i++)
                         Thread.Sleep(1000);
-                    Assert.True(DeviceLogCount("socket 2: contactor ON") > closed);
+                    Assert.True(DeviceLine.Count("socket 2: contactor ON") > closed);
                     File.WriteAllText("GPIO/G10", "1");
                     Assert.True(program.WaitForExit());
                 }

@@ -17,7 +17,7 @@ namespace ChargingStation.Tests
         [Fact]
         public void Step5_WebService_StartChargingAndStopCharging()
         {
-            int from = _cs.Count, on = DeviceLogCount("socket 1: contactor ON"), off = DeviceLogCount("socket 1: contactor OFF");
+            int from = _cs.Count, on = DeviceLine.Count("socket 1: contactor ON"), off = DeviceLine.Count("socket 1: contactor OFF");
             try
             {
                 // 1: the user is authenticated and the socket waits for the cable
@@ -25,11 +25,11 @@ namespace ChargingStation.Tests
                 DeviceLine.Send("car 1");
                 DeviceLine.Send("ready 1");
                 Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1 user identification 1101", from));
-                Assert.True(DeviceLogCount("socket 1: contactor ON") > on);
+                Assert.True(DeviceLine.Count("socket 1: contactor ON") > on);
 
                 Assert.Contains(">0</StopChargingResult>", Soap.Zenvibex("StopCharging", "<request>" + Socket1 + "</request>"));
                 Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 1", from));
-                Assert.True(DeviceLogCount("socket 1: contactor OFF") > off);
+                Assert.True(DeviceLine.Count("socket 1: contactor OFF") > off);
             }
             finally
             {
@@ -46,14 +46,14 @@ namespace ChargingStation.Tests
             try
             {
                 StartCardCharge("BeforeStartedCharging station ZV0001 socket 1");
-                int limited = DeviceLogCount("socket 1: max current = 10 A"), full = DeviceLogCount("socket 1: max current = 32 A");
+                int limited = DeviceLine.Count("socket 1: max current = 10 A"), full = DeviceLine.Count("socket 1: max current = 32 A");
                 // 2.3 kW on one phase at 230 V: 10 A
                 Assert.Contains(">0</SetLoadProfileResult>", Soap.Zenvibex("SetLoadProfile", "<schedule><DsmSchedule><Id>9</Id><ChSocCode>1</ChSocCode><ScheduleType>Cyclic</ScheduleType>"
                     + "<ScheduleStart>2020-01-01T00:00:00</ScheduleStart><TimeSlotLength>60</TimeSlotLength><Power><float>2.3</float></Power></DsmSchedule></schedule>"));
-                Assert.True(DeviceLogCount("socket 1: max current = 10 A") > limited);
+                Assert.True(DeviceLine.Count("socket 1: max current = 10 A") > limited);
 
                 Assert.Contains(">0</ClearLoadProfileResult>", Soap.Zenvibex("ClearLoadProfile", "<request><ChSocCode>1</ChSocCode></request>"));
-                Assert.True(DeviceLogCount("socket 1: max current = 32 A") > full);
+                Assert.True(DeviceLine.Count("socket 1: max current = 32 A") > full);
             }
             finally
             {
@@ -67,12 +67,12 @@ namespace ChargingStation.Tests
         [Fact]
         public void Step5_WebService_CableLockingLocksAndUnlockConnectorUnlocksTheCable()
         {
-            int locked = DeviceLogCount("socket 1: contactor OFF, cable locked"), unlocked = DeviceLogCount("socket 1: contactor OFF, cable unlocked");
+            int locked = DeviceLine.Count("socket 1: contactor OFF, cable locked"), unlocked = DeviceLine.Count("socket 1: contactor OFF, cable unlocked");
             Assert.Contains(">0</CableLockingResult>", Soap.Zenvibex("CableLocking", "<request>" + Socket1 + "<ShouldLock>true</ShouldLock></request>"));
-            Assert.True(DeviceLogCount("socket 1: contactor OFF, cable locked") > locked);
+            Assert.True(DeviceLine.Count("socket 1: contactor OFF, cable locked") > locked);
 
             Assert.Contains("<status>0</status>", Soap.Zenvibex("UnlockConnector", "<request>" + Socket1 + "</request>"));
-            Assert.True(DeviceLogCount("socket 1: contactor OFF, cable unlocked") > unlocked);
+            Assert.True(DeviceLine.Count("socket 1: contactor OFF, cable unlocked") > unlocked);
         }
 
         [Fact]
@@ -82,11 +82,11 @@ namespace ChargingStation.Tests
             _started.ChargingSpots[0].EnableSocketLidLocking = true;
             try
             {
-                int locked = DeviceLogCount("socket 1: lid locking = 1"), unlocked = DeviceLogCount("socket 1: lid locking = 0");
+                int locked = DeviceLine.Count("socket 1: lid locking = 1"), unlocked = DeviceLine.Count("socket 1: lid locking = 0");
                 Assert.Contains(">0</SocketLidLockingResult>", Soap.Zenvibex("SocketLidLocking", "<request>" + Socket1 + "<ShouldLock>true</ShouldLock></request>"));
-                Assert.True(DeviceLogCount("socket 1: lid locking = 1") > locked);
+                Assert.True(DeviceLine.Count("socket 1: lid locking = 1") > locked);
                 Assert.Contains(">0</SocketLidLockingResult>", Soap.Zenvibex("SocketLidLocking", "<request>" + Socket1 + "<ShouldLock>false</ShouldLock></request>"));
-                Assert.True(DeviceLogCount("socket 1: lid locking = 0") > unlocked);
+                Assert.True(DeviceLine.Count("socket 1: lid locking = 0") > unlocked);
             }
             finally
             {
@@ -98,12 +98,12 @@ namespace ChargingStation.Tests
         public void Step5_WebService_TakeOutOfOperationAndPutInOperation()
         {
             string request = "<request><ChStatCode>ZV0001</ChStatCode><TStamp>" + DateTime.Now.ToString("s") + "</TStamp></request>";
-            int from = _cs.Count, released = DeviceLogCount("socket 2: contactor OFF, cable unlocked");
+            int from = _cs.Count, released = DeviceLine.Count("socket 2: contactor OFF, cable unlocked");
             Assert.Contains(">0</TakeOutOfOperationResult>", Soap.Zenvibex("TakeOutOfOperation", request));
             try
             {
                 Assert.True(_cs.WaitFor("StationOutOfOperation", from));
-                Assert.True(DeviceLogCount("socket 2: contactor OFF, cable unlocked") > released);
+                Assert.True(DeviceLine.Count("socket 2: contactor OFF, cable unlocked") > released);
             }
             finally
             {
@@ -146,9 +146,9 @@ namespace ChargingStation.Tests
             WithOcpp(() =>
             {
                 Soap.Zenvibex("CableLocking", "<request><ChStatCode>ZV0001</ChStatCode><ChSocCode>2</ChSocCode><ShouldLock>true</ShouldLock></request>");
-                int unlocked = DeviceLogCount("socket 2: contactor OFF, cable unlocked");
+                int unlocked = DeviceLine.Count("socket 2: contactor OFF, cable unlocked");
                 Assert.Contains("<status>Unlocked</status>", Soap.Ocpp("UnlockConnector", "ZV0001", "<unlockConnectorRequest" + Cp + "><connectorId>2</connectorId></unlockConnectorRequest>"));
-                Assert.True(DeviceLogCount("socket 2: contactor OFF, cable unlocked") > unlocked);
+                Assert.True(DeviceLine.Count("socket 2: contactor OFF, cable unlocked") > unlocked);
             });
         }
 
@@ -163,15 +163,15 @@ namespace ChargingStation.Tests
                 try
                 {
                     StartCardCharge("StartTransaction ZV0001: connector 1");
-                    int limited = DeviceLogCount("socket 1: max current = 12 A"), full = DeviceLogCount("socket 1: max current = 32 A");
+                    int limited = DeviceLine.Count("socket 1: max current = 12 A"), full = DeviceLine.Count("socket 1: max current = 32 A");
                     Assert.Contains("<status>Accepted</status>", Soap.Ocpp("SetChargingProfile", "ZV0001", "<setChargingProfileRequest" + Cp + "><connectorId>1</connectorId><csChargingProfiles>"
                         + "<chargingProfileId>8</chargingProfileId><chargingProfilePurpose>TxProfile</chargingProfilePurpose><chargingProfileKind>Recurring</chargingProfileKind><chargingSchedule>"
                         + "<chargingRateUnit>A</chargingRateUnit><chargingSchedulePeriod><startPeriod>0</startPeriod><limit>12</limit></chargingSchedulePeriod></chargingSchedule>"
                         + "</csChargingProfiles></setChargingProfileRequest>"));
-                    Assert.True(DeviceLogCount("socket 1: max current = 12 A") > limited);
+                    Assert.True(DeviceLine.Count("socket 1: max current = 12 A") > limited);
 
                     Assert.Contains("<status>Accepted</status>", Soap.Ocpp("ClearChargingProfile", "ZV0001", "<clearChargingProfileRequest" + Cp + "><id>8</id></clearChargingProfileRequest>"));
-                    Assert.True(DeviceLogCount("socket 1: max current = 32 A") > full);
+                    Assert.True(DeviceLine.Count("socket 1: max current = 32 A") > full);
                 }
                 finally
                 {

@@ -60,15 +60,15 @@ namespace ChargingStation.Tests
                 Assert.Equal(123.25f, spot1.MeterReadingManager.ReadMeterValue(TaskPriority.Normal));
 
                 // Cmd ▸ Set Car Ready (soc 1)
-                int before = DeviceLogCount("socket 1: contactor OFF, PWM, cable unlocked");
+                int before = DeviceLine.Count("socket 1: contactor OFF, PWM, cable unlocked");
                 Assert.True(spot1.Contactor.SignalCarToGetReady(CableLocking.Unlock));
-                Assert.True(DeviceLogCount("socket 1: contactor OFF, PWM, cable unlocked") > before);
+                Assert.True(DeviceLine.Count("socket 1: contactor OFF, PWM, cable unlocked") > before);
 
                 // Cmd ▸ Set Max Current: 10 A into each socket's register
-                before = DeviceLogCount("max current = 10 A");
+                before = DeviceLine.Count("max current = 10 A");
                 foreach (ChStatSettings.ChSpotSettings spot in settings.ChargingSpots)
                     Assert.True(_modbus.PresetSingleRegister(settings.IEC61851SlaveNumber, spot.MaxCurrentRegister, 10));
-                Assert.Equal(before + 2, DeviceLogCount("max current = 10 A"));
+                Assert.Equal(before + 2, DeviceLine.Count("max current = 10 A"));
 
                 ClickShowsOnTheDevices("socket 1: contactor ON, cable locked", "Cmd", "Contactor ON");
                 ClickShowsOnTheDevices("socket 1: contactor ON, cable unlocked", "Cmd", "UnlockCable (Socket 1)");
@@ -137,9 +137,9 @@ namespace ChargingStation.Tests
 
         private static void ClickShowsOnTheDevices(string deviceLine, params string[] menu)
         {
-            int before = DeviceLogCount(deviceLine);
+            int before = DeviceLine.Count(deviceLine);
             Click(menu);
-            Assert.True(DeviceLogCount(deviceLine) > before, string.Join(" ▸ ", menu));
+            Assert.True(DeviceLine.Count(deviceLine) > before, string.Join(" ▸ ", menu));
         }
 
         private static void Click(params string[] menu)

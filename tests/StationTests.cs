@@ -71,12 +71,12 @@ namespace ChargingStation.Tests
         [Fact]
         public void Step2_ACardAndAReadyCarChargeUntilTheCableIsUnplugged()
         {
-            int from = _cs.Count, closed = DeviceLogCount("socket 2: contactor ON");
+            int from = _cs.Count, closed = DeviceLine.Count("socket 2: contactor ON");
             DeviceLine.Send("car 2");
             DeviceLine.Send("card 04D4E5F6");
             DeviceLine.Send("ready 2");
             Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1102", from));
-            Assert.True(DeviceLogCount("socket 2: contactor ON") > closed);
+            Assert.True(DeviceLine.Count("socket 2: contactor ON") > closed);
 
             // the car pauses the charging (IEC 61851 state B) before the cable comes out
             DeviceLine.Send("notready 2");
@@ -88,22 +88,15 @@ namespace ChargingStation.Tests
         [Fact]
         public void Step8_KillRestartStopsTheStationRestartsTheDeviceAndClosesTheWindow()
         {
-            int restarts = DeviceLogCount("I/O controller: RESTART ARM"), records = ShutdownRecords.Count;
+            int restarts = DeviceLine.Count("I/O controller: RESTART ARM"), records = ShutdownRecords.Count;
             Station.Instance.RestartDevice(false, "Through Operations Form", false);
 
-            Assert.True(DeviceLogCount("I/O controller: RESTART ARM") > restarts);
+            Assert.True(DeviceLine.Count("I/O controller: RESTART ARM") > restarts);
             Assert.True(ShutdownRecords.WaitFor(records));
             foreach (int port in new[] { 8001, 8002, 8008 })
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port));
             byte[] values = null;
             Assert.False(_modbus.ReadRegistersSlower(ChStatSettings.Current.IOControllerSlaveNumber, 10, 1, ref values));
-        }
-
-        internal static int DeviceLogCount(string text)
-        {
-            Thread.Sleep(300);
-            using (StreamReader reader = new StreamReader(new FileStream(DeviceLine.Log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd().Split('\n').Count(l => l.Contains(text));
         }
     }
 }
