@@ -44,6 +44,33 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
+        public void Step4_WebConsole_TransferBringsTheDlmsMetersLicenceFromTheCentralSystem()
+        {
+            string file = Flash.Root + "ChargingStationSettings.xml", shipped = File.ReadAllText(file);
+            string socket1 = "&socket1commtype=" + _started.ChargingSpots[0].MeterCommunicationType + "&socket1CommSerial=" + _started.ChargingSpots[0].MeterSerial;
+            string dlms = "action=TRANSFER&cbPoNo=on&cbDpNo=on&cbPtNo=on&socket1commtype=" + (int)MeterCommunicationType.DLMS + "&socket1CommSerial=";
+            try
+            {
+                string page = WebConsole("POST /conf.htm", dlms + "12345678");
+                Assert.Contains("licenca je bila uspesno prenesena", page);
+                Assert.Contains("Licence file OK (transfered: ", page);
+                Assert.Equal("licence of meter 12345678", File.ReadAllText(Flash.Root + "Landis/12345678.lic"));
+
+                int from = _cs.Count;
+                page = WebConsole("POST /conf.htm", dlms + "87654321");
+                Assert.Contains("<div class='alert'>Licence file 87654321.lic could not be transferred. </div>", page);
+                Assert.DoesNotContain("licenca je bila", page);
+                Assert.True(_cs.WaitFor("LicenceFileWasNotTransferedSuccessfuly", from));
+            }
+            finally
+            {
+                WebConsole("POST /conf.htm", "action=CONF&cbPoNo=on&cbDpNo=on&cbPtNo=on" + socket1);
+                File.WriteAllText(file, shipped);
+                File.Delete(Flash.Root + "Landis/12345678.lic");
+            }
+        }
+
+        [Fact]
         public void Step4_WebConsole_ReportPageShowsTheStation()
         {
             DeviceLine.Send("car 1");

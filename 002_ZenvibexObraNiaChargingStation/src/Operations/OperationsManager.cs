@@ -58,9 +58,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// <summary>
         /// The URL is the monitoring address up to its last '/' plus "/Licence/" and the file name,
         /// e.g. "srv/mon/Service.asmx" gives "srv/mon/Licence/A1.lic". An address with no '/' makes
-        /// Substring throw, which ends up as a false return.
+        /// Substring throw, which ends up as a false return. The file goes to folder: the Milevex folder at the start,
+        /// the Landis folder (Const.LocalLicenceFolder) when the web console transfers a DLMS meter's licence.
         /// </summary>
-        private static bool DownloadLicenceFile(string fileName)
+        internal static bool DownloadLicenceFile(string fileName, string folder = @"NANDFlash\Zenvibex\Milevex\")
         {
             bool retValue = false;
             try
@@ -70,14 +71,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 start = start + "/Licence/" + fileName;
 
                 string downloadFrom = start;
-                string downloadTo = Path.Combine(@"NANDFlash\Zenvibex\Milevex\", fileName);
+                string downloadTo = Path.Combine(folder, fileName);
 
                 // The old copy is removed first, so a failed download leaves no file behind from
                 // before.
                 if (File.Exists(downloadTo))
                     File.Delete(downloadTo);
 
-                Downloader fileDownloader = new Downloader(downloadFrom, @"NANDFlash\Zenvibex\Milevex\");
+                Downloader fileDownloader = new Downloader(downloadFrom, folder);
                 // An empty string from DownloadFile counts as failure; any other result counts as
                 // success.
                 if (fileDownloader.DownloadFile() == "")

@@ -401,7 +401,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// <summary>
         /// Pages (.htm) other than the login page and the log files need a session, kept in the
         /// sessionId cookie. The "action" field of a posted form says what to do: LOGIN, CONF (save the
-        /// configuration), REBOOT, PUTINOPERATION.
+        /// configuration), TRANSFER (save it and transfer the DLMS meters' licences), REBOOT, PUTINOPERATION.
         /// </summary>
         private Response HandleWebRequest(Request request)
         {
@@ -435,9 +435,17 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     errorString = "Wrong user name or password.";
                 }
             }
-            else if (isLoggedIn && action == "CONF")
+            else if (isLoggedIn && (action == "CONF" || action == "TRANSFER"))
             {
                 rebootNeeded = SaveConfiguration(form, out errorString);
+                if (action == "TRANSFER")
+                {
+                    // the page tells of the transfer only when the licences came; they take effect at the next start
+                    if (errorString == string.Empty && TransferLicences(out errorString))
+                        rebootNeeded = true;
+                    else
+                        action = "CONF";
+                }
                 file = ConfPage;
             }
             else if (isLoggedIn && action == "REBOOT")
@@ -486,7 +494,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             }
 
             if (file == ConfPage)
-                WebServerImpl.FillInConfPage(ref content, action == "CONF" || action == "LOGIN" ? action : "NAVCONF", rebootNeeded, errorString);
+                WebServerImpl.FillInConfPage(ref content, action == "CONF" || action == "TRANSFER" || action == "LOGIN" ? action : "NAVCONF", rebootNeeded, errorString);
             else if (file == StatusPage)
                 WebServerImpl.FillInStatusPage(ref content, action ?? "NAVSTATUS", rebootNeeded, errorString, _serverIP, _serverPort);
             else if (file == ReportPage)
@@ -602,6 +610,28 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 errorString = "Configuration was not saved: " + SecurityElement.Escape(ex.Message);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Downloads "&lt;serial&gt;.lic" of each socket's DLMS meter that has a serial into Const.LocalLicenceFolder, as
+        /// the start does for Milevex meters. True when there was one and every one came.
+        /// </summary>
+        private static bool TransferLicences(out string errorString)
+        {
+            errorString = string.Empty;
+            bool any = false;
+            foreach (ChStatSettings.ChSpotSettings spot in ChStatSettings.Current.ChargingSpots)
+            {
+                if (spot.MeterCommunicationTypeEnum != MeterCommunicationType.DLMS || string.IsNullOrEmpty(spot.MeterSerial))
+                    continue;
+                any = true;
+                if (!OperationsManager.DownloadLicenceFile(spot.MeterSerial + ".lic", Const.LocalLicenceFolder))
+                    errorString += "Licence file " + SecurityElement.Escape(spot.MeterSerial) + ".lic could not be transferred. ";
+            }
+            if (!any)
+                errorString = "No DLMS meter with a serial: no licence to transfer.";
+            _log.Info("Licence transfer from the web console: {0}", errorString == string.Empty ? "done" : errorString);
+            return errorString == string.Empty;
         }
 
         /// <summary>
