@@ -11,6 +11,9 @@ namespace ChargingStation.Tests
     /// <summary>The running station's web console on port 8002, logged in as admin.</summary>
     public partial class StationTests
     {
+        /// <summary>The shipped settings' checked boxes: a posted form leaves out a box that is not checked.</summary>
+        private const string ShippedCheckBoxes = "&cbPoNo=on&cbDpNo=on&cbPtNo=on";
+
         [Fact]
         public void Step4_WebConsole_ConfigurationPageSelectsTheSettingsOptions()
         {
@@ -27,10 +30,10 @@ namespace ChargingStation.Tests
         public void Step4_WebConsole_SavedConfigurationGoesToTheFileAndTheStation()
         {
             string file = Flash.Root + "ChargingStationSettings.xml", shipped = File.ReadAllText(file);
-            string checkedBoxes = "&cbPoNo=on&cbDpNo=on&cbPtNo=on", warning = ChStatSettings.Current.WarningTimeBeforeReservation.ToString();
+            string warning = ChStatSettings.Current.WarningTimeBeforeReservation.ToString();
             try
             {
-                string page = WebConsole("POST /conf.htm", "action=CONF&warningTimeBeforeReservation=29" + checkedBoxes);
+                string page = WebConsole("POST /conf.htm", "action=CONF&warningTimeBeforeReservation=29" + ShippedCheckBoxes);
                 Assert.Contains("<div class='message'>Konfiguracija je bila uspesno shranjena.</div>", page);
                 Assert.Contains("<WarningTimeBeforeReservation>29</WarningTimeBeforeReservation>", File.ReadAllText(file));
                 // the page shows the settings the station runs with, reloaded from the file
@@ -38,7 +41,7 @@ namespace ChargingStation.Tests
             }
             finally
             {
-                WebConsole("POST /conf.htm", "action=CONF&warningTimeBeforeReservation=" + warning + checkedBoxes);
+                WebConsole("POST /conf.htm", "action=CONF&warningTimeBeforeReservation=" + warning + ShippedCheckBoxes);
                 File.WriteAllText(file, shipped);
             }
         }
@@ -48,7 +51,7 @@ namespace ChargingStation.Tests
         {
             string file = Flash.Root + "ChargingStationSettings.xml", shipped = File.ReadAllText(file);
             string socket1 = "&socket1commtype=" + _started.ChargingSpots[0].MeterCommunicationType + "&socket1CommSerial=" + _started.ChargingSpots[0].MeterSerial;
-            string dlms = "action=TRANSFER&cbPoNo=on&cbDpNo=on&cbPtNo=on&socket1commtype=" + (int)MeterCommunicationType.DLMS + "&socket1CommSerial=";
+            string dlms = "action=TRANSFER" + ShippedCheckBoxes + "&socket1commtype=" + (int)MeterCommunicationType.DLMS + "&socket1CommSerial=";
             try
             {
                 string page = WebConsole("POST /conf.htm", dlms + "12345678");
@@ -64,7 +67,7 @@ namespace ChargingStation.Tests
             }
             finally
             {
-                WebConsole("POST /conf.htm", "action=CONF&cbPoNo=on&cbDpNo=on&cbPtNo=on" + socket1);
+                WebConsole("POST /conf.htm", "action=CONF" + ShippedCheckBoxes + socket1);
                 File.WriteAllText(file, shipped);
                 File.Delete(Flash.Root + "Landis/12345678.lic");
             }

@@ -630,7 +630,6 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             }
             if (!any)
                 errorString = "No DLMS meter with a serial: no licence to transfer.";
-            _log.Info("Licence transfer from the web console: {0}", errorString == string.Empty ? "done" : errorString);
             return errorString == string.Empty;
         }
 
