@@ -7,6 +7,7 @@ using Xunit;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.Dal;
+using Zenvibex.ObraNia.ChargingStation.Common.Network;
 using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.Common.Test;
 using Zenvibex.WinCE.Lcd;
@@ -35,6 +36,12 @@ namespace ChargingStation.Tests
             ChStatSettings.ReloadCurrent();
             Assert.Equal(27, ChStatSettings.Current.MaxCurrentForStation);
             Assert.Equal(settings.StationCode, ChStatSettings.Current.StationCode);
+
+            // a settings file without the certificate check option keeps the default checks
+            string file = Flash.Root + "ChargingStationSettings.xml";
+            File.WriteAllLines(file, File.ReadAllLines(file).Where(l => !l.Contains("MonitoringWSCertificateCheck")));
+            ChStatSettings.ReloadCurrent();
+            Assert.Equal(CertificateCheckEnum.NetFrameworkDefault, ChStatSettings.Current.MonitoringWSCertificateCheck);
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             LoggingLevel = ZenvibexLogger.LevelEnum.DebugZenvibex;
             DefaultCulture = "sl-SI";
             MonitoringCommunicationProtocol = CentralSystemCommProtocolEnum.Zenvibex1_0;
-            MonitoringWSCertificateCheck = CertificateCheckEnum.TrustAllCertificates;
+            MonitoringWSCertificateCheck = CertificateCheckEnum.NetFrameworkDefault;
             MonitoringCommunicationTimeoutSeconds = 20;
             AuthenticationCommTimeoutSeconds = 60;
             ProductModel = "Zenvibex G6";
