@@ -228,9 +228,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 else
                 {
                     TimeSpan timeUntilNextChange = nextScheduleChange.Value.Subtract(DateTime.Now);
-                    // The cast truncates; a gap beyond about 24.8 days exceeds int range and does
-                    // not yield a valid delay.
-                    int millisecondsUntilNextChange = (int)(timeUntilNextChange.TotalMilliseconds);
+                    // The cast truncates; a gap beyond about 24.8 days is capped at int range, so the
+                    // timer fires then and rearms for the rest.
+                    int millisecondsUntilNextChange = (int)Math.Min(timeUntilNextChange.TotalMilliseconds, int.MaxValue);
 
                     if (millisecondsUntilNextChange < 0)
                         _scheduleChangeTimer.Change(0, Timeout.Infinite);
@@ -260,7 +260,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 else
                 {
                     TimeSpan timeUntilNextChange = nextScheduleChange.Value.Subtract(DateTime.Now);
-                    int millisecondsUntilNextChange = (int)(timeUntilNextChange.TotalMilliseconds);
+                    int millisecondsUntilNextChange = (int)Math.Min(timeUntilNextChange.TotalMilliseconds, int.MaxValue);
 
                     if (millisecondsUntilNextChange < 0)
                         millisecondsUntilNextChange = 0;
