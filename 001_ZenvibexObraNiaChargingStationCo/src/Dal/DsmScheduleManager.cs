@@ -454,7 +454,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
                 if (activeSchedule == null)
                 {
-                    firstOneTime = _socketSchedules.OneTime.FirstOrDefault();
+                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     firstCyclic = _socketSchedules.Cyclic.FirstOrDefault();
                     newActive = GetEarlierSchedule(firstOneTime, firstCyclic);
                     if (newActive == null) 
@@ -464,7 +464,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 } 
                 else if (activeSchedule.ScheduleType == DsmScheduleTypeEnum.OneTime)
                 {
-                    newActive = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                    newActive = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     if (newActive == null)
                         nextScheduleChange = activeSchedule.ScheduleEnd.Value;
                     else
@@ -477,7 +477,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 }
                 else
                 {
-                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     firstCyclic = GetScheduleAfter(_socketSchedules.Cyclic, activeSchedule.ScheduleStart);
                     newActive = GetEarlierSchedule(firstOneTime, firstCyclic);
                     if (newActive == null)
