@@ -554,12 +554,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     result = union.OrderBy(s => s.ScheduleStart).ToList();
 
                     int idx = 0;
-                    // Counts leading entries while both it and the next have started. Example:
-                    // starts at 08:00, 09:00, 11:00 with now 10:00 gives idx 1, so 08:00 goes and
-                    // 09:00 stays as the one in effect.
+                    // Counts leading entries while both it and the next have started and, for a
+                    // one-time entry, it has ended. Example: starts at 08:00, 09:00, 11:00 with now
+                    // 10:00 gives idx 1, so 08:00 goes and 09:00 stays as the one in effect.
                     for (int i = 0; i < result.Count-1; ++i)
                     {
-                        if (result[i].ScheduleStart < DateTime.Now && result[i + 1].ScheduleStart < DateTime.Now)
+                        if (result[i].ScheduleStart < DateTime.Now && result[i + 1].ScheduleStart < DateTime.Now
+                            && (type == DsmScheduleTypeEnum.Cyclic || result[i].ScheduleEnd <= DateTime.Now))
                             ++idx;
                         else
                         {
