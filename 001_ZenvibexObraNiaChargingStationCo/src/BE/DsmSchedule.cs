@@ -118,8 +118,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         /// <returns></returns>
         public TimeSpan GetRemainingTimeInTimeSlot(DateTime time)
         {
-            // Outside the schedule the remaining time is zero, the same as at an exact slot
-            // boundary.
+            // Outside the schedule the remaining time is zero.
             if(time < ScheduleStart)
             {
                 return new TimeSpan();
@@ -131,10 +130,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             }
 
             TimeSpan elapsed = time.Subtract(ScheduleStart);
-            // Ceiling gives the next boundary, e.g. 37 minutes with 15-minute slots gives 45,
-            // leaving 8 minutes. Exactly on a boundary it gives zero remaining rather than a full
-            // slot.
-            int TimeSlotNumber = (int)Math.Ceiling(elapsed.TotalMinutes / TimeSlotLength);
+            // Floor plus one gives the next boundary, e.g. 37 minutes with 15-minute slots gives
+            // 45, leaving 8 minutes. Exactly on a boundary it gives a full slot, as that instant
+            // starts a new slot.
+            int TimeSlotNumber = (int)Math.Floor(elapsed.TotalMinutes / TimeSlotLength) + 1;
             DateTime nextTimeslotStart = ScheduleStart.Add(TimeSpan.FromMinutes(TimeSlotNumber * TimeSlotLength));
             TimeSpan timeLeft = nextTimeslotStart.Subtract(time);
             return timeLeft;
