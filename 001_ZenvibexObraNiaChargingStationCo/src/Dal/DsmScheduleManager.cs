@@ -228,9 +228,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 else
                 {
                     TimeSpan timeUntilNextChange = nextScheduleChange.Value.Subtract(DateTime.Now);
-                    // The cast truncates; a gap beyond about 24.8 days exceeds int range and does
-                    // not yield a valid delay.
-                    int millisecondsUntilNextChange = (int)(timeUntilNextChange.TotalMilliseconds);
+                    // The cast truncates; a gap beyond about 24.8 days is capped at int range, so the
+                    // timer fires then and rearms for the rest.
+                    int millisecondsUntilNextChange = (int)Math.Min(timeUntilNextChange.TotalMilliseconds, int.MaxValue);
 
                     if (millisecondsUntilNextChange < 0)
                         _scheduleChangeTimer.Change(0, Timeout.Infinite);
@@ -260,7 +260,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 else
                 {
                     TimeSpan timeUntilNextChange = nextScheduleChange.Value.Subtract(DateTime.Now);
-                    int millisecondsUntilNextChange = (int)(timeUntilNextChange.TotalMilliseconds);
+                    int millisecondsUntilNextChange = (int)Math.Min(timeUntilNextChange.TotalMilliseconds, int.MaxValue);
 
                     if (millisecondsUntilNextChange < 0)
                         millisecondsUntilNextChange = 0;
@@ -454,7 +454,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
                 if (activeSchedule == null)
                 {
-                    firstOneTime = _socketSchedules.OneTime.FirstOrDefault();
+                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     firstCyclic = _socketSchedules.Cyclic.FirstOrDefault();
                     newActive = GetEarlierSchedule(firstOneTime, firstCyclic);
                     if (newActive == null) 
@@ -464,7 +464,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 } 
                 else if (activeSchedule.ScheduleType == DsmScheduleTypeEnum.OneTime)
                 {
-                    newActive = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                    newActive = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     if (newActive == null)
                         nextScheduleChange = activeSchedule.ScheduleEnd.Value;
                     else
@@ -477,7 +477,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 }
                 else
                 {
-                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, activeSchedule.ScheduleStart);
+                    firstOneTime = GetScheduleAfter(_socketSchedules.OneTime, DateTime.Now);
                     firstCyclic = GetScheduleAfter(_socketSchedules.Cyclic, activeSchedule.ScheduleStart);
                     newActive = GetEarlierSchedule(firstOneTime, firstCyclic);
                     if (newActive == null)
@@ -554,12 +554,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     result = union.OrderBy(s => s.ScheduleStart).ToList();
 
                     int idx = 0;
-                    // Counts leading entries while both it and the next have started. Example:
-                    // starts at 08:00, 09:00, 11:00 with now 10:00 gives idx 1, so 08:00 goes and
-                    // 09:00 stays as the one in effect.
+                    // Counts leading entries while both it and the next have started and, for a
+                    // one-time entry, it has ended. Example: starts at 08:00, 09:00, 11:00 with now
+                    // 10:00 gives idx 1, so 08:00 goes and 09:00 stays as the one in effect.
                     for (int i = 0; i < result.Count-1; ++i)
                     {
-                        if (result[i].ScheduleStart < DateTime.Now && result[i + 1].ScheduleStart < DateTime.Now)
+                        if (result[i].ScheduleStart < DateTime.Now && result[i + 1].ScheduleStart < DateTime.Now
+                            && (type == DsmScheduleTypeEnum.Cyclic || result[i].ScheduleEnd <= DateTime.Now))
                             ++idx;
                         else
                         {
