@@ -67,6 +67,26 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
+        public void ConfiguredWelcomeScreenIsShownWhenTheDefaultCultureWasFirstLoadedByName()
+        {
+            LanguageRes.Create_en_GB();
+            string culture = "en-IE", defaultCulture = LanguageRes.DefaultCulture, welcome = "Welcome".PadRight(80);
+            File.Copy(Flash.Root + "LanguageRes/LanguageRes.en-GB.xml", Flash.Root + "LanguageRes/LanguageRes." + culture + (LanguageRes.UseSingleSocketConfiguration ? ".SS" : "") + ".xml", true);
+            LanguageRes.DefaultCulture = culture;
+            ChStatSettings.Current.WelcomeScreen = welcome;
+            try
+            {
+                LanguageRes.GetLanguage(culture);
+                Assert.Equal(welcome, LanguageRes.GetDefaultLanguage().FullLcd_WelcomeScreen);
+            }
+            finally
+            {
+                LanguageRes.DefaultCulture = defaultCulture;
+                ChStatSettings.ReloadCurrent();
+            }
+        }
+
+        [Fact]
         public void QueuedEventsSurviveAReloadFromTheFile()
         {
             string value = "survives " + Guid.NewGuid();

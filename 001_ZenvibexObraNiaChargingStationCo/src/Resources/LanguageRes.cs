@@ -159,15 +159,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Resources
                 return language;
             else
             {
-                language = GetLanguageRes(cultureName);
+                // The default culture is loaded through GetDefaultLanguage, so that it gets the
+                // configured welcome text whichever of the two loads it first.
+                language = cultureName == DefaultCulture ? null : GetLanguageRes(cultureName);
                 if (language == null)
                     language = GetDefaultLanguage();
                 else
                 {
-                    _languageResources.Add(language);
                     // Custom LCD characters are defined only when a culture is loaded from file
-                    // the first time. Later cache hits and the default-language fallback path do
-                    // not call this.
+                    // the first time. Later cache hits and the default language (whose characters
+                    // the LCD defines when it is created) do not call this.
                     LcdHelper.DefineLocalCharacters(language);
                 }
 
