@@ -87,6 +87,35 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
+        public void FullScreenTextOfTheInstallationCheckIsNotOverwrittenByTheHalfScreenTick()
+        {
+            LanguageRes.Create_en_GB();
+            LcdHelper.GetLcdTextDelegate left = LcdHelper.LeftTextMethod, right = LcdHelper.RightTextMethod;
+            LcdHelper.NewSoftwareInstallationCheckDelegate check = LcdHelper.NewSoftwareInstallationCheck;
+            int checks = 0;
+            LcdHelper.LeftTextMethod = LcdHelper.RightTextMethod = (out string text, out string culture) =>
+            {
+                text = "Socket 1 Charging 2,3kWh";
+                culture = "en-GB";
+                return ChSpotAvailabilityEnum.Charging;
+            };
+            LcdHelper.NewSoftwareInstallationCheck = () => { checks++; LcdHelper.WriteFullScreen("en-GB", "Please wait..."); };
+            try
+            {
+                LcdHelper.TurnOnHalfScreenDisplay();
+                typeof(LcdHelper).GetMethod("HalfScreenTimer_Tick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { null });
+                Assert.True(checks > 0);
+                Assert.Equal("   Please wait...   ", LcdDisplay.Current.Lines[1]);
+            }
+            finally
+            {
+                LcdHelper.LeftTextMethod = left;
+                LcdHelper.RightTextMethod = right;
+                LcdHelper.NewSoftwareInstallationCheck = check;
+            }
+        }
+
+        [Fact]
         public void QueuedEventsSurviveAReloadFromTheFile()
         {
             string value = "survives " + Guid.NewGuid();

@@ -582,7 +582,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     if (NewSoftwareInstallationCheck != null)
                     {
                         NewSoftwareInstallationCheck();
-                        // Rechecks the mode read before the delegate, not the current one.
+                        // Rechecks the mode read before the delegate; a full-screen message it
+                        // wrote is kept by the check under the lock below.
                         if (fullScreenMode)
                             return;
                     }
@@ -610,7 +611,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     lockAcquired = _lockWriting.AcquireWriterLock(Const.LongLockingWait, "HalfScreenTimer_Tick");
                     try
                     {
-                        if (NrOfChSpots > 1)
+                        // A full-screen message written since the mode was read (by the
+                        // installation check or another thread) stays; the texts are cleared as
+                        // SetInFullScreenMode does, so the next half-screen tick writes them.
+                        if (GetInFullScreenMode(lockAcquired))
+                        {
+                            _leftText = "";
+                            _rightText = "";
+                        }
+                        else if (NrOfChSpots > 1)
                         {
                             if (welcomeScreenText == "")
                                 WriteHalfScreen();
