@@ -848,6 +848,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 if (text == null || text == "")
                 {
                     LcdDisplay.Clear();
+                    _lastWrittenBytes = null;
                     OnLcdWrittenTo("");
                     return;
                 }
@@ -1025,10 +1026,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 {
                     #region Greek Character Decoding
 
-                    // Sized by character count, not byte count: every multibyte letter yields one
-                    // output code, and skipped illegal codes leave trailing zero bytes rather than
-                    // shortening the array.
-                    byte[] retCodes = new byte[utf8Text.Length];
+                    // Sized by byte count, since other multibyte characters are copied byte by
+                    // byte, and cut to the codes written but not below the character count: every
+                    // mapped letter yields one output code, and skipped illegal codes leave
+                    // trailing zero bytes rather than shortening the array.
+                    byte[] retCodes = new byte[decodedText.Length];
 
                     int j = 0;
                     for (int i = 0; i < decodedText.Length; i++)
@@ -1063,6 +1065,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                     }
 
+                    Array.Resize(ref retCodes, Math.Max(j, utf8Text.Length));
                     return retCodes;
 
                     #endregion
@@ -1070,7 +1073,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 else if (cultureName.StartsWith("it")) // Italian
                 {
                     #region Italian Character Decoding
-                    byte[] retCodes = new byte[utf8Text.Length];
+                    byte[] retCodes = new byte[decodedText.Length];
 
                     int j = 0;
                     for (int i = 0; i < decodedText.Length; i++)
@@ -1096,6 +1099,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                                     break;
                                 case 168:
                                     translatedCode = 138;
+                                    break;
+                                case 169:
+                                    translatedCode = 130;
+                                    break;
+                                case 172:
+                                    translatedCode = 141;
+                                    break;
+                                case 178:
+                                    translatedCode = 149;
+                                    break;
+                                case 185:
+                                    translatedCode = 151;
                                     break;
                                 default:
                                     translatedCode = 0;
@@ -1123,6 +1138,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                     }
 
+                    Array.Resize(ref retCodes, Math.Max(j, utf8Text.Length));
                     return retCodes;
 
                     #endregion
@@ -1130,7 +1146,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 else if (cultureName.StartsWith("de")) // German character decoding
                 {
                     #region German Character Decoding
-                    byte[] retCodes = new byte[utf8Text.Length];
+                    byte[] retCodes = new byte[decodedText.Length];
 
                     int j = 0;
                     for (int i = 0; i < decodedText.Length; i++)
@@ -1190,6 +1206,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                     }
 
+                    Array.Resize(ref retCodes, Math.Max(j, utf8Text.Length));
                     return retCodes;
 
                     #endregion
@@ -1198,7 +1215,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 {
     #region Hungarian Character Decoding
 
-                    byte[] retCodes = new byte[utf8Text.Length];
+                    byte[] retCodes = new byte[decodedText.Length];
 
                     int j = 0;
                     for (int i = 0; i < decodedText.Length; i++)
@@ -1318,6 +1335,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                     }
 
+                    Array.Resize(ref retCodes, Math.Max(j, utf8Text.Length));
                     return retCodes;
 
                     #endregion
@@ -1406,9 +1424,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     if (words[iWord].Length > 20)
                         // insert its 20 characters are start a small gap for the word
                     {
+                        // a pending line goes out first, centered as below
+                        if (partialLine.Length > 0)
+                            brokenText += partialLine.PadLeft(partialLine.Length + (20 - partialLine.Length) / 2, ' ').PadRight(20, ' ');
 
                         brokenText = brokenText + words[iWord].Substring(0, 20);
-                        partialLine = partialLine + words[iWord].Substring(20);
+                        partialLine = words[iWord].Substring(20);
 
                     }
                     else
