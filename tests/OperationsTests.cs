@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 using Zenvibex.ObraNia.ChargingStation.Common;
@@ -67,6 +68,58 @@ namespace ChargingStation.Tests
                 Assert.Contains("Set-Cookie: sessionId=", accepted);
                 Assert.Contains("name=\"generalStationId\" value=\"" + ChStatSettings.Current.StationCode + "\"", accepted);
             });
+        }
+
+        [Fact]
+        public void WebConsoleClosesTheFilesItReadsForARequest()
+        {
+            CopyWebRoot();
+            WithListener(false, port =>
+            {
+                string login = Send(port, "POST /login.htm HTTP/1.1\r\nContent-Type: application/x-www-form-urlencoded\r\n", "action=LOGIN&user=admin&password=admin");
+                string cookie = "Cookie: " + Regex.Match(login, "sessionId=[^;]*").Value + "\r\n";
+                int open = Directory.GetFiles("/proc/self/fd").Length;
+                // the folder's default page: its name comes from Default.Dat, its type from Mime.Dat
+                for (int i = 0; i < 10; i++)
+                    Assert.StartsWith("HTTP/1.1 200 OK", Send(port, "GET / HTTP/1.1\r\n" + cookie, ""));
+                Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, open + 5);
+            });
+        }
+
+        [Fact]
+        public void WebConsoleServesALogThatGrowsWhileItIsRead()
+        {
+            string log = Flash.Root + "operations/logs/growing.log", head = "first line\n";
+            File.WriteAllText(log, head);
+            // the station's logger appends a line at a time, as this writer does while the file is served
+            Thread writer = new Thread(() =>
+            {
+                byte[] line = Encoding.ASCII.GetBytes("next line\n");
+                using (FileStream appender = new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                    for (int i = 0; i < 100000; i++)
+                    {
+                        appender.Write(line, 0, line.Length);
+                        appender.Flush();
+                    }
+            });
+            writer.Start();
+            try
+            {
+                do
+                {
+                    string mimeType;
+                    byte[] content;
+                    DateTime lastModified;
+                    WebServerImpl.GetFile("/logs/operations/logs/growing.log", "growing.log", DateTime.MinValue, out mimeType, out content, out lastModified);
+                    Assert.StartsWith(head, Encoding.ASCII.GetString(content));
+                }
+                while (writer.IsAlive);
+            }
+            finally
+            {
+                writer.Join();
+                File.Delete(log);
+            }
         }
 
         [Fact]

@@ -42,7 +42,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             if (_physicalDirs == null)
             {
-                StreamReader tr;
+                StreamReader tr = null;
                 String sLine = "";
                 String sVDir = "";
                 String sPDir = "";
@@ -83,6 +83,11 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     // half-filled map.
                     _physicalDirs = null;
                 }
+                finally
+                {
+                    if (tr != null)
+                        tr.Close();
+                }
             }
 
             if (_physicalDirs != null)
@@ -103,7 +108,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// </summary>
         public static string GetTheDefaultFileName(string sLocalDirectory)
         {
-            StreamReader tr;
+            StreamReader tr = null;
             String sLine = "";
 
             try
@@ -123,6 +128,11 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             {
                 Utils.Error(_log, "An Exception Occurred : " + e.ToString());
             }
+            finally
+            {
+                if (tr != null)
+                    tr.Close();
+            }
 
             // If no listed name matched, sLine is null after the loop. Directory + null is just
             // the directory, which File.Exists reports as false, so the result is "".
@@ -139,7 +149,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// </summary>
         public static string GetMimeType(string sRequestedFile)
         {
-            StreamReader tr;
+            StreamReader tr = null;
             String sLine = "", sMimeType = "", sFileExt = "", sMimeReaded = "", sFileExtReaded ="";
 
             sRequestedFile = sRequestedFile.ToLower();
@@ -176,6 +186,11 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             catch (Exception e)
             {
                 Utils.Error(_log, "An Exception Occurred : " + e.ToString());
+            }
+            finally
+            {
+                if (tr != null)
+                    tr.Close();
             }
 
             // Needed because after a full loop without a match the variables hold the last line's
