@@ -156,7 +156,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                         CreateNewHttpServer(newClient);
 
                         bool areWeIn;
-                        lock (_httpServers)
+                        lock (_lockHttpServers)
                         {
                             areWeIn = MakeSpaceForNextServer();
                         }
@@ -275,7 +275,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     {
                         server.Disconnect(true);
                     }
-                    _listenerSocket.Close();
+                    if (_listenerSocket != null)
+                        _listenerSocket.Close();
                     GC.Collect();
                 }
             }
