@@ -165,13 +165,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations.Web
                                                                     });
 
             newMessageReceiver.Disconnected += new EventHandler(newMessageReceiver_Disconnected);
+
+            // Tracked so DisconnectAllServers can close it. The Disconnected handler removes it
+            // again, so it is added before the receiver starts and under the handler's lock.
+            lock (this)
+                _messageReceivers.Add(newMessageReceiver);
+
             WaitCallback start = new WaitCallback(newMessageReceiver.Start);
 
             ThreadPool.QueueUserWorkItem(start /* Call to the Function to Start the Thread */, new object());
-
-            // Tracked so DisconnectAllServers can close it. The Disconnected handler removes it
-            // again.
-            _messageReceivers.Add(newMessageReceiver);
         }
 
         private void newMessageReceiver_Disconnected(object sender, EventArgs e)
@@ -246,12 +248,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations.Web
 			// Null until Start has run. In that case there is nothing to disconnect or close.
 			if (_messageReceivers != null)
 			{
-				foreach (TcpIpReceiver mngr in _messageReceivers)
+				// A receiver that ends removes itself under the same lock.
+				lock (this)
 				{
-					mngr.Disconnect();
+					foreach (TcpIpReceiver mngr in _messageReceivers)
+					{
+						mngr.Disconnect();
+					}
 				}
 
-				_listenerSocket.Close();
+				// Null when Stop came before the listening thread created the socket.
+				if (_listenerSocket != null)
+					_listenerSocket.Close();
 
 				GC.Collect();
 			}
