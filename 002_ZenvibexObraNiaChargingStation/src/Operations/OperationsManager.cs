@@ -195,6 +195,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             {
                 foreach (var srv in _tcpServers)
                     srv.Stop();
+                if (_tcpServer15118 != null)
+                    _tcpServer15118.Stop();
 
                 Utils.Info(_log, "Starting web server...");
 

@@ -105,6 +105,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             {
                 _log.ErrorException("", ex);
                 iResult = 7;
+                unlockConnectorResponse.status = iResult;
+                ret = BuildSoapResponse(ResponseObjectToXml<Common.BE.UnlockConnectorResponse>(unlockConnectorResponse));
             }
             finally
             {
