@@ -95,5 +95,34 @@ namespace ChargingStation.Tests
             Assert.True(Downloader.ExtractZipFile(zip, "", "NANDFlash\\Zenvibex\\NovaInstalacija\\"));
             Assert.Equal("new version", File.ReadAllText(Flash.Root + "NovaInstalacija/operations/readme.txt"));
         }
+
+        [Fact]
+        public void InstallationLineWithAnUnsupportedTargetIsSkipped()
+        {
+            string file = Path.GetFullPath("test-InstallDetails.txt");
+            File.WriteAllLines(file, new[] { "Bootloader|9.9|boot.bin", "Operations|2.3.5.0|version.txt" });
+            InstallationDetails details = Assert.Single(InstallationDetails.ReadFromFile(file));
+            Assert.Equal(InstallationTargetEnum.Operations, details.Target);
+            Assert.Equal("2.3.5.0", details.NewVersion);
+        }
+
+        [Fact]
+        public void UnsentCallIsQueuedWhenTheLimitIsZero()
+        {
+            int max = ChStatSettings.Current.MaxUnsentWebServiceMessages;
+            ChStatSettings.Current.MaxUnsentWebServiceMessages = 0;
+            try
+            {
+                UnsentWebServiceParameters unsent = new UnsentWebServiceParameters();
+                unsent.AddToList(new OCPP1_6_HeartbeatParameters());
+                OCPP1_6_HeartbeatParameters last = new OCPP1_6_HeartbeatParameters();
+                unsent.AddToList(last);
+                Assert.Same(last, Assert.Single(unsent.List));
+            }
+            finally
+            {
+                ChStatSettings.Current.MaxUnsentWebServiceMessages = max;
+            }
+        }
     }
 }

@@ -72,10 +72,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
                             case "CFGUPDATE":
                                 newDetails.Target = InstallationTargetEnum.CfgUpdate;
                                 break;
-                            // The entry is still added, keeping the default Target value.
+                            // The line is skipped, so its file is not installed as another target.
                             default:
                                 _log.Error("Unsupported installation target: " + tokens[0]);
-                                break;
+                                continue;
                         }
                         newDetails.NewVersion = tokens[1];
                         var auxPath = tokens[2];

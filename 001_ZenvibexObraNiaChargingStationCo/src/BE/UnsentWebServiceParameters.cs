@@ -56,8 +56,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         {
             int maxCount = ChStatSettings.Current.MaxUnsentWebServiceMessages;
             // Leaves room for the new item. Example: max 100 and 100 queued removes the oldest
-            // one, ending at 100. A max of 0 or less still keeps the new item.
-            int toRemove = List.Count >= maxCount ? List.Count - (maxCount-1) : 0;
+            // one, ending at 100. A max of 0 or less keeps only the new item.
+            int toRemove = List.Count >= maxCount ? Math.Min(List.Count, List.Count - (maxCount-1)) : 0;
             if(toRemove > 0)
                 List.RemoveRange(0, toRemove);
             List.Add(p);
