@@ -138,7 +138,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     logMessage = Utils.GetWebExceptionDescription(webEx);
 
                 _log.ErrorException(logMessage, ex);
-                OnDownloadStopped((int)InstallationErrorCode.ExceptionDuringDownload, ex.ToString(), logMessage);
+                OnDownloadStopped((int)InstallationErrorCode.ExceptionDuringDownload, ex.ToString(), System.IO.Path.Combine(_downloadDir, _url.Substring(_url.LastIndexOf('/') + 1)));
             }
             finally
             {
@@ -223,6 +223,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     {
                         ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(s, fsx, buffer);
                     }
+                    s.Close();
                 }
             }
             catch (Exception ex)
