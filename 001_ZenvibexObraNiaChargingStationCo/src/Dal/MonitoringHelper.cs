@@ -335,7 +335,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     else if (ocpp1_6_authorizeParameters != null)
                     {
                         //blacklist from resend
-                        if (ocpp1_6_authorizeParameters.Result.status == AuthorizationStatus.Accepted || ocpp1_6_authorizeParameters.Result.status == AuthorizationStatus.ConcurrentTx)
+                        if (ocpp1_6_authorizeParameters.Result == null)
+                            _log.Warn("ResendTimer_Tick: OCPP1_6_AuthorizeParameters.Result is null");
+                        else if (ocpp1_6_authorizeParameters.Result.status == AuthorizationStatus.Accepted || ocpp1_6_authorizeParameters.Result.status == AuthorizationStatus.ConcurrentTx)
                             UserBlackList.Current.Remove(ocpp1_6_authorizeParameters.IdentificationType, ocpp1_6_authorizeParameters.IdTag);
                         else
                             UserBlackList.Current.Add(ocpp1_6_authorizeParameters.IdentificationType, ocpp1_6_authorizeParameters.IdTag);
@@ -1044,6 +1046,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     _eventQueue.Dispose();
                     _eventBundlingTimer.Dispose();
                     _resendTimer.Dispose();
+                    _ocppHeartbeatTimer.Dispose();
                 }
                 catch { }
             }
@@ -2245,12 +2248,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             if (float.IsNaN(meterValuekWh))
             {
                 meterValuekWhToSend = -1;
-                _log.Warn("OCPP1_6_StartTransaction received meterValuekWh=NaN. Replacing it with 0.");
+                _log.Warn("OCPP1_6_StartTransaction received meterValuekWh=NaN. Replacing it with -1.");
             }
 
             // Converts kWh to integer Wh. The cast truncates toward zero, so 12.3456 kWh becomes
             // 12345 Wh.
-            int meterValIntegerWh = (int)(meterValuekWh * 1000);
+            int meterValIntegerWh = (int)(meterValuekWhToSend * 1000);
             _log.Debug("OCPP1_6_StartTransaction(meterValue={0} Wh, wasAuthorizedOffline={1})", meterValIntegerWh, shouldQueueBehindAuthorize);
 
             OCPP1_6_StartTransactionParameters parameters = new OCPP1_6_StartTransactionParameters();
@@ -2344,11 +2347,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             if (float.IsNaN(meterValuekWh))
             {
                 meterValuekWhToSend = -1;
-                _log.Warn("OCPP1_6_StopTransaction received meterValuekWh=NaN. Replacing it with 0.");
+                _log.Warn("OCPP1_6_StopTransaction received meterValuekWh=NaN. Replacing it with -1.");
             }
 
             // Converts kWh to integer Wh. Example: 20.5 kWh becomes 20500.
-            int meterValIntegerWh = (int)(meterValuekWh * 1000);
+            int meterValIntegerWh = (int)(meterValuekWhToSend * 1000);
             _log.Debug("OCPP1_6_StopTransaction(chargingId={0}, meterValue={1} Wh, chargingEnded={2})", chargingId, meterValIntegerWh, chargingEnded);
             OCPP1_6_StopTransactionParameters parameters = new OCPP1_6_StopTransactionParameters()
             {
