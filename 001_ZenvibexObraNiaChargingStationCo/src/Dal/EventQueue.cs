@@ -79,6 +79,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             _wakeupHandle = new AutoResetEvent(false);
             _mainQueue = LoadEventsFromFile();
             HasShutDown = false;
+            _isShuttingDown = false;
             // The thread is a background thread, so it does not keep the process alive. It runs
             // one pass right away, which moves anything queued before it started.
             Thread thread = new Thread(ProcessHoldingQueue) { IsBackground = true };
@@ -91,7 +92,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         /// </summary>
         private void ProcessHoldingQueue()
         {
-            _isShuttingDown = false;
             try
             {
                 while (!_isShuttingDown)
@@ -616,6 +616,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     if (!HasShutDown)
                         _wakeupHandle.Set();
                     _wakeupHandle.Close();
+                    _timer.Dispose();
                 }
                 catch
                 {
