@@ -289,6 +289,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 DsmScheduleManager.TriggerScheduleChange("System time changed");
 
                 EventQueue.Instance.RescheduleTimer();
+                OnSystemTimeChanged();
             }
             catch (Exception e)
             {

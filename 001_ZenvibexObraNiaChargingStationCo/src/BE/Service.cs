@@ -104,6 +104,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 				}
 				List<Service> services = new List<Service>();
 				string[] subKeyNames = registryKey.GetSubKeyNames();
+				registryKey.Close();
 				foreach (string guid in subKeyNames)
 				{
 
@@ -120,9 +121,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 
 		public static Service ReadService(string guid)
 		{
+			RegistryKey registryKey = null;
 			try
 			{
-				RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("Software\\ManagedServices\\" + guid);
+				registryKey = Registry.LocalMachine.OpenSubKey("Software\\ManagedServices\\" + guid);
 				Service tempService = new Service();
 				tempService.serviceGuid = guid;
 				// A missing StartType counts as 0, so it reads back as Manual.
@@ -145,6 +147,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 			{
 
 				return null;
+			}
+			finally
+			{
+				if (registryKey != null)
+					registryKey.Close();
 			}
 		}
 

@@ -35,11 +35,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
         public void Write(string text)
         {
-            if (UseExtraLogging == false || _tw == null)
+            if (UseExtraLogging == false)
                 return;
 
             lock (_lockTextWriter)
             {
+                if (_tw == null)
+                    return;
                 _tw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text);
                 _tw.Flush();
             }
