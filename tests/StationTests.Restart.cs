@@ -133,5 +133,54 @@ namespace ChargingStation.Tests
             Thread.Sleep(1000);
             return Utils.GetProcessIds("winvnc.exe");
         }
+
+        [Fact]
+        public void Step9_AStationWithOneSocketRestartsOnASocketErrorAndWhenItsPingsFail()
+        {
+            string state = File.ReadAllText(State), languages = Flash.Root + "LanguageRes/LanguageRes.";
+            // the shipped settings without socket 2; a station with one socket reads the single-socket language files
+            string settings = Regex.Replace(File.ReadAllText(Settings).Replace("http://127.0.0.1:8090/Monitoring.asmx", _cs.Url),
+                @"\s*<ChSpotSettings>\s*<SocketCode>2</SocketCode>.*?</ChSpotSettings>", "", RegexOptions.Singleline);
+            foreach (string culture in new[] { "en-GB", "sl-SI" })
+                File.Copy(languages + culture + ".xml", languages + culture + ".SS.xml", true);
+            int from = _cs.Count, records = ShutdownRecords.Count;
+            try
+            {
+                // the socket's meter does not answer when a charge starts: the socket has errors and the station restarts
+                File.WriteAllText(Settings, settings.Replace("<AutoRebootOnSocketError>false<", "<AutoRebootOnSocketError>true<"));
+                DeviceLine.Send("meter 1 drs202m 99");
+                using (ProgramRun program = new ProgramRun())
+                {
+                    Soap.Zenvibex("StartCharging", "<request>" + Socket1 + "<UserId>101</UserId><UserIdentificationId>1101</UserIdentificationId></request>");
+                    Thread.Sleep(2000);
+                    DeviceLine.Send("car 1");
+                    DeviceLine.Send("ready 1");
+                    Assert.True(program.WaitForExit());
+                }
+                Assert.True(_cs.WaitFor("StationInRestartSequence", from));
+                Assert.True(ShutdownRecords.WaitFor(records));
+
+                // the communication watchdog's ping gets no answer: the station restarts the device
+                DeviceLine.Send("notready 1");
+                DeviceLine.Send("unplug 1");
+                File.WriteAllText(State, state);
+                File.WriteAllText(Settings, Regex.Replace(settings, "<CommunicationWatchdog>.*?</CommunicationWatchdog>", "<CommunicationWatchdog><Enabled>true</Enabled>"
+                    + "<PingAddress>203.0.113.5</PingAddress><PingInterval>1</PingInterval><RestartAfterFailedSubsequentPings>1</RestartAfterFailedSubsequentPings></CommunicationWatchdog>", RegexOptions.Singleline));
+                records = ShutdownRecords.Count;
+                using (ProgramRun program = new ProgramRun())
+                    Assert.True(program.WaitForExit());
+                Assert.True(ShutdownRecords.WaitFor(records));
+            }
+            finally
+            {
+                DeviceLine.Send("notready 1");
+                DeviceLine.Send("unplug 1");
+                DeviceLine.Send("meter 1 drs202m 11");
+                foreach (string culture in new[] { "en-GB", "sl-SI" })
+                    File.Delete(languages + culture + ".SS.xml");
+                File.WriteAllText(State, state);
+                Flash.Prepare();
+            }
+        }
     }
 }

@@ -510,7 +510,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				// if any of the sockets is ready for charging, return 'ReadyForCharging'
 				if (_chargingSpots[0].ChargingStatus == ChargingStatusEnum.NotCharging ||
-					_chargingSpots[1].ChargingStatus == ChargingStatusEnum.NotCharging)
+					(_chargingSpots.Length > 1 && _chargingSpots[1].ChargingStatus == ChargingStatusEnum.NotCharging))
 				{
 					return ChargingStatusEnum.NotCharging;
 				}
@@ -686,7 +686,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			_resetTimer = new Timer(new TimerCallback(ResetTimer_Tick), null, intervalMs, intervalMs);
 			_log.Warn("Reset timer was triggered at {0}", DateTime.Now);
 
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < _chargingSpots.Length; i++)
 			{
 				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 					_lastResetConditionsCheck[i] = DateTime.Now;
@@ -706,7 +706,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			DateTime now = DateTime.Now;
 			bool[] canReset = { false, false };
 
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < _chargingSpots.Length; i++)
 			{
 				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 				{
@@ -723,7 +723,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					canReset[i] = true;
 			}
 
-			if (canReset[0] && canReset[1])
+			if (canReset[0] && (_chargingSpots.Length == 1 || canReset[1]))
 			{
 				_log.Warn("Both spots allow reset, now executing reset on socket error!");
 				_resetTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -876,7 +876,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						if (nRouterFailedPings >= watchdog.RestartAfterFailedSubsequentPings)
 						{
 							if (!ignoreStatus.Contains(_instance._chargingSpots[0].ChargingStatus) &&
-								!ignoreStatus.Contains(_instance._chargingSpots[1].ChargingStatus))
+								(_instance._chargingSpots.Length == 1 || !ignoreStatus.Contains(_instance._chargingSpots[1].ChargingStatus)))
 							{
 								// 6. if we have n restarts, do nothing
 								if (state2.CommunicationWatchdogRestarts < 3)
@@ -2708,6 +2708,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		public int GetMaxChSpotCurrent(int chargingSpotIdx, CarPhasesEnum carPhases)
 		{
 			ChStatSettings.ChSpotSettings thisSpot = ChStatSettings.Current.ChargingSpots[chargingSpotIdx];
+
+			// a single charging spot shares the station's current with no other spot
+			if (_chargingSpots.Length == 1)
+			{
+				int maxCurrent = GetSelfishMaxChSpotCurrent(chargingSpotIdx);
+				if (carPhases == CarPhasesEnum.SinglePhase && maxCurrent > thisSpot.CustomMaxCurrentSinglePhase)
+					maxCurrent = thisSpot.CustomMaxCurrentSinglePhase;
+				return maxCurrent;
+			}
 
 			if (_selfishMaxCurrent == null)
 				_selfishMaxCurrent = new int[] { GetSelfishMaxChSpotCurrent(0), GetSelfishMaxChSpotCurrent(1) };
