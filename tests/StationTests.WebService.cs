@@ -184,22 +184,38 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step5_WebService_OcppChangeConfigurationIsReadBackByGetConfiguration()
+        public void Step5_WebService_OcppChangeConfigurationIsReadBackAndLimitsTheMaxCurrentOfACharge()
         {
+            PowerManagementTypeEnum before = ChStatSettings.Current.PowerManagementType;
+            ChStatSettings.Current.PowerManagementType = PowerManagementTypeEnum.ServiceProviderPlan;
             WithOcpp(() =>
             {
-                int before = ChStatSettings.Current.ChargingSpots[0].CustomMaxCurrentForSocket;
+                Func<int, string> changeMaxCurrent = value => Soap.Ocpp("ChangeConfiguration", "ZV0001",
+                    "<changeConfigurationRequest" + Cp + "><key>MaxChargeCurrent_Connector1</key><value>" + value + "</value></changeConfigurationRequest>");
+                int from = _cs.Count, max = ChStatSettings.Current.ChargingSpots[0].CustomMaxCurrentForSocket;
                 try
                 {
-                    Assert.Contains("<status>Accepted</status>", Soap.Ocpp("ChangeConfiguration", "ZV0001",
-                        "<changeConfigurationRequest" + Cp + "><key>MaxChargeCurrent_Connector1</key><value>16</value></changeConfigurationRequest>"));
+                    StartCardCharge("StartTransaction ZV0001: connector 1");
+                    Assert.Contains("<status>Accepted</status>", changeMaxCurrent(16));
                     Assert.Matches("<key>MaxChargeCurrent_Connector1</key>\\s*<readonly>false</readonly>\\s*<value>16</value>",
                         Soap.Ocpp("GetConfiguration", "ZV0001", "<getConfigurationRequest" + Cp + "><key>MaxChargeCurrent_Connector1</key></getConfigurationRequest>"));
+
+                    // under a service provider plan a charging profile of 20 A gets the charge no more than the 16 A configured since it started
+                    int limited = DeviceLine.Count("socket 1: max current = 16 A");
+                    Assert.Contains("<status>Accepted</status>", Soap.Ocpp("SetChargingProfile", "ZV0001", "<setChargingProfileRequest" + Cp + "><connectorId>1</connectorId><csChargingProfiles>"
+                        + "<chargingProfileId>8</chargingProfileId><chargingProfilePurpose>TxProfile</chargingProfilePurpose><chargingProfileKind>Recurring</chargingProfileKind><chargingSchedule>"
+                        + "<chargingRateUnit>A</chargingRateUnit><chargingSchedulePeriod><startPeriod>0</startPeriod><limit>20</limit></chargingSchedulePeriod></chargingSchedule>"
+                        + "</csChargingProfiles></setChargingProfileRequest>"));
+                    Assert.True(DeviceLine.Count("socket 1: max current = 16 A") > limited);
                 }
                 finally
                 {
-                    ChStatSettings.Current.ChargingSpots[0].CustomMaxCurrentForSocket = before;
+                    ChStatSettings.Current.PowerManagementType = before;
+                    changeMaxCurrent(max);
+                    Soap.Zenvibex("ClearLoadProfile", "<request></request>");
+                    PullOutCable();
                 }
+                Assert.True(_cs.WaitFor("StopTransaction ZV0001: transaction", from));
             });
         }
 

@@ -1774,6 +1774,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			else if (request.WasConfigUpdated)
 			{
 				ChStatSettings.ReloadCurrent();
+				_selfishMaxCurrent = null;
 
 				BlockingTimeBeforeReservation = new TimeSpan(0, ChStatSettings.Current.BlockingTimeBeforeReservation, 0);
 				WarningTimeBeforeReservation = new TimeSpan(0, ChStatSettings.Current.WarningTimeBeforeReservation, 0);
@@ -2404,6 +2405,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					int i = Array.IndexOf(ChStatSettings.Current.ChargingSpots, chSpot);
 					chSpot.CustomMaxCurrentForSocket = Convert.ToInt32(request.Value);
 					ChStatSettings.Current.ChargingSpots[i] = chSpot;
+					_selfishMaxCurrent = null;
 					response.Status = ConfigurationStatusEnum.Accepted;
 				}
 				else
