@@ -8,7 +8,7 @@ using Zenvibex.ObraNia.ChargingStation.Common.BE;
 
 namespace ChargingStation.Tests
 {
-    /// <summary>The running station's log files: the web console's status page and the OCPP diagnostics upload; and a refused OCPP reset.</summary>
+    /// <summary>The running station's log files: the web console's status page and the OCPP diagnostics upload over two days; and a refused OCPP reset.</summary>
     public partial class StationTests
     {
         private static readonly string TodaysLog = DateTime.Now.ToString("yyyy-MM-dd") + "-Operations.log";
@@ -31,17 +31,34 @@ namespace ChargingStation.Tests
         }
 
         [Fact]
-        public void Step5_WebService_GetDiagnosticsUploadsTheDaysLog()
+        public void Step5_WebService_GetDiagnosticsUploadsTheLogsOfTheDaysAsked()
         {
             int from = _cs.Count;
-            using (FtpServer ftp = new FtpServer())
+            // yesterday's log, from just after midnight until just before the next: from 8:00 on it lies in a range that ends today
+            string yesterday = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), log = Flash.Root + "operations/logs/" + yesterday + "-Operations.log";
+            string kept = File.Exists(log) ? File.ReadAllText(log) : null;
+            File.WriteAllText(log, yesterday + " 00:00:01.000 INFO  [1] first\r\n" + yesterday + " 23:59:59.000 INFO  [1] last\r\n");
+            try
             {
-                string answer = Soap.Ocpp("GetDiagnostics", ChStatSettings.Current.StationCode, "<getDiagnosticsRequest xmlns=\"urn://Ocpp/Cp/2015/10/\"><location>" + ftp.Location + "</location>"
-                    + "<startTime>" + XmlConvert.ToString(DateTime.Today, XmlDateTimeSerializationMode.Local) + "</startTime>"
-                    + "<stopTime>" + XmlConvert.ToString(DateTime.Today.AddDays(1).AddSeconds(-1), XmlDateTimeSerializationMode.Local) + "</stopTime></getDiagnosticsRequest>");
-                Assert.True(_cs.WaitFor("DiagnosticsStatusUploaded", from));
-                using (ZipFile zip = new ZipFile(Path.Combine(ftp.Root, "diag", Regex.Match(answer, "<fileName>(.*)</fileName>").Groups[1].Value)))
-                    Assert.NotNull(zip.GetEntry(TodaysLog));
+                using (FtpServer ftp = new FtpServer())
+                {
+                    string answer = Soap.Ocpp("GetDiagnostics", ChStatSettings.Current.StationCode, "<getDiagnosticsRequest xmlns=\"urn://Ocpp/Cp/2015/10/\"><location>" + ftp.Location + "</location>"
+                        + "<startTime>" + XmlConvert.ToString(DateTime.Today.AddDays(-1).AddHours(8), XmlDateTimeSerializationMode.Local) + "</startTime>"
+                        + "<stopTime>" + XmlConvert.ToString(DateTime.Today.AddDays(1).AddSeconds(-1), XmlDateTimeSerializationMode.Local) + "</stopTime></getDiagnosticsRequest>");
+                    Assert.True(_cs.WaitFor("DiagnosticsStatusUploaded", from));
+                    using (ZipFile zip = new ZipFile(Path.Combine(ftp.Root, "diag", Regex.Match(answer, "<fileName>(.*)</fileName>").Groups[1].Value)))
+                    {
+                        Assert.NotNull(zip.GetEntry(yesterday + "-Operations.log"));
+                        Assert.NotNull(zip.GetEntry(TodaysLog));
+                    }
+                }
+            }
+            finally
+            {
+                if (kept == null)
+                    File.Delete(log);
+                else
+                    File.WriteAllText(log, kept);
             }
         }
 

@@ -1893,6 +1893,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				lock (_lockPFC)
 				{
+					if (_prepareForCharging != null)
+						_prepareForCharging.Dispose();
 					_prepareForCharging = new PrepareForCharging(ChStatSettings.Current.PrepForChargingExpiredTime,
 																_hlcManager, this,
 																LockSocketLids, UnlockSocketLids, _requiresAuthentication);
@@ -2603,6 +2605,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						using (StreamReader sr = new StreamReader(fileStream))
 						{
 							firstRow = sr.ReadLine(); //first row
+							lastRow = firstRow;
 							while (!sr.EndOfStream)  //total rows
 								lastRow = sr.ReadLine(); //last row
 
