@@ -30,10 +30,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         {
             try
             {
-                // Picks the successful entry whose TimeSinceStarted shows the fewest elapsed
-                // milliseconds; OrderBy is stable, so on a tie the earlier list entry wins.
-                // Returns null when none succeeded.
-                Authentication auth = Authentications.Where(a => a.Status == AuthenticationStatusEnum.Success).OrderBy(a => a.TimeSinceStarted.ElapsedMilliseconds).FirstOrDefault();
+                // Picks the successful entry whose TimeSinceStarted shows the most elapsed
+                // milliseconds, the one started first; OrderByDescending is stable, so on a tie the
+                // earlier list entry wins. Returns null when none succeeded.
+                Authentication auth = Authentications.Where(a => a.Status == AuthenticationStatusEnum.Success).OrderByDescending(a => a.TimeSinceStarted.ElapsedMilliseconds).FirstOrDefault();
                 return auth;
             }
             catch (System.Exception ex)

@@ -326,6 +326,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         _socketCode, System.Convert.ToString((int)_lastContactorOutput, 2).PadLeft(8, '0'), waitingMs, reason, socketLock);
                     command = (ushort)_lastContactorOutput;
 
+                    _resetEvent.Reset();
                     success = _modbus.PresetSingleRegister(_slaveAddress, _setterRegister, command);
                     if (success == true)
                     {
@@ -340,7 +341,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 waitForFeedbackStateToChange = false;
                         }
 
-                        _resetEvent.Reset();
                         if (waitForFeedbackStateToChange == true)
                         {
                             //wait for response till timeout

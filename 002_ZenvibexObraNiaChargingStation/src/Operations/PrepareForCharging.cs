@@ -1196,7 +1196,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         /// <summary>
         /// The new value applies to the next expiry check and the next preparation start. A timer
-        /// that is already armed keeps its due time.
+        /// that is already armed keeps its due time; a check before the new limit arms it again.
         /// </summary>
         public void UpdatePrepForChargingExpiredTime(int newValue)
         {
@@ -1277,6 +1277,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                         MonitoringHelper.FlushEvents();
                     }
+                    else
+                        _pfcTimer.Change((int)(PrepForChargingExpiredTime - _startOfPFC.Elapsed).TotalMilliseconds, Timeout.Infinite);
                 }
             }
             catch (Exception e)
@@ -1535,6 +1537,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             if (!_disposed)
             {
                 _pfcTimer.Dispose();
+                _hlcTimer.Dispose();
+                _hlcManager.NewSession -= new EventHandler<HighLevelCommSessionManager.NewSessionEventArgs>(HlcManager_NewSession);
                 _disposed = true;
             }
             if (disposing)

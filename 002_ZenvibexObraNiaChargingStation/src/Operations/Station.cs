@@ -2646,7 +2646,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 							startTime = startTime.ToLocalTime();
 							endTime = endTime.ToLocalTime();
 
-							if (fileDate.Date >= startTime.Date && fileDate.Date <= endTime.Date && rowDateStart.TimeOfDay >= startTime.TimeOfDay && rowDateStart.TimeOfDay <= endTime.TimeOfDay)
+							if (fileDate.Date >= startTime.Date && fileDate.Date <= endTime.Date && rowDateEnd >= startTime && rowDateStart <= endTime)
 							{
 								_log.Info("BM: File to zip not IN time range: {0}.\r\nFile date: {1}. Server Start time: {2}. Server End time: {3}. First line start time: {4}. First line end time: {5}.", filename, fileDate, startTime, endTime, rowDateStart, rowDateEnd);
 								string entryName = filename.Substring(folderOffset); // Makes the name in zip based on the folder
@@ -3408,7 +3408,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			}
 
 			if (IsNewSoftwareInstallUnderway())
+			{
+				lock (_lockIsDownloadingSoftware)
+				{
+					_isDownloadingSoftware = false;
+				}
 				return 3;
+			}
 
 			int returnValue = 2;
 			try
