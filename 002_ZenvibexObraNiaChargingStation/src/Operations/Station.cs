@@ -510,7 +510,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				// if any of the sockets is ready for charging, return 'ReadyForCharging'
 				if (_chargingSpots[0].ChargingStatus == ChargingStatusEnum.NotCharging ||
-					_chargingSpots[1].ChargingStatus == ChargingStatusEnum.NotCharging)
+					(_chargingSpots.Length > 1 && _chargingSpots[1].ChargingStatus == ChargingStatusEnum.NotCharging))
 				{
 					return ChargingStatusEnum.NotCharging;
 				}
@@ -686,7 +686,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			_resetTimer = new Timer(new TimerCallback(ResetTimer_Tick), null, intervalMs, intervalMs);
 			_log.Warn("Reset timer was triggered at {0}", DateTime.Now);
 
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < _chargingSpots.Length; i++)
 			{
 				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 					_lastResetConditionsCheck[i] = DateTime.Now;
@@ -706,7 +706,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			DateTime now = DateTime.Now;
 			bool[] canReset = { false, false };
 
-			for (int i = 0; i < 2; i++)
+			for (int i = 0; i < _chargingSpots.Length; i++)
 			{
 				if (_chargingSpots[i].ChargingStatus == ChargingStatusEnum.NotCharging)
 				{
@@ -723,7 +723,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					canReset[i] = true;
 			}
 
-			if (canReset[0] && canReset[1])
+			if (canReset[0] && (_chargingSpots.Length == 1 || canReset[1]))
 			{
 				_log.Warn("Both spots allow reset, now executing reset on socket error!");
 				_resetTimer.Change(Timeout.Infinite, Timeout.Infinite);
@@ -876,7 +876,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						if (nRouterFailedPings >= watchdog.RestartAfterFailedSubsequentPings)
 						{
 							if (!ignoreStatus.Contains(_instance._chargingSpots[0].ChargingStatus) &&
-								!ignoreStatus.Contains(_instance._chargingSpots[1].ChargingStatus))
+								(_instance._chargingSpots.Length == 1 || !ignoreStatus.Contains(_instance._chargingSpots[1].ChargingStatus)))
 							{
 								// 6. if we have n restarts, do nothing
 								if (state2.CommunicationWatchdogRestarts < 3)
@@ -1774,6 +1774,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			else if (request.WasConfigUpdated)
 			{
 				ChStatSettings.ReloadCurrent();
+				_selfishMaxCurrent = null;
 
 				BlockingTimeBeforeReservation = new TimeSpan(0, ChStatSettings.Current.BlockingTimeBeforeReservation, 0);
 				WarningTimeBeforeReservation = new TimeSpan(0, ChStatSettings.Current.WarningTimeBeforeReservation, 0);
@@ -1892,6 +1893,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				lock (_lockPFC)
 				{
+					if (_prepareForCharging != null)
+						_prepareForCharging.Dispose();
 					_prepareForCharging = new PrepareForCharging(ChStatSettings.Current.PrepForChargingExpiredTime,
 																_hlcManager, this,
 																LockSocketLids, UnlockSocketLids, _requiresAuthentication);
@@ -2404,6 +2407,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					int i = Array.IndexOf(ChStatSettings.Current.ChargingSpots, chSpot);
 					chSpot.CustomMaxCurrentForSocket = Convert.ToInt32(request.Value);
 					ChStatSettings.Current.ChargingSpots[i] = chSpot;
+					_selfishMaxCurrent = null;
 					response.Status = ConfigurationStatusEnum.Accepted;
 				}
 				else
@@ -2601,6 +2605,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						using (StreamReader sr = new StreamReader(fileStream))
 						{
 							firstRow = sr.ReadLine(); //first row
+							lastRow = firstRow;
 							while (!sr.EndOfStream)  //total rows
 								lastRow = sr.ReadLine(); //last row
 
@@ -2641,7 +2646,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 							startTime = startTime.ToLocalTime();
 							endTime = endTime.ToLocalTime();
 
-							if (fileDate.Date >= startTime.Date && fileDate.Date <= endTime.Date && rowDateStart.TimeOfDay >= startTime.TimeOfDay && rowDateStart.TimeOfDay <= endTime.TimeOfDay)
+							if (fileDate.Date >= startTime.Date && fileDate.Date <= endTime.Date && rowDateEnd >= startTime && rowDateStart <= endTime)
 							{
 								_log.Info("BM: File to zip not IN time range: {0}.\r\nFile date: {1}. Server Start time: {2}. Server End time: {3}. First line start time: {4}. First line end time: {5}.", filename, fileDate, startTime, endTime, rowDateStart, rowDateEnd);
 								string entryName = filename.Substring(folderOffset); // Makes the name in zip based on the folder
@@ -2708,6 +2713,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		public int GetMaxChSpotCurrent(int chargingSpotIdx, CarPhasesEnum carPhases)
 		{
 			ChStatSettings.ChSpotSettings thisSpot = ChStatSettings.Current.ChargingSpots[chargingSpotIdx];
+
+			// a single charging spot shares the station's current with no other spot
+			if (_chargingSpots.Length == 1)
+			{
+				int maxCurrent = GetSelfishMaxChSpotCurrent(chargingSpotIdx);
+				if (carPhases == CarPhasesEnum.SinglePhase && maxCurrent > thisSpot.CustomMaxCurrentSinglePhase)
+					maxCurrent = thisSpot.CustomMaxCurrentSinglePhase;
+				return maxCurrent;
+			}
 
 			if (_selfishMaxCurrent == null)
 				_selfishMaxCurrent = new int[] { GetSelfishMaxChSpotCurrent(0), GetSelfishMaxChSpotCurrent(1) };
@@ -3394,7 +3408,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			}
 
 			if (IsNewSoftwareInstallUnderway())
+			{
+				lock (_lockIsDownloadingSoftware)
+				{
+					_isDownloadingSoftware = false;
+				}
 				return 3;
+			}
 
 			int returnValue = 2;
 			try
