@@ -366,10 +366,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                         "Parameters were: User id: {1} IsTemporaryUserId: {2} " +
                             "Charging Id: {3} IsTemporaryChargingId: {4} errorEventCode: {5}",
                         Socket.SocketCode,
-                        this.UserSession.UserId,
-                        this.UserSession.IsTemporaryUserId,
-                        UserSession.ChargingId,
-                        UserSession.IsTemporaryChargingId,
+                        this.UserSession?.UserId,
+                        this.UserSession?.IsTemporaryUserId,
+                        UserSession?.ChargingId,
+                        UserSession?.IsTemporaryChargingId,
                         errorEventCode);
 
                 return true;
@@ -399,10 +399,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                 Utils.Info(_log, "Socket {0}: StopCharging parameters: User id: {1} IsTemporaryUserId: {2} " +
                         "Charging Id: {3} IsTemporaryChargingId: {4} errorEventCode: {5}",
                         Socket.SocketCode,
-                        this.UserSession.UserId,
-                        this.UserSession.IsTemporaryUserId,
-                        UserSession.ChargingId,
-                        UserSession.IsTemporaryChargingId,
+                        this.UserSession?.UserId,
+                        this.UserSession?.IsTemporaryUserId,
+                        UserSession?.ChargingId,
+                        UserSession?.IsTemporaryChargingId,
                         errorEventCode);
 
                 try
@@ -419,6 +419,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
                     // The status becomes Ending and the allowed current drops to 0 before the
                     // contactor is turned off.
+                    var statusBeforeStop = this.ChargingStatus;
                     this.ChargingStatus = ChargingStatusEnum.StoppedCharging;
                     LcdHelper.WriteFullScreen(
                     CurrentLanguage.CultureName,
@@ -426,9 +427,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     this.Socket.SocketCode);
                     _modbusListener.SetMaximumAllowedCurrent(this.Socket.SocketCode, 0);
 
-                    if (this.ChargingStatus != ChargingStatusEnum.Charging && this.ChargingStatus != ChargingStatusEnum.StoppedCharging)
+                    if (statusBeforeStop != ChargingStatusEnum.Charging && statusBeforeStop != ChargingStatusEnum.StoppedCharging)
                     {
-                        _log.Warn("StopCharging() was called, but ChargingStatus was " + this.ChargingStatus);
+                        _log.Warn("StopCharging() was called, but ChargingStatus was " + statusBeforeStop);
                     }
 
                     {
@@ -522,7 +523,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
                     {
                         // Set before queuing the sender, which fills ChargingEnded only when it is
                         // still null, so the stop time is the one reported.
-                        this.UserSession.ChargingEnded = DateTime.Now;
+                        if (this.UserSession != null)
+                            this.UserSession.ChargingEnded = DateTime.Now;
 
                         // With the cable still in the car the status stays Ending and the plug-out
                         // timer limits the wait. Without it the spot becomes Available once the
@@ -655,7 +657,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
             else
                 _log.Debug("SendEndOfChargingMessage from unknown caller");
 
-            lock (_lockChargingScheduleTimerTick)
+            lock (_lockSendEndOfChargingMessage)
             {
                 // Reset on entry and Set in finally, so a waiter is released on every path,
                 // including the early returns and the unsupported-protocol throw.
@@ -743,9 +745,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
 
         public float? GetChargedAmount()
         {
-            // Null when the session has no start reading or the difference is NaN. For example,
-            // 1530.5 - 1518.2 gives 12.3.
-            if (this.UserSession.StartMeterValue == null) return null;
+            // Null when there is no session, the session has no start reading or the difference
+            // is NaN. For example, 1530.5 - 1518.2 gives 12.3.
+            if (this.UserSession == null || this.UserSession.StartMeterValue == null) return null;
 
             float chargedAmount = MeterReadingManager.LastNonNullMeterValue - this.UserSession.StartMeterValue.Value;
             if (float.IsNaN(chargedAmount)) return null;
