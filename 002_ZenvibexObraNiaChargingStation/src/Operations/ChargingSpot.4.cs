@@ -235,7 +235,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         {
                             _isWaitingForCarReady = true;
                             _log.Debug("Socket {0} _isWaitingForCarReady = true PrepareForCharging", Socket.SocketCode);
+                            // A car that got ready since the sample above was reported while the
+                            // flag was still false, so CarReadyFlagChanged did not start charging.
+                            carReady = _isCarReady;
                         }
+                        if (carReady)
+                            StartCharging_Mennekes();
                     }
                 }
                 catch (Exception ex)
@@ -269,7 +274,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 
                                 string reason = "Cable was not plugged in during PrepareForCharging_Mennekes";
                                 Contactor.TurnOff(CableLocking.Unlock, reason);
-                                ChargingStatus = ChargingStatusEnum.NotCharging;
+                                // A socket found out of order or with errors keeps that status.
+                                if (ChargingStatus != ChargingStatusEnum.OutOfOrder && ChargingStatus != ChargingStatusEnum.HasErrors)
+                                    ChargingStatus = ChargingStatusEnum.NotCharging;
                                 this.UserSession = null;
 
                                 LcdHelper.TurnOnHalfScreenDisplay();
@@ -526,7 +533,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         public void SetSinglePhaseCurrent(object objNewValue)
         {
             var newValue = (CarPhasesEnum)objNewValue;
-            UserSession.CarPhases = newValue;
+            // The phases also change while the spot holds no session, e.g. on the first value read.
+            UserSession us = UserSession;
+            if (us != null)
+                us.CarPhases = newValue;
 
             RecalculateTargetCurrent();
         }
