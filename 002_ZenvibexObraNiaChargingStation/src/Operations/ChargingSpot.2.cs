@@ -122,6 +122,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // The state goes to Finished whatever the result, so the test runs once per
                 // launch.
                 bool checking = RunSelfTest(out retVal);
+                if (!checking || _chargingStatus == ChargingStatusEnum.HasErrors)
+                  error = 1;
 
                 local = CheckingEnum.Finished;
                 break;
@@ -144,6 +146,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         {
           // An exception ends the thread with no further attempt.
           _log.ErrorException(string.Format("#{0} ChargingSpotCheck failed", _chargingSpotIndex), exc);
+          error = 1;
         }
 
         if (error > 0)
@@ -735,8 +738,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       // because when the station enters eco mode it stops detecting camble plug out until pressed F1.
       _cablePlugOutTimer.Change(-1, -1);
       // StoppedCharging becomes NotCharging and ends the session; Charging or ChargingPaused becomes
-      // StoppedCharging with StopCharging(true); EndedByStationWaitForCableUnplug becomes
-      // StoppedCharging with StopCharging(false). Other statuses are left as they are.
+      // StoppedCharging with StopCharging(true); EndedByStationWaitForCableUnplug or a wait for a car
+      // that never got ready becomes StoppedCharging with StopCharging(false). Other statuses are
+      // left as they are.
       lock (_startStopChargingLock)
       {
         if (ChargingStatus == ChargingStatusEnum.StoppedCharging)
@@ -757,7 +761,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
           ChargingStatus = ChargingStatusEnum.StoppedCharging;
           StopCharging(true);
         }
-        else if (ChargingStatus == ChargingStatusEnum.EndedByStationWaitForCableUnplug)
+        else if (ChargingStatus == ChargingStatusEnum.EndedByStationWaitForCableUnplug ||
+                 ChargingStatus == ChargingStatusEnum.WaitingForCarReady)
         {
           ChargingStatus = ChargingStatusEnum.StoppedCharging;
           StopCharging(false);
