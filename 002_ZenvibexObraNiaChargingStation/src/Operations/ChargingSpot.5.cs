@@ -78,10 +78,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 _log.Warn("StartCharging_Mennekes aborted.");
                                 return;
                             }
-                            _log.Error("_status should be WaitingForCarReady, but was: " + ChargingStatus);
+                            var invalidStatus = ChargingStatus;
+                            _log.Error("_status should be WaitingForCarReady, but was: " + invalidStatus);
                             ChargingStatus = ChargingStatusEnum.HasErrors;
                             LcdHelper.TurnOnHalfScreenDisplay();
-                            MonitoringHelper.SendEvent(EventType.ServiceSupported, Socket.SocketCode, "StartCharging_Mennekes: charging spot is in invalid state (" + ChargingStatus + ").", ChargingStatus);
+                            MonitoringHelper.SendEvent(EventType.ServiceSupported, Socket.SocketCode, "StartCharging_Mennekes: charging spot is in invalid state (" + invalidStatus + ").", ChargingStatus);
                             return;
                     }
 
@@ -137,7 +138,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (!carReady)
                         {
                             HandleCarReadyLossDuringStartCharging();
-                            isWaitingForCarReady = true;
+                            isWaitingForCarReady = ChargingStatus == ChargingStatusEnum.WaitingForCarReady;
                             return;
                         }
 
