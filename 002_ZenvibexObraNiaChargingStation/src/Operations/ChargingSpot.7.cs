@@ -231,9 +231,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // checks if the new reservation ended already
                 var cutoffTime = DateTime.Now.Subtract(Station.WaitingTimeAfterReservationStarted);
                 // A reservation with the same id has already been removed, even when the new one
-                // is rejected here or by the To check below. A From of null compares false and is
-                // accepted.
-                if (newReservation.From < cutoffTime)
+                // is rejected here or by the To check below. One without a From is rejected too,
+                // since the socket's status reads its start.
+                if (newReservation.From == null || newReservation.From < cutoffTime)
                     return false;
 
                 // checks if the new reservation ended already (should be a different error)
@@ -309,7 +309,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     if (PurgeReservationList())
                         Station.Instance.TriggerReportingTimer();
 
-                    var firstReservation = _reservations.OrderBy(r => r.From).FirstOrDefault();
+                    var firstReservation = GetFirstReservation();
 
                     if (firstReservation == null)
                     {
