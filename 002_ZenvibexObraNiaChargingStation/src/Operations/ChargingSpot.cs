@@ -557,6 +557,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     && !this._RCDAutoreclosureFinished)
             {
                 _log.Info("RCDAutoreclosure started");
+                this._RCDAutoreclosureIsRunning = true;
                 // The restart runs on its own thread because it sleeps for minutes. That keeps the
                 // Modbus listener callback that called this method from being blocked.
                 Thread t = new Thread(() =>
@@ -620,6 +621,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         else
                         {
                             _log.Info("RCD ignored as recorded after the contactor was switched on/off");
+                            this._RCDAutoreclosureIsRunning = false;
                         }
                     }
                     catch (Exception ex)
