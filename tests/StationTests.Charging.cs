@@ -7,6 +7,8 @@ using System.Threading;
 using Xunit;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
+using Zenvibex.ObraNia.ChargingStation.Common.MonitoringWS;
+using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.Operations;
 
 namespace ChargingStation.Tests
@@ -15,8 +17,131 @@ namespace ChargingStation.Tests
     public partial class StationTests
     {
         [Fact]
+        public void Step6_Charging_ACablePulledOutOfAReadyCarEndsTheChargeWithItsReport()
+        {
+            int from = _cs.Count;
+            DeviceLine.Send("car 2");
+            DeviceLine.Send("card 04A1B2C3");
+            DeviceLine.Send("ready 2");
+            Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1101", from));
+
+            // the car is no longer ready in the same poll as the cable is out: the phase change asks for a new current meanwhile
+            DeviceLine.Send("unplug 2");
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+        }
+
+        [Fact]
+        public void Step6_Charging_ACarThatGetsReadyJustAsTheStationBeginsToWaitForItCharges()
+        {
+            int from = _cs.Count, readied = 0;
+            long log = LogLength();
+            string waiting = LanguageRes.GetLanguage("en-GB").FullLcd_WaitingForCarReady;
+            // the car gets ready after the station found it not ready, before the station waits for it
+            LcdHelper.LcdWrittenHandler handler = (s, e) =>
+            {
+                if (e.FullScreenText == waiting && Interlocked.Exchange(ref readied, 1) == 0)
+                {
+                    DeviceLine.Send("ready 1");
+                    SpinWait.SpinUntil(() => LogFrom(log).Contains("#1 CarReadyFlagChanged(True)"), 5000);
+                }
+            };
+            LcdHelper.LcdWrittenTo += handler;
+            try
+            {
+                DeviceLine.Send("car 1");
+                DeviceLine.Send("card 04A1B2C3");
+                Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1 user identification 1101", from));
+                Assert.Equal(1, readied);
+            }
+            finally
+            {
+                LcdHelper.LcdWrittenTo -= handler;
+                DeviceLine.Send("notready 1");
+                Thread.Sleep(2000);
+                DeviceLine.Send("unplug 1");
+            }
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 1", from));
+        }
+
+        [Fact]
+        public void Step6_Charging_ACarReadyBeforeAnyCardIsTakenWithoutAnError()
+        {
+            long log = LogLength();
+            DeviceLine.Send("car 1");
+            DeviceLine.Send("ready 1");
+            try
+            {
+                // the car's phases change while the socket holds no session
+                Assert.True(SpinWait.SpinUntil(() => LogFrom(log).Contains("#1 RecalculateTargetCurrent") || LogFrom(log).Contains("SetSinglePhaseCurrent failed"), 5000));
+                Assert.DoesNotContain("SetSinglePhaseCurrent failed", LogFrom(log));
+            }
+            finally
+            {
+                DeviceLine.Send("unplug 1");
+            }
+        }
+
+        [Fact]
+        public void Step6_Charging_ACarThatNeverGetsReadyLeavesTheSocketFreeOnceUnplugged()
+        {
+            ChargingSpot spot = Station.Instance.GetChargingSpotBySocketCode("1");
+            DeviceLine.Send("car 1");
+            DeviceLine.Send("card 04A1B2C3");
+            Assert.True(SpinWait.SpinUntil(() => spot.IsWaitingForCarReady && !spot.IsIgnoringSocketEvents, 20000));
+
+            DeviceLine.Send("unplug 1");
+            Assert.True(SpinWait.SpinUntil(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging && spot.UserSession == null, 10000));
+            Assert.False(spot.IsWaitingForCarReady);
+        }
+
+        [Fact]
+        public void Step6_Charging_APlainStopOfAFreeSocketLeavesItAvailable()
+        {
+            ChargingSpot spot = Station.Instance.GetChargingSpotBySocketCode("2");
+            // as the contactor-off handler stops a socket outside a charge
+            Assert.True(spot.StopCharging(true));
+            Assert.Equal(ChargingStatusEnum.NotCharging, spot.ChargingStatus);
+        }
+
+        [Fact]
+        public void Step6_Charging_AfterAProtectionTripTheChargeRestartsAndEndsWithItsReport()
+        {
+            string started = "BeforeStartedCharging station ZV0001 socket 1 user identification 1101", ended = "AfterFinishedCharging station ZV0001 socket 1";
+            int from = _cs.Count;
+            // a protection trip is followed by the automatic restart, after the shipped 0 minutes
+            ChStatSettings.Current.DigitalIO.RCDAutoreclosure = true;
+            try
+            {
+                DeviceLine.Send("car 1");
+                DeviceLine.Send("card 04A1B2C3");
+                DeviceLine.Send("ready 1");
+                Assert.True(_cs.WaitFor(started, from));
+                DeviceLine.Send("rcd on");
+                Assert.True(SpinWait.SpinUntil(() => _cs.Received(from, started).Length == 2 && _cs.Received(from, ended).Length == 1, 30000));
+                DeviceLine.Send("rcd off");
+
+                // the restarted charge keeps its session: its end is reported too
+                DeviceLine.Send("notready 1");
+                Thread.Sleep(2000);
+                DeviceLine.Send("unplug 1");
+                Assert.True(SpinWait.SpinUntil(() => _cs.Received(from, ended).Length == 2, 20000));
+            }
+            finally
+            {
+                ChStatSettings.Current.DigitalIO.RCDAutoreclosure = false;
+                DeviceLine.Send("rcd off");
+                DeviceLine.Send("unplug 1");
+            }
+        }
+
+        [Fact]
         public void Step6_Charging_AReservingUserPlugsInFirstThenHoldsTheCard()
         {
+            // a reservation without a start, as the central system may send one, leaves the socket's status readable
+            ChargingSpot other = Station.Instance.GetChargingSpotBySocketCode("2");
+            other.UpdateReservation(new Reservation { ReservId = 500, SocketCode = "2", UserId = 101, To = DateTime.Now.AddHours(1) });
+            Assert.Equal(ChSpotAvailabilityEnum.Available, other.GetChSpotStatus().Status);
+
             string file = Path.Combine(_cs.Folder, "reservations.txt");
             string[] reservations = File.ReadAllLines(file);
             int from = _cs.Count;
@@ -151,6 +276,26 @@ namespace ChargingStation.Tests
                 DeviceLine.Send("notready 2");
                 DeviceLine.Send("unplug 2");
                 EnableIec15118(false);
+            }
+        }
+
+        private static string LogFile
+        {
+            get { return Flash.Root + "operations/logs/" + TodaysLog; }
+        }
+
+        private static long LogLength()
+        {
+            return new FileInfo(LogFile).Length;
+        }
+
+        /// <summary>What the station has logged from the given length of its log on.</summary>
+        private static string LogFrom(long length)
+        {
+            using (FileStream stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                stream.Seek(length, SeekOrigin.Begin);
+                return new StreamReader(stream).ReadToEnd();
             }
         }
 
