@@ -8,7 +8,6 @@ using Xunit;
 using Zenvibex.ObraNia.ChargingStation.Common;
 using Zenvibex.ObraNia.ChargingStation.Common.BE;
 using Zenvibex.ObraNia.ChargingStation.Common.MonitoringWS;
-using Zenvibex.ObraNia.ChargingStation.Common.Resources;
 using Zenvibex.ObraNia.ChargingStation.Operations;
 
 namespace ChargingStation.Tests
@@ -20,14 +19,14 @@ namespace ChargingStation.Tests
         public void Step6_Charging_ACablePulledOutOfAReadyCarEndsTheChargeWithItsReport()
         {
             int from = _cs.Count;
-            DeviceLine.Send("car 2");
-            DeviceLine.Send("card 04A1B2C3");
-            DeviceLine.Send("ready 2");
-            Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1101", from));
+            StartRemotelyOnSocket1();
+            DeviceLine.Send("car 1");
+            DeviceLine.Send("ready 1");
+            Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1 user identification 1101", from));
 
             // the car is no longer ready in the same poll as the cable is out: the phase change asks for a new current meanwhile
-            DeviceLine.Send("unplug 2");
-            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+            DeviceLine.Send("unplug 1");
+            Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 1", from));
         }
 
         [Fact]
@@ -35,7 +34,7 @@ namespace ChargingStation.Tests
         {
             int from = _cs.Count, readied = 0;
             long log = LogLength();
-            string waiting = LanguageRes.GetLanguage("en-GB").FullLcd_WaitingForCarReady;
+            string waiting = Station.Instance.CurrentLanguage.FullLcd_WaitingForCarReady;
             // the car gets ready after the station found it not ready, before the station waits for it
             LcdHelper.LcdWrittenHandler handler = (s, e) =>
             {
@@ -48,8 +47,8 @@ namespace ChargingStation.Tests
             LcdHelper.LcdWrittenTo += handler;
             try
             {
+                StartRemotelyOnSocket1();
                 DeviceLine.Send("car 1");
-                DeviceLine.Send("card 04A1B2C3");
                 Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 1 user identification 1101", from));
                 Assert.Equal(1, readied);
             }
@@ -66,18 +65,21 @@ namespace ChargingStation.Tests
         [Fact]
         public void Step6_Charging_ACarReadyBeforeAnyCardIsTakenWithoutAnError()
         {
+            ChargingSpot spot = WaitUntilSocket1IsFree();
             long log = LogLength();
             DeviceLine.Send("car 1");
             DeviceLine.Send("ready 1");
             try
             {
                 // the car's phases change while the socket holds no session
-                Assert.True(SpinWait.SpinUntil(() => LogFrom(log).Contains("#1 RecalculateTargetCurrent") || LogFrom(log).Contains("SetSinglePhaseCurrent failed"), 5000));
+                Assert.True(SpinWait.SpinUntil(() => LogFrom(log).Contains("#1 CarReadyFlagChanged(True)")
+                    && (LogFrom(log).Contains("#1 RecalculateTargetCurrent") || LogFrom(log).Contains("SetSinglePhaseCurrent failed")), 5000));
                 Assert.DoesNotContain("SetSinglePhaseCurrent failed", LogFrom(log));
             }
             finally
             {
                 DeviceLine.Send("unplug 1");
+                Assert.True(SpinWait.SpinUntil(() => !spot.Socket.IsCablePluggedInCar, 5000));
             }
         }
 
@@ -85,8 +87,8 @@ namespace ChargingStation.Tests
         public void Step6_Charging_ACarThatNeverGetsReadyLeavesTheSocketFreeOnceUnplugged()
         {
             ChargingSpot spot = Station.Instance.GetChargingSpotBySocketCode("1");
+            StartRemotelyOnSocket1();
             DeviceLine.Send("car 1");
-            DeviceLine.Send("card 04A1B2C3");
             Assert.True(SpinWait.SpinUntil(() => spot.IsWaitingForCarReady && !spot.IsIgnoringSocketEvents, 20000));
 
             DeviceLine.Send("unplug 1");
@@ -112,8 +114,8 @@ namespace ChargingStation.Tests
             ChStatSettings.Current.DigitalIO.RCDAutoreclosure = true;
             try
             {
+                StartRemotelyOnSocket1();
                 DeviceLine.Send("car 1");
-                DeviceLine.Send("card 04A1B2C3");
                 DeviceLine.Send("ready 1");
                 Assert.True(_cs.WaitFor(started, from));
                 DeviceLine.Send("rcd on");
@@ -277,6 +279,24 @@ namespace ChargingStation.Tests
                 DeviceLine.Send("unplug 2");
                 EnableIec15118(false);
             }
+        }
+
+        /// <summary>
+        /// As the central system starts a charge for user 101 (card 04A1B2C3) on socket 1, which then waits for the cable: the
+        /// station checks no card, so these tests leave the count of authentications the station allows in 30 minutes alone.
+        /// </summary>
+        private static void StartRemotelyOnSocket1()
+        {
+            WaitUntilSocket1IsFree();
+            Assert.Contains(">1</StartChargingResult>", Soap.Zenvibex("StartCharging", "<request>" + Socket1 + "<UserId>101</UserId><UserIdentificationId>1101</UserIdentificationId></request>"));
+        }
+
+        /// <summary>Socket 1 once the station has seen the cable out and ended what the last test left on it.</summary>
+        private static ChargingSpot WaitUntilSocket1IsFree()
+        {
+            ChargingSpot spot = Station.Instance.GetChargingSpotBySocketCode("1");
+            Assert.True(SpinWait.SpinUntil(() => spot.ChargingStatus == ChargingStatusEnum.NotCharging && spot.UserSession == null && !spot.Socket.IsCablePluggedInCar, 10000));
+            return spot;
         }
 
         private static string LogFile
