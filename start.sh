@@ -16,4 +16,4 @@ trap 'kill $central 2>/dev/null; stop_lines' EXIT
 echo "device commands: echo 'plug 1' > $run/devices.in (output in $run/devices.log); central system: $run/centralsystem.log"
 display=; [ -n "${DISPLAY:-}" ] || display="xvfb-run -a"
 (cd "$run" && $display env LD_PRELOAD="$repo/stubs/WinCEPaths/libwinpaths.so ${LD_PRELOAD:-}" \
-    mono "$repo/002_ZenvibexObraNiaChargingStation/bin/Debug/net48/Operations.exe")
+    mono "$repo/Operations/bin/Debug/net48/Operations.exe")
