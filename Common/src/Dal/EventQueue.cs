@@ -96,7 +96,6 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             {
                 while (!_isShuttingDown)
                 {
-                    Stopwatch stopwatch = new Stopwatch();
                     bool mainQueueLocked = true;
                     try
                     {
@@ -246,7 +245,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         {
             // The format must match LoadEventsFromFile. Each event is five "Name: value" lines
             // followed by a blank line. ChStatCode is not written.
-            string filePath = @"NANDFlash\Zenvibex\EventList.xml";
+            string filePath = Const.StationEventListPath;
             _log.Debug("EventQueue.AddEventsToFile (" + list.Count() + " events)");
             StreamWriter sw = null;
             // Append mode adds to the unsent events already in the file instead of replacing them.
@@ -290,7 +289,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         {
             #region reading actions from file
 
-            string filePath = @"NANDFlash\Zenvibex\EventList.xml";
+            string filePath = Const.StationEventListPath;
             StreamReader sw = null;
             // If the file is missing or cannot be read, the result is an empty list or the events
             // read so far.
@@ -418,7 +417,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
 
         private void DeleteEventsFile()
         {
-            string filePath = @"NANDFlash\Zenvibex\EventList.xml";
+            string filePath = Const.StationEventListPath;
             try
             {
                 if (File.Exists(filePath))
@@ -456,7 +455,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 if (_eventsCount.ContainsKey(eventType))
                 {
                     int currCount = _eventsCount[eventType];
-                    if (currCount == -1)
+                    if (currCount == EventLimitReachedWasSent)
                     {
                         // This type has reached the limit. The LimitReached event has already been 
                         // sent for it
