@@ -290,7 +290,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             #region reading actions from file
 
             string filePath = Const.StationEventListPath;
-            StreamReader sw = null;
+            StreamReader sr = null;
             // If the file is missing or cannot be read, the result is an empty list or the events
             // read so far.
             List<ChargingStationEvent> eventList = new List<ChargingStationEvent>();
@@ -299,11 +299,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             {
                 if (File.Exists(filePath))
                 {
-                    sw = File.OpenText(filePath);
+                    sr = File.OpenText(filePath);
                     string s = null;
                     var ev = new ChargingStationEvent();
                     StringBuilder eventValues = new StringBuilder(4000);
-                    while ((s = sw.ReadLine()) != null)
+                    while ((s = sr.ReadLine()) != null)
                     {
                         // A blank line closes a record. A record with no blank line after it is
                         // never added.
@@ -408,8 +408,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             }
             finally
             {
-                if (sw != null)
-                    sw.Close();
+                if (sr != null)
+                    sr.Close();
             }
             return eventList;
             #endregion
