@@ -431,13 +431,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                         }
                         else if (parameters is OCPP1_6_StopTransactionParameters)
                         {
-                            var ocpp1_5_stopTransactionParams = parameters as OCPP1_6_StopTransactionParameters;
+                            var ocpp1_6_stopTransactionParams = parameters as OCPP1_6_StopTransactionParameters;
                             // StopTransaction with temporary transactionId will be queue behind StartTransaction with temporary transactionId and both have the same "ChargingStarted" time.
 
-                            if (ocpp1_5_stopTransactionParams.IsTemporaryTransactionId && ocpp1_5_stopTransactionParams.TransactionId == temporaryChargingId)
+                            if (ocpp1_6_stopTransactionParams.IsTemporaryTransactionId && ocpp1_6_stopTransactionParams.TransactionId == temporaryChargingId)
                             {
-                                ocpp1_5_stopTransactionParams.IsTemporaryTransactionId = false;
-                                ocpp1_5_stopTransactionParams.TransactionId = realChargingId;
+                                ocpp1_6_stopTransactionParams.IsTemporaryTransactionId = false;
+                                ocpp1_6_stopTransactionParams.TransactionId = realChargingId;
                             }
                         }
                     }
