@@ -1119,9 +1119,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                 else
                 {
                     // Error 0 is OK and 8 is try-again, the same rule used on resend.
-                    if (parameters.Result.Error == 0) 
+                    if (parameters.Result.Error == (int)UserAuthOnResponseErrorEnum.OK_0)
                         UserBlackList.Current.Remove(idType, parameters.CardNumber);
-                    else if (parameters.Result.Error != 8) 
+                    else if (parameters.Result.Error != (int)UserAuthOnResponseErrorEnum.LoginFailedTryAgain_8)
                         UserBlackList.Current.Add(idType, parameters.CardNumber);
                 }
             }
