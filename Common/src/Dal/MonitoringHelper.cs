@@ -1604,7 +1604,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     OCPP1_6_BootNotificationParameters info = parameters as OCPP1_6_BootNotificationParameters;
                     DateTime centralSystemTime;
                     int heartbeatIntervalSeconds;
-                    info.Result_RegistrationStatus = proxy.BootNotification(ChStatSettings.Current.StationCode, "Zenvibex", ChStatSettings.Current.ProductModel, "", "", "2.3.4.1", "", "", "", "", out centralSystemTime, out heartbeatIntervalSeconds);
+                    info.Result_RegistrationStatus = proxy.BootNotification(ChStatSettings.Current.StationCode, "Zenvibex", ChStatSettings.Current.ProductModel, "", "", Const.SoftwareVersion, "", "", "", "", out centralSystemTime, out heartbeatIntervalSeconds);
                     _log.Debug("OCPP1_6_BootNotificationParameters heartbeat interval: {0}", heartbeatIntervalSeconds);
                     info.Result_CentralSystemTime = centralSystemTime;
                     info.Result_HeartbeatIntervalSeconds = heartbeatIntervalSeconds;
