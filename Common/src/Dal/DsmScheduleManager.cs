@@ -325,8 +325,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
         private string GetFileName(string socketCode)
         {
             var dir = @"NANDFlash\Zenvibex";
-            string fileName = dir + @"\DsmSchedule_" + socketCode + ".xml";
-            return fileName;
+            return dir + @"\DsmSchedule_" + socketCode + ".xml";
         }
 
         /// <summary>

@@ -187,8 +187,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
             DateTime now = DateTime.Now;
             DateTime midnight = now.Date.AddHours(24);
             TimeSpan ts = midnight.Subtract(now);
-            int msTillMidnight = (int)ts.TotalMilliseconds;
-            return msTillMidnight;
+            return (int)ts.TotalMilliseconds;
         }
 
         public static EventQueue Instance

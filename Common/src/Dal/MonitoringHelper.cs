@@ -2200,8 +2200,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Dal
                     _log.Warn("OCPP1_6_MeterValues: TransactionId was null.");
                 }
 
-                MeterValue[] meterValuesArray = null;
-                meterValuesArray = new MeterValue[] { new MeterValue() { timestamp = timeStamp, sampledValue = sampledValuesList.ToArray() } };
+                MeterValue[] meterValuesArray = new MeterValue[] { new MeterValue() { timestamp = timeStamp, sampledValue = sampledValuesList.ToArray() } };
 
                 // Meter values are never queued, so a failed call loses the sample.
                 WebServiceCall_OCPP1_6(new OCPP1_6_MeterValues() { ConnectorId = connectorId, TransactionId = transactionId, Values = meterValuesArray });
