@@ -1,6 +1,6 @@
 /*
  * Stand-in for coredll.dll, the Windows CE kernel library, for the four calls that
- * Common/src/Dto.cs (Utils) makes through P/Invoke: GlobalMemoryStatus, SetSystemPowerState,
+ * Common/src/Utils.cs makes through P/Invoke: GlobalMemoryStatus, SetSystemPowerState,
  * SetSystemTime and SetTimeZoneInformation.
  *
  * It never changes this machine's clock or time zone and never restarts or suspends it: each
