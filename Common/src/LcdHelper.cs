@@ -262,7 +262,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                         // The display is begun only after custom characters are created;
                         // ReinitializeLcdDisplay later calls Begin again without recreating them.
-                        _lcd.Begin(20, 4);
+                        _lcd.Begin(Const.LcdColumns, Const.LcdLines);
 
 
                         // set re-initialization timer to disitribute the start times - so that the Begin call wont happen at the same time for every spot
@@ -401,7 +401,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
             try
             {
-                LcdDisplay.Begin(20, 4);
+                LcdDisplay.Begin(Const.LcdColumns, Const.LcdLines);
 
                 //write the last stored bytes, to be consistent with what our latest Lcd status says, when the timer has ticked
                 if (_lastWrittenBytes != null)
@@ -529,7 +529,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 {
                     // Pads to 36 chars (9 columns x 4 rows) so the comparison with the cached
                     // texts and the later Substring calls always have enough characters.
-                    chSpot1Text = chSpot1Text.PadRight(_halfLcdColumns * 4, ' ');
+                    chSpot1Text = chSpot1Text.PadRight(_halfLcdColumns * Const.LcdLines, ' ');
                 }
 
 
@@ -549,7 +549,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     if (RightTextMethod != null)
                         chSpot2Availability = RightTextMethod(out chSpot2Text, out chSpot2Culture);
                 
- 			        chSpot2Text = chSpot2Text.PadRight(_halfLcdColumns * 4, ' ');
+ 			        chSpot2Text = chSpot2Text.PadRight(_halfLcdColumns * Const.LcdLines, ' ');
                         isOperationalState = isOperationalState && (chSpot2Availability == ChSpotAvailabilityEnum.Available);
 
                         if (!isSoftwareInstallationCheckNeeded)
@@ -702,8 +702,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
                 StringBuilder sb = new StringBuilder(80);
                 // Padding is repeated here because the cached texts may have been set without it.
-                _leftText = _leftText.PadRight(_halfLcdColumns * 4, ' ');
-                _rightText = _rightText.PadRight(_halfLcdColumns * 4, ' ');
+                _leftText = _leftText.PadRight(_halfLcdColumns * Const.LcdLines, ' ');
+                _rightText = _rightText.PadRight(_halfLcdColumns * Const.LcdLines, ' ');
 
 
                 // build up the texts
@@ -869,7 +869,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                     if (text.Length <= 40)
                     {
                         // mid-pad (center the text) if the text is only one (or a 1.5) line long
-                        text = text.PadLeft(text.Length + 20, ' ');
+                        text = text.PadLeft(text.Length + Const.LcdColumns, ' ');
                     }
 
                     // right-pad
@@ -902,15 +902,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
             // lcd has a line format 0x00, 0x40, 0x14, 0x54 for each first char of the row
 
-            string[] displayRows = new string[4];
-            displayRows[0] = text.Substring(0, 20);
+            string[] displayRows = new string[Const.LcdLines];
+            displayRows[0] = text.Substring(0, Const.LcdColumns);
             // Rows are taken out of order because the display's second row follows its first in
             // memory only after the third; text chars 20-39 go to address 0x14, chars 40-59 to
             // 0x40. Writing the four slices in sequence places text row 1 on screen row 2 and vice
             // versa.
-            displayRows[2] = text.Substring(20, 20);
-            displayRows[1] = text.Substring(20 * 2, 20);
-            displayRows[3] = text.Substring(20 * 3, 20);
+            displayRows[2] = text.Substring(Const.LcdColumns, Const.LcdColumns);
+            displayRows[1] = text.Substring(Const.LcdColumns * 2, Const.LcdColumns);
+            displayRows[3] = text.Substring(Const.LcdColumns * 3, Const.LcdColumns);
 
             LcdDisplay lcd = LcdDisplay;
             lcd.Clear();
@@ -1421,15 +1421,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 {
                     // A word longer than 20 chars fills its own row with its first 20 chars; the
                     // rest starts the next line unpadded.
-                    if (words[iWord].Length > 20)
+                    if (words[iWord].Length > Const.LcdColumns)
                         // insert its 20 characters are start a small gap for the word
                     {
                         // a pending line goes out first, centered as below
                         if (partialLine.Length > 0)
-                            brokenText += partialLine.PadLeft(partialLine.Length + (20 - partialLine.Length) / 2, ' ').PadRight(20, ' ');
+                            brokenText += partialLine.PadLeft(partialLine.Length + (Const.LcdColumns - partialLine.Length) / 2, ' ').PadRight(Const.LcdColumns, ' ');
 
-                        brokenText = brokenText + words[iWord].Substring(0, 20);
-                        partialLine = words[iWord].Substring(20);
+                        brokenText = brokenText + words[iWord].Substring(0, Const.LcdColumns);
+                        partialLine = words[iWord].Substring(Const.LcdColumns);
 
                     }
                     else
@@ -1443,11 +1443,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                             nextLineLength = partialLine.Length + 1 + words[iWord].Length;
 
                         // a display line, could be too big
-                        if (nextLineLength > 20)
+                        if (nextLineLength > Const.LcdColumns)
                         {
                             // if so - send the line to the output and center it
 
-                            int freeChars = 20 - partialLine.Length;
+                            int freeChars = Const.LcdColumns - partialLine.Length;
 
                             // Centers the line: e.g. a 14-char line gets 3 spaces left and 3
                             // right.
@@ -1456,7 +1456,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
 
 
                             partialLine = partialLine.PadLeft(partialLine.Length + leftPadding, ' ');
-                            partialLine = partialLine.PadRight(20, ' ');
+                            partialLine = partialLine.PadRight(Const.LcdColumns, ' ');
 
                             brokenText += partialLine;
 
@@ -1481,11 +1481,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 if (partialLine != "")
                 {
 
-                    int freeChars = 20 - partialLine.Length;
+                    int freeChars = Const.LcdColumns - partialLine.Length;
                     int leftPadding = freeChars / 2;
 
                     partialLine = partialLine.PadLeft(partialLine.Length + leftPadding, ' ');
-                    partialLine = partialLine.PadRight(20, ' ');
+                    partialLine = partialLine.PadRight(Const.LcdColumns, ' ');
 
                     brokenText += partialLine;
                 }
