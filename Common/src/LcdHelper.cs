@@ -709,30 +709,30 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
                 // build up the texts
                 ByteArray fullText = new ByteArray(80);
                 // row1
-                byte[] leftText = TranslateToLcdCodes(" |", "en-GR");
+                byte[] separator = TranslateToLcdCodes(" |", "en-GR");
                 // Each half row is 9 chars, plus the 2-char separator, plus 9 on the right, making
                 // 20 columns; four rows give 80 bytes, the ByteArray capacity.
-                byte[] leftText2 = TranslateToLcdCodes((_leftText.Substring(0, _halfLcdColumns)), _leftCulture);
+                byte[] leftText = TranslateToLcdCodes((_leftText.Substring(0, _halfLcdColumns)), _leftCulture);
                 byte[] rightText = TranslateToLcdCodes((_rightText.Substring(0, _halfLcdColumns)), _rightCulture);
-                fullText.Append(leftText2).Append(leftText).Append(rightText);
+                fullText.Append(leftText).Append(separator).Append(rightText);
 
                 // row2
-                leftText2 = TranslateToLcdCodes((_leftText.Substring(2 * _halfLcdColumns, _halfLcdColumns)), _leftCulture);
+                leftText = TranslateToLcdCodes((_leftText.Substring(2 * _halfLcdColumns, _halfLcdColumns)), _leftCulture);
                 rightText = TranslateToLcdCodes((_rightText.Substring(2 * _halfLcdColumns, _halfLcdColumns)), _rightCulture);
 
-                fullText.Append(leftText2).Append(leftText).Append(rightText);
+                fullText.Append(leftText).Append(separator).Append(rightText);
 
                 // row3
-                leftText2 = TranslateToLcdCodes((_leftText.Substring(_halfLcdColumns, _halfLcdColumns)), _leftCulture);
+                leftText = TranslateToLcdCodes((_leftText.Substring(_halfLcdColumns, _halfLcdColumns)), _leftCulture);
                 rightText = TranslateToLcdCodes((_rightText.Substring(_halfLcdColumns, _halfLcdColumns)), _rightCulture);
 
-                fullText.Append(leftText2).Append(leftText).Append(rightText);
+                fullText.Append(leftText).Append(separator).Append(rightText);
 
                 // row4
-                leftText2 = TranslateToLcdCodes((_leftText.Substring(3 * _halfLcdColumns, _halfLcdColumns)), _leftCulture);
+                leftText = TranslateToLcdCodes((_leftText.Substring(3 * _halfLcdColumns, _halfLcdColumns)), _leftCulture);
                 rightText = TranslateToLcdCodes((_rightText.Substring(3 * _halfLcdColumns, _halfLcdColumns)), _rightCulture);
 
-                fullText.Append(leftText2).Append(leftText).Append(rightText);
+                fullText.Append(leftText).Append(separator).Append(rightText);
 
 
                 // Finally, write to display
