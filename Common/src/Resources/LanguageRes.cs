@@ -242,11 +242,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Resources
                 // GetLanguage falls back to the default language when the requested file cannot be
                 // loaded, so in that case the texts checked are the default language's. The path
                 // logged below is still built from the requested culture name.
-                LanguageRes currentLanguaLanguageRes = LanguageRes.GetLanguage(culture);
+                LanguageRes currentLanguage = LanguageRes.GetLanguage(culture);
 
                 // The path is only used for the log line. Loading goes through GetLanguage and its
                 // cache, not through this path.
-                string path = GetResourcesPath(culture, currentLanguaLanguageRes.IsSingleSocketVersion);
+                string path = GetResourcesPath(culture, currentLanguage.IsSingleSocketVersion);
 
                 Utils.Debug(_log, "CheckLanguageFile " + path);
 
@@ -269,7 +269,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Resources
 
                     string text = origText.ToString();
 
-                    object currentText = info.GetGetMethod().Invoke(currentLanguaLanguageRes, null);
+                    object currentText = info.GetGetMethod().Invoke(currentLanguage, null);
 
                     // Only null counts as missing. An empty string in the file passes this check.
                     if (currentText == null)
@@ -284,13 +284,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.Resources
                     }
                 }
 
-                if (string.IsNullOrEmpty(currentLanguaLanguageRes.DecimalSeparator))
+                if (string.IsNullOrEmpty(currentLanguage.DecimalSeparator))
                 {
                     result = false;
                     Utils.Debug(_log, "DecimalSeparator is not filled in !");
                 }
 
-                if (string.IsNullOrEmpty(currentLanguaLanguageRes.ShortTimeFormat))
+                if (string.IsNullOrEmpty(currentLanguage.ShortTimeFormat))
                 {
                     result = false;
                     Utils.Debug(_log, "ShortTimeFormat is not filled in !");
