@@ -105,7 +105,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
         public int GetPublicChargerPort()
         {
             if (PublicChargerPort == 0)
-                return 8001;
+                return Const.WebServicePort;
             else
                 return PublicChargerPort;
         }
