@@ -99,9 +99,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
             FeedbackStateEnum fs;
             // Only the low three bits count. Example: 0x0F gives AllOn, 0x08 gives AllOff, 0x05
             // gives SomeOn.
-            if (((byte)(newValue & 0x07)) == 0x07)
+            if ((newValue & 0x07) == 0x07)
                 fs = FeedbackStateEnum.AllOn;
-            else if ((byte)(newValue & 0x07) == 0x00)
+            else if ((newValue & 0x07) == 0x00)
                 fs = FeedbackStateEnum.AllOff;
             else
                 fs = FeedbackStateEnum.SomeOn;
