@@ -33,10 +33,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
 
 		public int? UserId = null;
 
+		public bool UserHasReservation = false;
 		/// <summary>
 		/// Starts at 0 rather than null, unlike the other nullable readings.
 		/// </summary>
-		public bool UserHasReservation = false;
 	    public float? ChargedAmount = 0.0f;
 	    public short ReservationStatusId = 0;
 
