@@ -160,19 +160,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Common.BE
                 data.StartMeterValue = startMeterValue;
 
                 // check for slot with same socketcode and use that
-                bool allreadyUsed = false;
+                bool alreadyUsed = false;
                 for (int i = 0; i < this.CurrentChargingData.Count; i++)
                 {
                     if (this.CurrentChargingData[i].SocketCode == socketCode)
                     {
                         this.CurrentChargingData[i] = data;
-                        allreadyUsed = true;
+                        alreadyUsed = true;
                         break;
                     }
                 }
 
                 // otherwise add new
-                if (!allreadyUsed)
+                if (!alreadyUsed)
                     this.CurrentChargingData.Add(data);
 
                 WriteToFile(log);
