@@ -775,14 +775,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            long previusTime = 0;
+            long previousTime = 0;
             foreach (StopwatchEvent e in _events)
             {
-                long duration = e.Milliseconds - previusTime;
+                long duration = e.Milliseconds - previousTime;
                 sb.AppendFormat("{0} ({1}) - {2}", e.Milliseconds, duration, e.Description);
                 sb.AppendLine();
 
-                previusTime = e.Milliseconds;
+                previousTime = e.Milliseconds;
             }
 
             return sb.ToString();
