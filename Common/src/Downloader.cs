@@ -374,7 +374,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Common
             finally
             {
                 _downloadFinished = true;
-                _downloadTimer.Change(-1, -1);
+                _downloadTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _downloadTimer.Dispose();
                 if (responseStream != null)
                     responseStream.Close();
