@@ -848,7 +848,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					_log.Info("Ping {0} result:{1}", ip, didPingOk);
 
 					// 4. read current station state
-					StationState state2 = StationState.Current;
+					StationState stationState = StationState.Current;
 
 					// 5. update station state
 					if (didPingOk)
@@ -856,10 +856,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						nRouterFailedPings = 0;
 
 						// fix state if necessary
-						if (state2.CommunicationWatchdogRestarts != 0)
+						if (stationState.CommunicationWatchdogRestarts != 0)
 						{
-							state2.CommunicationWatchdogRestarts = 0;
-							state2.WriteToFile(_log);
+							stationState.CommunicationWatchdogRestarts = 0;
+							stationState.WriteToFile(_log);
 							_log.Info("CommunicationWatchdogRestarts reset to 0");
 						}
 					}
@@ -879,11 +879,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 								(_instance._chargingSpots.Length == 1 || !ignoreStatus.Contains(_instance._chargingSpots[1].ChargingStatus)))
 							{
 								// 6. if we have n restarts, do nothing
-								if (state2.CommunicationWatchdogRestarts < 3)
+								if (stationState.CommunicationWatchdogRestarts < 3)
 								{
 									nRouterFailedPings = 0;
-									state2.CommunicationWatchdogRestarts++;
-									state2.WriteToFile(_log);
+									stationState.CommunicationWatchdogRestarts++;
+									stationState.WriteToFile(_log);
 
 									// 7. we do reboot, and increase counter
 									_log.Info("Will reboot due to CommunicationWatchdogRestarts <3");
@@ -891,7 +891,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 								}
 								else
 								{
-									_log.Info("No reboot: CommunicationWatchdogRestarts = {0}", state2.CommunicationWatchdogRestarts);
+									_log.Info("No reboot: CommunicationWatchdogRestarts = {0}", stationState.CommunicationWatchdogRestarts);
 								}
 							}
 							else
@@ -969,13 +969,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 						{
 							// if one is broken, we can work around it
 							// but this is permanent error of both -> station breakdown
-							bool bothChSpotsInError = _chargingSpots[0].ChargingStatus == ChargingStatusEnum.HasErrors ||
+							bool firstChSpotInError = _chargingSpots[0].ChargingStatus == ChargingStatusEnum.HasErrors ||
 													  _chargingSpots[0].ChargingStatus == ChargingStatusEnum.OutOfOrder;
-							if (bothChSpotsInError)
+							if (firstChSpotInError)
 							{
-								bool bothChSpotsInError2 = _chargingSpots[1].ChargingStatus == ChargingStatusEnum.HasErrors ||
+								bool secondChSpotInError = _chargingSpots[1].ChargingStatus == ChargingStatusEnum.HasErrors ||
 														   _chargingSpots[1].ChargingStatus == ChargingStatusEnum.OutOfOrder;
-								if (bothChSpotsInError2)
+								if (secondChSpotInError)
 								{
 									TakeOutOfOrder("ReportingTimer determined that both sockets have errors or are out of order");
 								}
@@ -2486,9 +2486,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					{
 						throw new ApplicationException(String.Format("Could not parse url.Authority from location string", request.Location));
 					}
-					FtpClient connect = new FtpClient(location.Authority, 21, location.LocalPath, login, password);
+					FtpClient ftpClient = new FtpClient(location.Authority, 21, location.LocalPath, login, password);
 					FileInfo file = new FileInfo(zipedFileName);
-					connect.SendFiles(file);
+					ftpClient.SendFiles(file);
 					MonitoringHelper.SendEvent(EventType.DiagnosticsStatusUploaded, "", "", null);
 				}
 				else
@@ -2591,10 +2591,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		// Composes all of the above methods into the one statement.
 		private static bool CompressFolder(string path, ZipOutputStream zipStream, int folderOffset, DateTime startTime, DateTime endTime)
 		{
-			string[] ff = Directory.GetFiles(path);
+			string[] files = Directory.GetFiles(path);
 			String firstRow;
 			String lastRow;
-			foreach (String filename in ff)
+			foreach (String filename in files)
 			{
 				firstRow = "";
 				lastRow = "";
@@ -3363,8 +3363,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 				MonitoringHelper.SendEvent(EventType.CableLockingChangeRequested, socketLockingRequest.ChSocCode, message, ChargingStatus);
 
-				bool hasLidLockingChangeSuccessfully = cs.Contactor.ChangeCableLocking(socketLockingRequest.ShouldLock);
-				if (hasLidLockingChangeSuccessfully)
+				bool hasCableLockingChangeSuccessfully = cs.Contactor.ChangeCableLocking(socketLockingRequest.ShouldLock);
+				if (hasCableLockingChangeSuccessfully)
 					returnValue = 0;
 				else
 					returnValue = 3;
