@@ -1630,8 +1630,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		/// <returns>found socket</returns>
 		public ChargingSpot GetChargingSpotBySocketCode(string socketCode)
 		{
-			ChargingSpot chSpot = _chargingSpots.Where(cs => cs.Socket.SocketCode == socketCode).FirstOrDefault();
-			return chSpot;
+			return _chargingSpots.Where(cs => cs.Socket.SocketCode == socketCode).FirstOrDefault();
 		}
 
 		/// <summary>
@@ -2852,7 +2851,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 		private int GetSelfishMaxChSpotCurrent(int chSpotIdx)
 		{
 			ChStatSettings.ChSpotSettings thisSpot = ChStatSettings.Current.ChargingSpots[chSpotIdx];
-			int selfishMaxCurrent = Math.Min(thisSpot.CustomMaxCurrentForSocket, (int)thisSpot.FactoryMaxCurrentForSocket);
+			int selfishMaxCurrent = Math.Min(thisSpot.CustomMaxCurrentForSocket, thisSpot.FactoryMaxCurrentForSocket);
 			selfishMaxCurrent = Math.Min(selfishMaxCurrent, ChStatSettings.Current.MaxCurrentForStation);
 
 			_log.Debug("GetSelfishMaxChSpotCurrent({0}) = {1}", chSpotIdx, selfishMaxCurrent);
@@ -2869,8 +2868,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			{
 				ChargingSpot cs = _chargingSpots[i];
 
-				ChargingStatusEnum st = cs.ChargingStatus;
-				if (st == ChargingStatusEnum.NotCharging)
+				if (cs.ChargingStatus == ChargingStatusEnum.NotCharging)
 					cs.Socket.ChangeSocketLidLocking(Socket.LidLocking.Unlock);
 			}
 		}
@@ -3245,8 +3243,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 							}
 
 							// we make a dummy reservation which is compatible with lastly given userId
-							ChargingSpot cs1 = cs;
-							cs1.UpdateReservation(new Reservation { SocketCode = cs.Socket.SocketCode, From = DateTime.Now, To = DateTime.Now.AddSeconds(1), ReservId = 0, UserId = _prepareForCharging.OrphanUserSession.UserId });
+							cs.UpdateReservation(new Reservation { SocketCode = cs.Socket.SocketCode, From = DateTime.Now, To = DateTime.Now.AddSeconds(1), ReservId = 0, UserId = _prepareForCharging.OrphanUserSession.UserId });
 						}//if no reservation
 					}//if no socket yet
 
