@@ -3243,7 +3243,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 							}
 
 							// we make a dummy reservation which is compatible with lastly given userId
-							cs.UpdateReservation(new Reservation { SocketCode = cs.Socket.SocketCode, From = DateTime.Now, To = DateTime.Now.AddSeconds(1), ReservId = 0, UserId = _prepareForCharging.OrphanUserSession.UserId });
+							cs.UpdateReservation(new Reservation { SocketCode = cs.Socket.SocketCode, From = DateTime.Now, To = DateTime.Now.AddSeconds(1), ReservId = Const.FakeReservationId, UserId = _prepareForCharging.OrphanUserSession.UserId });
 						}//if no reservation
 					}//if no socket yet
 
@@ -3416,7 +3416,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 			int returnValue = 2;
 			try
 			{
-				Downloader downloader = new Downloader(queueSwInstallRequest.Url, "NANDFlash\\Zenvibex\\NovaInstalacija\\");
+				Downloader downloader = new Downloader(queueSwInstallRequest.Url, Const.ZipDownloadFolder);
 				downloader.DownloadStopped += new Downloader.DownloadStoppedHandler(Downloader_DownloadStopped);
 				returnValue = downloader.BeginZipDownload();
 
@@ -3451,7 +3451,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 				{
 					Utils.Info(_log, "Download finished!");
 
-					string detailsFileName = Path.Combine("NANDFlash\\Zenvibex\\NovaInstalacija\\", "InstallDetails.txt");
+					string detailsFileName = Path.Combine(Const.ZipDownloadFolder, "InstallDetails.txt");
 					StationState.Current.SwInstallation.Details = InstallationDetails.ReadFromFile(detailsFileName);
 
 					if (StationState.Current.SwInstallation.Details == null || StationState.Current.SwInstallation.Details.Count == 0)
