@@ -3387,7 +3387,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
 		#endregion
 
-		#region #634#
+		#region Software Installation
 
 		/// <summary>
 		/// Starts downloading new software.
