@@ -489,7 +489,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     {
                         // in Amperes
                         // convert to power in kW
-                        fLimit = (fLimit * 230 /*phase voltage */) / 1000.0f;
+                        fLimit = (fLimit * Const.GridVoltage) / 1000.0f;
                         // if three phase -> x3
                         if (ChStatSettings.Current.ChargingSpots[setChargingProfileRequest.connectorId - 1].IsChargingPowerThreePhase)
                         {
@@ -784,8 +784,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             RemoteGetDiagnosticsResponse remoteGetDiagnosticsResponse = new RemoteGetDiagnosticsResponse();
 
-            string strDateTime = Convert.ToString(DateTime.UtcNow.ToString()).Replace('/', '-').Replace(":", "");
-            string zipedFileName = string.Format("NANDFlash\\Zenvibex\\logs-{0}.zip", strDateTime);
+            string strDateTime = DateTime.UtcNow.ToString().Replace('/', '-').Replace(":", "");
+            string zipedFileName = string.Format(Const.ZippedLogs, strDateTime);
 
             ThreadStart myThreadStart = delegate()
             {
