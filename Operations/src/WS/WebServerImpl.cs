@@ -17,7 +17,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
     static class WebServerImpl
     {
         #region Constants
-        public const string MyWebServerRoot = @"NANDFlash\Zenvibex\operations\wwwroot\";
+        public const string MyWebServerRoot = Const.ZenvibexWebServerRoot;
 
         #endregion
 
@@ -626,7 +626,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     // the root), into a link below the "/logs/" virtual directory.
                     // "\nandflash\zenvibex\logs\a.txt" becomes "\logs\a.txt", then "logs/a.txt",
                     // and finally the href "/logs/logs/a.txt".
-                    string path = ReplaceString(file.FullName.Substring(Directory.GetCurrentDirectory().Length), @"NANDFlash\Zenvibex\", "", StringComparison.InvariantCultureIgnoreCase);
+                    string path = ReplaceString(file.FullName.Substring(Directory.GetCurrentDirectory().Length), Const.ProgramFiles, "", StringComparison.InvariantCultureIgnoreCase);
 
                     string htmlpath = path.Replace(@"\", @"/");
 
