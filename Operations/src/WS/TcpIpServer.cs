@@ -22,7 +22,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// 30 * 60 * 1000 = 1,800,000 ms. Used both as the timer period and as the idle limit
         /// before the cleanup drops a server.
         /// </summary>
-        private const Int32 CleanupInterval = 30 * 60 * 1000;  // 30 minutes
+        private const Int32 CleanupInterval = 30 * 60 * Operations.StationConstants.MS_IN_SEC;  // 30 minutes
         private const Int32 MaxHttpServers = 20;
 
         private List<HttpServer> _httpServers;
@@ -97,8 +97,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             {
                 _serverPort = serverPort;
                 _httpServers = new List<HttpServer>();
-                ThreadStart starter = StartToListen;
-                _listeningThread = new Thread(starter);
+                _listeningThread = new Thread(StartToListen);
                 _listeningThread.IsBackground = true;
                 _listeningThread.Start();
             }
