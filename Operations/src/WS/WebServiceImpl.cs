@@ -95,8 +95,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             try
             {
 
-                var request1 = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.ChSocCode, ChStatCode = unlockConnectorRequest.ChStatCode, ShouldLock = false };
-                iResult = Station.Instance.PerformCableLocking(request1);
+                var lockingRequest = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.ChSocCode, ChStatCode = unlockConnectorRequest.ChStatCode, ShouldLock = false };
+                iResult = Station.Instance.PerformCableLocking(lockingRequest);
                 unlockConnectorResponse.status = iResult;
                 ret = BuildSoapResponse(ResponseObjectToXml<Common.BE.UnlockConnectorResponse>(unlockConnectorResponse));
 
@@ -292,8 +292,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             // unlocking of the cable
             if (!isErrorUnlock)
             {
-                var request1 = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.connectorId.ToString(), ChStatCode = ChStatSettings.Current.StationCode, ShouldLock = false };
-                int iResult = Station.Instance.PerformCableLocking(request1);
+                var lockingRequest = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.connectorId.ToString(), ChStatCode = ChStatSettings.Current.StationCode, ShouldLock = false };
+                int iResult = Station.Instance.PerformCableLocking(lockingRequest);
                 unlockConnectorResponse.status = (iResult == 0) ? UnlockStatus.Unlocked : UnlockStatus.UnlockFailed;
             }
 
@@ -1011,8 +1011,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             string filename = "winCeVncServer\\winvnc.exe";
 
-            Process hdnVncRestart = Common.Utils.CreateProcess(_log, filename, "");
-            bool bResult = hdnVncRestart.Start();
+            Process vncProcess = Common.Utils.CreateProcess(_log, filename, "");
+            bool bResult = vncProcess.Start();
             if (bResult)
             {
                 iRetVal = 0;
