@@ -54,9 +54,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             }
 
             int retVal = Station.Instance.RemoteStopCharging_Zenvibex(stopChargingRequest);
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -175,8 +173,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteStopTransactionResponse.Status = RemoteStartStopStatusEnum.Rejected;
 
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<RemoteStopTransactionResponse>(remoteStopTransactionResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<RemoteStopTransactionResponse>(remoteStopTransactionResponse));
         }
 
         /// <summary>
@@ -210,9 +207,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                                                               startChargingRequest.ChSocCode,
                                                               startChargingRequest.UiCulture, startChargingRequest.Name,
                                                               startChargingRequest.UserId, "", startChargingRequest.UserIdentificationId);
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -252,9 +247,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteStartTransactionResponse.Status = RemoteStartStopStatusEnum.Accepted;
 
 
-            string strResult = BuildSoapResponse(ResponseObjectToXml<RemoteStartTransactionResponse>(remoteStartTransactionResponse));
-            
-            return strResult;
+            return BuildSoapResponse(ResponseObjectToXml<RemoteStartTransactionResponse>(remoteStartTransactionResponse));
         }
 
         /// <summary>
@@ -297,8 +290,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 unlockConnectorResponse.status = (iResult == 0) ? UnlockStatus.Unlocked : UnlockStatus.UnlockFailed;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<Ocpp.ChargePointService.UnlockConnectorResponse>(unlockConnectorResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<Ocpp.ChargePointService.UnlockConnectorResponse>(unlockConnectorResponse));
         }
 
 
@@ -352,8 +344,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 clearChargingProfileResponse.status = ClearChargingProfileStatus.Accepted;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<ClearChargingProfileResponse>(clearChargingProfileResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<ClearChargingProfileResponse>(clearChargingProfileResponse));
         }
 
         /// <summary>
@@ -520,8 +511,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 setChargingProfileResponse.status = ChargingProfileStatus.Accepted;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<SetChargingProfileResponse>(setChargingProfileResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<SetChargingProfileResponse>(setChargingProfileResponse));
         }
 
         /// <summary>
@@ -553,9 +543,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.TakeOutOfOperation(takeOutOfOperationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -587,9 +575,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PutInOperation(putInOperationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -621,9 +607,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.RestartStation(restartStationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -889,9 +873,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.SetLoadProfile(schedules);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
@@ -927,9 +909,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.ClearLoadProfiles(socket, scheduleId);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -958,9 +938,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.QueueSwInstall(queueSwInstallRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
@@ -990,9 +968,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             doc.RemoveChild(doc.FirstChild);
             string innerXml = doc.FirstChild.InnerXml;
 
-            string ret = BuildXmlResponse(soapAction, innerXml);
-
-            return ret;
+            return BuildXmlResponse(soapAction, innerXml);
         }
 
 
@@ -1024,9 +1000,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 Common.Utils.Info(_log, "Couldn't start process " + filename);
             }
 
-            string ret = BuildXmlResponse(soapAction, iRetVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, iRetVal.ToString());
         }
 
         /// <summary>
@@ -1058,9 +1032,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PerformSocketLidLocking(lidLockingRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
@@ -1093,9 +1065,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PerformCableLocking(cableLockingRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -1110,11 +1080,9 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             string dataTemplate = "<{0}Response xmlns=\"{1}\"><{0}Result>{2}</{0}Result></{0}Response>";
             string envelopeFooter = "</soap:Body></soap:Envelope>";
 
-            string ret = envelopeHeader
+            return envelopeHeader
                          + string.Format(dataTemplate, soapAction, wsNamespace, data)
                          + envelopeFooter;
-
-            return ret;
         }
 
         private static string BuildSoapResponse(string xmlResponse)
