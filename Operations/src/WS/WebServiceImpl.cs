@@ -690,8 +690,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteGetConfigurationRequest = new RemoteGetConfigurationRequest();
             }
 
-            RemoteGetConfigurationResponse remoteGetConfigurationResponse = new RemoteGetConfigurationResponse();
-            remoteGetConfigurationResponse = Station.Instance.GetConfiguration(remoteGetConfigurationRequest);
+            RemoteGetConfigurationResponse remoteGetConfigurationResponse = Station.Instance.GetConfiguration(remoteGetConfigurationRequest);
 
 
 
@@ -728,8 +727,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 throw new ApplicationException("Request format is invalid.", ex);
             }
 
-            RemoteChangeConfigurationResponse remoteChangeConfigurationResponse = new RemoteChangeConfigurationResponse();
-            remoteChangeConfigurationResponse = Station.Instance.ChangeConfiguration(remoteChangeConfigurationRequest);
+            RemoteChangeConfigurationResponse remoteChangeConfigurationResponse = Station.Instance.ChangeConfiguration(remoteChangeConfigurationRequest);
 
 
 
