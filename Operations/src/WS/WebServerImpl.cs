@@ -340,9 +340,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
         public static DetailedStationReport GetStationReport()
         {
-            DetailedStationReport report = Station.Instance.CreateReportForWebConsole();
-
-            return report;
+            return Station.Instance.CreateReportForWebConsole();
         }
 
         /// <summary>
