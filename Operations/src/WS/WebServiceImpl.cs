@@ -614,7 +614,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// Performs reset == restart by OCPP
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         /// 
         public static string OcppReset(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
@@ -667,7 +667,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// GetConfiguration WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppGetConfiguration(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -704,7 +704,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// ChangeConfiguration WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppChangeConfiguration(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -741,7 +741,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// GetDiagnostics WS method for the station. Directs to a different Thred a class that messures all the statisitics 
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppGetDiagnostics(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -810,7 +810,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// UpdateFirmware WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppUpdateFirmware(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -848,7 +848,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// <summary>
         /// Set load profiles for the station
         /// </summary>
-        /// <param name="request"></param>
+        /// <param name="soapAction"></param>
+        /// <param name="soapActionNode"></param>
         internal static string SetLoadProfile(string soapAction, System.Xml.XmlNode soapActionNode)
         {
             XmlNode request = soapActionNode.FirstChild;
@@ -878,7 +879,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// <summary>
         /// Clear load profiles for the station
         /// </summary>
-        /// <param name="request"></param>
+        /// <param name="soapAction"></param>
+        /// <param name="soapActionNode"></param>
         internal static string ClearLoadProfile(string soapAction, System.Xml.XmlNode soapActionNode)
         {
             XmlNode request = soapActionNode.FirstChild;
