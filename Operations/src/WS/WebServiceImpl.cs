@@ -54,9 +54,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             }
 
             int retVal = Station.Instance.RemoteStopCharging_Zenvibex(stopChargingRequest);
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -95,8 +93,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             try
             {
 
-                var request1 = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.ChSocCode, ChStatCode = unlockConnectorRequest.ChStatCode, ShouldLock = false };
-                iResult = Station.Instance.PerformCableLocking(request1);
+                var lockingRequest = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.ChSocCode, ChStatCode = unlockConnectorRequest.ChStatCode, ShouldLock = false };
+                iResult = Station.Instance.PerformCableLocking(lockingRequest);
                 unlockConnectorResponse.status = iResult;
                 ret = BuildSoapResponse(ResponseObjectToXml<Common.BE.UnlockConnectorResponse>(unlockConnectorResponse));
 
@@ -175,8 +173,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteStopTransactionResponse.Status = RemoteStartStopStatusEnum.Rejected;
 
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<RemoteStopTransactionResponse>(remoteStopTransactionResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<RemoteStopTransactionResponse>(remoteStopTransactionResponse));
         }
 
         /// <summary>
@@ -210,9 +207,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                                                               startChargingRequest.ChSocCode,
                                                               startChargingRequest.UiCulture, startChargingRequest.Name,
                                                               startChargingRequest.UserId, "", startChargingRequest.UserIdentificationId);
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -252,9 +247,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteStartTransactionResponse.Status = RemoteStartStopStatusEnum.Accepted;
 
 
-            string strResult = BuildSoapResponse(ResponseObjectToXml<RemoteStartTransactionResponse>(remoteStartTransactionResponse));
-            
-            return strResult;
+            return BuildSoapResponse(ResponseObjectToXml<RemoteStartTransactionResponse>(remoteStartTransactionResponse));
         }
 
         /// <summary>
@@ -292,13 +285,12 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             // unlocking of the cable
             if (!isErrorUnlock)
             {
-                var request1 = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.connectorId.ToString(), ChStatCode = ChStatSettings.Current.StationCode, ShouldLock = false };
-                int iResult = Station.Instance.PerformCableLocking(request1);
+                var lockingRequest = new SocketLockingRequest() { ChSocCode = unlockConnectorRequest.connectorId.ToString(), ChStatCode = ChStatSettings.Current.StationCode, ShouldLock = false };
+                int iResult = Station.Instance.PerformCableLocking(lockingRequest);
                 unlockConnectorResponse.status = (iResult == 0) ? UnlockStatus.Unlocked : UnlockStatus.UnlockFailed;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<Ocpp.ChargePointService.UnlockConnectorResponse>(unlockConnectorResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<Ocpp.ChargePointService.UnlockConnectorResponse>(unlockConnectorResponse));
         }
 
 
@@ -352,8 +344,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 clearChargingProfileResponse.status = ClearChargingProfileStatus.Accepted;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<ClearChargingProfileResponse>(clearChargingProfileResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<ClearChargingProfileResponse>(clearChargingProfileResponse));
         }
 
         /// <summary>
@@ -489,7 +480,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                     {
                         // in Amperes
                         // convert to power in kW
-                        fLimit = (fLimit * 230 /*phase voltage */) / 1000.0f;
+                        fLimit = (fLimit * Const.GridVoltage) / 1000.0f;
                         // if three phase -> x3
                         if (ChStatSettings.Current.ChargingSpots[setChargingProfileRequest.connectorId - 1].IsChargingPowerThreePhase)
                         {
@@ -520,8 +511,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 setChargingProfileResponse.status = ChargingProfileStatus.Accepted;
             }
 
-            string ret = BuildSoapResponse(ResponseObjectToXml<SetChargingProfileResponse>(setChargingProfileResponse));
-            return ret;
+            return BuildSoapResponse(ResponseObjectToXml<SetChargingProfileResponse>(setChargingProfileResponse));
         }
 
         /// <summary>
@@ -553,9 +543,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.TakeOutOfOperation(takeOutOfOperationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -587,9 +575,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PutInOperation(putInOperationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -621,16 +607,14 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.RestartStation(restartStationRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
         /// Performs reset == restart by OCPP
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         /// 
         public static string OcppReset(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
@@ -683,7 +667,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// GetConfiguration WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppGetConfiguration(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -706,8 +690,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 remoteGetConfigurationRequest = new RemoteGetConfigurationRequest();
             }
 
-            RemoteGetConfigurationResponse remoteGetConfigurationResponse = new RemoteGetConfigurationResponse();
-            remoteGetConfigurationResponse = Station.Instance.GetConfiguration(remoteGetConfigurationRequest);
+            RemoteGetConfigurationResponse remoteGetConfigurationResponse = Station.Instance.GetConfiguration(remoteGetConfigurationRequest);
 
 
 
@@ -721,7 +704,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// ChangeConfiguration WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppChangeConfiguration(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -744,8 +727,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 throw new ApplicationException("Request format is invalid.", ex);
             }
 
-            RemoteChangeConfigurationResponse remoteChangeConfigurationResponse = new RemoteChangeConfigurationResponse();
-            remoteChangeConfigurationResponse = Station.Instance.ChangeConfiguration(remoteChangeConfigurationRequest);
+            RemoteChangeConfigurationResponse remoteChangeConfigurationResponse = Station.Instance.ChangeConfiguration(remoteChangeConfigurationRequest);
 
 
 
@@ -759,7 +741,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// GetDiagnostics WS method for the station. Directs to a different Thred a class that messures all the statisitics 
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppGetDiagnostics(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -784,8 +766,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             RemoteGetDiagnosticsResponse remoteGetDiagnosticsResponse = new RemoteGetDiagnosticsResponse();
 
-            string strDateTime = Convert.ToString(DateTime.UtcNow.ToString()).Replace('/', '-').Replace(":", "");
-            string zipedFileName = string.Format("NANDFlash\\Zenvibex\\logs-{0}.zip", strDateTime);
+            string strDateTime = DateTime.UtcNow.ToString().Replace('/', '-').Replace(":", "");
+            string zipedFileName = string.Format(Const.ZippedLogs, strDateTime);
 
             ThreadStart myThreadStart = delegate()
             {
@@ -828,7 +810,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// UpdateFirmware WS method for the station
         /// </summary>
         /// <param name="soapAction"></param>
-        /// <param name="soapActionNode"></param>
+        /// <param name="soapBodyActionNode"></param>
         /// <param name="chargeBoxIdentity"></param>
         public static string OcppUpdateFirmware(string soapAction, System.Xml.XmlNode soapBodyActionNode, string chargeBoxIdentity)
         {
@@ -866,7 +848,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
         /// <summary>
         /// Set load profiles for the station
         /// </summary>
-        /// <param name="request"></param>
+        /// <param name="soapAction"></param>
+        /// <param name="soapActionNode"></param>
         internal static string SetLoadProfile(string soapAction, System.Xml.XmlNode soapActionNode)
         {
             XmlNode request = soapActionNode.FirstChild;
@@ -889,16 +872,15 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.SetLoadProfile(schedules);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
         /// <summary>
         /// Clear load profiles for the station
         /// </summary>
-        /// <param name="request"></param>
+        /// <param name="soapAction"></param>
+        /// <param name="soapActionNode"></param>
         internal static string ClearLoadProfile(string soapAction, System.Xml.XmlNode soapActionNode)
         {
             XmlNode request = soapActionNode.FirstChild;
@@ -927,9 +909,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.ClearLoadProfiles(socket, scheduleId);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -958,9 +938,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.QueueSwInstall(queueSwInstallRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
@@ -990,9 +968,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             doc.RemoveChild(doc.FirstChild);
             string innerXml = doc.FirstChild.InnerXml;
 
-            string ret = BuildXmlResponse(soapAction, innerXml);
-
-            return ret;
+            return BuildXmlResponse(soapAction, innerXml);
         }
 
 
@@ -1011,8 +987,8 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             string filename = "winCeVncServer\\winvnc.exe";
 
-            Process hdnVncRestart = Common.Utils.CreateProcess(_log, filename, "");
-            bool bResult = hdnVncRestart.Start();
+            Process vncProcess = Common.Utils.CreateProcess(_log, filename, "");
+            bool bResult = vncProcess.Start();
             if (bResult)
             {
                 iRetVal = 0;
@@ -1024,9 +1000,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
                 Common.Utils.Info(_log, "Couldn't start process " + filename);
             }
 
-            string ret = BuildXmlResponse(soapAction, iRetVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, iRetVal.ToString());
         }
 
         /// <summary>
@@ -1058,9 +1032,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PerformSocketLidLocking(lidLockingRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
 
@@ -1093,9 +1065,7 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
 
             int retVal = Station.Instance.PerformCableLocking(cableLockingRequest);
 
-            string ret = BuildXmlResponse(soapAction, retVal.ToString());
-
-            return ret;
+            return BuildXmlResponse(soapAction, retVal.ToString());
         }
 
         /// <summary>
@@ -1110,11 +1080,9 @@ namespace Zenvibex.ObraNia.ChargingStation.WS
             string dataTemplate = "<{0}Response xmlns=\"{1}\"><{0}Result>{2}</{0}Result></{0}Response>";
             string envelopeFooter = "</soap:Body></soap:Envelope>";
 
-            string ret = envelopeHeader
+            return envelopeHeader
                          + string.Format(dataTemplate, soapAction, wsNamespace, data)
                          + envelopeFooter;
-
-            return ret;
         }
 
         private static string BuildSoapResponse(string xmlResponse)
