@@ -720,7 +720,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             LanguageRes.Create_en_GB();
         }
 
-        private void mnuLockCableSoc1(object sender, EventArgs e)
+        private void mnuUnlockCableSoc1_Click(object sender, EventArgs e)
         {
             // ShouldLock is false, so this requests unlocking of socket "1", which matches the
             // menu text "UnlockCable".
@@ -733,7 +733,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             int err = Station.Instance.PerformCableLocking(locking);
         }
 
-        private void mnuSelfCheckSoc1(object sender, EventArgs e)
+        private void mnuSelfCheckSoc1_Click(object sender, EventArgs e)
         {
             byte feedbackValue = Station.Instance.StartSelfTest("1");
             // The feedback byte is shown as 8 binary digits. For example, 5 is shown as
@@ -741,7 +741,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             MessageBox.Show(Convert.ToString(feedbackValue, 2).PadLeft(8, '0'), "SelfTest feedbacks");
         }
 
-        private void btnShowCharCapabilities(object sender, EventArgs e)
+        private void btnShowCharCapabilities_Click(object sender, EventArgs e)
         {
             LcdHelper.ShowCharacterCapabilities();
         }
@@ -750,25 +750,25 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// C1 uses charging spot 0 and C2 uses spot 1. All four items pass CableLocking.Unlock, for
         /// both on and off.
         /// </summary>
-        private void menuItem8_Click(object sender, EventArgs e)
+        private void mnuContactor1On_Click(object sender, EventArgs e)
         {
             Contactor contactor = Station.Instance._chargingSpots[0].Contactor;
             bool error = contactor.TurnOn(CableLocking.Unlock, "Contactor1_On_Click");
         }
 
-        private void menuItem9_Click(object sender, EventArgs e)
+        private void mnuContactor1Off_Click(object sender, EventArgs e)
         {
             Contactor contactor = Station.Instance._chargingSpots[0].Contactor;
             bool error = contactor.TurnOff(CableLocking.Unlock, "Contactor1_Off_Click");
         }
 
-        private void menuItem10_Click(object sender, EventArgs e)
+        private void mnuContactor2On_Click(object sender, EventArgs e)
         {
             Contactor contactor = Station.Instance._chargingSpots[1].Contactor;
             bool error = contactor.TurnOn(CableLocking.Unlock, "Contactor2_On_Click");
         }
 
-        private void menuItem11_Click(object sender, EventArgs e)
+        private void mnuContactor2Off_Click(object sender, EventArgs e)
         {
             Contactor contactor = Station.Instance._chargingSpots[1].Contactor;
             bool error = contactor.TurnOff(CableLocking.Unlock, "Contactor2_Off_Click");
@@ -824,15 +824,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private System.Windows.Forms.MenuItem mnuSendTestEvent;
         private System.Windows.Forms.MenuItem mnuReadMeterCurrent;
         private System.Windows.Forms.MenuItem mnuCreateEnGbFile;
-        private System.Windows.Forms.MenuItem menuItem5;
+        private System.Windows.Forms.MenuItem mnuUnlockCableSoc1;
         private System.Windows.Forms.MenuItem mnuInputsOutputs;
-        private System.Windows.Forms.MenuItem menuItem6;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.MenuItem mnuSelfCheckSoc1;
+        private System.Windows.Forms.Button btnShowCharCapabilities;
         private System.Windows.Forms.MenuItem menuItem7;
-        private System.Windows.Forms.MenuItem menuItem8;
-        private System.Windows.Forms.MenuItem menuItem9;
-        private System.Windows.Forms.MenuItem menuItem10;
-        private System.Windows.Forms.MenuItem menuItem11;
+        private System.Windows.Forms.MenuItem mnuContactor1On;
+        private System.Windows.Forms.MenuItem mnuContactor1Off;
+        private System.Windows.Forms.MenuItem mnuContactor2On;
+        private System.Windows.Forms.MenuItem mnuContactor2Off;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -875,16 +875,16 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuFakeIecCommunicationProblems = new System.Windows.Forms.MenuItem();
             this.mnuSendTestEvent = new System.Windows.Forms.MenuItem();
             this.mnuCreateEnGbFile = new System.Windows.Forms.MenuItem();
-            this.menuItem5 = new System.Windows.Forms.MenuItem();
-            this.menuItem6 = new System.Windows.Forms.MenuItem();
+            this.mnuUnlockCableSoc1 = new System.Windows.Forms.MenuItem();
+            this.mnuSelfCheckSoc1 = new System.Windows.Forms.MenuItem();
             this.menuItem7 = new System.Windows.Forms.MenuItem();
-            this.menuItem8 = new System.Windows.Forms.MenuItem();
-            this.menuItem9 = new System.Windows.Forms.MenuItem();
-            this.menuItem10 = new System.Windows.Forms.MenuItem();
-            this.menuItem11 = new System.Windows.Forms.MenuItem();
+            this.mnuContactor1On = new System.Windows.Forms.MenuItem();
+            this.mnuContactor1Off = new System.Windows.Forms.MenuItem();
+            this.mnuContactor2On = new System.Windows.Forms.MenuItem();
+            this.mnuContactor2Off = new System.Windows.Forms.MenuItem();
             this.cbDebugMessages = new System.Windows.Forms.CheckBox();
             this.btnTestGerman = new System.Windows.Forms.Button();
-            this.button1 = new System.Windows.Forms.Button();
+            this.btnShowCharCapabilities = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // lblLcdLeft
@@ -1025,8 +1025,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.menuItem3.MenuItems.Add(this.mnuFakeIecCommunicationProblems);
             this.menuItem3.MenuItems.Add(this.mnuSendTestEvent);
             this.menuItem3.MenuItems.Add(this.mnuCreateEnGbFile);
-            this.menuItem3.MenuItems.Add(this.menuItem5);
-            this.menuItem3.MenuItems.Add(this.menuItem6);
+            this.menuItem3.MenuItems.Add(this.mnuUnlockCableSoc1);
+            this.menuItem3.MenuItems.Add(this.mnuSelfCheckSoc1);
             this.menuItem3.MenuItems.Add(this.menuItem7);
             this.menuItem3.Text = "Cmd";
             // 
@@ -1070,43 +1070,43 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuCreateEnGbFile.Text = "Generate EN-GB file";
             this.mnuCreateEnGbFile.Click += new System.EventHandler(this.mnuCreateEnGbFile_Click);
             // 
-            // menuItem5
+            // mnuUnlockCableSoc1
             // 
-            this.menuItem5.Text = "UnlockCable (Socket 1)";
-            this.menuItem5.Click += new System.EventHandler(this.mnuLockCableSoc1);
+            this.mnuUnlockCableSoc1.Text = "UnlockCable (Socket 1)";
+            this.mnuUnlockCableSoc1.Click += new System.EventHandler(this.mnuUnlockCableSoc1_Click);
             // 
-            // menuItem6
+            // mnuSelfCheckSoc1
             // 
-            this.menuItem6.Text = "SelfCheck(Socket1)";
-            this.menuItem6.Click += new System.EventHandler(this.mnuSelfCheckSoc1);
+            this.mnuSelfCheckSoc1.Text = "SelfCheck(Socket1)";
+            this.mnuSelfCheckSoc1.Click += new System.EventHandler(this.mnuSelfCheckSoc1_Click);
             // 
             // menuItem7
             // 
-            this.menuItem7.MenuItems.Add(this.menuItem8);
-            this.menuItem7.MenuItems.Add(this.menuItem9);
-            this.menuItem7.MenuItems.Add(this.menuItem10);
-            this.menuItem7.MenuItems.Add(this.menuItem11);
+            this.menuItem7.MenuItems.Add(this.mnuContactor1On);
+            this.menuItem7.MenuItems.Add(this.mnuContactor1Off);
+            this.menuItem7.MenuItems.Add(this.mnuContactor2On);
+            this.menuItem7.MenuItems.Add(this.mnuContactor2Off);
             this.menuItem7.Text = "Contactor 1/2 On/Off";
             // 
-            // menuItem8
+            // mnuContactor1On
             // 
-            this.menuItem8.Text = "C1 on";
-            this.menuItem8.Click += new System.EventHandler(this.menuItem8_Click);
+            this.mnuContactor1On.Text = "C1 on";
+            this.mnuContactor1On.Click += new System.EventHandler(this.mnuContactor1On_Click);
             // 
-            // menuItem9
+            // mnuContactor1Off
             // 
-            this.menuItem9.Text = "C1  off";
-            this.menuItem9.Click += new System.EventHandler(this.menuItem9_Click);
+            this.mnuContactor1Off.Text = "C1  off";
+            this.mnuContactor1Off.Click += new System.EventHandler(this.mnuContactor1Off_Click);
             // 
-            // menuItem10
+            // mnuContactor2On
             // 
-            this.menuItem10.Text = "C2 on";
-            this.menuItem10.Click += new System.EventHandler(this.menuItem10_Click);
+            this.mnuContactor2On.Text = "C2 on";
+            this.mnuContactor2On.Click += new System.EventHandler(this.mnuContactor2On_Click);
             // 
-            // menuItem11
+            // mnuContactor2Off
             // 
-            this.menuItem11.Text = "C2 off";
-            this.menuItem11.Click += new System.EventHandler(this.menuItem11_Click);
+            this.mnuContactor2Off.Text = "C2 off";
+            this.mnuContactor2Off.Click += new System.EventHandler(this.mnuContactor2Off_Click);
             // 
             // cbDebugMessages
             // 
@@ -1126,14 +1126,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.btnTestGerman.Text = "Test Language";
             this.btnTestGerman.Click += new System.EventHandler(this.btnTestGerman_Click);
             // 
-            // button1
+            // btnShowCharCapabilities
             // 
-            this.button1.Location = new System.Drawing.Point(113, 92);
-            this.button1.Name = "button1";
-            this.button1.Size = new System.Drawing.Size(99, 20);
-            this.button1.TabIndex = 32;
-            this.button1.Text = "LCD char cap.";
-            this.button1.Click += new System.EventHandler(this.btnShowCharCapabilities);
+            this.btnShowCharCapabilities.Location = new System.Drawing.Point(113, 92);
+            this.btnShowCharCapabilities.Name = "btnShowCharCapabilities";
+            this.btnShowCharCapabilities.Size = new System.Drawing.Size(99, 20);
+            this.btnShowCharCapabilities.TabIndex = 32;
+            this.btnShowCharCapabilities.Text = "LCD char cap.";
+            this.btnShowCharCapabilities.Click += new System.EventHandler(this.btnShowCharCapabilities_Click);
             // 
             // Operations
             // 
@@ -1141,7 +1141,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
             this.AutoScroll = true;
             this.ClientSize = new System.Drawing.Size(638, 455);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.btnShowCharCapabilities);
             this.Controls.Add(this.btnTestGerman);
             this.Controls.Add(this.cbDebugMessages);
             this.Controls.Add(this.cbPinVerboseLogs);
