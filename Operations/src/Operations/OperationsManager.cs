@@ -28,7 +28,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// instance, reached through Instance.
         /// </summary>
         private static OperationsManager _service = new OperationsManager();
-        private bool co;
+        private bool _isWebStarted;
 
         //all modules
         public Station _station = null;
@@ -181,8 +181,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         public bool IsWebStarted
         {
-            get { return this.co; }
-            set { this.co = value; }
+            get { return this._isWebStarted; }
+            set { this._isWebStarted = value; }
         }
 
         /// <summary>
