@@ -158,7 +158,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     // A failure on one service is swallowed so the remaining services still get
                     // the request.
-                    Service.ChangeServiceState(service.ServiceGuid, 6028);
+                    Service.ChangeServiceState(service.ServiceGuid, Const.UM_QUIT_SERVICE);
                 }
                 catch {}
             }

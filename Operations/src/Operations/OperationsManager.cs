@@ -204,7 +204,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 ChStatSettings settings = ChStatSettings.Current;
 
-                int serverPort = 8002;
+                int serverPort = Const.WebServerPort;
                 _log.Info("Ethernet adapter IP from config: " + settings.MyIP);
                 TcpIpServer tcpServer = new TcpIpServer(_sessionManager, false);
                 tcpServer.Start(serverPort);
@@ -213,7 +213,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 Utils.Info(_log, "Starting web service...");
                 TcpIpServer tcpServerWS = new TcpIpServer(_sessionManager, true);
-                tcpServerWS.Start(8001);
+                tcpServerWS.Start(Const.WebServicePort);
                 _tcpServers.Add(tcpServerWS);
                 Utils.Info(_log, "Web stuff started.");
 

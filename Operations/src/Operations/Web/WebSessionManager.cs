@@ -111,7 +111,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations.Web
 
 				// Each add resets the due time, so the next prune comes 60 seconds after the
 				// latest new session.
-				_pruneSessionsTimer.Change(WebSessionManager.PruneTimerPeriodSeconds * 1000, WebSessionManager.PruneTimerPeriodSeconds * 1000);
+				_pruneSessionsTimer.Change(WebSessionManager.PruneTimerPeriodSeconds * StationConstants.MS_IN_SEC, WebSessionManager.PruneTimerPeriodSeconds * StationConstants.MS_IN_SEC);
 
 				_log.Debug("Added session. Total sessions: {0}", _sessions.Count);
 			}
@@ -129,7 +129,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations.Web
 				{
 					// 60 * 60 * 1000 = 3,600,000 ms; a session idle exactly that long still counts
 					// as live.
-					if (_sessions[i].IdleTime.ElapsedMilliseconds > (WebSessionManager.ExpiresAfterMinutes * 60 * 1000))
+					if (_sessions[i].IdleTime.ElapsedMilliseconds > (WebSessionManager.ExpiresAfterMinutes * 60 * StationConstants.MS_IN_SEC))
 					{
 						_log.Debug("Removing expired session: " + _sessions[i]);
 						_sessions.RemoveAt(i);
