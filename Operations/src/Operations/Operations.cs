@@ -48,8 +48,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             // The manager is started only after the I/O controller has been configured, so it
             // starts with the configured controller.
-            OperationsManager operationsManager = OperationsManager.Instance;
-            operationsManager.Start(_modbus, _ioController);
+            OperationsManager.Instance.Start(_modbus, _ioController);
             
             // This allows one to see the last written status of the LCD.
             btnShowLCD.Enabled           = true;
