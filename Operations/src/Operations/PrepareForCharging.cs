@@ -160,19 +160,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             // switches to basic charging.
                             _hlcTimer.Change(HlcTimeoutMs, Timeout.Infinite);
 
-                            bool s = false;
+                            bool isAuthenticated = false;
                             // Free charging logs in with the configured card number. If that
                             // fails, the user gets the normal login guidance below.
                             if (!_requiresAuthentication)
                             {
                                 AuthenticateUserResult result = AuthenticateUser(AuthenticationTypeEnum.RfidCard, ChStatSettings.Current.CardNumberForFreeCharging);
-                                s = result.WasSuccessful;
+                                isAuthenticated = result.WasSuccessful;
                                 if (!result.WasSuccessful)
                                     MonitoringHelper.SendEvent(EventType.AuthenticationFailedDuringSystemBoot, "", "Authentication with card number for FREE CHARGING (" + ChStatSettings.Current.CardNumberForFreeCharging + ") failed.", null);
                                 else StartChargingIfAppropriate(result);
                             }
 
-                            if (!s)
+                            if (!isAuthenticated)
                             {
                                 HandleCableInNoAuth(socket, spotStatus);
                             }
