@@ -20,7 +20,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
     {
         public delegate void StartChargingMethod();
 
-        public delegate void CablePluggedInHandler(object sender, EventArgs e);
+        public delegate void ProtectionActivatedHandler(object sender, EventArgs e);
 
         #region Private enum(s)
 

@@ -53,7 +53,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         #endregion
 
         #region Private members
-        public event CablePluggedInHandler ProtectionActivated;
+        public event ProtectionActivatedHandler ProtectionActivated;
 
         void OnProtectionActivated()
         {

@@ -306,7 +306,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 					_chargingSpots[i] = new ChargingSpot(chSpotSettings[i], i, ChStatSettings.Current.HasProtectionPins,
 										_modbus, _modbusListener, _lightSignal);
 
-					_chargingSpots[i].ProtectionActivated += new ChargingSpot.CablePluggedInHandler(ChargingSpot_ProtectionActivated);
+					_chargingSpots[i].ProtectionActivated += new ChargingSpot.ProtectionActivatedHandler(ChargingSpot_ProtectionActivated);
 					_chargingSpots[i].Socket.CablePluggedInCar += new EventHandler(Socket_CablePluggedInCar);
 					_chargingSpots[i].Socket.CablePluggedOutOfCar += new EventHandler(Socket_CablePluggedOut);
 				}
