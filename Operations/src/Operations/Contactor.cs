@@ -479,9 +479,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (readValues != null && readValues.Length == 2)
                 {
                     var flags = readValues[_flagPosition];
-                    // Bit 3 of this spot's byte is read as the disconnected flag.
-                    var connectorIsDisconnected = (flags & (byte)(1 << 3)) == (byte)(1 << 3);
-                    State.SetFeedbackState(connectorIsDisconnected, currentTime);
+                    // Bit 3 of this spot's byte is read as the feedback flag.
+                    var hasFeedback = (flags & ModbusListener.FeedbackFlag) == ModbusListener.FeedbackFlag;
+                    State.SetFeedbackState(hasFeedback, currentTime);
                     success = true;
                 }
                 else
