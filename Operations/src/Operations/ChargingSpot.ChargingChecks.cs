@@ -149,7 +149,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             isAnyVoltageMissing = true;
 						}
 						
-                        bool symetriaError = false;
+                        bool isSymmetric = false;
                         string symatryFaultStr = "";
 
                         // A missing reading resets the fault count and is treated as matching, so
@@ -158,14 +158,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (isAnyVoltageMissing)       // lahko je crash vira napajanja 
                         {
                             _symetryFaultCount = 0;
-                            symetriaError = true;
+                            isSymmetric = true;
                         }
                         else
                         {
-                            // symetriaError stays true only when every checked phase's feedback
+                            // isSymmetric stays true only when every checked phase's feedback
                             // bit agrees with its voltage. Exactly 100 V counts as no voltage, the
                             // same as in the phase-loss check.
-                            symetriaError = true;
+                            isSymmetric = true;
                             for (j = error_start; j <= error_end; j++)
                             {
                                 bool expectedVoltageOnPhase = (v1[j] > 100 && v1[j].HasValue);
@@ -176,12 +176,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                                 if (expectedVoltageOnPhase != voltageOnPhaseKnownExpression)
                                 {
-                                    symetriaError = false;
+                                    isSymmetric = false;
                                     symatryFaultStr += string.Format("L{0}, ", j + 1);
                                 }
                             }
 
-                            if (symetriaError)
+                            if (isSymmetric)
                             {
                                 _symetryFaultCount = 0;
                             }
@@ -194,7 +194,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         }
 
                         _log.Debug("states:  SymetryFaults:{0}, currentSymetry:{1}, lastFeedbackState={2}, ContactorOnTheLastTime:{3}, missingVoltages: {4}",
-                            _symetryFaultCount, symetriaError, lastFeedbackState, _wasContactorOnTheLastTime, isAnyVoltageMissing);
+                            _symetryFaultCount, isSymmetric, lastFeedbackState, _wasContactorOnTheLastTime, isAnyVoltageMissing);
 
                         // Two-strike rule: the first failing tick (fault count at 4 or more, or
                         // NoFeedback) only clears this flag and warns, and only a second
@@ -510,18 +510,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (missingVoltages == "")
                         {
                             #region check napetosti
-                            // all_less_then stays true only when no checked phase is below 100 V,
+                            // noneBelowThreshold stays true only when no checked phase is below 100 V,
                             // and in that case the remaining reads are skipped.
-                            bool all_less_then = true;
+                            bool noneBelowThreshold = true;
                             for (i = metering_start; i <= metering_end; i++)
                             {
                                 if (h[i] < upperThreshold)
                                 {
-                                    all_less_then = false;
+                                    noneBelowThreshold = false;
                                 }
                             }
 
-                            if (all_less_then)
+                            if (noneBelowThreshold)
                             {
                                 break;
                             }
