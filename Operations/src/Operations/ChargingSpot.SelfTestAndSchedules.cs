@@ -35,7 +35,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         // States run WaitingForModbusReady, WaitingForNoCableInStation, WaitForNoCableDelay,
         // Checking, Finished; a cable seen when the delay ends sends it back to
         // WaitingForNoCableInStation.
-        CheckingEnum local = CheckingEnum.WaitingForModbusReady;
+        CheckingEnum checkingState = CheckingEnum.WaitingForModbusReady;
         int error = 0;
         int loopCount = 0;
         try
@@ -50,7 +50,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             bool skipSleep = false;
 
-            switch (local)
+            switch (checkingState)
             {
               case CheckingEnum.WaitingForModbusReady:
                 if (_modbusListener.AreIECFlagsUpToDate)
@@ -59,7 +59,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                   // that _modbusListener.GetIsCableInCar gives correct results
                   System.Threading.Thread.Sleep(3000);
 
-                  local = CheckingEnum.WaitingForNoCableInStation;
+                  checkingState = CheckingEnum.WaitingForNoCableInStation;
                   // Remembers a cable present at first look so the later delay becomes 60 s
                   // instead of 1 or 5.
                   cable = _modbusListener.IsCableInStation(_chargingSpotIndex);
@@ -73,7 +73,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if ((!_modbusListener.IsCableInStation(_chargingSpotIndex)) && (_voltagesRead))
                 {
                   // wait
-                  local = CheckingEnum.WaitForNoCableDelay;
+                  checkingState = CheckingEnum.WaitForNoCableDelay;
                   // Wait one second on socket that is first. 5 seconds on the other sockets
                   // We have cases where there is a cable plugged on some predefined time
                   // and we do not have eny indications on the HMI
@@ -106,12 +106,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                   if (_modbusListener.IsCableInStation(_chargingSpotIndex))
                   {
-                    local = CheckingEnum.WaitingForNoCableInStation;
+                    checkingState = CheckingEnum.WaitingForNoCableInStation;
                     cable = true;
                   }
                   else
                   {
-                    local = CheckingEnum.Checking;
+                    checkingState = CheckingEnum.Checking;
                     skipSleep = true;
                   }
                 }
@@ -125,15 +125,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (!checking || _chargingStatus == ChargingStatusEnum.HasErrors)
                   error = 1;
 
-                local = CheckingEnum.Finished;
+                checkingState = CheckingEnum.Finished;
                 break;
 
               default:
-                _log.Debug("LaunchChargingSpotCheck: should not be here, state: {0}", local);
+                _log.Debug("LaunchChargingSpotCheck: should not be here, state: {0}", checkingState);
                 break;
             }
           
-            if (local == CheckingEnum.Finished)
+            if (checkingState == CheckingEnum.Finished)
             {
               break;
             }
@@ -182,11 +182,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       */
       _chargingStatus = ChargingStatusEnum.SelfTest;
 
-      bool retVall = false;
+      bool commandSucceeded = false;
 
-      retVall = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.On);
+      commandSucceeded = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.On);
 
-      if (retVall == true)
+      if (commandSucceeded == true)
       {
         // Polls up to four times, one second apart, leaving early once bit value 8 is set, so at
         // most about 4 s pass before the Off command.
@@ -209,7 +209,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
       // Off is sent whatever the feedback showed, and its result alone becomes the return value: a
       // passing feedback with a failed Off still returns false.
-      retVall = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.Off);
+      commandSucceeded = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.Off);
 
       string msg = "";
       // Read feedback bits if socket was in selftest state
@@ -268,7 +268,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       }
 
       // End of SelfTest procedure
-      if (!retVall)
+      if (!commandSucceeded)
       {
         _chargingStatus = ChargingStatusEnum.HasErrors;
         msg = "End of SelfTest command failed";
@@ -290,7 +290,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       //SelfTest process ended clear flag
       tmpByteArray[_chargingSpotIndex] = 0;
 
-      return retVall;
+      return commandSucceeded;
       }
       else
       {
@@ -299,7 +299,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, "SelfTest start command failed", _chargingStatus);
         _log.Error("#{0} SelfTest start command failed", Socket.SocketCode);
 
-        return retVall;
+        return commandSucceeded;
       }
     }
     #endregion
@@ -719,11 +719,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       }
     }
 
-    private bool av;
+    private bool _hasChargingSessionToResume;
     public bool HasChargingSessionToResume
     {
-      get { return av; }
-      set { av = value; }
+      get { return _hasChargingSessionToResume; }
+      set { _hasChargingSessionToResume = value; }
     }
 
     /// <summary>
