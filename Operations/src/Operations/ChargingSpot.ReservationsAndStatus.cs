@@ -632,7 +632,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         }
 
 
-        private void StartOccpMeterValuesTimer()
+        private void StartOcppMeterValuesTimer()
         {
             if (Zenvibex.ObraNia.ChargingStation.Common.BE.ChStatSettings.Current.MonitoringCommunicationProtocol == Zenvibex.ObraNia.ChargingStation.Common.BE.CentralSystemCommProtocolEnum.OCPP1_6)
             {
@@ -683,7 +683,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         || chargingState == ChargingStatusEnum.ChargingPaused
                         || chargingState == ChargingStatusEnum.WaitingForCarReady)
                     {
-                        StartOccpMeterValuesTimer();
+                        StartOcppMeterValuesTimer();
                     }
                     else
                     {

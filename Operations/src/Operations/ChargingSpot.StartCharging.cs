@@ -444,7 +444,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     _chargingTimer.Change(ChargingTimerInterval, ChargingTimerInterval);
                     _meterReadingTimer.Change(MeterReadingInterval, MeterReadingInterval);
 
-                    StartOccpMeterValuesTimer();
+                    StartOcppMeterValuesTimer();
 
                     LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_ChargingStarted, Socket.SocketCode);
                 }

@@ -88,7 +88,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// While true, feedback callbacks only wake a waiting ChangeContactorState and raise no
         /// events.
         /// </summary>
-        bool _supressEvents = false;
+        bool _suppressEvents = false;
 
         byte _slaveAddress = 0;
         ushort _setterRegister;
@@ -155,7 +155,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         public void SetPinValueChanged(object notUsed)
         {
             _log.Debug("#" + _socketCode + " SetPinValueChanged FeedbackState = " + State.FeedbackState);
-            if (_supressEvents == true)
+            if (_suppressEvents == true)
             {
                 _resetEvent.Set();
             }
@@ -183,7 +183,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 return;
             }
 
-            if (_supressEvents == true)
+            if (_suppressEvents == true)
             {
                 _log.Debug("#{0} FeedbackChanged: events are suppressed. _resetEvent.Set();", _socketCode);
                 _resetEvent.Set();
@@ -311,7 +311,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     // Set before the write so that feedback caused by this command wakes the wait
                     // below instead of raising On or Off events. The finally block always clears
                     // it.
-                    _supressEvents = true;
+                    _suppressEvents = true;
                     _lastContactorOutput = ContactorOutputFlags.None;
                     // The new output is built from scratch: On or nothing, plus exactly one of
                     // Lock or Unlock. Flags such as Pwm are dropped.
@@ -368,7 +368,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     // Reached even when the write or the feedback read throws, so events never
                     // stay muted.
-                    _supressEvents = false;
+                    _suppressEvents = false;
                 }
             }
         }
