@@ -352,7 +352,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         chSpotMaxPlannedCurrent =
                             (short)Utils.KWhToAmpers(
                             plannedPower,
-                            230,
+                            Const.GridVoltage,
                             !ChStatSettings.Current.ChargingSpots[_chargingSpotIndex].UseOnePhaseMeter);
                         // With an active schedule the next check falls at the end of the current
                         // time slot instead of the default interval.
@@ -422,14 +422,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // Lowest of the hard cap 64 A, spot maximum, cable maximum and planned current.
             // Example: spot 32, cable 16, planned 20 gives 16 A. Requires a UserSession whose
             // MaxCableCurrent has a value.
-            ushort targetCurrent = (ushort)Min(64, chSpotCurrent, UserSession.MaxCableCurrent.Value, targetSettings.MaxCurrent);
+            ushort targetCurrent = (ushort)Min(Const.HardcodedMaxCurrent, chSpotCurrent, UserSession.MaxCableCurrent.Value, targetSettings.MaxCurrent);
 
             DigitalIOParameters digitalIO = ChStatSettings.Current.DigitalIO;
             if (digitalIO.DecreasePower)
             {
                 // DecreasePowerInput1 selects bit value 1 of DigitalIOValues, otherwise bit value
                 // 2; inputValue is non-zero only when that input is active.
-                byte inputValue = (byte)((digitalIO.DecreasePowerInput1 ? 1 : 2) & ModbusListener.DigitalIOValues);
+                byte inputValue = (byte)((digitalIO.DecreasePowerInput1 ? ModbusListener.Input1 : ModbusListener.Input2) & ModbusListener.DigitalIOValues);
 
                 // && binds tighter than ||. The limit applies when the input is active with
                 // DecreasePowerNormallyOff set, or inactive with it cleared. Example: Input1
@@ -547,7 +547,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // Below 6 A the input limit stops charging instead of limiting it: restart while
             // charging or temporarily stopped, no restart while preparing. Other statuses are left
             // untouched. The new input value itself is not read.
-            if (ChStatSettings.Current.LimitedMaxCurrent < 6)
+            if (ChStatSettings.Current.LimitedMaxCurrent < MinSupportedCurrentSetting)
             {
                 if (ChargingStatus == ChargingStatusEnum.Charging ||
                     ChargingStatus == ChargingStatusEnum.ChargingPaused)
@@ -592,8 +592,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             // Value 4 in the controller flags is the CarReady bit, compared before and after the
             // reset.
-            bool wasCarReadyOn = (resetParameters.FlagsBeforeReset & 4) == 4;
-            bool isCarReadyOn = (resetParameters.FlagsAfterReset & 4) == 4;
+            bool wasCarReadyOn = (resetParameters.FlagsBeforeReset & ModbusListener.CarReadyFlag) == ModbusListener.CarReadyFlag;
+            bool isCarReadyOn = (resetParameters.FlagsAfterReset & ModbusListener.CarReadyFlag) == ModbusListener.CarReadyFlag;
 
             _log.Info("IEC Reconnected. Socket {0}: wasCarReadyOnBefore={1}, isCarReadyOnNow={2}",
                 Socket.SocketCode, wasCarReadyOn, isCarReadyOn);

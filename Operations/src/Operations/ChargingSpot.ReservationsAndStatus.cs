@@ -641,7 +641,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (StationState.Current.Ocpp16Settings.MeterValueSampleInterval < 60)
                     StationState.Current.Ocpp16Settings.MeterValueSampleInterval = 60;
 
-                var time = StationState.Current.Ocpp16Settings.MeterValueSampleInterval * 1000;
+                var time = StationState.Current.Ocpp16Settings.MeterValueSampleInterval * StationConstants.MS_IN_SEC;
                 // This is one-shot with no period, and each tick decides whether to schedule the
                 // next one.
                 _ocppMeterValueSampleTimer.Change(time, Timeout.Infinite);

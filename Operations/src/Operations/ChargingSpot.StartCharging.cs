@@ -282,7 +282,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         {
                             break;
                         }
-                        Thread.Sleep(3 * 1000);
+                        Thread.Sleep(3 * StationConstants.MS_IN_SEC);
                     }
                     if (!meterValue.HasValue || float.IsNaN(meterValue.Value))
                     {

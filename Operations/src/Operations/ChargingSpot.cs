@@ -149,7 +149,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// <summary>
         /// There is one entry per phase, and each starts at 230 V.
         /// </summary>
-        private float?[] _voltageOld = { 230f, 230f, 230f };
+        private float?[] _voltageOld = { Const.GridVoltage, Const.GridVoltage, Const.GridVoltage };
         private bool _enableMaxCurrentChecking = true;
         private byte _haveVoltagesOnPhases = 0;
         private bool _voltagesRead = false;
