@@ -129,7 +129,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 relativeCurrent = 1234.0f;
                             }
                             else
-                                relativeCurrent = readCurrent.Value / (float)UserSession.LastSetCurrent;
+                                relativeCurrent = readCurrent.Value / UserSession.LastSetCurrent;
 
 
                             // Over 105%: the first such reading starts the stopwatch.
@@ -600,11 +600,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                     // Only these three meter managers have a LoadProfileWorker to dispose.
                     if (MeterReadingManager is MeterReadingManagerDrs202m)
-                        ((MeterReadingManagerDrs202m)(object)MeterReadingManager).LoadProfileWorker.Dispose();
+                        ((MeterReadingManagerDrs202m)MeterReadingManager).LoadProfileWorker.Dispose();
                     else if (MeterReadingManager is MeterReadingManagerDrt301cII)
-                        ((MeterReadingManagerDrt301cII)(object)MeterReadingManager).LoadProfileWorker.Dispose();
+                        ((MeterReadingManagerDrt301cII)MeterReadingManager).LoadProfileWorker.Dispose();
                     else if (MeterReadingManager is MeterReadingManagerAlgodue)
-                        ((MeterReadingManagerAlgodue)(object)MeterReadingManager).LoadProfileWorker.Dispose();
+                        ((MeterReadingManagerAlgodue)MeterReadingManager).LoadProfileWorker.Dispose();
                 }
                 catch { }
                 
@@ -634,7 +634,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         private void StartOcppMeterValuesTimer()
         {
-            if (Zenvibex.ObraNia.ChargingStation.Common.BE.ChStatSettings.Current.MonitoringCommunicationProtocol == Zenvibex.ObraNia.ChargingStation.Common.BE.CentralSystemCommProtocolEnum.OCPP1_6)
+            if (ChStatSettings.Current.MonitoringCommunicationProtocol == CentralSystemCommProtocolEnum.OCPP1_6)
             {
                 // The interval is raised to at least 60 s and written back into the settings. For
                 // example, 30 becomes 60, giving a one-shot due time of 60000 ms.

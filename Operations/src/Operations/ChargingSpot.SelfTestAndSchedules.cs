@@ -472,7 +472,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 Contactor.TurnOff(CableLocking.Unlock, "Stopping ResumeCharging because cable isn't plugged in." );
                 ChargingStatus = ChargingStatusEnum.NotCharging;
-                _modbusListener.SetMaximumAllowedCurrent( Socket.SocketCode, (ushort)0);
+                _modbusListener.SetMaximumAllowedCurrent( Socket.SocketCode, 0);
 
                 SendEndOfChargingMessage( "ResumeCharging" );
 
