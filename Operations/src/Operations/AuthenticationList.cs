@@ -33,8 +33,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // Picks the successful entry whose TimeSinceStarted shows the most elapsed
                 // milliseconds, the one started first; OrderByDescending is stable, so on a tie the
                 // earlier list entry wins. Returns null when none succeeded.
-                Authentication auth = Authentications.Where(a => a.Status == AuthenticationStatusEnum.Success).OrderByDescending(a => a.TimeSinceStarted.ElapsedMilliseconds).FirstOrDefault();
-                return auth;
+                return Authentications.Where(a => a.Status == AuthenticationStatusEnum.Success).OrderByDescending(a => a.TimeSinceStarted.ElapsedMilliseconds).FirstOrDefault();
             }
             catch (System.Exception ex)
             {
@@ -54,8 +53,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             {
                 // Only the first entry of that type in list order is returned; later duplicates
                 // are never reached.
-                Authentication auth = Authentications.Where(a => a.AuthenticationType == type).FirstOrDefault();
-                return auth;
+                return Authentications.Where(a => a.AuthenticationType == type).FirstOrDefault();
             }
             catch (System.Exception ex)
             {

@@ -739,8 +739,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations {
             else formatProviderDecimal.NumberDecimalSeparator = ",";
 
             var chargedAmount = this.GetChargedAmount() ?? 0f;
-            string meterValueStr = string.Format(formatProviderDecimal, "{0:0.0}", chargedAmount);
-            return meterValueStr;
+            return string.Format(formatProviderDecimal, "{0:0.0}", chargedAmount);
         }
 
         public float? GetChargedAmount()

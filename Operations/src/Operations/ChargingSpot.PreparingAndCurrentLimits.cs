@@ -201,8 +201,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     {
                         // GW3 metering is expected to come with a DlmsMeterReadingManager; any
                         // other manager makes this call throw into the catch below.
-                        DlmsMeterReadingManager manager = MeterReadingManager as DlmsMeterReadingManager;
-                        manager.ResetCarActualPhasesUsed();
+                        (MeterReadingManager as DlmsMeterReadingManager).ResetCarActualPhasesUsed();
                     }
 
                     // The cable is locked only when the socket requires authentication.
@@ -272,8 +271,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                 // needed to prevent endless loop in CarPluggedOut in Station.cs
                                 _isWaitingForCarReady = false;
                                 
-                                string reason = "Cable was not plugged in during PrepareForCharging_Mennekes";
-                                Contactor.TurnOff(CableLocking.Unlock, reason);
+                                Contactor.TurnOff(CableLocking.Unlock, "Cable was not plugged in during PrepareForCharging_Mennekes");
                                 // A socket found out of order or with errors keeps that status.
                                 if (ChargingStatus != ChargingStatusEnum.OutOfOrder && ChargingStatus != ChargingStatusEnum.HasErrors)
                                     ChargingStatus = ChargingStatusEnum.NotCharging;

@@ -263,14 +263,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
         public Reservation GetFirstReservation()
         {
-            Reservation result;
-
             lock (_lockReservations)
             {
                 // With Nullable<DateTime> ordering, reservations with no From sort ahead of all
                 // dated ones.
-                result = _reservations.OrderBy(r => r.From).FirstOrDefault();
-                return result;
+                return _reservations.OrderBy(r => r.From).FirstOrDefault();
             }
         }
 

@@ -808,7 +808,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         // the contactor turned off.
         if (ChargingStatus == ChargingStatusEnum.Charging)
         {
-          bool retVal = StopCharging(true);
+          StopCharging(true);
         }
 
         // Turn off the contactor.

@@ -494,8 +494,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 if (readSuccess && readValues != null && readValues.Length == 2)
                 {
-                    int index = _flagPosition;
-                    var flags = readValues[index];
+                    var flags = readValues[_flagPosition];
                     State.SetFeedbackState(flags, currentTime);
                     success = true;
                 }
