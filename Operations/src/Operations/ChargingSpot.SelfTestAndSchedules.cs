@@ -645,7 +645,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
     /// </summary>
     void PauseCharging(MaximumCurrentSettings maxCurrentSettings)
     {
-      string CBN = "";
+      string message = "";
 
       lock (_startStopChargingLock)
       {
@@ -657,29 +657,29 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         {
           try
           {
-            CBN = "Pausing charging...";
-            Utils.Info(_log, CBN);
+            message = "Pausing charging...";
+            Utils.Info(_log, message);
 
             bool success = false;
 
             CableLocking clo;
             clo = _requiresAuthentication ? CableLocking.Lock : CableLocking.Unlock;
 
-            if (Contactor.TurnOff(clo, CBN))
+            if (Contactor.TurnOff(clo, message))
               success = true;
             else
             {
               // Second turn-off attempt after 3 s; if it fails too, charging is stopped and the
               // status is not set to PausedByCable.
               Thread.Sleep(3000);
-              if (Contactor.TurnOff(clo, CBN))
+              if (Contactor.TurnOff(clo, message))
                 success = true;
               else
               {
-                CBN = "Could not turn contactor off when it was time to pause charging.";
-                Utils.Error(_log, CBN);
+                message = "Could not turn contactor off when it was time to pause charging.";
+                Utils.Error(_log, message);
                 MonitoringHelper.SendEvent(EventType.ErrFeedback, Socket.SocketCode,
-                  CBN, _chargingStatus);
+                  message, _chargingStatus);
                 {
                   StopCharging(true);
                 }
@@ -706,8 +706,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // The current is set to 0 on both outcomes, including after StopCharging.
             SetMaxCurrent(0, "PauseCharging");
 
-            CBN = "Charging paused.";
-            Utils.Info(_log, CBN);
+            message = "Charging paused.";
+            Utils.Info(_log, message);
           }
           catch (Exception exc)
           {
