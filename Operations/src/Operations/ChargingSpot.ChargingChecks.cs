@@ -459,10 +459,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     float upperThreshold = 100f;
 
-                    float?[] h = new float?[3];
-                    h[0] = null;
-                    h[1] = null;
-                    h[2] = null; // voltages, ki lahko ostanejo "null" cela cikel
+                    float?[] maxVoltages = new float?[3];
+                    maxVoltages[0] = null;
+                    maxVoltages[1] = null;
+                    maxVoltages[2] = null; // voltages, ki lahko ostanejo "null" cela cikel
 
                     float?[] v1 = new float?[3];
                     v1[0] = null;
@@ -475,7 +475,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     #region read all voltages and try to fix missind values if needed
 
-                    // Up to three reads, 5 s apart. h keeps the highest value seen per phase, so a
+                    // Up to three reads, 5 s apart. maxVoltages keeps the highest value seen per phase, so a
                     // single low or failed read does not count as a lost phase. Example: L1 reads
                     // 0, then 229, then 230, and 230 is kept.
                     for (n = 0; n < nr_reads; n++)
@@ -495,10 +495,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             if (v1[i] < upperThreshold && v1[i].HasValue)
                                 _log.Warn("ChSpot {0}, low voltage L{1} (step {2}): {3}", this.Socket.SocketCode, i + 1, n, v1[i]);
 
-                            if (h[i] != null && v1[i] <= h[i])
+                            if (maxVoltages[i] != null && v1[i] <= maxVoltages[i])
                                 continue;
 
-                            h[i] = v1[i];
+                            maxVoltages[i] = v1[i];
                         }
 
                         // No sleep after the final read.
@@ -515,7 +515,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             bool noneBelowThreshold = true;
                             for (i = metering_start; i <= metering_end; i++)
                             {
-                                if (h[i] < upperThreshold)
+                                if (maxVoltages[i] < upperThreshold)
                                 {
                                     noneBelowThreshold = false;
                                 }
@@ -533,7 +533,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     // From here on, the per-phase maxima are used. missingVoltages, however,
                     // reflects only the last read performed.
-                    v1 = h;                                 // na zadnji znani vrednosti napetosti, tudi ce se kje kaksne niso uspele prebrati
+                    v1 = maxVoltages;                                 // na zadnji znani vrednosti napetosti, tudi ce se kje kaksne niso uspele prebrati
 
                     for (i = metering_start; i <= metering_end; i++)
                         if (v1[i] < upperThreshold && v1[i].HasValue)
