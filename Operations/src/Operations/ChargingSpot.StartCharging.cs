@@ -282,7 +282,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         {
                             break;
                         }
-                        Thread.Sleep(3 * 1000);
+                        Thread.Sleep(3 * StationConstants.MS_IN_SEC);
                     }
                     if (!meterValue.HasValue || float.IsNaN(meterValue.Value))
                     {
@@ -444,7 +444,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                     _chargingTimer.Change(ChargingTimerInterval, ChargingTimerInterval);
                     _meterReadingTimer.Change(MeterReadingInterval, MeterReadingInterval);
 
-                    StartOccpMeterValuesTimer();
+                    StartOcppMeterValuesTimer();
 
                     LcdHelper.WriteFullScreen(CurrentLanguage.CultureName, CurrentLanguage.FullLcd_ChargingStarted, Socket.SocketCode);
                 }

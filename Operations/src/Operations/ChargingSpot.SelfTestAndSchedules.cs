@@ -35,7 +35,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         // States run WaitingForModbusReady, WaitingForNoCableInStation, WaitForNoCableDelay,
         // Checking, Finished; a cable seen when the delay ends sends it back to
         // WaitingForNoCableInStation.
-        CheckingEnum local = CheckingEnum.WaitingForModbusReady;
+        CheckingEnum checkingState = CheckingEnum.WaitingForModbusReady;
         int error = 0;
         int loopCount = 0;
         try
@@ -50,7 +50,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
             bool skipSleep = false;
 
-            switch (local)
+            switch (checkingState)
             {
               case CheckingEnum.WaitingForModbusReady:
                 if (_modbusListener.AreIECFlagsUpToDate)
@@ -59,7 +59,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                   // that _modbusListener.GetIsCableInCar gives correct results
                   System.Threading.Thread.Sleep(3000);
 
-                  local = CheckingEnum.WaitingForNoCableInStation;
+                  checkingState = CheckingEnum.WaitingForNoCableInStation;
                   // Remembers a cable present at first look so the later delay becomes 60 s
                   // instead of 1 or 5.
                   cable = _modbusListener.IsCableInStation(_chargingSpotIndex);
@@ -73,7 +73,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if ((!_modbusListener.IsCableInStation(_chargingSpotIndex)) && (_voltagesRead))
                 {
                   // wait
-                  local = CheckingEnum.WaitForNoCableDelay;
+                  checkingState = CheckingEnum.WaitForNoCableDelay;
                   // Wait one second on socket that is first. 5 seconds on the other sockets
                   // We have cases where there is a cable plugged on some predefined time
                   // and we do not have eny indications on the HMI
@@ -106,12 +106,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 {
                   if (_modbusListener.IsCableInStation(_chargingSpotIndex))
                   {
-                    local = CheckingEnum.WaitingForNoCableInStation;
+                    checkingState = CheckingEnum.WaitingForNoCableInStation;
                     cable = true;
                   }
                   else
                   {
-                    local = CheckingEnum.Checking;
+                    checkingState = CheckingEnum.Checking;
                     skipSleep = true;
                   }
                 }
@@ -125,15 +125,15 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 if (!checking || _chargingStatus == ChargingStatusEnum.HasErrors)
                   error = 1;
 
-                local = CheckingEnum.Finished;
+                checkingState = CheckingEnum.Finished;
                 break;
 
               default:
-                _log.Debug("LaunchChargingSpotCheck: should not be here, state: {0}", local);
+                _log.Debug("LaunchChargingSpotCheck: should not be here, state: {0}", checkingState);
                 break;
             }
           
-            if (local == CheckingEnum.Finished)
+            if (checkingState == CheckingEnum.Finished)
             {
               break;
             }
@@ -182,11 +182,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       */
       _chargingStatus = ChargingStatusEnum.SelfTest;
 
-      bool retVall = false;
+      bool commandSucceeded = false;
 
-      retVall = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.On);
+      commandSucceeded = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.On);
 
-      if (retVall == true)
+      if (commandSucceeded == true)
       {
         // Polls up to four times, one second apart, leaving early once bit value 8 is set, so at
         // most about 4 s pass before the Off command.
@@ -209,7 +209,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
       // Off is sent whatever the feedback showed, and its result alone becomes the return value: a
       // passing feedback with a failed Off still returns false.
-      retVall = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.Off);
+      commandSucceeded = Contactor.SendSelfTestCommand(Contactor.SelfTestCommand.Off);
 
       string msg = "";
       // Read feedback bits if socket was in selftest state
@@ -268,7 +268,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       }
 
       // End of SelfTest procedure
-      if (!retVall)
+      if (!commandSucceeded)
       {
         _chargingStatus = ChargingStatusEnum.HasErrors;
         msg = "End of SelfTest command failed";
@@ -290,7 +290,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       //SelfTest process ended clear flag
       tmpByteArray[_chargingSpotIndex] = 0;
 
-      return retVall;
+      return commandSucceeded;
       }
       else
       {
@@ -299,7 +299,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         MonitoringHelper.SendEvent(EventType.SelfTestError, Socket.SocketCode, "SelfTest start command failed", _chargingStatus);
         _log.Error("#{0} SelfTest start command failed", Socket.SocketCode);
 
-        return retVall;
+        return commandSucceeded;
       }
     }
     #endregion
@@ -472,7 +472,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                 Contactor.TurnOff(CableLocking.Unlock, "Stopping ResumeCharging because cable isn't plugged in." );
                 ChargingStatus = ChargingStatusEnum.NotCharging;
-                _modbusListener.SetMaximumAllowedCurrent( Socket.SocketCode, (ushort)0);
+                _modbusListener.SetMaximumAllowedCurrent( Socket.SocketCode, 0);
 
                 SendEndOfChargingMessage( "ResumeCharging" );
 
@@ -645,7 +645,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
     /// </summary>
     void PauseCharging(MaximumCurrentSettings maxCurrentSettings)
     {
-      string CBN = "";
+      string message = "";
 
       lock (_startStopChargingLock)
       {
@@ -657,29 +657,29 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         {
           try
           {
-            CBN = "Pausing charging...";
-            Utils.Info(_log, CBN);
+            message = "Pausing charging...";
+            Utils.Info(_log, message);
 
             bool success = false;
 
             CableLocking clo;
             clo = _requiresAuthentication ? CableLocking.Lock : CableLocking.Unlock;
 
-            if (Contactor.TurnOff(clo, CBN))
+            if (Contactor.TurnOff(clo, message))
               success = true;
             else
             {
               // Second turn-off attempt after 3 s; if it fails too, charging is stopped and the
               // status is not set to PausedByCable.
               Thread.Sleep(3000);
-              if (Contactor.TurnOff(clo, CBN))
+              if (Contactor.TurnOff(clo, message))
                 success = true;
               else
               {
-                CBN = "Could not turn contactor off when it was time to pause charging.";
-                Utils.Error(_log, CBN);
+                message = "Could not turn contactor off when it was time to pause charging.";
+                Utils.Error(_log, message);
                 MonitoringHelper.SendEvent(EventType.ErrFeedback, Socket.SocketCode,
-                  CBN, _chargingStatus);
+                  message, _chargingStatus);
                 {
                   StopCharging(true);
                 }
@@ -706,8 +706,8 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // The current is set to 0 on both outcomes, including after StopCharging.
             SetMaxCurrent(0, "PauseCharging");
 
-            CBN = "Charging paused.";
-            Utils.Info(_log, CBN);
+            message = "Charging paused.";
+            Utils.Info(_log, message);
           }
           catch (Exception exc)
           {
@@ -719,11 +719,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       }
     }
 
-    private bool av;
+    private bool _hasChargingSessionToResume;
     public bool HasChargingSessionToResume
     {
-      get { return av; }
-      set { av = value; }
+      get { return _hasChargingSessionToResume; }
+      set { _hasChargingSessionToResume = value; }
     }
 
     /// <summary>
@@ -808,7 +808,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         // the contactor turned off.
         if (ChargingStatus == ChargingStatusEnum.Charging)
         {
-          bool retVal = StopCharging(true);
+          StopCharging(true);
         }
 
         // Turn off the contactor.

@@ -149,7 +149,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             isAnyVoltageMissing = true;
 						}
 						
-                        bool symetriaError = false;
+                        bool isSymmetric = false;
                         string symatryFaultStr = "";
 
                         // A missing reading resets the fault count and is treated as matching, so
@@ -158,14 +158,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (isAnyVoltageMissing)       // lahko je crash vira napajanja 
                         {
                             _symetryFaultCount = 0;
-                            symetriaError = true;
+                            isSymmetric = true;
                         }
                         else
                         {
-                            // symetriaError stays true only when every checked phase's feedback
+                            // isSymmetric stays true only when every checked phase's feedback
                             // bit agrees with its voltage. Exactly 100 V counts as no voltage, the
                             // same as in the phase-loss check.
-                            symetriaError = true;
+                            isSymmetric = true;
                             for (j = error_start; j <= error_end; j++)
                             {
                                 bool expectedVoltageOnPhase = (v1[j] > 100 && v1[j].HasValue);
@@ -176,12 +176,12 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                                 if (expectedVoltageOnPhase != voltageOnPhaseKnownExpression)
                                 {
-                                    symetriaError = false;
+                                    isSymmetric = false;
                                     symatryFaultStr += string.Format("L{0}, ", j + 1);
                                 }
                             }
 
-                            if (symetriaError)
+                            if (isSymmetric)
                             {
                                 _symetryFaultCount = 0;
                             }
@@ -194,7 +194,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         }
 
                         _log.Debug("states:  SymetryFaults:{0}, currentSymetry:{1}, lastFeedbackState={2}, ContactorOnTheLastTime:{3}, missingVoltages: {4}",
-                            _symetryFaultCount, symetriaError, lastFeedbackState, _wasContactorOnTheLastTime, isAnyVoltageMissing);
+                            _symetryFaultCount, isSymmetric, lastFeedbackState, _wasContactorOnTheLastTime, isAnyVoltageMissing);
 
                         // Two-strike rule: the first failing tick (fault count at 4 or more, or
                         // NoFeedback) only clears this flag and warns, and only a second
@@ -459,10 +459,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     float upperThreshold = 100f;
 
-                    float?[] h = new float?[3];
-                    h[0] = null;
-                    h[1] = null;
-                    h[2] = null; // voltages, ki lahko ostanejo "null" cela cikel
+                    float?[] maxVoltages = new float?[3];
+                    maxVoltages[0] = null;
+                    maxVoltages[1] = null;
+                    maxVoltages[2] = null; // voltages, ki lahko ostanejo "null" cela cikel
 
                     float?[] v1 = new float?[3];
                     v1[0] = null;
@@ -475,7 +475,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     #region read all voltages and try to fix missind values if needed
 
-                    // Up to three reads, 5 s apart. h keeps the highest value seen per phase, so a
+                    // Up to three reads, 5 s apart. maxVoltages keeps the highest value seen per phase, so a
                     // single low or failed read does not count as a lost phase. Example: L1 reads
                     // 0, then 229, then 230, and 230 is kept.
                     for (n = 0; n < nr_reads; n++)
@@ -495,10 +495,10 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                             if (v1[i] < upperThreshold && v1[i].HasValue)
                                 _log.Warn("ChSpot {0}, low voltage L{1} (step {2}): {3}", this.Socket.SocketCode, i + 1, n, v1[i]);
 
-                            if (h[i] != null && v1[i] <= h[i])
+                            if (maxVoltages[i] != null && v1[i] <= maxVoltages[i])
                                 continue;
 
-                            h[i] = v1[i];
+                            maxVoltages[i] = v1[i];
                         }
 
                         // No sleep after the final read.
@@ -510,18 +510,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         if (missingVoltages == "")
                         {
                             #region check napetosti
-                            // all_less_then stays true only when no checked phase is below 100 V,
+                            // noneBelowThreshold stays true only when no checked phase is below 100 V,
                             // and in that case the remaining reads are skipped.
-                            bool all_less_then = true;
+                            bool noneBelowThreshold = true;
                             for (i = metering_start; i <= metering_end; i++)
                             {
-                                if (h[i] < upperThreshold)
+                                if (maxVoltages[i] < upperThreshold)
                                 {
-                                    all_less_then = false;
+                                    noneBelowThreshold = false;
                                 }
                             }
 
-                            if (all_less_then)
+                            if (noneBelowThreshold)
                             {
                                 break;
                             }
@@ -533,7 +533,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
 
                     // From here on, the per-phase maxima are used. missingVoltages, however,
                     // reflects only the last read performed.
-                    v1 = h;                                 // na zadnji znani vrednosti napetosti, tudi ce se kje kaksne niso uspele prebrati
+                    v1 = maxVoltages;                                 // na zadnji znani vrednosti napetosti, tudi ce se kje kaksne niso uspele prebrati
 
                     for (i = metering_start; i <= metering_end; i++)
                         if (v1[i] < upperThreshold && v1[i].HasValue)
