@@ -801,13 +801,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private System.Windows.Forms.CheckBox cbModbusVerbose;
         private System.Windows.Forms.CheckBox cbPinVerboseLogs;
         private System.Windows.Forms.MainMenu mainMenu1;
-        private System.Windows.Forms.MenuItem menuItem1;
+        private System.Windows.Forms.MenuItem mnuKill;
         private System.Windows.Forms.MenuItem mnuRestart;
         private System.Windows.Forms.MenuItem mnuShutdown;
         private System.Windows.Forms.MenuItem mnuTestWatchdog;
         private System.Windows.Forms.MenuItem mnuKillOperations;
-        private System.Windows.Forms.MenuItem menuItem2;
-        private System.Windows.Forms.MenuItem menuItem3;
+        private System.Windows.Forms.MenuItem mnuKillSeparator;
+        private System.Windows.Forms.MenuItem mnuCmd;
         private System.Windows.Forms.MenuItem mnuGeneralReport;
         private System.Windows.Forms.MenuItem mnuIecFlags;
         private System.Windows.Forms.MenuItem mnuContactorOn;
@@ -816,7 +816,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private System.Windows.Forms.MenuItem mnuMaxCableCurrent;
         private System.Windows.Forms.MenuItem mnuReadMeterValue;
         private System.Windows.Forms.MenuItem mnuSetMaxCurrent;
-        private System.Windows.Forms.MenuItem menuItem4;
+        private System.Windows.Forms.MenuItem mnuRead;
         private System.Windows.Forms.CheckBox cbDebugMessages;
         private System.Windows.Forms.Button btnTestGerman;
         private System.Windows.Forms.MenuItem mnuFakeIecCommunicationProblems;
@@ -827,7 +827,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private System.Windows.Forms.MenuItem mnuInputsOutputs;
         private System.Windows.Forms.MenuItem mnuSelfCheckSoc1;
         private System.Windows.Forms.Button btnShowCharCapabilities;
-        private System.Windows.Forms.MenuItem menuItem7;
+        private System.Windows.Forms.MenuItem mnuContactors;
         private System.Windows.Forms.MenuItem mnuContactor1On;
         private System.Windows.Forms.MenuItem mnuContactor1Off;
         private System.Windows.Forms.MenuItem mnuContactor2On;
@@ -853,19 +853,19 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.cbModbusVerbose = new System.Windows.Forms.CheckBox();
             this.cbPinVerboseLogs = new System.Windows.Forms.CheckBox();
             this.mainMenu1 = new System.Windows.Forms.MainMenu();
-            this.menuItem1 = new System.Windows.Forms.MenuItem();
+            this.mnuKill = new System.Windows.Forms.MenuItem();
             this.mnuKillOperations = new System.Windows.Forms.MenuItem();
             this.mnuRestart = new System.Windows.Forms.MenuItem();
-            this.menuItem2 = new System.Windows.Forms.MenuItem();
+            this.mnuKillSeparator = new System.Windows.Forms.MenuItem();
             this.mnuTestWatchdog = new System.Windows.Forms.MenuItem();
             this.mnuShutdown = new System.Windows.Forms.MenuItem();
-            this.menuItem4 = new System.Windows.Forms.MenuItem();
+            this.mnuRead = new System.Windows.Forms.MenuItem();
             this.mnuIecFlags = new System.Windows.Forms.MenuItem();
             this.mnuMaxCableCurrent = new System.Windows.Forms.MenuItem();
             this.mnuReadMeterValue = new System.Windows.Forms.MenuItem();
             this.mnuReadMeterCurrent = new System.Windows.Forms.MenuItem();
             this.mnuInputsOutputs = new System.Windows.Forms.MenuItem();
-            this.menuItem3 = new System.Windows.Forms.MenuItem();
+            this.mnuCmd = new System.Windows.Forms.MenuItem();
             this.mnuGeneralReport = new System.Windows.Forms.MenuItem();
             this.mnuCarReady = new System.Windows.Forms.MenuItem();
             this.mnuContactorOn = new System.Windows.Forms.MenuItem();
@@ -876,7 +876,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuCreateEnGbFile = new System.Windows.Forms.MenuItem();
             this.mnuUnlockCableSoc1 = new System.Windows.Forms.MenuItem();
             this.mnuSelfCheckSoc1 = new System.Windows.Forms.MenuItem();
-            this.menuItem7 = new System.Windows.Forms.MenuItem();
+            this.mnuContactors = new System.Windows.Forms.MenuItem();
             this.mnuContactor1On = new System.Windows.Forms.MenuItem();
             this.mnuContactor1Off = new System.Windows.Forms.MenuItem();
             this.mnuContactor2On = new System.Windows.Forms.MenuItem();
@@ -943,18 +943,18 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // 
             // mainMenu1
             // 
-            this.mainMenu1.MenuItems.Add(this.menuItem1);
-            this.mainMenu1.MenuItems.Add(this.menuItem4);
-            this.mainMenu1.MenuItems.Add(this.menuItem3);
+            this.mainMenu1.MenuItems.Add(this.mnuKill);
+            this.mainMenu1.MenuItems.Add(this.mnuRead);
+            this.mainMenu1.MenuItems.Add(this.mnuCmd);
             // 
-            // menuItem1
+            // mnuKill
             // 
-            this.menuItem1.MenuItems.Add(this.mnuKillOperations);
-            this.menuItem1.MenuItems.Add(this.mnuRestart);
-            this.menuItem1.MenuItems.Add(this.menuItem2);
-            this.menuItem1.MenuItems.Add(this.mnuTestWatchdog);
-            this.menuItem1.MenuItems.Add(this.mnuShutdown);
-            this.menuItem1.Text = "Kill";
+            this.mnuKill.MenuItems.Add(this.mnuKillOperations);
+            this.mnuKill.MenuItems.Add(this.mnuRestart);
+            this.mnuKill.MenuItems.Add(this.mnuKillSeparator);
+            this.mnuKill.MenuItems.Add(this.mnuTestWatchdog);
+            this.mnuKill.MenuItems.Add(this.mnuShutdown);
+            this.mnuKill.Text = "Kill";
             // 
             // mnuKillOperations
             // 
@@ -966,9 +966,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuRestart.Text = "Restart";
             this.mnuRestart.Click += new System.EventHandler(this.mnuRestart_Click);
             // 
-            // menuItem2
+            // mnuKillSeparator
             // 
-            this.menuItem2.Text = "-";
+            this.mnuKillSeparator.Text = "-";
             // 
             // mnuTestWatchdog
             // 
@@ -980,14 +980,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuShutdown.Text = "Shutdown";
             this.mnuShutdown.Click += new System.EventHandler(this.mnuShutdown_Click);
             // 
-            // menuItem4
+            // mnuRead
             // 
-            this.menuItem4.MenuItems.Add(this.mnuIecFlags);
-            this.menuItem4.MenuItems.Add(this.mnuMaxCableCurrent);
-            this.menuItem4.MenuItems.Add(this.mnuReadMeterValue);
-            this.menuItem4.MenuItems.Add(this.mnuReadMeterCurrent);
-            this.menuItem4.MenuItems.Add(this.mnuInputsOutputs);
-            this.menuItem4.Text = "Read";
+            this.mnuRead.MenuItems.Add(this.mnuIecFlags);
+            this.mnuRead.MenuItems.Add(this.mnuMaxCableCurrent);
+            this.mnuRead.MenuItems.Add(this.mnuReadMeterValue);
+            this.mnuRead.MenuItems.Add(this.mnuReadMeterCurrent);
+            this.mnuRead.MenuItems.Add(this.mnuInputsOutputs);
+            this.mnuRead.Text = "Read";
             // 
             // mnuIecFlags
             // 
@@ -1014,20 +1014,20 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuInputsOutputs.Text = "Inputs/Outputs";
             this.mnuInputsOutputs.Click += new System.EventHandler(this.mnuInputsOutputs_Click);
             // 
-            // menuItem3
+            // mnuCmd
             // 
-            this.menuItem3.MenuItems.Add(this.mnuGeneralReport);
-            this.menuItem3.MenuItems.Add(this.mnuCarReady);
-            this.menuItem3.MenuItems.Add(this.mnuContactorOn);
-            this.menuItem3.MenuItems.Add(this.mnuContactorOff);
-            this.menuItem3.MenuItems.Add(this.mnuSetMaxCurrent);
-            this.menuItem3.MenuItems.Add(this.mnuFakeIecCommunicationProblems);
-            this.menuItem3.MenuItems.Add(this.mnuSendTestEvent);
-            this.menuItem3.MenuItems.Add(this.mnuCreateEnGbFile);
-            this.menuItem3.MenuItems.Add(this.mnuUnlockCableSoc1);
-            this.menuItem3.MenuItems.Add(this.mnuSelfCheckSoc1);
-            this.menuItem3.MenuItems.Add(this.menuItem7);
-            this.menuItem3.Text = "Cmd";
+            this.mnuCmd.MenuItems.Add(this.mnuGeneralReport);
+            this.mnuCmd.MenuItems.Add(this.mnuCarReady);
+            this.mnuCmd.MenuItems.Add(this.mnuContactorOn);
+            this.mnuCmd.MenuItems.Add(this.mnuContactorOff);
+            this.mnuCmd.MenuItems.Add(this.mnuSetMaxCurrent);
+            this.mnuCmd.MenuItems.Add(this.mnuFakeIecCommunicationProblems);
+            this.mnuCmd.MenuItems.Add(this.mnuSendTestEvent);
+            this.mnuCmd.MenuItems.Add(this.mnuCreateEnGbFile);
+            this.mnuCmd.MenuItems.Add(this.mnuUnlockCableSoc1);
+            this.mnuCmd.MenuItems.Add(this.mnuSelfCheckSoc1);
+            this.mnuCmd.MenuItems.Add(this.mnuContactors);
+            this.mnuCmd.Text = "Cmd";
             // 
             // mnuGeneralReport
             // 
@@ -1079,13 +1079,13 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuSelfCheckSoc1.Text = "SelfCheck(Socket1)";
             this.mnuSelfCheckSoc1.Click += new System.EventHandler(this.mnuSelfCheckSoc1_Click);
             // 
-            // menuItem7
+            // mnuContactors
             // 
-            this.menuItem7.MenuItems.Add(this.mnuContactor1On);
-            this.menuItem7.MenuItems.Add(this.mnuContactor1Off);
-            this.menuItem7.MenuItems.Add(this.mnuContactor2On);
-            this.menuItem7.MenuItems.Add(this.mnuContactor2Off);
-            this.menuItem7.Text = "Contactor 1/2 On/Off";
+            this.mnuContactors.MenuItems.Add(this.mnuContactor1On);
+            this.mnuContactors.MenuItems.Add(this.mnuContactor1Off);
+            this.mnuContactors.MenuItems.Add(this.mnuContactor2On);
+            this.mnuContactors.MenuItems.Add(this.mnuContactor2Off);
+            this.mnuContactors.Text = "Contactor 1/2 On/Off";
             // 
             // mnuContactor1On
             // 
