@@ -548,7 +548,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         /// Each call returns the next of nine texts from the "hu-HU" resources, always with
         /// availability Charging. _leftTextCounter runs from 0 to 8 and then wraps to 0.
         /// </summary>
-        private ChSpotAvailabilityEnum GermanLeftText(out string text, out string culture)
+        private ChSpotAvailabilityEnum HungarianLeftText(out string text, out string culture)
         {
             culture = "hu-HU";
             LanguageRes hu = LanguageRes.GetLanguage(culture);
@@ -583,7 +583,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             return ChSpotAvailabilityEnum.Available;
         }
 
-        private void btnTestGerman_Click(object sender, EventArgs e)
+        private void btnTestLanguage_Click(object sender, EventArgs e)
         {
             LanguageRes lang = LanguageRes.GetLanguage("sl-SI");
             LcdHelper.WriteFullScreen(lang.CultureName, lang.FullLcd_ChargedAmount, "1,2");
@@ -818,7 +818,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
         private System.Windows.Forms.MenuItem mnuSetMaxCurrent;
         private System.Windows.Forms.MenuItem mnuRead;
         private System.Windows.Forms.CheckBox cbDebugMessages;
-        private System.Windows.Forms.Button btnTestGerman;
+        private System.Windows.Forms.Button btnTestLanguage;
         private System.Windows.Forms.MenuItem mnuFakeIecCommunicationProblems;
         private System.Windows.Forms.MenuItem mnuSendTestEvent;
         private System.Windows.Forms.MenuItem mnuReadMeterCurrent;
@@ -882,7 +882,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.mnuContactor2On = new System.Windows.Forms.MenuItem();
             this.mnuContactor2Off = new System.Windows.Forms.MenuItem();
             this.cbDebugMessages = new System.Windows.Forms.CheckBox();
-            this.btnTestGerman = new System.Windows.Forms.Button();
+            this.btnTestLanguage = new System.Windows.Forms.Button();
             this.btnShowCharCapabilities = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
@@ -1116,14 +1116,14 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.cbDebugMessages.Text = "Log Level = Debug";
             this.cbDebugMessages.CheckStateChanged += new System.EventHandler(this.cbDebugMessages_CheckStateChanged);
             // 
-            // btnTestGerman
+            // btnTestLanguage
             // 
-            this.btnTestGerman.Location = new System.Drawing.Point(8, 92);
-            this.btnTestGerman.Name = "btnTestGerman";
-            this.btnTestGerman.Size = new System.Drawing.Size(99, 20);
-            this.btnTestGerman.TabIndex = 24;
-            this.btnTestGerman.Text = "Test Language";
-            this.btnTestGerman.Click += new System.EventHandler(this.btnTestGerman_Click);
+            this.btnTestLanguage.Location = new System.Drawing.Point(8, 92);
+            this.btnTestLanguage.Name = "btnTestLanguage";
+            this.btnTestLanguage.Size = new System.Drawing.Size(99, 20);
+            this.btnTestLanguage.TabIndex = 24;
+            this.btnTestLanguage.Text = "Test Language";
+            this.btnTestLanguage.Click += new System.EventHandler(this.btnTestLanguage_Click);
             // 
             // btnShowCharCapabilities
             // 
@@ -1141,7 +1141,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this.AutoScroll = true;
             this.ClientSize = new System.Drawing.Size(638, 455);
             this.Controls.Add(this.btnShowCharCapabilities);
-            this.Controls.Add(this.btnTestGerman);
+            this.Controls.Add(this.btnTestLanguage);
             this.Controls.Add(this.cbDebugMessages);
             this.Controls.Add(this.cbPinVerboseLogs);
             this.Controls.Add(this.cbModbusVerbose);
