@@ -21,7 +21,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             // Need to turn timer off at the beginning or else tick events might be fired repeatedly if the timer is durable.
             if (ChargingStatus != ChargingStatusEnum.Charging)
             {
-                _chargingTimer.Change(-1, -1);
+                _chargingTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 _log.Info("ChargingTimer_Tick was called, but ChargingStatus = " + ChargingStatus.ToString() + ". Turning ChargingTimer off.");
                 return;
             }
@@ -250,7 +250,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // Modbus and meter calls above are running.
                 if (ChargingStatus != ChargingStatusEnum.Charging)
                 {
-                    _chargingTimer.Change(-1, -1);
+                    _chargingTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _log.Info("ChargingStatus changed to " + ChargingStatus.ToString() + " in the middle of ChargingTimer_Tick execution. Turning ChargingTimer off.");
                     return;
                 }
@@ -259,7 +259,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 // handled below.
                 if (!_modbusListener.GetIsCableInCar(_chargingSpotIndex))   // car has removed its cable ...  
                 {
-                    _chargingTimer.Change(-1, -1);
+                    _chargingTimer.Change(Timeout.Infinite, Timeout.Infinite);
                     _log.Info("ChargingTimer_Tick was called, but cable is not in car. Turning ChargingTimer off.");
                 }
                 
@@ -413,11 +413,11 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                 this.SendEndOfChargingMessage("Charging ended due to error. Event type: " + eventType.ToString());
                 where += "E";
 
-                // Change(-1, -1) disables each timer, so no further charging, meter or OCPP sample
+                // Changing to Timeout.Infinite disables each timer, so no further charging, meter or OCPP sample
                 // ticks run for the ended session.
-                _chargingTimer.Change(-1, -1);
-                _meterReadingTimer.Change(-1, -1);
-                _ocppMeterValueSampleTimer.Change(-1, -1);
+                _chargingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _meterReadingTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                _ocppMeterValueSampleTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
                 this.UserSession = null;
 

@@ -446,7 +446,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             start = (int)span.TotalMilliseconds;
             val = span.ToString();
             // One-shot timer: each tick arms the next one.
-            _chargingScheduleTimer.Change(start, -1);
+            _chargingScheduleTimer.Change(start, Timeout.Infinite);
             Utils.Debug(_log, "CST soc{0} startAfter={1} ms={2}", Socket.SocketCode, val, start);
           }
           
@@ -689,7 +689,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             if (success)
             {
               // Stopping the charging timer pairs with its restart in ResumeCharging.
-              _chargingTimer.Change(-1, -1);
+              _chargingTimer.Change(Timeout.Infinite, Timeout.Infinite);
               ChargingStatus = ChargingStatusEnum.ChargingPaused;
 
               string messageMSG = string.Format("Max charging current ({0} A) < Min current ({1} A). DSM plan ",
@@ -736,7 +736,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       // 2015.05.22. - ENGR00001422 - Socket behavior on QA "SFA 1.0" test
       // Stop charging here instead of on next camble plug out detection
       // because when the station enters eco mode it stops detecting camble plug out until pressed F1.
-      _cablePlugOutTimer.Change(-1, -1);
+      _cablePlugOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
       // StoppedCharging becomes NotCharging and ends the session; Charging or ChargingPaused becomes
       // StoppedCharging with StopCharging(true); EndedByStationWaitForCableUnplug or a wait for a car
       // that never got ready becomes StoppedCharging with StopCharging(false). Other statuses are
@@ -782,7 +782,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
       {
         MonitoringHelper.SendEvent(EventType.UserDidntUnplugVehicleAfterCharging, Socket.SocketCode, "", _chargingStatus);
       }
-      _cablePlugOutTimer.Change(-1, -1);
+      _cablePlugOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
     }
     #endregion
     #region Other

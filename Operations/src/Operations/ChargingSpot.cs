@@ -447,17 +447,17 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
             this._contactor.ContactorOn += new EventHandler(Contactor_ContactorOn);
             this._contactor.ContactorGainedAPhase += new EventHandler(Contactor_ContactorGainedAPhase);
             this._contactor.ContactorLostAPhase += new EventHandler(Contactor_ContactorLostAPhase);
-            // A due time and period of -1 (Timeout.Infinite) create these timers stopped. They run
+            // A due time and period of Timeout.Infinite create these timers stopped. They run
             // only after being started elsewhere.
-            this._chargingTimer = new System.Threading.Timer(this.ChargingTimer_Tick, null, -1, -1);
-            this._meterReadingTimer = new Timer(this.MeterReadingTimer_Tick, null, -1, -1);
+            this._chargingTimer = new System.Threading.Timer(this.ChargingTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
+            this._meterReadingTimer = new Timer(this.MeterReadingTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
             // The voltage timer starts at once and then fires every 60000 ms. Its first tick runs
             // on a pool thread and may come before the constructor has finished.
             this._voltageReadingTimer = new Timer(this.VoltageReadingTimer_Tick, null, 0, VoltageReadingInterval);
-            this._cablePlugOutTimer = new Timer(this.CablePluggedOutTimer_Tick, null, -1, -1);
-            this._checkContactorTimer = new Timer(this.CheckContactorTimer_Tick, null, -1, -1);
-            this._chargingScheduleTimer = new System.Threading.Timer(this.ChargingScheduleTimer_Tick, null, -1, -1);
-            this._ocppMeterValueSampleTimer = new System.Threading.Timer(this.OcppMeterValueTimer_Tick, null, -1, -1);
+            this._cablePlugOutTimer = new Timer(this.CablePluggedOutTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
+            this._checkContactorTimer = new Timer(this.CheckContactorTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
+            this._chargingScheduleTimer = new System.Threading.Timer(this.ChargingScheduleTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
+            this._ocppMeterValueSampleTimer = new System.Threading.Timer(this.OcppMeterValueTimer_Tick, null, Timeout.Infinite, Timeout.Infinite);
 
             if (this._socketManufacturer == SocketManufacturerEnum.Bals)
             {
@@ -600,7 +600,7 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                                         Socket.SocketCode, ourUserSession.ChargingId, afterReboot);
                                     // The stopped session starts a new charging as a new session
                                     // would; a failed start cleans up after itself.
-                                    _cablePlugOutTimer.Change(-1, -1);
+                                    _cablePlugOutTimer.Change(Timeout.Infinite, Timeout.Infinite);
                                     ourUserSession.ChargingEnded = null;
                                     ChargingStatus = ChargingStatusEnum.NotCharging;
                                     StartCharging();
