@@ -254,6 +254,34 @@ namespace ChargingStation.Tests
         public void Step6_Charging_AVehicleChargesOverIso15118()
         {
             int from = _cs.Count;
+            ChargeVehicleOnSocket2(() =>
+            {
+                Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1101", from));
+                Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+            });
+        }
+
+        [Fact]
+        public void Step6_Charging_AVehicleLoggedInByItsCarIdUnderOcppStartsAndStopsItsTransactionWithThatId()
+        {
+            WithOcpp(() =>
+            {
+                int from = _cs.Count;
+                ChargeVehicleOnSocket2(() =>
+                {
+                    Assert.True(_cs.WaitFor("StartTransaction ZV0001: connector 2 idTag 04A1B2C3 ", from));
+                    Assert.True(_cs.WaitFor("StopTransaction ZV0001: transaction", from));
+                    Assert.Contains(" idTag 04A1B2C3 ", _cs.Received(from, "StopTransaction ZV0001: transaction")[0]);
+                });
+            });
+        }
+
+        /// <summary>
+        /// With ISO 15118 enabled, a car on socket 2 plays its session with the car id 04A1B2C3 to the end; the check runs
+        /// before the car stops being ready and the cable comes out.
+        /// </summary>
+        private static void ChargeVehicleOnSocket2(Action check)
+        {
             EnableIec15118(true);
             try
             {
@@ -270,8 +298,7 @@ namespace ChargingStation.Tests
                     vehicle.WaitForExit();
                     Assert.True(vehicle.ExitCode == 0, dialogue);
                 }
-                Assert.True(_cs.WaitFor("BeforeStartedCharging station ZV0001 socket 2 user identification 1101", from));
-                Assert.True(_cs.WaitFor("AfterFinishedCharging station ZV0001 socket 2", from));
+                check();
             }
             finally
             {

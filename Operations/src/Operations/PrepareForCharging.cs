@@ -602,9 +602,9 @@ namespace Zenvibex.ObraNia.ChargingStation.Operations
                         // Verifying is set before the request, so IsRfidAuthenticationInProgress
                         // reports true while the card check is pending.
                         AuthenticationVerifying(authenticationType);
+                        OrphanUserSession.CardSerial = cardIdentifier;
                         if (authenticationType == AuthenticationTypeEnum.RfidCard)
                         {
-                            OrphanUserSession.CardSerial = cardIdentifier;
                             MonitoringHelper.QueueEventWithoutSending(EventType.UserLogInWithRFID);
                         }
                         LcdHelper.WriteFullScreen(_station.CurrentLanguage.CultureName, _station.CurrentLanguage.FullLcd_WaitForAuthentication);
